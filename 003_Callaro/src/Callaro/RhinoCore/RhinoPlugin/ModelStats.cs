@@ -32,16 +32,16 @@ namespace Callaro.RhinoCore.RhinoPlugin
 
         /// <summary>
         /// Number of scalar components, from buffer bytes over component size. For example, 36
-        /// bytes of F32 give 9 values, which is 3 vertices. Unknown component types count as 0.
+        /// bytes of Float32 give 9 values, which is 3 vertices. Unknown component types count as 0.
         /// </summary>
         static int GetQuantizedArrayCount(QuantizedArray arr)
         {
             switch (arr.ComponentType)
             {
-                case ComponentType.I8: return arr.Buffer.Length / 1;
-                case ComponentType.I16: return arr.Buffer.Length / 2;
-                case ComponentType.I32: return arr.Buffer.Length / 4;
-                case ComponentType.F32: return arr.Buffer.Length / 4;
+                case ComponentType.UnsignedByte: return arr.Buffer.Length / 1;
+                case ComponentType.UnsignedShort: return arr.Buffer.Length / 2;
+                case ComponentType.UnsignedInteger: return arr.Buffer.Length / 4;
+                case ComponentType.Float32: return arr.Buffer.Length / 4;
             }
             return 0;
         }

@@ -105,7 +105,7 @@ namespace Callaro.RhinoCore.RhinoPlugin
         }
 
         // Reset properties when the active document has no stored XR data
-        private void OnActiveDocumentChanged(object sender, DocumentEventArgs e)
+        private void OnActiveDocumentChanged(object sender, Rhino.DocumentEventArgs e)
         {
             // Documents read by ReadDocument are flagged; any other document, e.g. a new one,
             // resets properties to defaults.

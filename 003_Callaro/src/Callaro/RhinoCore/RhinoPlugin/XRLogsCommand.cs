@@ -8,7 +8,6 @@ using Rhino.Geometry;
 using Rhino.Input;
 using Rhino.Input.Custom;
 using Microsoft.Extensions.Logging;
-using Callaro.RhinoCore.XR;
 using Callaro.RhinoCore.RhinoPlugin;
 
 namespace Callaro.RhinoCore.RhinoPlugin

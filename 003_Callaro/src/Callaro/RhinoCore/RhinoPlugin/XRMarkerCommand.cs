@@ -7,6 +7,7 @@ using Rhino;
 using Rhino.Commands;
 using Rhino.DocObjects;
 using Rhino.Geometry;
+using Rhino.Input;
 using Rhino.Input.Custom;
 
 using static Callaro.RhinoCore.XRMarker;
@@ -144,7 +145,7 @@ namespace Callaro.RhinoCore.RhinoPlugin
             // "?qr=A%201,B".
             var address = $"{XRSettings.QRMarkersAddress}?qr=" + string.Join(",", markerHash.Select(x => Uri.EscapeDataString(x)));
             Log.LogInformation($"Launching {address}");
-            Utils.StartProcess(address);
+            RhinoCore.Utils.StartProcess(address);
 
             return true;
         }

@@ -3,6 +3,7 @@ using System.Linq;
 using Microsoft.Extensions.Logging;
 using Rhino;
 using Rhino.Commands;
+using Rhino.Input;
 using Rhino.Input.Custom;
 using Rhino.PlugIns;
 

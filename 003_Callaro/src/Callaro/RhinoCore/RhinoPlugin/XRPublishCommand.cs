@@ -17,7 +17,7 @@ namespace Callaro.RhinoCore.RhinoPlugin
     /// Publishes the current session's model to a web page by serving the packaged model and
     /// thumbnail from a local HTTP server.
     /// </summary>
-    public class XRPublishCommand : Command
+    public class XRPublishCommand : Rhino.Commands.Command
     {
         public XRPublishCommand()
         {
@@ -144,7 +144,7 @@ namespace Callaro.RhinoCore.RhinoPlugin
                     RhinoApp.WriteLine("Launching " + url);
                     // The page is opened before the server starts, so it must fetch "/model" and
                     // "/image" within the 20 second window below.
-                    Utils.StartProcess(url);
+                    RhinoCore.Utils.StartProcess(url);
 
                     using (var cts = new CancellationTokenSource())
                     {

@@ -20,7 +20,7 @@ using System.Threading.Tasks;
 
 namespace Callaro.RhinoCore.RhinoPlugin
 {
-    public class XRStartCommand : Command
+    public class XRStartCommand : Rhino.Commands.Command
     {
         public XRStartCommand()
         {
@@ -108,7 +108,7 @@ namespace Callaro.RhinoCore.RhinoPlugin
             session.Session.StateChanged += (obj, arg) =>
             {
                 // A disconnect disposes the session, so a later start sees no running instance.
-                if (arg.Session.State == SessionState.Disconnected)
+                if (arg.Session.State == SessionState.Closed)
                 {
                     session.Dispose();
                     Log.LogInformation("Session disconnected.");
@@ -393,7 +393,7 @@ namespace Callaro.RhinoCore.RhinoPlugin
                 session_id = sessionId,
                 room_id = roomId,
                 device_name = Environment.UserName ?? Environment.MachineName,
-                device_type = Schema.DeviceType.Desktop,
+                device_type = Schema.DeviceType.Rhino,
                 device_id = GetDeviceId(),
                 app_name = "Callaro for Rhino",
                 app_version = XRPlugin.Instance.Version,

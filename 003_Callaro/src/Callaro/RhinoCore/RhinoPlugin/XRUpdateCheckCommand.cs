@@ -10,7 +10,7 @@ using Rhino.Input;
 
 namespace Callaro.RhinoCore.RhinoPlugin
 {
-    public class XRUpdateCheckCommand : Command
+    public class XRUpdateCheckCommand : Rhino.Commands.Command
     {
         public XRUpdateCheckCommand()
         {

@@ -87,13 +87,13 @@ namespace Callaro.RhinoCore.RhinoPlugin.UI
 					case DeviceType.HoloLens2:
 						icon.Image = MainView.LoadBitmap("Icon_HoloLens.png");
 						break;
-					case DeviceType.OculusQuest:
+					case DeviceType.Quest:
 						icon.Image = MainView.LoadBitmap("Icon_Quest.png");
 						break;
 					case DeviceType.Android:
 						icon.Image = MainView.LoadBitmap("Icon_Android.png");
 						break;
-					case DeviceType.iPhone:
+					case DeviceType.iOS:
 						icon.Image = MainView.LoadBitmap("Icon_iPhone.png");
 						break;
 					default:
@@ -167,7 +167,7 @@ namespace Callaro.RhinoCore.RhinoPlugin.UI
 			};
 		}
 
-		private T Styled<T>(Action<T> style) where T : Widget, new()
+		private T Styled<T>(Action<T> style) where T : Eto.Widget, new()
 		{
 			var itm = new T();
 			style(itm);

@@ -18,9 +18,9 @@ namespace Callaro.RhinoCore.RhinoPlugin.UI
         Label configLabel;
 
         float currentScale = 1f;
-        InteractionType currentInteractionType = InteractionType.Grasp | InteractionType.Gaze;
-        DisplayMode? currentDisplayMode = DisplayMode.Constant;
-        XRProperties.FeatureFlags? userDisplayMode = XRProperties.FeatureFlags.Visual;
+        InteractionType currentInteractionType = InteractionType.Move | InteractionType.Select;
+        DisplayMode? currentDisplayMode = DisplayMode.Rendered;
+        XRProperties.FeatureFlags? userDisplayMode = XRProperties.FeatureFlags.Users;
         long currentId = 1000;
                 
         public DocumentPropertiesView()
@@ -164,7 +164,7 @@ namespace Callaro.RhinoCore.RhinoPlugin.UI
                 var menu = new ContextMenu(
                     Enum.GetValues(typeof(InteractionType))
                     .Cast<InteractionType>()
-                    .Where(x => x != InteractionType.None && x != InteractionType.Grasp)
+                    .Where(x => x != InteractionType.None && x != InteractionType.Move)
                     .Select(x =>
                     {
                         var itm = new CheckMenuItem()
@@ -232,7 +232,7 @@ namespace Callaro.RhinoCore.RhinoPlugin.UI
             };
             displayModeDropDown.MouseDown += (obj, arg) =>
             {
-                var current = CurrentDisplayMode ?? DisplayMode.Constant;
+                var current = CurrentDisplayMode ?? DisplayMode.Rendered;
                 var menu = new ContextMenu(
                     Enum.GetValues(typeof(DisplayMode))
                     .Cast<DisplayMode>()
@@ -362,7 +362,7 @@ namespace Callaro.RhinoCore.RhinoPlugin.UI
         {
             return Bitmap.FromResource(
                 $"{typeof(EmbeddedResources).FullName}.{resource}",
-                null);
+                typeof(EmbeddedResources));
         }
 
         static string FormatScale(float scale)

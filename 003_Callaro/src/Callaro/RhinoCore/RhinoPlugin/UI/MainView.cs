@@ -1,4 +1,3 @@
-using Callaro.RhinoCore.RhinoPlugin.Properties;
 using Callaro.RhinoCore.RhinoPlugin.UI;
 using System;
 using System.Linq;
@@ -43,7 +42,7 @@ namespace Callaro.RhinoCore.RhinoPlugin.UI
 
     private void OnDocsButtonClick(object sender, EventArgs e)
     {
-      Utils.StartProcess("https://docs.callaro.example");
+      RhinoCore.Utils.StartProcess("https://docs.callaro.example");
     }
 
     private void OnSyncCreated(XRSession sync)
@@ -75,7 +74,7 @@ namespace Callaro.RhinoCore.RhinoPlugin.UI
         }
         connectedUserList.Items.Clear();
         SetListViewVisible();
-        ConnectionStatus = SessionState.Disconnected;
+        ConnectionStatus = SessionState.Closed;
       });
     }
 
@@ -120,7 +119,7 @@ namespace Callaro.RhinoCore.RhinoPlugin.UI
       {
         switch (value)
         {
-          case SessionState.Disconnected:
+          case SessionState.Closed:
           case SessionState.Failed:
             connectionStatusDescription.Text = "Not connected.";
             connectButton.Enabled = true;
@@ -289,7 +288,7 @@ namespace Callaro.RhinoCore.RhinoPlugin.UI
 
     static ulong currentId = 0;
     private T Styled<T>(Action<T> style)
-        where T : Widget, new()
+        where T : Eto.Widget, new()
     {
       var item = new T();
       style(item);

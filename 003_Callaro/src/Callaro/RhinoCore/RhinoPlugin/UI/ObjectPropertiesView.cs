@@ -206,7 +206,7 @@ namespace Callaro.RhinoCore.RhinoPlugin.UI
         };
         var menu = new ContextMenu(new MenuItem[] { clear }.Concat(
           Enum.GetValues(typeof(InteractionType)).Cast<InteractionType>()
-        .Where(x => x != InteractionType.NONE && x != InteractionType.CAPTURED)
+        .Where(x => x != InteractionType.None && x != InteractionType.Move)
         .Select(x =>
         {
           var itm = new CheckMenuItem() { Checked = current.HasFlag(x), Text = x.ToString() };
@@ -286,7 +286,7 @@ namespace Callaro.RhinoCore.RhinoPlugin.UI
     }
 
     private T Styled<T>(Action<T> style)
-                            where T : Widget
+                            where T : Eto.Widget
     {
       var itm = Activator.CreateInstance<T>();
       style(itm);

@@ -5,8 +5,6 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using Eto.Drawing;
 using Eto.Forms;
-using Callaro.RhinoCore.RhinoPlugin.Managers;
-using Callaro.RhinoCore.RhinoPlugin.Properties;
 using Rhino.UI;
 using ZXing;
 using ZXing.Common;
@@ -314,7 +312,7 @@ namespace Callaro.RhinoCore.RhinoPlugin.UI
                 qrViewPanel,
                 new TableCell
                 {
-                  Content = new TableLayout
+                  Control = new TableLayout
                   {
                     Padding = 16,
                     Size = new Size(INFOPANEL_WIDTH, -1),
@@ -462,7 +460,7 @@ namespace Callaro.RhinoCore.RhinoPlugin.UI
 
     static ulong currentId;
 
-    T Styled<T>(Action<T> style) where T : Widget
+    T Styled<T>(Action<T> style) where T : Eto.Widget
     {
       var widget = Activator.CreateInstance<T>();
       style(widget);
