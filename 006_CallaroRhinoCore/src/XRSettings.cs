@@ -10,7 +10,7 @@ namespace Callaro.RhinoCore
 	/// settings store and one update check.
 	/// </summary>
 	[Serializable]
-	internal static class XRSettings
+	internal static partial class XRSettings
 	{
 		static ILogger? m_log;
 		static ILogger Log => m_log ??= LogFactory.CreateLogger("XRSettings");
