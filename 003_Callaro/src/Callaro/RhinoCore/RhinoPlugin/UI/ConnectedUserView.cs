@@ -175,7 +175,7 @@ namespace Callaro.RhinoCore.RhinoPlugin.UI
 			// reapplied if the platform restyles the widget.
 			var style_id = currentId++.ToString();
 			itm.Style = style_id;
-			Styles.Add<T>(style_id, style);
+			Eto.Style.Add(style_id, new Eto.StyleWidgetHandler<T>(style));
 			return itm;
 		}
 

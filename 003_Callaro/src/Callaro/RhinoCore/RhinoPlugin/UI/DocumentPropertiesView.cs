@@ -350,7 +350,7 @@ namespace Callaro.RhinoCore.RhinoPlugin.UI
             // Each styled widget gets a unique style name from the running counter, starting at
             // 1000, so its registered style applies only to that widget.
             itm.Style = (currentId++).ToString();
-            Styles.Add<T>(itm.Style, style);
+            Eto.Style.Add(itm.Style, new Eto.StyleWidgetHandler<T>(style));
 
             return itm;
         }

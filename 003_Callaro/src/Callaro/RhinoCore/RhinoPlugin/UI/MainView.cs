@@ -296,7 +296,7 @@ namespace Callaro.RhinoCore.RhinoPlugin.UI
       // a second panel's styles never replace the first's. The key is only an identifier; its text
       // carries no meaning.
       item.Style = (currentId++).ToString();
-      Styles.Add(item.Style, style);
+      Eto.Style.Add(item.Style, new Eto.StyleWidgetHandler<T>(style));
       return item;
     }
   }

@@ -295,7 +295,7 @@ namespace Callaro.RhinoCore.RhinoPlugin.UI
       // never overwrite each other.
       var style2 = (currentId++).ToString();
       itm.Style = style2;
-      Styles.Add<T>(style2, style);
+      Eto.Style.Add(style2, new Eto.StyleWidgetHandler<T>(style));
       return itm;
     }
 

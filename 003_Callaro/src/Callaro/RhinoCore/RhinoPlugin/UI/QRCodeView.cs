@@ -467,7 +467,7 @@ namespace Callaro.RhinoCore.RhinoPlugin.UI
       // Each call gets a fresh numeric style key, so styles never collide across instances; the
       // counter is static and shared.
       widget.Style = $"{currentId++}";
-      Styles.Add(widget.Style, style);
+      Eto.Style.Add(widget.Style, new Eto.StyleWidgetHandler<T>(style));
       return widget;
     }
     #endregion
