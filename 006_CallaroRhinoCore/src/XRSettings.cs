@@ -39,6 +39,7 @@ namespace Callaro.RhinoCore
 			SetDefault("ThumbnailAddress", "https://app.xrhost.example/api/sessions/thumbnail");
 			SetDefault("LinkAddress", "https://app.xrhost.example/api/links/create");
 			SetDefault("QRMarkersAddress", "https://app.xrhost.example/markers");
+			SetDefault("PackageFeedAddress", "https://yak.rhino3d.com");
 			SetDefault("RoomIdOverride", "");
 			SetDefault("UsePersistentRoomId", false);
 			SetDefault("LocalSessionDiscovery", true);
@@ -132,6 +133,7 @@ namespace Callaro.RhinoCore
 		public static string ThumbnailAddress => PersistentSettings.GetString("ThumbnailAddress");
 		public static string LinkAddress => PersistentSettings.GetString("LinkAddress");
 		public static string QRMarkersAddress => PersistentSettings.GetString("QRMarkersAddress");
+		public static string PackageFeedAddress => PersistentSettings.GetString("PackageFeedAddress");
 
 		/// <summary>
 		/// An empty string is the seeded value here.

@@ -18,7 +18,7 @@ namespace Callaro.RhinoCore.RhinoPlugin
          /// </summary>
          public static async System.Threading.Tasks.Task<ExtendedPackageInformation[]> GetVersions(string name)
         {
-            var response = await httpClient.GetAsync($"https://yak.rhino3d.com/versions/{name}");
+            var response = await httpClient.GetAsync($"{XRSettings.PackageFeedAddress}/versions/{name}");
 
             // Any non-2xx answer, including a 404 for an unknown package, becomes an exception
             // instead of an empty array.
@@ -43,7 +43,7 @@ namespace Callaro.RhinoCore.RhinoPlugin
         /// </summary>
         public static async System.Threading.Tasks.Task<PackageInformation> GetPackage(string name)
         {
-            var response = await httpClient.GetAsync($"https://yak.rhino3d.com/packages/{name}");
+            var response = await httpClient.GetAsync($"{XRSettings.PackageFeedAddress}/packages/{name}");
 
             if (!response.IsSuccessStatusCode)
             {
