@@ -63,12 +63,7 @@ namespace Eto.Headless
 
     public Color GetPixel(int x, int y) => Gdi.ToEto(Control.GetPixel(x, y));
 
-    public Bitmap Clone(Rectangle? rectangle)
-    {
-      var r = rectangle ?? new Rectangle(Size);
-      var copy = Control.Clone(new SD.Rectangle(r.X, r.Y, r.Width, r.Height), SDI.PixelFormat.Format32bppArgb);
-      return new Bitmap(new BitmapHandler { Control = copy });
-    }
+    public Bitmap Clone(Rectangle? rectangle) => throw new NotSupportedException();
 
     public void Save(Stream stream, ImageFormat format) => Control.Save(stream, ToSD(format));
 
@@ -189,10 +184,6 @@ namespace Eto.Headless
 
     public void Flush() => Control.Flush();
 
-    public void TranslateTransform(float offsetX, float offsetY) => Control.TranslateTransform(offsetX, offsetY);
-    public void RotateTransform(float angle) => Control.RotateTransform(angle);
-    public void ScaleTransform(float scaleX, float scaleY) => Control.ScaleTransform(scaleX, scaleY);
-
     public bool AntiAlias
     {
       get => Control.SmoothingMode == SD.Drawing2D.SmoothingMode.AntiAlias;
@@ -217,6 +208,9 @@ namespace Eto.Headless
     public void DrawImage(Image image, float x, float y, float width, float height) => throw new NotSupportedException();
     public void DrawImage(Image image, RectangleF source, RectangleF destination) => throw new NotSupportedException();
     public void DrawText(FormattedText formattedText, PointF location) => throw new NotSupportedException();
+    public void TranslateTransform(float offsetX, float offsetY) => throw new NotSupportedException();
+    public void RotateTransform(float angle) => throw new NotSupportedException();
+    public void ScaleTransform(float scaleX, float scaleY) => throw new NotSupportedException();
     public void MultiplyTransform(IMatrix matrix) => throw new NotSupportedException();
     public void SaveTransform() => throw new NotSupportedException();
     public void RestoreTransform() => throw new NotSupportedException();
