@@ -38,9 +38,9 @@ namespace Callaro
         /// </summary>
         internal static Dictionary<ChannelLabel, DataChannelInit> ChannelParameters = new Dictionary<ChannelLabel, DataChannelInit>()
         {
-            { ChannelLabel.control, new DataChannelInit(ChannelLabel.control.ToString(), isOrdered : true, isReliable : true, priority: 0) },
-            { ChannelLabel.document, new DataChannelInit(ChannelLabel.document.ToString(), isOrdered : true, isReliable : true, priority: 1) },
-            { ChannelLabel.user, new DataChannelInit(ChannelLabel.user.ToString(), isOrdered : true, isReliable : true, priority: 2) }
+            { ChannelLabel.control, new DataChannelInit(ChannelLabel.control.ToString(), ordered: true, negotiated: true, id: 0) },
+            { ChannelLabel.document, new DataChannelInit(ChannelLabel.document.ToString(), ordered: true, negotiated: true, id: 1) },
+            { ChannelLabel.user, new DataChannelInit(ChannelLabel.user.ToString(), ordered: true, negotiated: true, id: 2) }
         };
 
         /// <summary>
@@ -68,7 +68,7 @@ namespace Callaro
         /// <summary>
         /// The state of the channel.
         /// </summary>
-        public ChannelState State => channel.readyState;
+        public ChannelState State => (ChannelState)channel.readyState;
 
         /// <summary>
         /// Last reported error message for the underlying <see cref="channel"/>, if any.
@@ -244,7 +244,7 @@ namespace Callaro
 
         public void Send(IMessage message)
         {
-            Send(Packager.Fragment(message, allowSplitting: true));
+            Send(Packager.Fragment(message, gzip: true));
         }
 
         /// <summary>
@@ -269,7 +269,7 @@ namespace Callaro
                 // Fragment data only once and reuse
                 if (data == null)
                 {
-                    data = Packager.Fragment(message, allowSplitting: true);
+                    data = Packager.Fragment(message, gzip: true);
                 }
 
                 chan.Send(data);

@@ -47,7 +47,7 @@ namespace Callaro
         /// <summary>
         /// Gets the state of the connection.
         /// </summary>
-        public ClientConnectionState ConnectionState => peer.ConnectionState;
+        public ClientConnectionState ConnectionState => (ClientConnectionState)peer.ConnectionState;
 
         /// <summary>
         /// Determines if the remote peer is getting data via the relay instead of the P2P network.
@@ -427,7 +427,7 @@ namespace Callaro
                     var managers = session.GetDocuments().Where(doc => doc.Document.Properties.Type.GetValueOrDefault() == type);
                     foreach (var dm in managers)
                     {
-                        this[ChannelLabel.document].Send(dm.AsDocumentActionsMessage(isDeleted: true));
+                        this[ChannelLabel.document].Send(dm.AsDocumentActionsMessage(isDelete: true));
                     }
                 }
             }

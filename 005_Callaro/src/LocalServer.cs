@@ -96,7 +96,7 @@ namespace Callaro
                 SendMessage(message);
             }
 
-            protected override void OnMessage(MessageEventArgs e)
+            protected override void OnMessage(WebSocketSharp.MessageEventArgs e)
             {
                 try
                 {

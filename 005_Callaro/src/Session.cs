@@ -18,7 +18,7 @@ namespace Callaro
 
         public readonly string SignalingUrl;
 
-        private SessionState state = SessionState.Uninitialized;
+        private SessionState state = SessionState.New;
         public event System.EventHandler<SessionEventArgs> StateChanged;
 
         public event EventHandler<ClientEventArgs> ClientConnected;
@@ -277,7 +277,7 @@ namespace Callaro
 
         // selects the open document channels whose clients accept the given document type
         private IEnumerable<Channel> GetSceneReceivers(DocumentType type) =>
-            GetChannels().Where(channel => channel.Label == ChannelLabel.document && channel.State == ChannelState.Open && (type == DocumentType.World ? (channel.Client.Properties.IncomingFeatures ?? 0).HasFlag(FeatureFlags.SceneDocuments) : (channel.Client.Properties.IncomingFeatures ?? 0).HasFlag(FeatureFlags.EnvironmentDocuments)));
+            GetChannels().Where(channel => channel.Label == ChannelLabel.document && channel.State == ChannelState.Open && (type == DocumentType.Scene ? (channel.Client.Properties.IncomingFeatures ?? 0).HasFlag(FeatureFlags.SceneDocuments) : (channel.Client.Properties.IncomingFeatures ?? 0).HasFlag(FeatureFlags.EnvironmentDocuments)));
 
         public void AddDocument(DocumentManager dm)
         {
@@ -285,12 +285,12 @@ namespace Callaro
 
             Debouncer<IDocumentAction> broadcastBuffer = new Debouncer<IDocumentAction>(25 /*wait 25ms before pushing*/, true, (actions) =>
             {
-                Channel.Broadcast(GetSceneReceivers(dm.Document.Properties?.Type ?? DocumentType.World), new DocumentActionsMessage() { Id = dm.DocumentId, Actions = actions.ToArray() });
+                Channel.Broadcast(GetSceneReceivers(dm.Document.Properties?.Type ?? DocumentType.Scene), new DocumentActionsMessage() { Id = dm.DocumentId, Actions = actions.ToArray() });
             });
 
             dm.ActionHandler = (action) => { broadcastBuffer.AddAction(action); };
 
-            Channel.Broadcast(GetSceneReceivers(dm.Document.Properties.Type ?? DocumentType.World), dm.AsDocumentActionsMessage(false));
+            Channel.Broadcast(GetSceneReceivers(dm.Document.Properties.Type ?? DocumentType.Scene), dm.AsDocumentActionsMessage(false));
         }
 
 
@@ -300,7 +300,7 @@ namespace Callaro
             {
                 dm.ActionHandler = null;
                 Documents.Remove(id);
-                Channel.Broadcast(GetSceneReceivers(dm.Document.Properties.Type ?? DocumentType.World), dm.AsDocumentActionsMessage(true));
+                Channel.Broadcast(GetSceneReceivers(dm.Document.Properties.Type ?? DocumentType.Scene), dm.AsDocumentActionsMessage(true));
             }
         }
 
@@ -316,7 +316,7 @@ namespace Callaro
             }
             doc.ApplyActions(message);
             message.IsRemoteChange = false;
-            Channel.Broadcast(GetSceneReceivers(doc.Document.Properties.Type ?? DocumentType.World).Where(x => x.Client != source), message);
+            Channel.Broadcast(GetSceneReceivers(doc.Document.Properties.Type ?? DocumentType.Scene).Where(x => x.Client != source), message);
             return;
         }
 

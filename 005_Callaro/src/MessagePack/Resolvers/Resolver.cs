@@ -180,6 +180,8 @@ namespace MessagePack.Resolvers
                 return null;
             }
 
+            // Keys whose generated formatter is not in the tree reach default and return null,
+            // so the StandardResolver after this one in the composite serves those types.
             switch (key)
             {
                 case 0: return new global::MessagePack.Formatters.NullableFormatter<global::Callaro.Schema.Color>();
@@ -214,18 +216,8 @@ namespace MessagePack.Resolvers
                 case 29: return new global::MessagePack.Formatters.Callaro.Schema.FeatureFlagsFormatter();
                 case 30: return new global::MessagePack.Formatters.Callaro.Schema.HandednessFormatter();
                 case 31: return new global::MessagePack.Formatters.Callaro.Schema.HandTypeFormatter();
-                case 32: return new global::MessagePack.Formatters.Callaro.Schema.InteractionTypeFormatter();
-                case 33: return new global::MessagePack.Formatters.Callaro.Schema.InteractorTypeFormatter();
-                case 34: return new global::MessagePack.Formatters.Callaro.Schema.TextJustificationFormatter();
-                case 35: return new global::MessagePack.Formatters.Callaro.Schema.TrackableTypeFormatter();
                 case 36: return new global::MessagePack.Formatters.Callaro.Schema.IControlMessageFormatter();
                 case 37: return new global::MessagePack.Formatters.Callaro.Schema.IDocumentActionFormatter();
-                case 38: return new global::MessagePack.Formatters.Callaro.Schema.IGeometryFormatter();
-                case 39: return new global::MessagePack.Formatters.Callaro.Schema.IMaterialFormatter();
-                case 40: return new global::MessagePack.Formatters.Callaro.Schema.IMessageFormatter();
-                case 41: return new global::MessagePack.Formatters.Callaro.Schema.INodeFormatter();
-                case 42: return new global::MessagePack.Formatters.Callaro.Schema.IParameterFormatter();
-                case 43: return new global::MessagePack.Formatters.Callaro.Schema.ITextureFormatter();
                 case 44: return new global::MessagePack.Formatters.Callaro.Schema.AnchorNodeFormatter();
                 case 45: return new global::MessagePack.Formatters.Callaro.Schema.ButtonFormatter();
                 case 46: return new global::MessagePack.Formatters.Callaro.Schema.ColorFormatter();
@@ -237,34 +229,6 @@ namespace MessagePack.Resolvers
                 case 52: return new global::MessagePack.Formatters.Callaro.Schema.FileBinaryContentFormatter();
                 case 53: return new global::MessagePack.Formatters.Callaro.Schema.GeometryNodeFormatter();
                 case 54: return new global::MessagePack.Formatters.Callaro.Schema.HandFormatter();
-                case 55: return new global::MessagePack.Formatters.Callaro.Schema.InstanceReferenceNodeFormatter();
-                case 56: return new global::MessagePack.Formatters.Callaro.Schema.InteractorFormatter();
-                case 57: return new global::MessagePack.Formatters.Callaro.Schema.JpgTextureFormatter();
-                case 58: return new global::MessagePack.Formatters.Callaro.Schema.LayerNodeFormatter();
-                case 59: return new global::MessagePack.Formatters.Callaro.Schema.LightFormatter();
-                case 60: return new global::MessagePack.Formatters.Callaro.Schema.MeshFormatter();
-                case 61: return new global::MessagePack.Formatters.Callaro.Schema.PbrMetallicRoughnessFormatter();
-                case 62: return new global::MessagePack.Formatters.Callaro.Schema.PngTextureFormatter();
-                case 63: return new global::MessagePack.Formatters.Callaro.Schema.PointsFormatter();
-                case 64: return new global::MessagePack.Formatters.Callaro.Schema.PolylineFormatter();
-                case 65: return new global::MessagePack.Formatters.Callaro.Schema.QuantizedArrayFormatter();
-                case 66: return new global::MessagePack.Formatters.Callaro.Schema.SelectFormatter();
-                case 67: return new global::MessagePack.Formatters.Callaro.Schema.SetDocumentActionFormatter();
-                case 68: return new global::MessagePack.Formatters.Callaro.Schema.SetGeometryActionFormatter();
-                case 69: return new global::MessagePack.Formatters.Callaro.Schema.SetMaterialActionFormatter();
-                case 70: return new global::MessagePack.Formatters.Callaro.Schema.SetNodeActionFormatter();
-                case 71: return new global::MessagePack.Formatters.Callaro.Schema.SetParameterActionFormatter();
-                case 72: return new global::MessagePack.Formatters.Callaro.Schema.SetPropertiesActionFormatter();
-                case 73: return new global::MessagePack.Formatters.Callaro.Schema.SetTextureActionFormatter();
-                case 74: return new global::MessagePack.Formatters.Callaro.Schema.SliderFormatter();
-                case 75: return new global::MessagePack.Formatters.Callaro.Schema.TextFormatter();
-                case 76: return new global::MessagePack.Formatters.Callaro.Schema.ToggleFormatter();
-                case 77: return new global::MessagePack.Formatters.Callaro.Schema.TrackableNodeFormatter();
-                case 78: return new global::MessagePack.Formatters.Callaro.Schema.TransformFormatter();
-                case 79: return new global::MessagePack.Formatters.Callaro.Schema.UserPropertiesFormatter();
-                case 80: return new global::MessagePack.Formatters.Callaro.Schema.UserStateFormatter();
-                case 81: return new global::MessagePack.Formatters.Callaro.Schema.UserStateMessageFormatter();
-                case 82: return new global::MessagePack.Formatters.Callaro.Schema.Vector2Formatter();
                 case 83: return new global::MessagePack.Formatters.Callaro.Schema.Vector3Formatter();
                 case 84: return new global::MessagePack.Formatters.Callaro.Schema.Vector4Formatter();
                 // This can only be reached if a key in the lookup has no case. It returns null,
