@@ -7,6 +7,7 @@ using System.Linq;
 using Callaro.Schema;
 
 using Rhino.Geometry;
+using Color = System.Drawing.Color;
 
 namespace Callaro.RhinoCore
 {
@@ -147,7 +148,7 @@ namespace Callaro.RhinoCore
 
             switch (quant.ComponentType)
             {
-                case ComponentType.UInt8:
+                case ComponentType.UnsignedByte:
                     {
                         var result = new Point3f[quant.Buffer.Length / 1 / 3];
                         for (int i = 0; i < result.Length; i++)
@@ -162,7 +163,7 @@ namespace Callaro.RhinoCore
                         return result;
                     }
 
-                case ComponentType.UInt16:
+                case ComponentType.UnsignedShort:
                     {
                         var result = new Point3f[quant.Buffer.Length / 2 / 3];
                         for (int i = 0; i < result.Length; i++)
@@ -175,7 +176,7 @@ namespace Callaro.RhinoCore
                         return result;
                     }
 
-                case ComponentType.Float:
+                case ComponentType.Float32:
                     {
                         var result = new Point3f[quant.Buffer.Length / 4 / 3];
                         for (int i = 0; i < result.Length; i++)
@@ -205,7 +206,7 @@ namespace Callaro.RhinoCore
 
             switch (quant.ComponentType)
             {
-                case ComponentType.UInt8:
+                case ComponentType.UnsignedByte:
                     {
                         var result = new Vector3f[quant.Buffer.Length / 1 / 3];
                         for (int i = 0; i < result.Length; i++)
@@ -218,7 +219,7 @@ namespace Callaro.RhinoCore
                         return result;
                     }
 
-                case ComponentType.UInt16:
+                case ComponentType.UnsignedShort:
                     {
                         var result = new Vector3f[quant.Buffer.Length / 2 / 3];
                         for (int i = 0; i < result.Length; i++)
@@ -231,7 +232,7 @@ namespace Callaro.RhinoCore
                         return result;
                     }
 
-                case ComponentType.Float:
+                case ComponentType.Float32:
                     {
                         var result = new Vector3f[quant.Buffer.Length / 4 / 3];
                         for (int i = 0; i < result.Length; i++)
@@ -259,7 +260,7 @@ namespace Callaro.RhinoCore
 
             switch (quant.ComponentType)
             {
-                case ComponentType.UInt8:
+                case ComponentType.UnsignedByte:
                     {
                         var result = new Point2f[quant.Buffer.Length / 1 / 2];
                         for (int i = 0; i < result.Length; i++)
@@ -271,7 +272,7 @@ namespace Callaro.RhinoCore
                         return result;
                     }
 
-                case ComponentType.UInt16:
+                case ComponentType.UnsignedShort:
                     {
                         var result = new Point2f[quant.Buffer.Length / 2 / 2];
                         for (int i = 0; i < result.Length; i++)
@@ -283,7 +284,7 @@ namespace Callaro.RhinoCore
                         return result;
                     }
 
-                case ComponentType.Float:
+                case ComponentType.Float32:
                     {
                         var result = new Point2f[quant.Buffer.Length / 4 / 2];
                         for (int i = 0; i < result.Length; i++)
@@ -310,7 +311,7 @@ namespace Callaro.RhinoCore
 
             switch (quant.ComponentType)
             {
-                case ComponentType.UInt8:
+                case ComponentType.UnsignedByte:
                     {
                         // Each colour takes four bytes, so for example a 40-byte buffer yields 10
                         // colours.
@@ -353,7 +354,7 @@ namespace Callaro.RhinoCore
                     }
                     return new QuantizedArray
                     {
-                        ComponentType = ComponentType.UInt8,
+                        ComponentType = ComponentType.UnsignedByte,
                         Buffer = stream.ToArray(),
                     };
                 }
@@ -370,7 +371,7 @@ namespace Callaro.RhinoCore
                     }
                     return new QuantizedArray
                     {
-                        ComponentType = ComponentType.UInt16,
+                        ComponentType = ComponentType.UnsignedShort,
                         Buffer = stream.ToArray(),
                     };
                 }
@@ -387,7 +388,7 @@ namespace Callaro.RhinoCore
                 }
                 return new QuantizedArray
                 {
-                    ComponentType = ComponentType.UInt32,
+                    ComponentType = ComponentType.UnsignedInteger,
                     Buffer = stream.ToArray(),
                 };
             }
@@ -404,7 +405,7 @@ namespace Callaro.RhinoCore
 
             switch (quant.ComponentType)
             {
-                case ComponentType.UInt8:
+                case ComponentType.UnsignedByte:
                     {
                         var result = new int[quant.Buffer.Length / 1];
                         for (int i = 0; i < result.Length; i++)
@@ -414,7 +415,7 @@ namespace Callaro.RhinoCore
                         return result;
                     }
 
-                case ComponentType.UInt16:
+                case ComponentType.UnsignedShort:
                     {
                         var result = new int[quant.Buffer.Length / 2];
                         for (int i = 0; i < result.Length; i++)
@@ -424,7 +425,7 @@ namespace Callaro.RhinoCore
                         return result;
                     }
 
-                case ComponentType.UInt32:
+                case ComponentType.UnsignedInteger:
                     {
                         var result = new int[quant.Buffer.Length / 4];
                         for (int i = 0; i < result.Length; i++)
@@ -472,7 +473,7 @@ namespace Callaro.RhinoCore
                     // stored integers back into exactly these per-axis bounds.
                     return new QuantizedArray
                     {
-                        ComponentType = ComponentType.UInt8,
+                        ComponentType = ComponentType.UnsignedByte,
                         Buffer = stream.ToArray(),
                         Min = new[] { min.X, min.Y, min.Z },
                         Max = new[] { max.X, max.Y, max.Z },
@@ -493,7 +494,7 @@ namespace Callaro.RhinoCore
                     }
                     return new QuantizedArray
                     {
-                        ComponentType = ComponentType.UInt16,
+                        ComponentType = ComponentType.UnsignedShort,
                         Buffer = stream.ToArray(),
                         Min = new[] { min.X,  min.Y , min.Z  },
                         Max = new[] { max.X, max.Y, max.Z },
@@ -516,7 +517,7 @@ namespace Callaro.RhinoCore
                     }
                     return new QuantizedArray
                     {
-                        ComponentType = ComponentType.Float,
+                        ComponentType = ComponentType.Float32,
                         Buffer = stream.ToArray(),
                     };
                 }
@@ -548,7 +549,7 @@ namespace Callaro.RhinoCore
                 }
                 return new QuantizedArray
                 {
-                    ComponentType = ComponentType.UInt8,
+                    ComponentType = ComponentType.UnsignedByte,
                     Buffer = stream.ToArray(),
                     Min = new[] { -1.0f, -1.0f, -1.0f },
                     Max = new[] { 1.0f, 1.0f, 1.0f },
@@ -583,7 +584,7 @@ namespace Callaro.RhinoCore
                     }
                     return new QuantizedArray
                     {
-                        ComponentType = ComponentType.UInt8,
+                        ComponentType = ComponentType.UnsignedByte,
                         Buffer = stream.ToArray(),
                         Min = new[] { (float)min.X, (float)min.Y, (float)min.Z },
                         Max = new[] { (float)max.X, (float)max.Y, (float)max.Z },
@@ -604,7 +605,7 @@ namespace Callaro.RhinoCore
                     }
                     return new QuantizedArray
                     {
-                        ComponentType = ComponentType.UInt16,
+                        ComponentType = ComponentType.UnsignedShort,
                         Buffer = stream.ToArray(),
                         Min = new[] { (float)min.X, (float)min.Y, (float)min.Z },
                         Max = new[] { (float)max.X, (float)max.Y, (float)max.Z },
@@ -625,7 +626,7 @@ namespace Callaro.RhinoCore
                     }
                     return new QuantizedArray
                     {
-                        ComponentType = ComponentType.Float,
+                        ComponentType = ComponentType.Float32,
                         Buffer = stream.ToArray(),
                     };
                 }
@@ -656,7 +657,7 @@ namespace Callaro.RhinoCore
                     }
                     return new QuantizedArray
                     {
-                        ComponentType = ComponentType.UInt8,
+                        ComponentType = ComponentType.UnsignedByte,
                         Buffer = stream.ToArray(),
                         Min = new[] { min.X, min.Y },
                         Max = new[] { max.X, max.Y },
@@ -676,7 +677,7 @@ namespace Callaro.RhinoCore
                     }
                     return new QuantizedArray
                     {
-                        ComponentType = ComponentType.UInt16,
+                        ComponentType = ComponentType.UnsignedShort,
                         Buffer = stream.ToArray(),
                         Min = new[] { min.X, min.Y },
                         Max = new[] { max.X, max.Y },
@@ -696,7 +697,7 @@ namespace Callaro.RhinoCore
                     }
                     return new QuantizedArray
                     {
-                        ComponentType = ComponentType.Float,
+                        ComponentType = ComponentType.Float32,
                         Buffer = stream.ToArray(),
                     };
                 }
@@ -722,7 +723,7 @@ namespace Callaro.RhinoCore
                 }
                 return new QuantizedArray
                 {
-                    ComponentType = ComponentType.UInt8,
+                    ComponentType = ComponentType.UnsignedByte,
                     Buffer = stream.ToArray(),
                 };
             }

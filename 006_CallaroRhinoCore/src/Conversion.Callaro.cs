@@ -4,7 +4,6 @@ using Grasshopper.Kernel;
 using Grasshopper.Kernel.Types;
 using Rhino.Geometry;
 using Rhino.Geometry.Collections;
-using Callaro.RhinoCore.Grasshopper.Components;
 using Callaro.Schema;
 
 namespace Callaro.RhinoCore

@@ -17,7 +17,6 @@ using Rhino.Render;
 using Rhino.Runtime;
 using Rhino.UI;
 using Color = System.Drawing.Color;
-using Compression = Callaro.Schema.Compression;
 using Mesh = Rhino.Geometry.Mesh;
 using ObjectMaterialSource = Rhino.DocObjects.ObjectMaterialSource;
 using Polyline = Rhino.Geometry.Polyline;
@@ -113,9 +112,9 @@ namespace Callaro.RhinoCore
             };
         }
 
-        public static Vector3 ExtractVector3(Point3d pt)
+        public static Vector3 ExtractVector3(this Point3d pt)
         {
-            return new Vector3((float)pt.X, (float)pt.Z, (float)pt.Y);
+            return new Vector3 { X = (float)pt.X, Y = (float)pt.Z, Z = (float)pt.Y };
         }
 
         /// <summary>
@@ -138,7 +137,7 @@ namespace Callaro.RhinoCore
         /// Only the translation is multiplied by scaleFactor. Scale and rotation are extracted as
         /// they stand, including the mirroring sign handled in GetScale.
         /// </summary>
-        public static Schema.Transform ExtractTransform(Rhino.Geometry.Transform compound, double scaleFactor)
+        public static Schema.Transform ExtractTransform(this Rhino.Geometry.Transform compound, double scaleFactor)
         {
             var t = new Schema.Transform
             {
@@ -271,7 +270,7 @@ namespace Callaro.RhinoCore
         /// The parts are applied as scale, then rotation, then translation, because each result is
         /// left-multiplied. Any missing part is skipped, and an all-null input yields identity.
         /// </summary>
-        public static Rhino.Geometry.Transform ParseTransform(Schema.Transform transform)
+        public static Rhino.Geometry.Transform ParseTransform(this Schema.Transform transform)
         {
             var res = Rhino.Geometry.Transform.Identity;
             if (transform.Scale != null)
@@ -515,7 +514,7 @@ namespace Callaro.RhinoCore
             };
         }
 
-        internal static IGeometry ExtractGeometry(Rhino.DocObjects.RhinoObject obj, Rhino.Geometry.Transform transform)
+        internal static IGeometry ExtractGeometry(this Rhino.DocObjects.RhinoObject obj, Rhino.Geometry.Transform transform)
         {
             return ExtractGeometry(obj.Geometry, transform, obj);
         }
@@ -541,7 +540,7 @@ namespace Callaro.RhinoCore
             target.SetTextureCoordinates(map, xfm, false);
         }
 
-        internal static Color GetObjectColor(Rhino.DocObjects.RhinoObject obj)
+        internal static Color GetObjectColor(this Rhino.DocObjects.RhinoObject obj)
         {
             switch (obj.Attributes.ColorSource)
             {
@@ -557,7 +556,7 @@ namespace Callaro.RhinoCore
             }
         }
 
-        internal static IMaterial ExtractMaterial(RenderMaterial renderMat)
+        internal static IMaterial ExtractMaterial(this RenderMaterial renderMat)
         {
             Color color = Color.White;
 
@@ -670,7 +669,7 @@ namespace Callaro.RhinoCore
             return Color.FromArgb(c.A, Color.White);
         }
 
-        internal static RenderMaterial GetObjectMaterial(Rhino.DocObjects.RhinoObject obj)
+        internal static RenderMaterial GetObjectMaterial(this Rhino.DocObjects.RhinoObject obj)
         {
             var matId = obj.Attributes.MaterialSource == ObjectMaterialSource.MaterialFromLayer
                 ? obj.Document.Layers[obj.Attributes.LayerIndex].RenderMaterialIndex
@@ -679,12 +678,12 @@ namespace Callaro.RhinoCore
             return matId == -1 ? null : obj.Document.Materials[matId].RenderMaterial;
         }
 
-        internal static Rhino.DocObjects.Layer GetObjectLayer(Rhino.DocObjects.RhinoObject obj)
+        internal static Rhino.DocObjects.Layer GetObjectLayer(this Rhino.DocObjects.RhinoObject obj)
         {
             return obj.Document.Layers[obj.Attributes.LayerIndex];
         }
 
-        internal static RenderTexture GetMaterialTexture(RenderMaterial mat)
+        internal static RenderTexture GetMaterialTexture(this RenderMaterial mat)
         {
             return !mat.GetTextureOnFromUsage(RenderMaterial.StandardChildSlots.Diffuse)
                 ? null
@@ -695,7 +694,7 @@ namespace Callaro.RhinoCore
         /// The hash is taken over the bytes of the texture's file on disk, so identical files give
         /// the same hex SHA-1 whatever texture they come from. A missing file throws.
         /// </summary>
-        internal static string GetTextureHash(RenderTexture rtx)
+        internal static string GetTextureHash(this RenderTexture rtx)
         {
             var rt = rtx.SimulatedTexture(RenderTexture.TextureGeneration.Disallow);
             var bytes = System.IO.File.ReadAllBytes(rt.Filename);
@@ -705,7 +704,7 @@ namespace Callaro.RhinoCore
             }
         }
 
-        internal static ITexture ExtractTexture(RenderTexture rtx)
+        internal static ITexture ExtractTexture(this RenderTexture rtx)
         {
             // Textures are forced to power-of-two size at JPG quality 50.
             if (!EncodeImage(rtx.SimulatedTexture(RenderTexture.TextureGeneration.Disallow).Filename, XRProperties.Instance.MaxTextureDimension, true, out var mimeType, out var texData, 50)) return null;
@@ -979,7 +978,7 @@ namespace Callaro.RhinoCore
             }
         }
 
-        internal static INode ExtractNode(Rhino.DocObjects.Layer layer, RhinoDoc doc)
+        internal static INode ExtractNode(this Rhino.DocObjects.Layer layer, RhinoDoc doc)
         {
             return new LayerNode
             {
@@ -1145,7 +1144,7 @@ namespace Callaro.RhinoCore
                     Height = td.FontHeight * 0.01f,
                     AutoScale = true,
                     CameraFacing = true,
-                    Justification = TextJustification.MiddleLeft
+                    Justification = Schema.TextJustification.MiddleLeft
                 };
             }
 
@@ -1169,7 +1168,7 @@ namespace Callaro.RhinoCore
             return null;
         }
 
-        internal static bool GetIsLocked(Rhino.DocObjects.RhinoObject obj)
+        internal static bool GetIsLocked(this Rhino.DocObjects.RhinoObject obj)
         {
             return GetIsLocked(obj.Attributes);
         }
@@ -1190,12 +1189,12 @@ namespace Callaro.RhinoCore
             return false;
         }
 
-        internal static bool GetIsVisible(Rhino.DocObjects.RhinoObject obj)
+        internal static bool GetIsVisible(this Rhino.DocObjects.RhinoObject obj)
         {
             return GetIsVisible(obj.Attributes);
         }
 
-        internal static bool GetIsVisible(Rhino.DocObjects.ObjectAttributes obj)
+        internal static bool GetIsVisible(this Rhino.DocObjects.ObjectAttributes obj)
         {
             // Only Hidden mode is reported as not visible, and any unknown mode counts as visible.
             return obj.Mode switch

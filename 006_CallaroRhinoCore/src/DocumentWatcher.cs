@@ -122,8 +122,8 @@ class DocumentWatcher : IDisposable
 
     private void OnXRPropertiesChanged(XRProperties obj)
     {
-        // The properties are marked synthetic, as in OnDocumentPropertiesChanged.
-        DocManager.SetProperties(XRProperties.GetDocumentProperties(activeDoc), synthetic: true);
+        // The properties are broadcast, as in OnDocumentPropertiesChanged.
+        DocManager.SetProperties(XRProperties.GetDocumentProperties(activeDoc), broadcast: true);
 
         // Nodes are resent only if display mode or interactivity changed since the last stored
         // copy. Per-object properties still override the document defaults.
@@ -140,8 +140,8 @@ class DocumentWatcher : IDisposable
                         // resend default node - will respect XRProperties
                         DocManager.SetNode(key, new GeometryNode
                         {
-                            DisplayMode = rhinoObject.XRGetProperties()?.DisplayMode ?? obj.ObjectDisplay,
-                            Interactions = rhinoObject.XRGetProperties()?.Interactivity ?? obj.Interactivity,
+                            DisplayMode = (Schema.DisplayMode)(rhinoObject.XRGetProperties()?.DisplayMode ?? obj.ObjectDisplay),
+                            Interactions = (Schema.InteractionType)(rhinoObject.XRGetProperties()?.Interactivity ?? obj.Interactivity),
                         });
                     }
                 }
@@ -195,10 +195,10 @@ class DocumentWatcher : IDisposable
         SetSun(e.Document);
     }
 
-    private void OnDocumentPropertiesChanged(object sender, DocumentEventArgs e)
+    private void OnDocumentPropertiesChanged(object sender, Rhino.DocumentEventArgs e)
     {
         UpdateMatrix(e.Document);
-        DocManager.SetProperties(XRProperties.GetDocumentProperties(e.Document), synthetic: true);
+        DocManager.SetProperties(XRProperties.GetDocumentProperties(e.Document), broadcast: true);
     }
 
     #region Destruction
@@ -288,14 +288,14 @@ class DocumentWatcher : IDisposable
         }
     }
 
-    private void OnNewDocument(object sender, DocumentEventArgs e)
+    private void OnNewDocument(object sender, Rhino.DocumentEventArgs e)
     {
         log.LogTrace("RhinoDoc.NewDocument");
         SetInitialState(e.Document);
         Subscribe();
     }
 
-    private void OnCloseDocument(object sender, DocumentEventArgs e)
+    private void OnCloseDocument(object sender, Rhino.DocumentEventArgs e)
     {
         log.LogTrace("RhinoDoc.CloseDocument");
         session.DeleteDocument(ActiveDocId);
@@ -507,8 +507,8 @@ class DocumentWatcher : IDisposable
                 Visible = obj.GetIsVisible(),
                 Color = obj.GetObjectColor().GetBlackAsWhite().ToCallaro(),
                 MaterialId = materialId ?? "",
-                Interactions = obj.XRGetProperties()?.Interactivity ?? xrProperties.Interactivity,
-                DisplayMode = obj.XRGetProperties()?.DisplayMode ?? xrProperties.ObjectDisplay,
+                Interactions = (Schema.InteractionType)(obj.XRGetProperties()?.Interactivity ?? xrProperties.Interactivity),
+                DisplayMode = (Schema.DisplayMode)(obj.XRGetProperties()?.DisplayMode ?? xrProperties.ObjectDisplay),
                 InstanceDefinitionId = ownerDefinition?.Id.XRId(), // detect if instance is in instance object def
             };
 

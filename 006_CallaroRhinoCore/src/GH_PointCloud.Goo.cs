@@ -253,11 +253,9 @@ namespace Callaro.RhinoCore
         #region casting
 
         /// <summary>
-        /// This is a new generic method with a ref parameter, hiding the base out-based CastTo
-        /// rather than overriding it. It is reached only when called on this type, or through
-        /// TryCastByReflection.
+        /// Overrides the base CastTo; TryCastByReflection also reaches it.
         /// </summary>
-        public new virtual bool CastTo<Q>(ref Q target)
+        public override bool CastTo<Q>(ref Q target)
         {
             var type = typeof(Q);
             if (type == typeof(PointCloud))
@@ -280,7 +278,7 @@ namespace Callaro.RhinoCore
                 return true;
             }
 
-            return base.CastTo(out target);
+            return base.CastTo(ref target);
         }
 
         public override bool CastFrom(object source)

@@ -264,10 +264,9 @@ namespace Callaro.RhinoCore
         #region casting
 
         /// <summary>
-        /// This hides the base out-based CastTo and does not override it. Casts to string or point
-        /// read Value directly, so they throw when it is null.
+        /// Casts to string or point read Value directly, so they throw when it is null.
         /// </summary>
-        public new virtual bool CastTo<Q>(ref Q target)
+        public override bool CastTo<Q>(ref Q target)
         {
             var type = typeof(Q);
             if (type == typeof(TextDot))
@@ -315,7 +314,7 @@ namespace Callaro.RhinoCore
                 return true;
             }
 
-            return base.CastTo(out target);
+            return base.CastTo(ref target);
         }
 
         public override bool CastFrom(object source)

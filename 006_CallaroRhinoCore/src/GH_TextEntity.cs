@@ -306,10 +306,9 @@ namespace Callaro.RhinoCore
         #region casting
 
         /// <summary>
-        /// This hides the base out-based CastTo. The string, point and plane casts read Value
-        /// directly, so they throw when it is null.
+        /// The string, point and plane casts read Value directly, so they throw when it is null.
         /// </summary>
-        public new virtual bool CastTo<Q>(ref Q target)
+        public override bool CastTo<Q>(ref Q target)
         {
             var type = typeof(Q);
             if (type == typeof(TextEntity))
@@ -368,7 +367,7 @@ namespace Callaro.RhinoCore
                 return true;
             }
 
-            return base.CastTo(out target);
+            return base.CastTo(ref target);
         }
 
         public override bool CastFrom(object source)

@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using Callaro.RhinoCore.Rhino;
-using Callaro.RhinoCore.Web;
 using Microsoft.Extensions.Logging;
 using Rhino;
 using Serilog;
@@ -61,7 +59,7 @@ namespace Callaro.RhinoCore
       {
         level = minLevel;
       }
-      public ILogger CreateLogger(string categoryName)
+      public Microsoft.Extensions.Logging.ILogger CreateLogger(string categoryName)
       {
         return new RhinoConsoleLogger(categoryName, level);
       }
@@ -70,7 +68,7 @@ namespace Callaro.RhinoCore
       {
       }
     }
-    private class RhinoConsoleLogger : ILogger
+    private class RhinoConsoleLogger : Microsoft.Extensions.Logging.ILogger
     {
       private readonly string category;
       private readonly LogLevel level;

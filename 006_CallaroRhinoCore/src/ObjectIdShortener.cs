@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Drawing.Text;
 using System.Text;
-using Callaro.RhinoCore.Grasshopper.Components;
 using Microsoft.Extensions.Logging;
 using Rhino;
 using Rhino.DocObjects;

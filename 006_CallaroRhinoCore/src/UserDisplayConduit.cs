@@ -1,7 +1,5 @@
 using System;
 using System.Runtime.Remoting.Messaging;
-using Callaro.RhinoCore.Grasshopper.Components;
-using Callaro.RhinoCore.Web;
 using Microsoft.Extensions.Logging;
 using Rhino;
 using Rhino.Commands;

@@ -3,7 +3,6 @@ using Rhino;
 using Rhino.Display;
 using Rhino.Geometry;
 using System.Drawing;
-using Callaro.RhinoCore.Views;
 
 namespace Callaro.RhinoCore
 {

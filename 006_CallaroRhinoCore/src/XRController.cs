@@ -3,7 +3,6 @@ using Grasshopper.Kernel;
 using Grasshopper.Kernel.Types;
 using Rhino.Geometry;
 using System;
-using Callaro.RhinoCore.Views;
 using Transform = Rhino.Geometry.Transform;
 
 namespace Callaro.RhinoCore
@@ -70,12 +69,12 @@ namespace Callaro.RhinoCore
 
         if (obj.Handedness.HasValue)
         {
-          Handedness = obj.Handedness.Value;
+          Handedness = (Handedness)obj.Handedness.Value;
         }
 
         if (obj.Type.HasValue)
         {
-          Type = obj.Type.Value;
+          Type = (ControllerType)obj.Type.Value;
         }
       }
 
@@ -171,6 +170,6 @@ namespace Callaro.RhinoCore
       return this;
     }
 
-    public virtual bool CastTo<Q>(ref Q target) => UserUtils.CastTransform(Value.Transform, out target);
+    public override bool CastTo<Q>(ref Q target) => UserUtils.CastTransform(Value.Transform, out target);
   }
 }

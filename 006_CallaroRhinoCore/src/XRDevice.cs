@@ -1,7 +1,6 @@
 using Microsoft.Extensions.Logging;
 using Rhino.Geometry;
 using System;
-using Callaro.RhinoCore.Views;
 
 namespace Callaro.RhinoCore
 {

@@ -1,7 +1,6 @@
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Types;
 using Rhino.Geometry;
-using Callaro.RhinoCore.Views;
 
 namespace Callaro.RhinoCore
 {
@@ -75,7 +74,7 @@ namespace Callaro.RhinoCore
       return this;
     }
 
-    public virtual bool CastTo<Q>(ref Q target)
+    public override bool CastTo<Q>(ref Q target)
     {
       var qType = typeof(Q);
 

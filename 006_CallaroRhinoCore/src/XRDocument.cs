@@ -1,12 +1,10 @@
 using System;
 using Callaro.Schema;
-using Callaro.SessionIntegration.Rhino;
 using Microsoft.Extensions.Logging;
 using Rhino;
 using Rhino.Geometry;
 using System.Collections.Generic;
 using System.Security.Cryptography;
-using Callaro.RhinoCore.Views;
 using Transform = Rhino.Geometry.Transform;
 
 namespace Callaro.RhinoCore

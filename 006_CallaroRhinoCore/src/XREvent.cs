@@ -7,7 +7,6 @@ using Rhino.DocObjects;
 using Rhino.Geometry;
 using Microsoft.Extensions.Logging;
 using Grasshopper.Kernel.Types;
-using XR;
 
 namespace Callaro.RhinoCore
 {

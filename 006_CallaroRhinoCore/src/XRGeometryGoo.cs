@@ -218,7 +218,7 @@ namespace Callaro.RhinoCore
     /// Each cast returns a shallow duplicate, so the caller can modify the result without touching
     /// the cached value.
     /// </summary>
-    public virtual bool CastTo<Q>(ref Q target)
+    public override bool CastTo<Q>(ref Q target)
     {
       if (typeof(Q) == typeof(Rhino.Geometry.PointCloud))
       {

@@ -2,6 +2,7 @@ using Callaro.Schema;
 using Rhino.Geometry;
 using System;
 using System.Linq;
+using Transform = Rhino.Geometry.Transform;
 
 namespace Callaro.RhinoCore
 {
@@ -75,10 +76,10 @@ namespace Callaro.RhinoCore
         }
 
         if (obj.Handedness.HasValue)
-          Handedness = obj.Handedness.Value;
+          Handedness = (Handedness)obj.Handedness.Value;
 
         if (obj.Type.HasValue)
-          Type = obj.Type.Value;
+          Type = (HandType)obj.Type.Value;
       }
 
       Updated?.Invoke(previous, this);

@@ -95,7 +95,7 @@ namespace Callaro.RhinoCore
       return this;
     }
 
-    public virtual bool CastTo<Q>(ref Q target)
+    public override bool CastTo<Q>(ref Q target)
     {
       // A non-null target is matched by its runtime type, so a pre-filled target can pick which
       // conversion is used.

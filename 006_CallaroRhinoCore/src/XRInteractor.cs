@@ -2,6 +2,7 @@ using Callaro.Schema;
 using Grasshopper.Kernel.Types.Transforms;
 using Rhino.Geometry;
 using System;
+using Transform = Rhino.Geometry.Transform;
 
 namespace Callaro.RhinoCore
 {
@@ -121,7 +122,7 @@ namespace Callaro.RhinoCore
 
         // handedness
         if (obj.Handedness.HasValue)
-          Handedness = obj.Handedness.Value;
+          Handedness = (Handedness)obj.Handedness.Value;
 
         // hovering
         if (obj.IsHoverActive.HasValue)
@@ -145,7 +146,7 @@ namespace Callaro.RhinoCore
 
         // type
         if (obj.Type.HasValue)
-          Type = obj.Type.Value;
+          Type = (InteractorType)obj.Type.Value;
 
         // controller
         if (obj.ControllerId != null && Owner.Controllers.TryGetValue(obj.ControllerId, out var controller))

@@ -116,7 +116,7 @@ namespace Callaro.RhinoCore
       return this;
     }
 
-    public virtual bool CastTo<Q>(ref Q target)
+    public override bool CastTo<Q>(ref Q target)
     {
       // A non-null target is matched by its runtime type. Point casts return the tip of the ray,
       // not its origin.

@@ -47,8 +47,8 @@ namespace Callaro.RhinoCore
                 {
                     manager.SetNode(id, new Callaro.Schema.GeometryNode()
                     {
-                        DisplayMode = mode ?? XRProperties.Instance.ObjectDisplay,
-                    }, update: true);
+                        DisplayMode = (Schema.DisplayMode)(mode ?? XRProperties.Instance.ObjectDisplay),
+                    }, broadcast: true);
                 }
             }
         }
@@ -65,8 +65,8 @@ namespace Callaro.RhinoCore
                 {
                     manager.SetNode(id, new Callaro.Schema.GeometryNode()
                     {
-                        Interactions = interactivity ?? XRProperties.Instance.Interactivity,
-                    }, update: true);
+                        Interactions = (Schema.InteractionType)(interactivity ?? XRProperties.Instance.Interactivity),
+                    }, broadcast: true);
                 }
             }
         }
@@ -86,7 +86,7 @@ namespace Callaro.RhinoCore
             return new Schema.DocumentProperties()
             {
                 Name = doc.Name ?? "Unnamed Rhino Document",
-                Type = Schema.DocumentType.Generic,
+                Type = Schema.DocumentType.Scene,
                 ActiveLayerId = ObjectIdShortener.XRId(doc.Layers[doc.Layers.CurrentLayerIndex]),
                 Scale = Instance.Scale,
                 EnforceZUp = Instance.EnforceZUp,

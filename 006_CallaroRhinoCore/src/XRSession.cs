@@ -8,7 +8,6 @@ using Rhino.Display;
 using Rhino.DocObjects;
 using Rhino.DocObjects.Custom;
 using Rhino.Geometry;
-using XR;
 
 namespace Callaro.RhinoCore
 {
@@ -132,14 +131,14 @@ namespace Callaro.RhinoCore
             {
                 var flags = XREvent.RequiredFeatures;
                 var incomingFlags = (Schema.FeatureFlags)0;
-                // Each environment feature also requests the shared Geometry feature.
-                if (flags.HasFlag(XRProperties.FeatureFlags.Meshes)) incomingFlags |= Schema.FeatureFlags.Meshes | Schema.FeatureFlags.Geometry;
-                if (flags.HasFlag(XRProperties.FeatureFlags.Points)) incomingFlags |= Schema.FeatureFlags.Points | Schema.FeatureFlags.Geometry;
-                if (flags.HasFlag(XRProperties.FeatureFlags.Trackables)) incomingFlags |= Schema.FeatureFlags.Trackables | Schema.FeatureFlags.Geometry;
-                if (flags.HasFlag(XRProperties.FeatureFlags.Users)) incomingFlags |= Schema.FeatureFlags.Users;
+                // Each environment feature also requests the environment documents that carry it.
+                if (flags.HasFlag(XRProperties.FeatureFlags.Meshes)) incomingFlags |= Schema.FeatureFlags.EnvironmentMeshes | Schema.FeatureFlags.EnvironmentDocuments;
+                if (flags.HasFlag(XRProperties.FeatureFlags.Points)) incomingFlags |= Schema.FeatureFlags.EnvironmentPoints | Schema.FeatureFlags.EnvironmentDocuments;
+                if (flags.HasFlag(XRProperties.FeatureFlags.Trackables)) incomingFlags |= Schema.FeatureFlags.EnvironmentTrackables | Schema.FeatureFlags.EnvironmentDocuments;
+                if (flags.HasFlag(XRProperties.FeatureFlags.Users)) incomingFlags |= Schema.FeatureFlags.UserFrames;
 
                 // Outgoing features are fixed and do not depend on the user display setting.
-                var outgoingFlags = Schema.FeatureFlags.DisplayUsers;
+                var outgoingFlags = Schema.FeatureFlags.SceneDocuments;
                 return new Schema.UserProperties()
                 {
                     IncomingFeatures = incomingFlags,

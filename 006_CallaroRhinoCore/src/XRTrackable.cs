@@ -5,6 +5,7 @@ using Rhino;
 using Rhino.Geometry;
 
 using Callaro.Schema;
+using Transform = Rhino.Geometry.Transform;
 
 namespace Callaro.RhinoCore
 {
@@ -81,7 +82,7 @@ namespace Callaro.RhinoCore
             // value.
             if (obj.Transform != null) m_unscaledXfm = Conversion.ParseTransform(obj.Transform);
             if (obj.SideLength != null) sideLengthMeters = obj.SideLength.Value;
-            if (obj.TrackableType != null) Type = obj.TrackableType.Value;
+            if (obj.TrackableType != null) Type = (TrackableType)obj.TrackableType.Value;
             if (obj.Label != null) Label = obj.Label;
             UpdateTime = DateTime.Now;
 

@@ -109,7 +109,7 @@ namespace Callaro.RhinoCore
             return this;
         }
 
-        public virtual bool CastTo<Q>(ref Q target)
+        public override bool CastTo<Q>(ref Q target)
         {
             // A null target has no runtime type, so the generic type is checked instead.
             Type type = target?.GetType() ?? typeof(Q);

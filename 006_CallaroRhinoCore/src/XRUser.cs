@@ -8,13 +8,15 @@ using Rhino;
 using Rhino.Geometry.Collections;
 using Microsoft.Extensions.Logging;
 using Callaro.Schema;
+using Mesh = Rhino.Geometry.Mesh;
+using Transform = Rhino.Geometry.Transform;
 
 namespace Callaro.RhinoCore
 {
     public class XRUser
     {
-        public Color Color { get; private set; } = Color.MediumBlue;
-        public DisplayMaterial Material { get; private set; } = new DisplayMaterial(Color.MediumBlue, 0.8);
+        public System.Drawing.Color Color { get; private set; } = System.Drawing.Color.MediumBlue;
+        public DisplayMaterial Material { get; private set; } = new DisplayMaterial(System.Drawing.Color.MediumBlue, 0.8);
         public string Id => Client.Id;
 
         public string Name { get; private set; }
@@ -101,7 +103,7 @@ namespace Callaro.RhinoCore
         internal XRUser(Client user)
         {
             Client = user;
-            DeviceType = user.DeviceType;
+            DeviceType = (DeviceType)user.DeviceType;
 
             user.ConnectionStateChanged += OnStateUpdated;
 
