@@ -8,13 +8,16 @@ using System.Linq;
 using Rhino.DocObjects;
 using Rhino.Geometry;
 
-namespace Rhino.ApplicationSettings
+namespace Rhino
 {
-    public static class AppearanceSettings
+    public static class ApplicationSettings
     {
-        public static Color GridXAxisLineColor { get; set; } = Color.FromArgb(150, 75, 75);
-        public static Color GridYAxisLineColor { get; set; } = Color.FromArgb(75, 150, 75);
-        public static Color GridZAxisLineColor { get; set; } = Color.FromArgb(0, 0, 150);
+        public static class AppearanceSettings
+        {
+            public static Color GridXAxisLineColor { get; set; } = Color.FromArgb(150, 75, 75);
+            public static Color GridYAxisLineColor { get; set; } = Color.FromArgb(75, 150, 75);
+            public static Color GridZAxisLineColor { get; set; } = Color.FromArgb(0, 0, 150);
+        }
     }
 }
 
@@ -42,6 +45,12 @@ namespace Rhino.Display
 
         public DisplayMaterial() { }
         public DisplayMaterial(Color diffuse) { Diffuse = diffuse; }
+        public DisplayMaterial(DisplayMaterial other)
+        {
+            if (other == null) return;
+            Diffuse = other.Diffuse; Specular = other.Specular; Shine = other.Shine; Transparency = other.Transparency;
+            bitmap = other.bitmap; transparencyTexture = other.transparencyTexture;
+        }
         public DisplayMaterial(Color diffuse, double transparency) { Diffuse = diffuse; Transparency = transparency; }
         public DisplayMaterial(Material material)
         {
@@ -57,24 +66,18 @@ namespace Rhino.Display
 
         public DocObjects.Texture GetBitmapTexture(bool front) => bitmap;
         public bool SetBitmapTexture(DocObjects.Texture texture, bool front) { bitmap = texture; return true; }
-        public DocObjects.Texture GetTransparencyTexture(bool front) => transparencyTexture;
         public bool SetTransparencyTexture(DocObjects.Texture texture, bool front) { transparencyTexture = texture; return true; }
         public override string ToString() => $"DisplayMaterial({Diffuse.Name}, transparency {Transparency})";
     }
 
-    public class RhinoViewport
-    {
-        public string Name { get; } = "Perspective";
-    }
+    public class RhinoViewport { }
 
     public class RhinoView
     {
         readonly RhinoDoc doc;
         internal RhinoView(RhinoDoc doc) { this.doc = doc; }
         public RhinoViewport ActiveViewport { get; } = new RhinoViewport();
-        public RhinoViewport MainViewport => ActiveViewport;
-        public RhinoDoc Document => doc;
-        public void Redraw() => doc.Views.Redraw();
+        internal RhinoDoc Document => doc;
     }
 
     public class DrawEventArgs : EventArgs

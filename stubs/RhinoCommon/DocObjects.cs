@@ -37,7 +37,6 @@ namespace Rhino.DocObjects
         public int LayerIndex { get; set; }
         public ObjectMaterialSource MaterialSource { get; set; }
         public int MaterialIndex { get; set; } = -1;
-        public string Name { get; set; }
         /// <summary>True when the object has a texture mapping attached.</summary>
         public bool HasMapping => Mappings.Count > 0;
         internal Dictionary<int, TextureMapping> Mappings { get; private set; } = new Dictionary<int, TextureMapping>();

@@ -207,7 +207,7 @@ namespace Rhino.FileIO
                 else { w.Write(-1); Obj(w, o.Geometry); }
                 var at = o.Attributes;
                 w.Write((int)at.Mode); w.Write((int)at.ColorSource); w.Write(at.ObjectColor.ToArgb()); w.Write(at.LayerIndex);
-                w.Write((int)at.MaterialSource); w.Write(at.MaterialIndex); a.WriteString(at.Name);
+                w.Write((int)at.MaterialSource); w.Write(at.MaterialIndex);
                 var strings = at.UserStrings.ToList();
                 w.Write(strings.Count);
                 foreach (var kv in strings) { w.Write(kv.Key); w.Write(kv.Value); }
@@ -290,7 +290,7 @@ namespace Rhino.FileIO
                 var at = new ObjectAttributes
                 {
                     Mode = (ObjectMode)r.ReadInt32(), ColorSource = (ObjectColorSource)r.ReadInt32(), ObjectColor = Color.FromArgb(r.ReadInt32()),
-                    LayerIndex = r.ReadInt32(), MaterialSource = (ObjectMaterialSource)r.ReadInt32(), MaterialIndex = r.ReadInt32(), Name = a.ReadString(),
+                    LayerIndex = r.ReadInt32(), MaterialSource = (ObjectMaterialSource)r.ReadInt32(), MaterialIndex = r.ReadInt32(),
                 };
                 int strings = r.ReadInt32();
                 for (int k = 0; k < strings; k++) at.SetUserString(r.ReadString(), r.ReadString());

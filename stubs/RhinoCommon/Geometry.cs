@@ -132,6 +132,7 @@ namespace Rhino.Geometry
         public float Y { get; set; }
         public float Z { get; set; }
         public Point3f(float x, float y, float z) { X = x; Y = y; Z = z; }
+        public static implicit operator Point3d(Point3f p) => new Point3d(p.X, p.Y, p.Z);
         public override string ToString() => FormattableString.Invariant($"{X},{Y},{Z}");
     }
 
@@ -142,6 +143,15 @@ namespace Rhino.Geometry
         public float Y { get; set; }
         public float Z { get; set; }
         public Vector3f(float x, float y, float z) { X = x; Y = y; Z = z; }
+        public static implicit operator Vector3d(Vector3f v) => new Vector3d(v.X, v.Y, v.Z);
+
+        public bool Unitize()
+        {
+            var l = Math.Sqrt(X * X + Y * Y + Z * Z);
+            if (l <= 0 || double.IsNaN(l) || double.IsInfinity(l)) return false;
+            X = (float)(X / l); Y = (float)(Y / l); Z = (float)(Z / l);
+            return true;
+        }
         public override string ToString() => FormattableString.Invariant($"{X},{Y},{Z}");
     }
 
@@ -173,7 +183,7 @@ namespace Rhino.Geometry
         }
 
         public static Plane WorldXY => new Plane(Point3d.Origin, Vector3d.XAxis, Vector3d.YAxis);
-        public Point3d PointAt(double u, double v) => Origin + XAxis * u + YAxis * v;
+        internal Point3d PointAt(double u, double v) => Origin + XAxis * u + YAxis * v;
 
         /// <summary>Moves the frame; the images of the axes are re-orthonormalised (Gram-Schmidt).</summary>
         public bool Transform(Transform xform)
@@ -198,7 +208,8 @@ namespace Rhino.Geometry
         public Line(Point3d start, Vector3d span) { From = start; To = start + span; }
         public Line(double x0, double y0, double z0, double x1, double y1, double z1)
         { From = new Point3d(x0, y0, z0); To = new Point3d(x1, y1, z1); }
-        public double Length => From.DistanceTo(To);
+        /// <summary>Both ends valid and apart.</summary>
+        public bool IsValid => From.IsValid && To.IsValid && From != To;
         public BoundingBox BoundingBox => new BoundingBox(new[] { From, To });
         public bool Transform(Transform xform) { From = xform.Apply(From); To = xform.Apply(To); return true; }
         public override string ToString() => $"{From} -> {To}";
@@ -229,9 +240,7 @@ namespace Rhino.Geometry
 
         public static BoundingBox Unset => new BoundingBox(Point3d.Unset, Point3d.Unset);
         public bool IsValid => Min.IsValid && Max.IsValid && Min.X <= Max.X && Min.Y <= Max.Y && Min.Z <= Max.Z;
-        public Point3d Center => new Point3d((Min.X + Max.X) / 2, (Min.Y + Max.Y) / 2, (Min.Z + Max.Z) / 2);
-
-        public Point3d[] GetCorners()
+        internal Point3d[] GetCorners()
         {
             var r = new Point3d[8];
             for (int i = 0; i < 8; i++)
@@ -308,7 +317,7 @@ namespace Rhino.Geometry
     {
         public Polyline() { }
         public Polyline(IEnumerable<Point3d> points) : base(points) { }
-        public bool IsClosed => Count > 2 && this[0] == this[Count - 1];
+        internal bool IsClosed => Count > 2 && this[0] == this[Count - 1];
         public bool Transform(Transform xform)
         {
             for (int i = 0; i < Count; i++) this[i] = xform.Apply(this[i]);

@@ -77,7 +77,7 @@ namespace Rhino.Geometry
 
         public int Count => points.Count;
         public bool ContainsColors => colors.Count > 0 && colors.Count == points.Count;
-        public bool ContainsNormals => normals.Count > 0 && normals.Count == points.Count;
+        internal bool ContainsNormals => normals.Count > 0 && normals.Count == points.Count;
         public PointCloudItem this[int index] => index >= 0 && index < points.Count ? new PointCloudItem(this, index) : throw new IndexOutOfRangeException();
 
         public void Add(Point3d point) => AddItem(point, null, null);
@@ -161,7 +161,6 @@ namespace Rhino.DocObjects
         }
 
         internal readonly HashSet<Field> overrides = new HashSet<Field>();
-        public string Name { get; set; } = "Default";
         public double TextHeight { get; set; } = 1.0;
         public double DimensionScale { get; set; } = 1.0;
         public Geometry.TextHorizontalAlignment TextHorizontalAlignment { get; set; }
@@ -302,8 +301,8 @@ namespace Rhino.Geometry
     public class LineCurve : Curve
     {
         public LineCurve(Point3d from, Point3d to) { Line = new Line(from, to); }
-        public LineCurve(Line line) { Line = line; }
-        public Line Line { get; set; }
+        LineCurve(Line line) { Line = line; }
+        internal Line Line { get; set; }
         internal override IEnumerable<Point3d> Points() { yield return Line.From; yield return Line.To; }
         public override bool TryGetPolyline(out Polyline polyline) { polyline = new Polyline(Points()); return true; }
         public override NurbsCurve ToNurbsCurve() => NurbsCurve.Create(false, 1, Points());
@@ -329,7 +328,7 @@ namespace Rhino.Geometry
     public class NurbsCurve : Curve
     {
         readonly List<Point3d> cvs;
-        public int Degree { get; }
+        internal int Degree { get; }
 
         NurbsCurve(int degree, IEnumerable<Point3d> points) { cvs = points.ToList(); Degree = Math.Max(1, Math.Min(degree, cvs.Count - 1)); }
 

@@ -21,7 +21,6 @@ namespace Rhino.Geometry
         public MeshFace(int a, int b, int c) { A = a; B = b; C = c; D = c; }
         public MeshFace(int a, int b, int c, int d) { A = a; B = b; C = c; D = d; }
         public bool IsQuad => C != D;
-        public bool IsTriangle => C == D;
     }
 
     /// <summary>Meshing settings; the stand-in's surfaces are bilinear grids, so they mesh exactly whatever these say.</summary>

@@ -18,6 +18,21 @@ namespace Rhino.UI
         public bool Show { get; }
     }
 
+    public static class EtoExtensions
+    {
+        /// <summary>The same pixels as an Eto bitmap (through a PNG stream).</summary>
+        public static Eto.Drawing.Bitmap ToEto(this Bitmap bitmap)
+        {
+            if (bitmap == null) return null;
+            using (var ms = new System.IO.MemoryStream())
+            {
+                bitmap.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
+                ms.Position = 0;
+                return new Eto.Drawing.Bitmap(ms);
+            }
+        }
+    }
+
     public static class Panels
     {
         internal class Entry { public string Caption; public object Control; public bool Visible; }
