@@ -48,6 +48,7 @@ namespace Rhino
         public static void Wait()
         {
             Pump();
+            if (Input.Prompts.TakeEscape()) RaiseEscape();
             Thread.Sleep(5);
         }
 

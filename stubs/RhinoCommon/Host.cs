@@ -75,32 +75,17 @@ namespace Rhino.Runtime
         public static Result RunCommand(string line) => Command.RunLine(line);
 
         /// <summary>
-        /// Hands one typed line to Rhino: it answers the prompt that is waiting, or becomes the next
-        /// command line. "Esc" also raises RhinoApp.EscapeKeyPressed (and is dropped if no prompt waits).
+        /// Hands one typed line to Rhino (any thread): it answers the next prompt or becomes the next
+        /// command line. "Esc" cancels a prompt; while a command waits in RhinoApp.Wait it is taken as
+        /// the Escape key (RhinoApp.EscapeKeyPressed); as a command line it does nothing.
         /// </summary>
-        public static void TypeLine(string line)
-        {
-            if (line != null && line.Trim().Equals("Esc", StringComparison.OrdinalIgnoreCase))
-            {
-                RhinoApp.RaiseEscape();
-                if (!Prompts.Waiting) return;
-            }
-            Prompts.Lines.Add(line ?? "");
-        }
+        public static void TypeLine(string line) => Prompts.Add(line);
 
-        /// <summary>No more typed lines: waiting prompts are cancelled, ReadCommandLine returns null.</summary>
-        public static void EndInput() => Prompts.Lines.CompleteAdding();
+        /// <summary>No more typed lines: later prompts are cancelled, ReadCommandLine returns null.</summary>
+        public static void EndInput() => Prompts.End();
 
         /// <summary>Next typed command line (running queued UI work while waiting); null when input has ended.</summary>
-        public static string ReadCommandLine()
-        {
-            while (!Prompts.Lines.IsCompleted)
-            {
-                if (Prompts.Lines.TryTake(out var line, 20)) return line;
-                RhinoApp.Pump();
-            }
-            return null;
-        }
+        public static string ReadCommandLine() => Prompts.Take();
 
         /// <summary>Runs the work queued for the UI thread; returns how many calls ran.</summary>
         public static int PumpUiThread() => RhinoApp.Pump();

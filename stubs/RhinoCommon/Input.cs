@@ -3,11 +3,11 @@
 // "Name=Value" sets an option's value), a point "x,y,z", a string, an object id, an empty line (Enter)
 // or "Esc" (cancel).
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using Rhino.Commands;
 using Rhino.Geometry;
 
@@ -18,9 +18,40 @@ namespace Rhino.Input
     /// <summary>The source of typed answers: host lines plus the words that followed a command name.</summary>
     internal static class Prompts
     {
-        internal static readonly BlockingCollection<string> Lines = new BlockingCollection<string>();
+        static readonly Queue<string> lines = new Queue<string>();
+        static bool ended;
         static readonly Stack<Queue<string>> script = new Stack<Queue<string>>();
-        internal static volatile bool Waiting;
+
+        internal static void Add(string line) { lock (lines) { lines.Enqueue(line ?? ""); Monitor.PulseAll(lines); } }
+        internal static void End() { lock (lines) { ended = true; Monitor.PulseAll(lines); } }
+
+        static bool IsEsc(string line) => line != null && line.Trim().Equals("Esc", StringComparison.OrdinalIgnoreCase);
+
+        /// <summary>Takes the next typed line if it is "Esc" (a key press while a command waits).</summary>
+        internal static bool TakeEscape()
+        {
+            lock (lines)
+            {
+                if (lines.Count == 0 || !IsEsc(lines.Peek())) return false;
+                lines.Dequeue();
+                return true;
+            }
+        }
+
+        /// <summary>Next typed line, running queued UI work while waiting; null once input has ended.</summary>
+        internal static string Take()
+        {
+            while (true)
+            {
+                RhinoApp.Pump();
+                lock (lines)
+                {
+                    if (lines.Count > 0) return lines.Dequeue();
+                    if (ended) return null;
+                    Monitor.Wait(lines, 20);
+                }
+            }
+        }
 
         internal static List<string> Split(string line)
         {
@@ -48,20 +79,10 @@ namespace Rhino.Input
             else
             {
                 Console.WriteLine(prompt);
-                Waiting = true;
-                try
-                {
-                    answer = null;
-                    while (!Lines.IsCompleted)
-                    {
-                        if (Lines.TryTake(out answer, 20)) break;
-                        RhinoApp.Pump();
-                    }
-                }
-                finally { Waiting = false; }
+                answer = Take();
             }
             if (answer != null) Console.WriteLine($"  > {answer}");
-            if (answer == null || answer.Trim().Equals("Esc", StringComparison.OrdinalIgnoreCase)) return null;
+            if (answer == null || IsEsc(answer)) return null;
             return answer.Trim();
         }
 
