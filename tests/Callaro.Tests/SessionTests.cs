@@ -90,18 +90,19 @@ namespace Callaro.Tests
 
             var owned = new DocumentManager("doc", new Document { Properties = { Type = DocumentType.Scene, Name = "Model" } }, null);
             room.Desktop.AddDocument(owned);
-            Wait.For(() => desktopSeen.Documents.Length == 1, "the document on the phone");
-            var copy = desktopSeen.Documents[0];
-            Assert.Equal("Model", copy.Document.Properties.Name);
+            // Looked up afresh: a snapshot sent twice (AddDocument racing the scene requirement) replaces the copy
+            DocumentManager Copy() => desktopSeen.Documents.SingleOrDefault();
+            Wait.For(() => Copy() != null, "the document on the phone");
+            Assert.Equal("Model", Copy().Document.Properties.Name);
 
             owned.SetGeometry("g", new Polyline { Vertices = new QuantizedArray { Buffer = new byte[] { 1, 2, 3 }, ComponentType = ComponentType.UnsignedByte } });
             owned.SetNode("n", new GeometryNode { GeometryId = "g", Color = new Color { R = 255, A = 255 } });
-            Wait.For(() => copy.Document.Nodes.ContainsKey("n") && copy.Document.Geometry.ContainsKey("g"), "incremental changes");
-            Assert.Equal(new byte[] { 1, 2, 3 }, ((Polyline)copy.Document.Geometry["g"]).Vertices.Buffer);
+            Wait.For(() => Copy().Document.Nodes.ContainsKey("n") && Copy().Document.Geometry.ContainsKey("g"), "incremental changes");
+            Assert.Equal(new byte[] { 1, 2, 3 }, ((Polyline)Copy().Document.Geometry["g"]).Vertices.Buffer);
 
             NodeEventArgs edit = null;
             owned.NodeSet += (s, e) => edit = e;
-            copy.SetNode("n", new GeometryNode { Visible = false });
+            Copy().SetNode("n", new GeometryNode { Visible = false });
             Wait.For(() => edit != null, "the remote edit at the owner");
             Assert.Equal(false, edit.Change.Visible);
             Assert.Equal(("g", false), (((GeometryNode)owned.Document.Nodes["n"]).GeometryId, owned.Document.Nodes["n"].Visible));
