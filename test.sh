@@ -3,5 +3,5 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 export PATH="$PWD/stubs/Opener:$PATH" MONO_IOMAP=all
-dotnet build Callaro.slnx -nologo -v q
+dotnet build Callaro.slnx -nologo -v q -clp:ErrorsOnly
 xvfb-run -a dotnet test Callaro.slnx --no-build -nologo
