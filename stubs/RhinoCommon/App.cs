@@ -17,6 +17,10 @@ namespace Rhino
         internal static Thread UiThread;
         static string lastPromptShape;
 
+        /// <summary>Rhino supplies the Eto platform: the headless one is set up with the application.</summary>
+        static RhinoApp() => Eto.Headless.HeadlessPlatform.Init();
+        internal static void EnsureStarted() { }
+
         public static Version Version { get; } = new Version(8, 0, 0, 0);
 
         /// <summary>Raised when the user presses Escape (the host raises it for a typed "Esc").</summary>

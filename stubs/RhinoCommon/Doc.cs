@@ -30,6 +30,7 @@ namespace Rhino
     public class RhinoDoc
     {
         static uint serials;
+        static RhinoDoc() => RhinoApp.EnsureStarted();
 
         internal RhinoDoc()
         {
