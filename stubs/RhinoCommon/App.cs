@@ -78,7 +78,7 @@ namespace Rhino
     }
 
     /// <summary>Named values of a plug-in; each plug-in id has one store for the life of the process.</summary>
-    public class PersistentSettings
+    public partial class PersistentSettings
     {
         static readonly Dictionary<Guid, PersistentSettings> stores = new Dictionary<Guid, PersistentSettings>();
         readonly Dictionary<string, object> values = new Dictionary<string, object>();
