@@ -19,7 +19,7 @@ namespace ZXing
     /// <returns></returns>
     public static Result Decode(this IBarcodeReaderGeneric reader, global::Eto.Drawing.Bitmap image)
     {
-      var luminanceSource = new BitmapLuminanceSource(image);
+      var luminanceSource = new ZXing.Eto.Forms.BitmapLuminanceSource(image);
       return reader.Decode(luminanceSource);
     }
 
@@ -31,7 +31,7 @@ namespace ZXing
     /// <returns></returns>
     public static Result[] DecodeMultiple(this IBarcodeReaderGeneric reader, global::Eto.Drawing.Bitmap image)
     {
-      var luminanceSource = new BitmapLuminanceSource(image);
+      var luminanceSource = new ZXing.Eto.Forms.BitmapLuminanceSource(image);
       return reader.DecodeMultiple(luminanceSource);
     }
   }
