@@ -19,7 +19,7 @@ static class Device
     const string Help = "commands: props <in-flags> [out-flags] | pose x y z [dx dy dz] | hand left|right x y z|off | gaze x y z [dx dy dz]"
         + " | pointer <id> x y z [dx dy dz] | press <id> [nodeId] | release <id> | tap <id> [nodeId] | hover <id> <nodeId>|off"
         + " | marker <label> x y z [side] | scan-mesh <id> x y z x y z x y z ... | scan-points <id> x y z ..."
-        + " | move <nodeId> dx dy dz | hide <nodeId> | show <nodeId> | param <id> <value> | list | wait <seconds> | quit";
+        + " | move <nodeId> dx dy dz | hide <nodeId> | show <nodeId> | param <id> <value> | list | wait <seconds> [id] | quit";
 
     static readonly object Gate = new object();
     static readonly Dictionary<string, Interactor> pointers = new Dictionary<string, Interactor>();
@@ -73,7 +73,7 @@ static class Device
                 if (a[0] == "quit") break;
                 try
                 {
-                    if (a[0] == "wait") Thread.Sleep(TimeSpan.FromSeconds(F(a[1])));
+                    if (a[0] == "wait") Wait(F(a[1]), a.Length > 2 ? a[2] : null);
                     else lock (Gate) Run(a);
                 }
                 catch (Exception ex) { Print($"error: {ex.Message} ({Help})"); }
@@ -163,6 +163,15 @@ static class Device
             default: throw new ArgumentException("unknown command " + a[0]);
         }
         SendState();
+    }
+
+    // Waits the given seconds, or less once a node, parameter or user of the given id or name has arrived.
+    static void Wait(float seconds, string id)
+    {
+        var until = DateTime.Now.AddSeconds(seconds);
+        bool Arrived() { lock (Gate) return session.Clients.Any(c => c.Id == id || c.Name == id || c.Documents.Any(d => d.Document.Nodes.ContainsKey(id) || d.Document.Parameters.ContainsKey(id))); }
+        while (DateTime.Now < until && !(id != null && Arrived())) Thread.Sleep(50);
+        if (id != null) Print(Arrived() ? "arrived " + id : "timed out waiting for " + id);
     }
 
     static void SendState()
