@@ -76,7 +76,7 @@ static class Device
                     if (a[0] == "wait") Wait(F(a[1]), a.Length > 2 ? a[2] : null);
                     else lock (Gate) Run(a);
                 }
-                catch (Exception ex) { Print($"error: {ex.Message} ({Help})"); }
+                catch (Exception ex) { Print("error: " + (ex is IndexOutOfRangeException ? "missing arguments; " + Help : ex.Message)); }
             }
         }
         session.Dispose();
@@ -160,7 +160,7 @@ static class Device
                 Print("sent " + Param(a[1], p));
                 return;
             case "list": List(); return;
-            default: throw new ArgumentException("unknown command " + a[0]);
+            default: throw new ArgumentException($"unknown command {a[0]}; {Help}");
         }
         SendState();
     }
