@@ -25,7 +25,20 @@ namespace Rhino
 
         /// <summary>Raised when the user presses Escape (the host raises it for a typed "Esc").</summary>
         public static event EventHandler EscapeKeyPressed;
-        internal static void RaiseEscape() => EscapeKeyPressed?.Invoke(null, EventArgs.Empty);
+        internal static void RaiseEscape() => Fire(EscapeKeyPressed, null, EventArgs.Empty);
+
+        /// <summary>Calls each handler; a handler that throws is reported on the command line, as Rhino does, and the others still run.</summary>
+        internal static void Fire<T>(EventHandler<T> handler, object sender, T args)
+        {
+            if (handler == null) return;
+            foreach (EventHandler<T> h in handler.GetInvocationList())
+            {
+                try { h(sender, args); }
+                catch (Exception ex) { Console.WriteLine($"Exception in {h.Method.DeclaringType?.Name}.{h.Method.Name}: {ex}"); }
+            }
+        }
+
+        static void Fire(EventHandler handler, object sender, EventArgs args) => Fire<EventArgs>(handler == null ? null : new EventHandler<EventArgs>(handler), sender, args);
 
         public static void WriteLine(string message) => Console.WriteLine(message);
 

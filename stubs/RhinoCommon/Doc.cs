@@ -105,7 +105,7 @@ namespace Rhino
         /// <summary>Set while a document is being read: no object/table events are raised then.</summary>
         internal bool loading;
 
-        internal void Raise<T>(EventHandler<T> handler, T args) { if (!loading) handler?.Invoke(this, args); }
+        internal void Raise<T>(EventHandler<T> handler, T args) { if (!loading) RhinoApp.Fire(handler, this, args); }
         internal void OnAdd(RhinoObject o) => Raise(AddRhinoObject, new RhinoObjectEventArgs(o));
         internal void OnDelete(RhinoObject o) => Raise(DeleteRhinoObject, new RhinoObjectEventArgs(o));
         internal void OnUndelete(RhinoObject o) => Raise(UndeleteRhinoObject, new RhinoObjectEventArgs(o));
@@ -118,11 +118,11 @@ namespace Rhino
         internal void OnLayer(LayerTableEventType t, int index, Layer oldState) => Raise(LayerTableEvent, new LayerTableEventArgs(this, t, index, oldState));
         internal void OnInstanceDefinition(InstanceDefinitionTableEventType t, InstanceDefinition d) => Raise(InstanceDefinitionTableEvent, new InstanceDefinitionTableEventArgs(this, t, d));
         internal void OnRenderContent(RenderContentTableEventArgs e) => Raise(RenderMaterialsTableEvent, e);
-        internal static void OnDocument(EventHandler<DocumentEventArgs> which, RhinoDoc doc) => which?.Invoke(doc, new DocumentEventArgs(doc));
+        internal static void OnDocument(EventHandler<DocumentEventArgs> which, RhinoDoc doc) => RhinoApp.Fire(which, doc, new DocumentEventArgs(doc));
         internal static void RaiseClose(RhinoDoc d) => OnDocument(CloseDocument, d);
         internal static void RaiseNew(RhinoDoc d) => OnDocument(NewDocument, d);
         internal static void RaiseActiveChanged(RhinoDoc d) => OnDocument(ActiveDocumentChanged, d);
-        internal static void RaiseOpen(bool begin, RhinoDoc d, string file) => (begin ? BeginOpenDocument : EndOpenDocument)?.Invoke(d, new DocumentOpenEventArgs(d, file, false));
+        internal static void RaiseOpen(bool begin, RhinoDoc d, string file) => RhinoApp.Fire(begin ? BeginOpenDocument : EndOpenDocument, d, new DocumentOpenEventArgs(d, file, false));
 
         public enum RenderContentTableEventType { Loaded, Clear, Cleared, Added, Deleted, MaterialAssignmentChanged }
 

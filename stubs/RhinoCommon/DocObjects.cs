@@ -282,7 +282,7 @@ namespace Rhino.DocObjects
         /// <summary>The render material standing for this material (kept in step with its values).</summary>
         public RenderMaterial RenderMaterial => render ??= new RenderMaterial(this);
 
-        internal Material Copy() { var m = (Material)MemberwiseClone(); m.render = render; return m; }
+        internal Material Copy() { var m = (Material)MemberwiseClone(); m.render = null; return m; }
     }
 
     /// <summary>Planar texture mapping: u, v are the point's plane coordinates divided by the sizes.</summary>

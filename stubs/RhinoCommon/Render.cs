@@ -137,9 +137,9 @@ namespace Rhino.Render
 
         internal void Set(bool enabled, Vector3d vector, double intensity) { this.enabled = enabled; this.vector = vector; this.intensity = intensity; }
 
-        public bool Enabled { get => enabled; set { enabled = value; Changed?.Invoke(this, new RenderPropertyChangedEvent(doc)); } }
+        public bool Enabled { get => enabled; set { enabled = value; RhinoApp.Fire(Changed, this, new RenderPropertyChangedEvent(doc)); } }
         /// <summary>Direction the sunlight travels.</summary>
-        public Vector3d Vector { get => vector; set { vector = value; Changed?.Invoke(this, new RenderPropertyChangedEvent(doc)); } }
-        public double Intensity { get => intensity; set { intensity = value; Changed?.Invoke(this, new RenderPropertyChangedEvent(doc)); } }
+        public Vector3d Vector { get => vector; set { vector = value; RhinoApp.Fire(Changed, this, new RenderPropertyChangedEvent(doc)); } }
+        public double Intensity { get => intensity; set { intensity = value; RhinoApp.Fire(Changed, this, new RenderPropertyChangedEvent(doc)); } }
     }
 }

@@ -57,7 +57,7 @@ namespace Rhino.UI
             e.Control ??= Activator.CreateInstance(panelType);
             if (e.Visible) return;
             e.Visible = true;
-            Show?.Invoke(null, new ShowPanelEventArgs(PanelId(panelType), true));
+            RhinoApp.Fire(Show, null, new ShowPanelEventArgs(PanelId(panelType), true));
         }
 
         public static bool IsPanelVisible(Type panelType, bool isSelectedTab) => Registered.TryGetValue(panelType, out var e) && e.Visible;
