@@ -112,7 +112,7 @@ namespace Rhino
         internal void OnReplace(RhinoObject oldO, RhinoObject newO) => Raise(ReplaceRhinoObject, new RhinoReplaceObjectEventArgs(oldO, newO));
         internal void OnModify(RhinoObject o, ObjectAttributes oldA, ObjectAttributes newA) => Raise(ModifyObjectAttributes, new RhinoModifyObjectAttributesEventArgs(o, oldA, newA));
         internal void OnBeforeTransform(RhinoObject[] o, Transform x, bool copy) => Raise(BeforeTransformObjects, new RhinoTransformObjectsEventArgs(o, x, copy));
-        internal void OnSelect(RhinoObject[] o, bool select) => Raise(select ? SelectObjects : DeselectObjects, new RhinoObjectSelectionEventArgs(this, o, select));
+        internal void OnSelect(RhinoObject[] o, bool select) => Raise(select ? SelectObjects : DeselectObjects, new RhinoObjectSelectionEventArgs(this));
         internal void OnDeselectAll(int count) => Raise(DeselectAllObjects, new RhinoDeselectAllObjectsEventArgs(this, count));
         internal void OnMaterial(MaterialTableEventType t, int index) => Raise(MaterialTableEvent, new MaterialTableEventArgs(this, t, index));
         internal void OnLayer(LayerTableEventType t, int index, Layer oldState) => Raise(LayerTableEvent, new LayerTableEventArgs(this, t, index, oldState));
@@ -142,8 +142,8 @@ namespace Rhino
             public bool IsLayer => LayerId != Guid.Empty;
             public Guid ObjectId { get; }
             public Guid LayerId { get; }
-            public Guid OldRenderMaterial { get; }
             public Guid NewRenderMaterial { get; }
+            internal Guid OldRenderMaterial { get; }
         }
 
         internal Guid RenderMaterialId(int materialIndex)

@@ -302,7 +302,7 @@ namespace Rhino.DocObjects
 
     public class ObjectEnumeratorSettings
     {
-        public bool NormalObjects { get; set; } = true;
+        internal bool NormalObjects { get; set; } = true;
         public bool LockedObjects { get; set; } = true;
         public bool HiddenObjects { get; set; }
         public bool DeletedObjects { get; set; }
@@ -336,7 +336,7 @@ namespace Rhino.DocObjects
     {
         internal RhinoReplaceObjectEventArgs(RhinoObject oldObject, RhinoObject newObject) { OldRhinoObject = oldObject; NewRhinoObject = newObject; }
         public RhinoObject OldRhinoObject { get; }
-        public RhinoObject NewRhinoObject { get; }
+        internal RhinoObject NewRhinoObject { get; }
         public Guid ObjectId => NewRhinoObject.Id;
         public RhinoDoc Document => NewRhinoObject.Document;
     }
@@ -361,10 +361,8 @@ namespace Rhino.DocObjects
 
     public class RhinoObjectSelectionEventArgs : EventArgs
     {
-        internal RhinoObjectSelectionEventArgs(RhinoDoc doc, RhinoObject[] objects, bool selected) { Document = doc; RhinoObjects = objects; Selected = selected; }
+        internal RhinoObjectSelectionEventArgs(RhinoDoc doc) { Document = doc; }
         public RhinoDoc Document { get; }
-        public RhinoObject[] RhinoObjects { get; }
-        public bool Selected { get; }
     }
 
     public class RhinoDeselectAllObjectsEventArgs : EventArgs

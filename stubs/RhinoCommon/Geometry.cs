@@ -14,7 +14,7 @@ namespace Rhino
 
     public static class RhinoMath
     {
-        public const double UnsetValue = -1.23432101234321e+308;
+        internal const double UnsetValue = -1.23432101234321e+308;
 
         static double MetersPerUnit(UnitSystem u)
         {
@@ -61,7 +61,6 @@ namespace Rhino.Geometry
             && !double.IsNaN(X + Y + Z) && !double.IsInfinity(X + Y + Z);
 
         public void Transform(Transform xform) { this = xform.Apply(this); }
-        public double DistanceTo(Point3d other) => Math.Sqrt(DistanceToSquared(other));
         public double DistanceToSquared(Point3d other)
         {
             double dx = X - other.X, dy = Y - other.Y, dz = Z - other.Z;
@@ -109,7 +108,7 @@ namespace Rhino.Geometry
         public bool EpsilonEquals(Vector3d other, double epsilon)
             => Math.Abs(X - other.X) <= epsilon && Math.Abs(Y - other.Y) <= epsilon && Math.Abs(Z - other.Z) <= epsilon;
 
-        public static Vector3d CrossProduct(Vector3d a, Vector3d b)
+        internal static Vector3d CrossProduct(Vector3d a, Vector3d b)
             => new Vector3d(a.Y * b.Z - a.Z * b.Y, a.Z * b.X - a.X * b.Z, a.X * b.Y - a.Y * b.X);
 
         public static Vector3d operator *(Vector3d a, double s) => new Vector3d(a.X * s, a.Y * s, a.Z * s);
