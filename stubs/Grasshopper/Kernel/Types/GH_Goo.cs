@@ -23,7 +23,7 @@ namespace Grasshopper.Kernel.Types
 
     public abstract class GH_Goo<T> : IGH_Goo
     {
-        protected T m_value;
+        public T m_value;
 
         protected GH_Goo() { }
         protected GH_Goo(T value) { m_value = value; }
