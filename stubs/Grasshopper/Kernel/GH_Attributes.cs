@@ -36,6 +36,7 @@ namespace Grasshopper.Kernel
     public abstract class GH_Attributes<T> : IGH_Attributes where T : IGH_DocumentObject
     {
         private bool m_layoutExpired = true;
+        private PointF m_pivot;
 
         protected GH_Attributes(T owner) { Owner = owner; }
 
@@ -44,7 +45,16 @@ namespace Grasshopper.Kernel
         public IGH_Attributes Parent { get; set; }
         public IGH_Attributes GetTopLevel => Parent == null ? this : Parent.GetTopLevel;
         public virtual RectangleF Bounds { get; set; }
-        public virtual PointF Pivot { get; set; }
+        /// <summary>The anchor of the object on the canvas; moving it expires the layout.</summary>
+        public virtual PointF Pivot
+        {
+            get => m_pivot;
+            set
+            {
+                m_pivot = value;
+                m_layoutExpired = true;
+            }
+        }
         public virtual bool Selected { get; set; }
         public virtual bool HasInputGrip => true;
         public virtual bool HasOutputGrip => true;

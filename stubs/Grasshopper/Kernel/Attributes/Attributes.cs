@@ -42,7 +42,7 @@ namespace Grasshopper.Kernel.Attributes
         protected override void Render(GH_Canvas canvas, Graphics graphics, GH_CanvasChannel channel)
         {
             if (channel == GH_CanvasChannel.Wires)
-                foreach (var p in Owner.Params.Input) p.Attributes.RenderToCanvas(canvas, channel);
+                foreach (var p in Owner.Params.Input) RenderIncomingWires(graphics, p, p.Attributes.InputGrip);
             else if (channel == GH_CanvasChannel.Objects)
                 RenderComponentCapsule(canvas, graphics, true, true, true, true, true, true);
         }
@@ -88,13 +88,8 @@ namespace Grasshopper.Kernel.Attributes
         public override bool HasInputGrip => Owner.Kind == GH_ParamKind.input;
         public override bool HasOutputGrip => Owner.Kind == GH_ParamKind.output;
 
-        /// <summary>The component places its parameters, so a linked parameter keeps the bounds it was given.</summary>
+        /// <summary>The component places and draws its parameters, so a linked parameter keeps the bounds it was given.</summary>
         protected override void Layout() { }
-
-        protected override void Render(GH_Canvas canvas, Graphics graphics, GH_CanvasChannel channel)
-        {
-            if (channel == GH_CanvasChannel.Wires && HasInputGrip) RenderIncomingWires(graphics, Owner, InputGrip);
-        }
     }
 
     /// <summary>Attributes of a parameter placed on its own: a capsule with the nickname and first value.</summary>
