@@ -1,0 +1,122 @@
+using System;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using Callaro.Schema;
+using Microsoft.Extensions.Logging;
+using Rhino;
+using Rhino.Collections;
+using Rhino.DocObjects;
+using Rhino.DocObjects.Custom;
+using Rhino.FileIO;
+using Rhino.Geometry;
+using Rhino.Runtime;
+using Xunit;
+using Schema = Callaro.Schema;
+using Transform = Rhino.Geometry.Transform;
+
+namespace Callaro.RhinoCore.Tests
+{
+    /// <summary>Per-object XR properties as a plug-in attaches them.</summary>
+    public class Overrides : UserData, IXRObjectProperties
+    {
+        public DisplayMode? DisplayMode { get; set; }
+        public InteractionType? Interactivity { get; set; }
+    }
+
+    public class CoreTests
+    {
+        [Fact]
+        public void PropertiesArchiveAndPerObjectOverridesReachNodes()
+        {
+            var doc = StandInHost.NewDocument(UnitSystem.Meters);
+            var a = doc.Objects.FindId(doc.Objects.Add(Wait.Quad(), null));
+            var b = doc.Objects.FindId(doc.Objects.Add(Wait.Quad(), null));
+            using var session = new Session("ws://127.0.0.1:9/signal");
+            var watcher = new DocumentWatcher(session);
+            try
+            {
+                a.XRSetDisplayMode<Overrides>(DisplayMode.Wireframe, watcher.DocManager);
+                a.XRSetInteractivity<Overrides>(InteractionType.Move | InteractionType.Rotate, watcher.DocManager);
+                GeometryNode Node(RhinoObject o) => (GeometryNode)watcher.DocManager.Document.Nodes[o.XRId()];
+                Assert.Equal((Schema.DisplayMode.Wireframe, Schema.InteractionType.Move | Schema.InteractionType.Rotate), (Node(a).DisplayMode, Node(a).Interactions));
+
+                // the document default changes every node except the one with its own override
+                XRProperties.Instance.ObjectDisplay = DisplayMode.Occluded;
+                XRProperties.Instance.Scale = 2;
+                XRProperties.Instance.RaiseOnChanged();
+                Assert.Equal((Schema.DisplayMode.Wireframe, Schema.DisplayMode.Occluded), (Node(a).DisplayMode, Node(b).DisplayMode));
+                Assert.Equal(2f, watcher.DocManager.Document.Properties.Scale);
+
+                var archive = new ArchivableDictionary();
+                XRProperties.OnWriteRhinoDocument(doc, archive, new FileWriteOptions());
+                XRProperties.Reset();
+                Assert.Equal(DisplayMode.Rendered, XRProperties.Instance.ObjectDisplay);
+                XRProperties.OnReadRhinoDocument(doc, archive, new FileReadOptions());
+                Assert.Equal((DisplayMode.Occluded, 2f), (XRProperties.Instance.ObjectDisplay, XRProperties.Instance.Scale));
+            }
+            finally
+            {
+                watcher.Dispose();
+                XRProperties.Reset();
+            }
+        }
+
+        [Fact]
+        public void MeshRoundTripsWithinSettingsTolerances()
+        {
+            var settings = Wait.Settings;
+            settings.SetBool("IncludeNormals", true);
+            try
+            {
+                var mesh = Wait.Quad();
+                mesh.Vertices.Add(1, 3, 1);
+                mesh.Faces.AddFace(2, 4, 3);
+                mesh.Normals.ComputeNormals();
+                foreach (var v in mesh.Vertices) mesh.TextureCoordinates.Add(new Point2f(v.X / 2, v.Y / 3));
+                foreach (var v in mesh.Vertices) mesh.VertexColors.Add(Color.FromArgb(200, (int)(v.X * 100), (int)(v.Y * 80), 7));
+
+                var sent = (Schema.Mesh)Conversion.ExtractGeometry(mesh, Conversion.FlipYZ);
+                var back = Conversion.ParseMesh(sent);
+
+                Assert.Equal(mesh.Faces.ToIntArray(true), back.Faces.ToIntArray(true));
+                Assert.Equal(mesh.VertexColors.ToArray(), back.VertexColors.ToArray());
+                for (int i = 0; i < mesh.Vertices.Count; i++)
+                {
+                    Assert.True(mesh.Vertices[i].DistanceTo(back.Vertices[i]) <= XRSettings.PositionTolerance * Math.Sqrt(3), "position " + i);
+                    Assert.True(mesh.TextureCoordinates[i].DistanceTo(back.TextureCoordinates[i]) <= XRSettings.TextureCoordinateTolerance * Math.Sqrt(2), "uv " + i);
+                    Assert.True((mesh.Normals[i] - back.Normals[i]).Length <= 2.0 / 255 * Math.Sqrt(3), "normal " + i);
+                }
+            }
+            finally
+            {
+                settings.SetBool("IncludeNormals", false);
+            }
+        }
+
+        [Fact]
+        public void LoggerWritesLogFileAndCommandLine()
+        {
+            var console = Console.Out;
+            var captured = new StringWriter();
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Path.GetTempPath(), "callaro-tests-" + Guid.NewGuid().ToString("N")));
+            Console.SetOut(captured);
+            try
+            {
+                Logger.InitializeLogger();
+                LogFactory.CreateLogger("Test").LogInformation("written {N}", 42);
+                Logger.Shutdown();
+            }
+            finally
+            {
+                Console.SetOut(console);
+                LogFactory.Set(Microsoft.Extensions.Logging.Abstractions.NullLoggerFactory.Instance);
+                LogFactory.SetInnerLogFactory(Microsoft.Extensions.Logging.Abstractions.NullLoggerFactory.Instance);
+            }
+            Assert.StartsWith(Path.GetTempPath(), Logger.PrimaryLogPath);
+            Assert.Contains("[Callaro] written 42", captured.ToString());
+            using var file = new StreamReader(new FileStream(Logger.PrimaryLogPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
+            Assert.Contains("written 42", file.ReadToEnd());
+        }
+    }
+}
