@@ -753,9 +753,9 @@ namespace Callaro.RhinoCore
         internal static unsafe bool IsOpaque(this Bitmap bitmap)
         {
             // Catch USE-CASES that we know will return false as fast as possible
-            if (bitmap.Flags.HasFlag(ImageFlags.HasTranslucent))
+            if (((ImageFlags)bitmap.Flags).HasFlag(ImageFlags.HasTranslucent))
                 return false;
-            if (!bitmap.Flags.HasFlag(ImageFlags.HasAlpha))
+            if (!((ImageFlags)bitmap.Flags).HasFlag(ImageFlags.HasAlpha))
                 return true;
             // Reaching this point means the alpha flag is set. If the pixel format has no alpha
             // and is not indexed, no pixel can be transparent, so the scan is skipped.

@@ -265,7 +265,7 @@ namespace Callaro.RhinoCore
         }
         else if (trackable is not null)
         {
-          var geometry = Trackables[id] = new(new(Owner, id));
+          var geometry = Trackables[id] = new(new XRTrackable(Owner, id));
           geometry.Value.Set(trackable);
           geometry.Value.SetRelativeOrigin(m_originXfm);
           TrackableUpdated?.Invoke(null, geometry);
