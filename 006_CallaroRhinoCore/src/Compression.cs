@@ -541,11 +541,11 @@ namespace Callaro.RhinoCore
                     // keeps every component within [-1, 1] before the byte mapping.
                     normal.Unitize();
 
-                    // Each component is mapped as 255 * ((1 - n) / 2). So n = 1 gives 0, n = -1
-                    // gives 255, and n = 0 gives 127 after truncation.
-                    writer.Write((byte)(byte.MaxValue * ((-normal.X + 1) / 2.0f)));
-                    writer.Write((byte)(byte.MaxValue * ((-normal.Y + 1) / 2.0f)));
-                    writer.Write((byte)(byte.MaxValue * ((-normal.Z + 1) / 2.0f)));
+                    // Each component is mapped as 255 * ((n + 1) / 2), matching the -1 to 1 bounds
+                    // below. So n = -1 gives 0, n = 1 gives 255, and n = 0 gives 127 after truncation.
+                    writer.Write((byte)(byte.MaxValue * ((normal.X + 1) / 2.0f)));
+                    writer.Write((byte)(byte.MaxValue * ((normal.Y + 1) / 2.0f)));
+                    writer.Write((byte)(byte.MaxValue * ((normal.Z + 1) / 2.0f)));
                 }
                 return new QuantizedArray
                 {

@@ -14,6 +14,8 @@ using Rhino.Runtime;
 using Xunit;
 using Schema = Callaro.Schema;
 using Transform = Rhino.Geometry.Transform;
+using Mesh = Rhino.Geometry.Mesh;
+using Color = System.Drawing.Color;
 
 namespace Callaro.RhinoCore.Tests
 {
@@ -83,9 +85,12 @@ namespace Callaro.RhinoCore.Tests
                 Assert.Equal(mesh.VertexColors.ToArray(), back.VertexColors.ToArray());
                 for (int i = 0; i < mesh.Vertices.Count; i++)
                 {
-                    Assert.True(mesh.Vertices[i].DistanceTo(back.Vertices[i]) <= XRSettings.PositionTolerance * Math.Sqrt(3), "position " + i);
-                    Assert.True(mesh.TextureCoordinates[i].DistanceTo(back.TextureCoordinates[i]) <= XRSettings.TextureCoordinateTolerance * Math.Sqrt(2), "uv " + i);
-                    Assert.True((mesh.Normals[i] - back.Normals[i]).Length <= 2.0 / 255 * Math.Sqrt(3), "normal " + i);
+                    Point3f p = mesh.Vertices[i], q = back.Vertices[i];
+                    Vector3f n = mesh.Normals[i], m = back.Normals[i];
+                    Point2f u = mesh.TextureCoordinates[i], w = back.TextureCoordinates[i];
+                    Assert.True(new[] { p.X - q.X, p.Y - q.Y, p.Z - q.Z }.All(d => Math.Abs(d) <= XRSettings.PositionTolerance), "position " + i);
+                    Assert.True(new[] { u.X - w.X, u.Y - w.Y }.All(d => Math.Abs(d) <= XRSettings.TextureCoordinateTolerance), "uv " + i);
+                    Assert.True(new[] { n.X - m.X, n.Y - m.Y, n.Z - m.Z }.All(d => Math.Abs(d) <= 2.0 / 255), "normal " + i);
                 }
             }
             finally

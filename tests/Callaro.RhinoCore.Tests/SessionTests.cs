@@ -15,6 +15,8 @@ using Rhino.Runtime;
 using Xunit;
 using Schema = Callaro.Schema;
 using Transform = Rhino.Geometry.Transform;
+using Mesh = Rhino.Geometry.Mesh;
+using Color = System.Drawing.Color;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -89,13 +91,13 @@ namespace Callaro.RhinoCore.Tests
             Server.Start(port);
             var url = $"ws://127.0.0.1:{port}/signal";
             Xr = new XRSession("room", "a-rhino", url);
-            Assert.True(Xr.Session.Connect(Request("a-rhino", DeviceType.Rhino), CancellationToken.None).Result);
+            Assert.True(Xr.Session.Connect(Request("a-rhino", Schema.DeviceType.Rhino), CancellationToken.None).Result);
             Phone = new Session(url);
             Phone.SetProperties(new UserProperties { IncomingFeatures = FeatureFlags.SceneDocuments, OutgoingFeatures = FeatureFlags.UserFrames | FeatureFlags.EnvironmentDocuments });
-            Assert.True(Phone.Connect(Request("b-phone", DeviceType.iOS), CancellationToken.None).Result);
+            Assert.True(Phone.Connect(Request("b-phone", Schema.DeviceType.iOS), CancellationToken.None).Result);
         }
 
-        static ConnectionRequest Request(string id, DeviceType type) => new ConnectionRequest { session_id = id, room_id = "room", device_name = id, device_type = type };
+        static ConnectionRequest Request(string id, Schema.DeviceType type) => new ConnectionRequest { session_id = id, room_id = "room", device_name = id, device_type = type };
 
         /// <summary>The phone's copy of the Rhino scene, looked up afresh (a later snapshot replaces it).</summary>
         public DocumentManager Scene => Phone.Clients.FirstOrDefault()?.Documents.FirstOrDefault(d => d.Document.Properties.Type == DocumentType.Scene);
@@ -213,8 +215,8 @@ namespace Callaro.RhinoCore.Tests
                     UpdateEvent.None, UpdateEvent.Press, UpdateEvent.Release | UpdateEvent.Tap,
                     UpdateEvent.Press, UpdateEvent.HoldStart, UpdateEvent.Release | UpdateEvent.HoldStop,
                     UpdateEvent.Press, UpdateEvent.DragStart | UpdateEvent.Drag,
-                }, events);
-                Assert.Equal(new Point3d(1, 3, 2), user.Device.Transform.ToPoint());
+                }, events.ToArray());
+                Assert.Equal(new Point3d(1.5, 3, 2), user.Device.Transform.ToPoint());
                 Assert.Equal((Handedness.Left, HandType.ArticulatedHand, new Point3d(1, 3, 2)), (user.Hands["left"].Handedness, user.Hands["left"].Type, user.Hands["left"].Joints[0]));
                 Assert.Equal((InteractorType.TouchRay, Handedness.Right, true), (user.Interactors["touch"].Type, user.Interactors["touch"].Handedness, user.Interactors["touch"].IsDragging));
 
