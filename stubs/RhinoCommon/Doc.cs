@@ -105,24 +105,24 @@ namespace Rhino
         /// <summary>Set while a document is being read: no object/table events are raised then.</summary>
         internal bool loading;
 
-        internal void Raise<T>(EventHandler<T> handler, T args) { if (!loading) handler?.Invoke(this, args); }
+        internal void Raise<T>(EventHandler<T> handler, T args) { if (!loading) RhinoApp.Fire(handler, this, args); }
         internal void OnAdd(RhinoObject o) => Raise(AddRhinoObject, new RhinoObjectEventArgs(o));
         internal void OnDelete(RhinoObject o) => Raise(DeleteRhinoObject, new RhinoObjectEventArgs(o));
         internal void OnUndelete(RhinoObject o) => Raise(UndeleteRhinoObject, new RhinoObjectEventArgs(o));
         internal void OnReplace(RhinoObject oldO, RhinoObject newO) => Raise(ReplaceRhinoObject, new RhinoReplaceObjectEventArgs(oldO, newO));
         internal void OnModify(RhinoObject o, ObjectAttributes oldA, ObjectAttributes newA) => Raise(ModifyObjectAttributes, new RhinoModifyObjectAttributesEventArgs(o, oldA, newA));
         internal void OnBeforeTransform(RhinoObject[] o, Transform x, bool copy) => Raise(BeforeTransformObjects, new RhinoTransformObjectsEventArgs(o, x, copy));
-        internal void OnSelect(RhinoObject[] o, bool select) => Raise(select ? SelectObjects : DeselectObjects, new RhinoObjectSelectionEventArgs(this, o, select));
+        internal void OnSelect(RhinoObject[] o, bool select) => Raise(select ? SelectObjects : DeselectObjects, new RhinoObjectSelectionEventArgs(this));
         internal void OnDeselectAll(int count) => Raise(DeselectAllObjects, new RhinoDeselectAllObjectsEventArgs(this, count));
         internal void OnMaterial(MaterialTableEventType t, int index) => Raise(MaterialTableEvent, new MaterialTableEventArgs(this, t, index));
         internal void OnLayer(LayerTableEventType t, int index, Layer oldState) => Raise(LayerTableEvent, new LayerTableEventArgs(this, t, index, oldState));
         internal void OnInstanceDefinition(InstanceDefinitionTableEventType t, InstanceDefinition d) => Raise(InstanceDefinitionTableEvent, new InstanceDefinitionTableEventArgs(this, t, d));
         internal void OnRenderContent(RenderContentTableEventArgs e) => Raise(RenderMaterialsTableEvent, e);
-        internal static void OnDocument(EventHandler<DocumentEventArgs> which, RhinoDoc doc) => which?.Invoke(doc, new DocumentEventArgs(doc));
+        internal static void OnDocument(EventHandler<DocumentEventArgs> which, RhinoDoc doc) => RhinoApp.Fire(which, doc, new DocumentEventArgs(doc));
         internal static void RaiseClose(RhinoDoc d) => OnDocument(CloseDocument, d);
         internal static void RaiseNew(RhinoDoc d) => OnDocument(NewDocument, d);
         internal static void RaiseActiveChanged(RhinoDoc d) => OnDocument(ActiveDocumentChanged, d);
-        internal static void RaiseOpen(bool begin, RhinoDoc d, string file) => (begin ? BeginOpenDocument : EndOpenDocument)?.Invoke(d, new DocumentOpenEventArgs(d, file, false));
+        internal static void RaiseOpen(bool begin, RhinoDoc d, string file) => RhinoApp.Fire(begin ? BeginOpenDocument : EndOpenDocument, d, new DocumentOpenEventArgs(d, file, false));
 
         public enum RenderContentTableEventType { Loaded, Clear, Cleared, Added, Deleted, MaterialAssignmentChanged }
 
@@ -142,8 +142,8 @@ namespace Rhino
             public bool IsLayer => LayerId != Guid.Empty;
             public Guid ObjectId { get; }
             public Guid LayerId { get; }
-            public Guid OldRenderMaterial { get; }
             public Guid NewRenderMaterial { get; }
+            internal Guid OldRenderMaterial { get; }
         }
 
         internal Guid RenderMaterialId(int materialIndex)
