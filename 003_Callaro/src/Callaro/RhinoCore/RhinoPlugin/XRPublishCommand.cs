@@ -84,6 +84,7 @@ namespace Callaro.RhinoCore.RhinoPlugin
             {
                 MessageBox.Show("This model does not contain any geometry suitable for publishing. Please try again.",
                     "No Geometry", MessageBoxType.Information);
+                if (createdSession) session.Dispose();
                 return Result.Cancel;
             }
 
