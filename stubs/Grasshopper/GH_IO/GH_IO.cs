@@ -26,7 +26,6 @@ namespace GH_IO.Serialization
         void SetDouble(string name, double value);
         void SetDouble(string name, int index, double value);
         void SetString(string name, string value);
-        void SetString(string name, int index, string value);
         void SetGuid(string name, Guid value);
         void SetGuid(string name, int index, Guid value);
         void SetByteArray(string name, byte[] value);
@@ -42,18 +41,15 @@ namespace GH_IO.Serialization
         bool GetBoolean(string name);
         int GetInt32(string name);
         int GetInt32(string name, int index);
-        long GetInt64(string name);
         double GetDouble(string name);
         double GetDouble(string name, int index);
         string GetString(string name);
-        string GetString(string name, int index);
         Guid GetGuid(string name);
         Guid GetGuid(string name, int index);
         byte[] GetByteArray(string name);
         bool TryGetBoolean(string name, ref bool value);
         bool TryGetInt32(string name, ref int value);
         bool TryGetInt64(string name, ref long value);
-        bool TryGetDouble(string name, ref double value);
         bool TryGetString(string name, ref string value);
         bool TryGetGuid(string name, ref Guid value);
         bool TryGetGuid(string name, int index, ref Guid value);
@@ -92,7 +88,6 @@ namespace GH_IO.Serialization
         public void SetDouble(string name, double value) => Set(name, -1, value);
         public void SetDouble(string name, int index, double value) => Set(name, index, value);
         public void SetString(string name, string value) => Set(name, -1, value ?? "");
-        public void SetString(string name, int index, string value) => Set(name, index, value ?? "");
         public void SetGuid(string name, Guid value) => Set(name, -1, value);
         public void SetGuid(string name, int index, Guid value) => Set(name, index, value);
         public void SetByteArray(string name, byte[] value) => Set(name, -1, value ?? new byte[0]);
@@ -111,18 +106,15 @@ namespace GH_IO.Serialization
         public bool GetBoolean(string name) => Get<bool>(name, -1);
         public int GetInt32(string name) => Get<int>(name, -1);
         public int GetInt32(string name, int index) => Get<int>(name, index);
-        public long GetInt64(string name) => Get<long>(name, -1);
         public double GetDouble(string name) => Get<double>(name, -1);
         public double GetDouble(string name, int index) => Get<double>(name, index);
         public string GetString(string name) => Get<string>(name, -1);
-        public string GetString(string name, int index) => Get<string>(name, index);
         public Guid GetGuid(string name) => Get<Guid>(name, -1);
         public Guid GetGuid(string name, int index) => Get<Guid>(name, index);
         public byte[] GetByteArray(string name) => Get<byte[]>(name, -1);
         public bool TryGetBoolean(string name, ref bool value) => TryGet(name, -1, ref value);
         public bool TryGetInt32(string name, ref int value) => TryGet(name, -1, ref value);
         public bool TryGetInt64(string name, ref long value) => TryGet(name, -1, ref value);
-        public bool TryGetDouble(string name, ref double value) => TryGet(name, -1, ref value);
         public bool TryGetString(string name, ref string value) => TryGet(name, -1, ref value);
         public bool TryGetGuid(string name, ref Guid value) => TryGet(name, -1, ref value);
         public bool TryGetGuid(string name, int index, ref Guid value) => TryGet(name, index, ref value);
@@ -199,8 +191,6 @@ namespace GH_IO.Serialization
     {
         private static readonly byte[] Magic = { (byte)'G', (byte)'H', (byte)'A', 1 };
         private GH_Chunk m_root = new GH_Chunk();
-
-        public GH_IWriter GetRootNode => m_root;
 
         public bool AppendObject(GH_ISerializable obj, string name) => obj.Write(m_root.CreateChunk(name));
 

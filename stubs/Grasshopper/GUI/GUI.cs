@@ -14,16 +14,14 @@ namespace Grasshopper.GUI
         {
             Text = "Grasshopper";
             ClientSize = new Size(1000, 700);
-            Canvas = new GH_Canvas { Dock = DockStyle.Fill };
+            var canvas = new GH_Canvas { Dock = DockStyle.Fill };
             MainMenuStrip = new MenuStrip();
-            Controls.Add(Canvas);
+            Controls.Add(canvas);
             Controls.Add(MainMenuStrip);
             Instances.DocumentEditor = this;
-            Instances.ActiveCanvas = Canvas;
-            Instances.OnCanvasCreated(Canvas);
+            Instances.ActiveCanvas = canvas;
+            Instances.OnCanvasCreated(canvas);
         }
-
-        public GH_Canvas Canvas { get; }
     }
 
     public class GH_CanvasMouseEvent

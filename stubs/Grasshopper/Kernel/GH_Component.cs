@@ -44,8 +44,8 @@ namespace Grasshopper.Kernel
         /// <summary>Raised when a parameter of the component changes (for example its nickname).</summary>
         public event EventHandler<GH_ParamServerEventArgs> ParameterChanged;
 
-        /// <summary>Adds a parameter on one side; a null index appends.</summary>
-        public int RegisterParam(GH_ParameterSide side, IGH_Param param, int index = -1)
+        /// <summary>Adds a parameter on one side; a negative index appends.</summary>
+        internal int RegisterParam(GH_ParameterSide side, IGH_Param param, int index = -1)
         {
             var list = side == GH_ParameterSide.Input ? Input : Output;
             ((IGH_ParamInternals)param).Owner = m_owner;

@@ -14,7 +14,7 @@ using Grasshopper.Kernel.Special;
 namespace Grasshopper.Kernel
 {
     public enum GH_ProcessStep { PreProcess, Process, PostProcess }
-    public enum GH_DocumentContext { None, Loaded, Open, Close }
+    public enum GH_DocumentContext { None, Loaded, Open }
     public enum GH_RelevantObjectFilter { Groups }
 
     /// <summary>Something that owns a (nested) document.</summary>

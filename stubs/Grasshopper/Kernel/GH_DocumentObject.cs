@@ -33,9 +33,6 @@ namespace Grasshopper.Kernel
         string Name { get; set; }
         string NickName { get; set; }
         string Description { get; set; }
-        string Category { get; set; }
-        string SubCategory { get; set; }
-        GH_Exposure Exposure { get; }
         bool Obsolete { get; }
         IGH_Attributes Attributes { get; set; }
         void CreateAttributes();
@@ -43,7 +40,6 @@ namespace Grasshopper.Kernel
         void ExpireSolution(bool recompute);
         void AddedToDocument(GH_Document document);
         void RemovedFromDocument(GH_Document document);
-        void MovedBetweenDocuments(GH_Document oldDocument, GH_Document newDocument);
         bool AppendMenuItems(ToolStripDropDown menu);
         void RecordUndoEvent(string name);
         event GH_ObjectChangedEventHandler ObjectChanged;

@@ -103,11 +103,6 @@ namespace Grasshopper.Kernel
             if (document.Context == GH_DocumentContext.None) document.Context = GH_DocumentContext.Loaded;
         }
 
-        public void RemoveDocument(GH_Document document)
-        {
-            if (m_documents.Remove(document)) document.Context = GH_DocumentContext.Close;
-        }
-
         public IEnumerator<GH_Document> GetEnumerator() => m_documents.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -157,11 +152,7 @@ namespace Grasshopper.Kernel
 
     public static class CentralSettings
     {
-        public static bool PreviewMeshEdges
-        {
-            get => Instances.Settings.GetValue(nameof(PreviewMeshEdges), true);
-            set => Instances.Settings.SetValue(nameof(PreviewMeshEdges), value);
-        }
+        public static bool PreviewMeshEdges => Instances.Settings.GetValue(nameof(PreviewMeshEdges), true);
     }
 
     public static class GH_FontServer
@@ -219,10 +210,9 @@ namespace Grasshopper.Kernel
     {
         public GH_PreviewWireArgs(RhinoViewport viewport, DisplayPipeline pipeline, Color color, int thickness)
         {
-            Viewport = viewport; Pipeline = pipeline; Color = color; Thickness = thickness;
+            Pipeline = pipeline; Color = color; Thickness = thickness;
         }
 
-        public RhinoViewport Viewport { get; }
         public DisplayPipeline Pipeline { get; }
         public Color Color { get; }
         public int Thickness { get; }
@@ -232,10 +222,9 @@ namespace Grasshopper.Kernel
     {
         public GH_PreviewMeshArgs(RhinoViewport viewport, DisplayPipeline pipeline, DisplayMaterial material, MeshingParameters meshingParameters)
         {
-            Viewport = viewport; Pipeline = pipeline; Material = material; MeshingParameters = meshingParameters;
+            Pipeline = pipeline; Material = material; MeshingParameters = meshingParameters;
         }
 
-        public RhinoViewport Viewport { get; }
         public DisplayPipeline Pipeline { get; }
         public DisplayMaterial Material { get; }
         public MeshingParameters MeshingParameters { get; }
@@ -262,9 +251,9 @@ namespace Grasshopper.Kernel
     /// <summary>Adds goo to a Rhino document: bake-aware goo bakes itself, other geometry is added as is.</summary>
     public class GH_BakeUtility
     {
-        public GH_BakeUtility(GH_Document document) { Document = document; }
+        /// <summary>The document is not needed: what is baked comes with each call.</summary>
+        public GH_BakeUtility(GH_Document document) { }
 
-        public GH_Document Document { get; }
         public List<Guid> BakedIds { get; } = new List<Guid>();
 
         public void BakeObjects(IGH_Structure data, ObjectAttributes att, RhinoDoc doc)

@@ -14,9 +14,7 @@ namespace Grasshopper.Kernel.Data
         private readonly int[] m_indices;
 
         public GH_Path(params int[] indices) { m_indices = indices == null || indices.Length == 0 ? new[] { 0 } : (int[])indices.Clone(); }
-        public GH_Path(GH_Path other) : this(other.m_indices) { }
 
-        public int[] Indices => (int[])m_indices.Clone();
         public int Length => m_indices.Length;
         public int this[int index] => m_indices[index];
 
@@ -95,14 +93,6 @@ namespace Grasshopper.Kernel.Data
         {
             var dup = new GH_Structure<T>();
             foreach (var kv in m_branches) dup.m_branches.Add(kv.Key, new List<T>(kv.Value));
-            return dup;
-        }
-
-        /// <summary>A new tree with the same paths holding duplicates of the items.</summary>
-        public GH_Structure<T> Duplicate()
-        {
-            var dup = new GH_Structure<T>();
-            foreach (var kv in m_branches) dup.m_branches.Add(kv.Key, kv.Value.Select(x => x == null ? x : (T)x.Duplicate()).ToList());
             return dup;
         }
 

@@ -164,12 +164,6 @@ namespace Grasshopper.Kernel.Types
 
         public static DisplayMaterial CreateStandardMaterial(Color colour) => new DisplayMaterial(colour);
 
-        public override bool CastFrom(object source)
-        {
-            if (source is Color c) { m_value = new DisplayMaterial(c); return true; }
-            return base.CastFrom(source);
-        }
-
         public override string ToString() => m_value == null ? "Null Material" : "Material " + m_value.Diffuse.Name;
     }
 
