@@ -4,6 +4,7 @@ using System;
 using Grasshopper.GUI;
 using Grasshopper.GUI.Canvas;
 using Grasshopper.Kernel;
+using Rhino;
 
 namespace Grasshopper
 {
@@ -33,16 +34,7 @@ namespace Grasshopper
             else canvas.Invalidate();
         }
 
-        /// <summary>Runs the action on the editor's thread when an editor window exists, otherwise right here.</summary>
-        internal static void Dispatch(Action action)
-        {
-            var editor = DocumentEditor;
-            if (editor != null && editor.IsHandleCreated && !editor.IsDisposed)
-            {
-                try { editor.BeginInvoke(action); return; }
-                catch (InvalidOperationException) { }
-            }
-            action();
-        }
+        /// <summary>Runs the action on Rhino's UI thread (at its next pump), or right away when there is none.</summary>
+        internal static void Dispatch(Action action) => RhinoApp.InvokeOnUiThread(action);
     }
 }

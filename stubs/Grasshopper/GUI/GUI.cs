@@ -2,14 +2,24 @@
 // canvas mouse events, tooltips, and drawing helpers (etched lines, colour offsets, text formats, Bezier points).
 using System;
 using System.Drawing;
+using System.Threading;
 using System.Windows.Forms;
 using Grasshopper.GUI.Canvas;
+using Rhino;
 
 namespace Grasshopper.GUI
 {
-    /// <summary>The editor window: a main menu strip above the canvas. Creating it makes its canvas the active one.</summary>
+    /// <summary>
+    /// The editor window: a main menu strip above the canvas. Creating it makes its canvas the active one. Its window
+    /// messages (invoked calls, painting) are handled whenever Rhino's UI thread pumps, as they would be by Rhino's
+    /// message loop.
+    /// </summary>
     public class GH_DocumentEditor : Form
     {
+        private readonly Thread m_thread = Thread.CurrentThread;
+        private readonly System.Threading.Timer m_pump;
+        private int m_pumpQueued;
+
         public GH_DocumentEditor()
         {
             Text = "Grasshopper";
@@ -18,9 +28,26 @@ namespace Grasshopper.GUI
             MainMenuStrip = new MenuStrip();
             Controls.Add(canvas);
             Controls.Add(MainMenuStrip);
+            CreateHandle();
             Instances.DocumentEditor = this;
             Instances.ActiveCanvas = canvas;
             Instances.OnCanvasCreated(canvas);
+            m_pump = new System.Threading.Timer(_ =>
+            {
+                if (Interlocked.Exchange(ref m_pumpQueued, 1) == 0) RhinoApp.InvokeOnUiThread(new Action(PumpMessages));
+            }, null, 20, 20);
+        }
+
+        private void PumpMessages()
+        {
+            m_pumpQueued = 0;
+            if (Thread.CurrentThread == m_thread && !IsDisposed) Application.DoEvents();
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing) m_pump.Dispose();
+            base.Dispose(disposing);
         }
     }
 
