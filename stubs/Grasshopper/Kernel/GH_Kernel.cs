@@ -61,7 +61,10 @@ namespace Grasshopper.Kernel
         {
             if (m_assemblies.Contains(assembly)) return true;
             m_assemblies.Add(assembly);
-            var types = assembly.GetTypes().Where(t => !t.IsAbstract && t.GetConstructor(Type.EmptyTypes) != null).ToList();
+            Type[] all;
+            try { all = assembly.GetTypes(); }
+            catch (ReflectionTypeLoadException e) { all = e.Types.Where(t => t != null).ToArray(); }
+            var types = all.Where(t => !t.IsAbstract && t.GetConstructor(Type.EmptyTypes) != null).ToList();
             foreach (var t in types.Where(t => typeof(GH_AssemblyPriority).IsAssignableFrom(t)))
                 if (((GH_AssemblyPriority)Activator.CreateInstance(t)).PriorityLoad() == GH_LoadingInstruction.Abort) return false;
             foreach (var t in types.Where(t => typeof(GH_AssemblyInfo).IsAssignableFrom(t)))
@@ -81,12 +84,14 @@ namespace Grasshopper.Kernel
             return proxy == null ? null : (IGH_DocumentObject)Activator.CreateInstance(proxy.GetType());
         }
 
-        /// <summary>A new object whose name or nickname matches (ignoring case; current types before obsolete ones).</summary>
+        /// <summary>
+        /// A new object whose name or else nickname matches (ignoring case; current types before obsolete ones).
+        /// </summary>
         public IGH_DocumentObject EmitObject(string name)
         {
-            var proxy = m_proxies.Where(p => string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase)
-                                          || string.Equals(p.NickName, name, StringComparison.OrdinalIgnoreCase))
-                                 .OrderBy(p => p.Obsolete).FirstOrDefault();
+            bool Same(string a) => string.Equals(a, name, StringComparison.OrdinalIgnoreCase);
+            var proxy = m_proxies.Where(p => Same(p.Name) || Same(p.NickName))
+                                 .OrderBy(p => Same(p.Name) ? 0 : 1).ThenBy(p => p.Obsolete).FirstOrDefault();
             return proxy == null ? null : (IGH_DocumentObject)Activator.CreateInstance(proxy.GetType());
         }
     }
