@@ -160,9 +160,9 @@ namespace Callaro.RhinoCore.Tests
             studio.Scene.SetNode(studio.Key(studio.MeshId), new GeometryNode { Transform = new Schema.Transform { Translation = new Schema.Vector3 { X = 1, Y = 0, Z = 2 } } });
             studio.Scene.SetNode(studio.Red.XRId(), new LayerNode { Visible = false });
 
-            Wait.For(() => !studio.Red.IsVisible, "the layer hidden");
+            Wait.For(() => !studio.Red.IsVisible && doc.Objects.FindId(studio.MeshId).Geometry.GetBoundingBox(true).Min != before.Min, "the layer hidden and the mesh moved");
             Assert.False(studio.Red.GetPersistentVisibility());
-            Wait.For(() => StandInHost.UndoRecords(doc).Contains("Apply remote transform"), "the move in an undo record");
+            Assert.Contains("Apply remote transform", StandInHost.UndoRecords(doc));
             var after = doc.Objects.FindId(studio.MeshId).Geometry.GetBoundingBox(true);
             // Schema (x, y-up, z) is Rhino (x, z, y)
             Assert.True((after.Min - before.Min - new Vector3d(1, 2, 0)).Length < 1e-9);
@@ -187,6 +187,8 @@ namespace Callaro.RhinoCore.Tests
                 var wanted = FeatureFlags.UserFrames | FeatureFlags.EnvironmentDocuments | FeatureFlags.EnvironmentMeshes | FeatureFlags.EnvironmentTrackables;
                 Wait.For(() => ((rhinoSeen.Properties.IncomingFeatures ?? 0) & wanted) == wanted, "Rhino asking for user frames and environment");
                 var user = studio.Xr.Users.Single();
+                int updates = 0, sent = 0;
+                user.Updated += _ => Interlocked.Increment(ref updates);
 
                 void Send(int ms, bool select, float x = 0)
                 {
@@ -198,7 +200,8 @@ namespace Callaro.RhinoCore.Tests
                         Hands = new Dictionary<string, Hand> { ["left"] = new Hand { Handedness = Schema.Handedness.Left, Type = Schema.HandType.ArticulatedHand, Joints = new[] { new Schema.Vector3 { X = 1, Y = 2, Z = 3 } } } },
                         Interactors = new Dictionary<string, Interactor> { ["touch"] = new Interactor { Type = Schema.InteractorType.TouchRay, Handedness = Schema.Handedness.Right, Pose = pose, IsSelectActive = select, Length = 1 } },
                     });
-                    Wait.For(() => user.UpdateTime == ms, "user state at " + ms);
+                    sent++;
+                    Wait.For(() => updates == sent, "user state at " + ms);
                 }
 
                 Send(1000, false);
