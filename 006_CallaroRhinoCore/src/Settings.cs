@@ -106,16 +106,7 @@ namespace Callaro.RhinoCore
 
         public static bool StartProcess(string url)
         {
-            // UseShellExecute makes the shell open the file with its associated program instead of
-            // running it.
-            return new System.Diagnostics.Process()
-            {
-                StartInfo = new System.Diagnostics.ProcessStartInfo()
-                {
-                    UseShellExecute = true,
-                    FileName = url,
-                }
-            }.Start();
+            return Utils.StartProcess(url);
         }
     }
 }

@@ -22,6 +22,9 @@ namespace Callaro.RhinoCore
                 UseShellExecute = true,
                 FileName = url
             };
+            // Mono on Linux finds xdg-open for a shell execute but never starts it: start the desktop's opener itself.
+            if (System.Environment.OSVersion.Platform == System.PlatformID.Unix)
+                info = new ProcessStartInfo("xdg-open", "\"" + url + "\"");
             process.StartInfo = info;
             return process.Start();
         }
