@@ -347,7 +347,7 @@ namespace Callaro.GrasshopperUtils
                         return GH_ObjectResponse.Handled;
                     }
                 }
-                return base.RespondToMouseDown(sender, e);
+                return base.RespondToMouseUp(sender, e);
             }
         }
 

@@ -10,6 +10,7 @@ using Grasshopper.Kernel.Types;
 using Rhino;
 using Rhino.PlugIns;
 using Rhino.Render;
+using Resources = Callaro.GrasshopperUtils.Properties.Resources;
 
 namespace Callaro.GrasshopperUtils
 {

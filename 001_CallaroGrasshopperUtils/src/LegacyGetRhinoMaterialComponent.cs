@@ -7,6 +7,7 @@ using Rhino;
 using Rhino.Display;
 using Rhino.DocObjects;
 using Material = Rhino.DocObjects.Material;
+using Resources = Callaro.GrasshopperUtils.Properties.Resources;
 
 namespace Callaro.GrasshopperUtils
 {

@@ -14,6 +14,7 @@ using Grasshopper.Kernel.Attributes;
 using Grasshopper.Kernel.Parameters;
 using Grasshopper.Kernel.Special;
 using Grasshopper.Kernel.Types;
+using Resources = Callaro.GrasshopperUtils.Properties.Resources;
 
 namespace Callaro.GrasshopperUtils
 {
