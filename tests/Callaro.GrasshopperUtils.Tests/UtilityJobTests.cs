@@ -3,9 +3,11 @@ using System.Diagnostics;
 using System.Drawing;
 using System.Linq;
 using System.Threading;
+using System.Windows.Forms;
 using Callaro.GrasshopperUtils;
 using GH_IO.Serialization;
 using Grasshopper;
+using Grasshopper.GUI.Canvas;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Parameters;
 using Grasshopper.Kernel.Types;
@@ -17,8 +19,22 @@ using Xunit;
 namespace Callaro.GrasshopperUtils.Tests
 {
     /// <summary>One test per Grasshopper utilities job, each on a stand-in GH_Document.</summary>
+    [Collection("utilities")]
     public class UtilityJobTests
     {
+        internal class Canvas : GH_Canvas
+        {
+            public void Down(PointF p) => OnMouseDown(new MouseEventArgs(MouseButtons.Left, 1, (int)p.X, (int)p.Y, 0));
+            public void Up(PointF p) => OnMouseUp(new MouseEventArgs(MouseButtons.Left, 1, (int)p.X, (int)p.Y, 0));
+        }
+
+        /// <summary>Catches the drop-down a component shows when it is drawn.</summary>
+        class MenuSpy : ToolStripProfessionalRenderer
+        {
+            public ToolStrip Strip;
+            protected override void OnRenderToolStripBackground(ToolStripRenderEventArgs e) { Strip = e.ToolStrip; base.OnRenderToolStripBackground(e); }
+        }
+
         internal static T Add<T>(GH_Document doc, T obj) where T : IGH_DocumentObject
         {
             doc.AddObject(obj, false);
@@ -157,7 +173,13 @@ namespace Callaro.GrasshopperUtils.Tests
             var material = Add(doc, new GetRhinoMaterialParameter());
             doc.NewSolution(false);
             Assert.Equal("Red", material.MaterialName);
-            material.SetMaterial(rhino.RenderMaterials[1]);
+            var menu = new MenuSpy();
+            ToolStripManager.Renderer = menu;
+            new Canvas { Document = doc }.Down(new PointF(material.Attributes.Bounds.Right - 5, material.Attributes.Bounds.Y + 5));
+            WaitFor(() => { Application.DoEvents(); return menu.Strip != null; });
+            Assert.Equal(new[] { "Select Material", "", "Red", "Blue" }, menu.Strip.Items.Cast<ToolStripItem>().Select(i => i.Text));
+            menu.Strip.Items[3].PerformClick();
+            ((ToolStripDropDown)menu.Strip).Close();
             Assert.Equal(Color.Blue.ToArgb(), ((Rhino.Display.DisplayMaterial)Out(material).Single()).Diffuse.ToArgb());
 
             var mesh = new Mesh();
