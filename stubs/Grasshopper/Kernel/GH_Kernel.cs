@@ -61,7 +61,10 @@ namespace Grasshopper.Kernel
         {
             if (m_assemblies.Contains(assembly)) return true;
             m_assemblies.Add(assembly);
-            var types = assembly.GetTypes().Where(t => !t.IsAbstract && t.GetConstructor(Type.EmptyTypes) != null).ToList();
+            Type[] all;
+            try { all = assembly.GetTypes(); }
+            catch (ReflectionTypeLoadException e) { all = e.Types.Where(t => t != null).ToArray(); }
+            var types = all.Where(t => !t.IsAbstract && t.GetConstructor(Type.EmptyTypes) != null).ToList();
             foreach (var t in types.Where(t => typeof(GH_AssemblyPriority).IsAssignableFrom(t)))
                 if (((GH_AssemblyPriority)Activator.CreateInstance(t)).PriorityLoad() == GH_LoadingInstruction.Abort) return false;
             foreach (var t in types.Where(t => typeof(GH_AssemblyInfo).IsAssignableFrom(t)))
@@ -81,12 +84,14 @@ namespace Grasshopper.Kernel
             return proxy == null ? null : (IGH_DocumentObject)Activator.CreateInstance(proxy.GetType());
         }
 
-        /// <summary>A new object whose name or nickname matches (ignoring case; current types before obsolete ones).</summary>
+        /// <summary>
+        /// A new object whose name or else nickname matches (ignoring case; current types before obsolete ones).
+        /// </summary>
         public IGH_DocumentObject EmitObject(string name)
         {
-            var proxy = m_proxies.Where(p => string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase)
-                                          || string.Equals(p.NickName, name, StringComparison.OrdinalIgnoreCase))
-                                 .OrderBy(p => p.Obsolete).FirstOrDefault();
+            bool Same(string a) => string.Equals(a, name, StringComparison.OrdinalIgnoreCase);
+            var proxy = m_proxies.Where(p => Same(p.Name) || Same(p.NickName))
+                                 .OrderBy(p => Same(p.Name) ? 0 : 1).ThenBy(p => p.Obsolete).FirstOrDefault();
             return proxy == null ? null : (IGH_DocumentObject)Activator.CreateInstance(proxy.GetType());
         }
     }
@@ -101,11 +106,6 @@ namespace Grasshopper.Kernel
             if (m_documents.Contains(document)) return;
             m_documents.Add(document);
             if (document.Context == GH_DocumentContext.None) document.Context = GH_DocumentContext.Loaded;
-        }
-
-        public void RemoveDocument(GH_Document document)
-        {
-            if (m_documents.Remove(document)) document.Context = GH_DocumentContext.Close;
         }
 
         public IEnumerator<GH_Document> GetEnumerator() => m_documents.GetEnumerator();
@@ -157,11 +157,7 @@ namespace Grasshopper.Kernel
 
     public static class CentralSettings
     {
-        public static bool PreviewMeshEdges
-        {
-            get => Instances.Settings.GetValue(nameof(PreviewMeshEdges), true);
-            set => Instances.Settings.SetValue(nameof(PreviewMeshEdges), value);
-        }
+        public static bool PreviewMeshEdges => Instances.Settings.GetValue(nameof(PreviewMeshEdges), true);
     }
 
     public static class GH_FontServer
@@ -219,10 +215,9 @@ namespace Grasshopper.Kernel
     {
         public GH_PreviewWireArgs(RhinoViewport viewport, DisplayPipeline pipeline, Color color, int thickness)
         {
-            Viewport = viewport; Pipeline = pipeline; Color = color; Thickness = thickness;
+            Pipeline = pipeline; Color = color; Thickness = thickness;
         }
 
-        public RhinoViewport Viewport { get; }
         public DisplayPipeline Pipeline { get; }
         public Color Color { get; }
         public int Thickness { get; }
@@ -232,10 +227,9 @@ namespace Grasshopper.Kernel
     {
         public GH_PreviewMeshArgs(RhinoViewport viewport, DisplayPipeline pipeline, DisplayMaterial material, MeshingParameters meshingParameters)
         {
-            Viewport = viewport; Pipeline = pipeline; Material = material; MeshingParameters = meshingParameters;
+            Pipeline = pipeline; Material = material; MeshingParameters = meshingParameters;
         }
 
-        public RhinoViewport Viewport { get; }
         public DisplayPipeline Pipeline { get; }
         public DisplayMaterial Material { get; }
         public MeshingParameters MeshingParameters { get; }
@@ -262,9 +256,9 @@ namespace Grasshopper.Kernel
     /// <summary>Adds goo to a Rhino document: bake-aware goo bakes itself, other geometry is added as is.</summary>
     public class GH_BakeUtility
     {
-        public GH_BakeUtility(GH_Document document) { Document = document; }
+        /// <summary>The document is not needed: what is baked comes with each call.</summary>
+        public GH_BakeUtility(GH_Document document) { }
 
-        public GH_Document Document { get; }
         public List<Guid> BakedIds { get; } = new List<Guid>();
 
         public void BakeObjects(IGH_Structure data, ObjectAttributes att, RhinoDoc doc)
