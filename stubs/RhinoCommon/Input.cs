@@ -1,7 +1,7 @@
 // Stand-in for Rhino's RhinoCommon (Rhino.Input, Rhino.Input.Custom): command prompts that read typed
 // answer lines from the host's input queue. An answer is an option name (a unique prefix will do,
-// "Name=Value" sets an option's value), a point "x,y,z", a string, an object id, an empty line (Enter)
-// or "Esc" (cancel).
+// "Name=Value" sets an option's value; a number outside its limits is refused and asked again), a point
+// "x,y,z", a string, an object id, an empty line (Enter) or "Esc" (cancel).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -119,7 +119,7 @@ namespace Rhino.Input.Custom
 
     public class OptionDouble
     {
-        readonly double min, max;
+        internal readonly double min, max;
         double value;
         public OptionDouble(double initialValue, double lowerLimit, double upperLimit) { min = lowerLimit; max = upperLimit; CurrentValue = initialValue; }
         public double CurrentValue { get => value; set => this.value = Math.Max(min, Math.Min(max, value)); }
@@ -127,7 +127,7 @@ namespace Rhino.Input.Custom
 
     public class OptionInteger
     {
-        readonly int min, max;
+        internal readonly int min, max;
         int value;
         public OptionInteger(int initialValue, int lowerLimit, int upperLimit) { min = lowerLimit; max = upperLimit; CurrentValue = initialValue; }
         public int CurrentValue { get => value; set => this.value = Math.Max(min, Math.Min(max, value)); }
@@ -226,6 +226,8 @@ namespace Rhino.Input.Custom
                 value = value ?? Prompts.Read($"{o.Shown.Replace("=", " <")}>:");
                 if (value == null) return false;
                 if (!Prompts.TryNumber(value, out var d)) { RhinoApp.WriteLine($"\"{value}\" is not a number."); return false; }
+                double min = o.Double?.min ?? o.Integer.min, max = o.Double?.max ?? o.Integer.max;
+                if (d < min || d > max) { RhinoApp.WriteLine(FormattableString.Invariant($"{o.EnglishName} must be from {min} to {max}.")); return false; }
                 if (o.Double != null) o.Double.CurrentValue = d; else o.Integer.CurrentValue = (int)Math.Round(d);
                 return true;
             }
