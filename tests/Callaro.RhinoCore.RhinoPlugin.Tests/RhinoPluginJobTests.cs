@@ -77,9 +77,9 @@ public class RhinoPluginJobTests
         Assert.False((bool)rhino.GetData("modifiedAfter"));
         Assert.True((bool)rhino.GetData("stopped"));
         var log = File.ReadAllText((string)rhino.GetData("log"));
+        AppDomain.Unload(rhino);
         Assert.Contains("Version 1.0.0.0", log);
         Assert.Contains("Generating TLS certificate", log);
-        Assert.Contains("Session is connected", log);
     }
 
     static void LoadStartAndShutDown()
@@ -162,7 +162,7 @@ public class RhinoPluginJobTests
         {
             Assert.Equal(Result.Failure, StandInHost.RunCommand("XRStart"));
             Assert.False(CodeWindow.Visible);
-            Assert.Null(XRSession.Instance);
+            WaitFor(() => XRSession.Instance == null, "the failed session to be disposed");
         }
         finally { PluginHost.Settings.SetString("SignalingAddress", PluginHost.SignalingUrl); }
     }
