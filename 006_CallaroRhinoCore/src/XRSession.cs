@@ -164,7 +164,7 @@ namespace Callaro.RhinoCore
 
             discoveryBroadcaster?.Dispose();
             discoveryBroadcaster = null;
-            instance = null;
+            if (instance == this) instance = null;
 
             // Raised last, after Instance is null, so handlers cannot find this session through
             // Instance.

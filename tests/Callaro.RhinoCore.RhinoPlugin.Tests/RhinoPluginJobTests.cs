@@ -2,6 +2,8 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using Callaro;
@@ -95,6 +97,8 @@ public class RhinoPluginJobTests
         StandInHost.RunCommand("-XRStart Online");
         var session = XRSession.Instance;
         domain.SetData("connected", session?.Session.State == SessionState.Connected);
+        // A first load counts as an update: the panel opens a second after loading.
+        WaitFor(() => StandInHost.GetPanel(typeof(MainView)) != null, "the panel");
         domain.SetData("modified", settings.ContainsModifiedValues(settings));
         StandInHost.Shutdown();
         domain.SetData("modifiedAfter", settings.ContainsModifiedValues(settings));
@@ -135,7 +139,7 @@ public class RhinoPluginJobTests
     }
 
     [Fact]
-    public void ScriptedXRStartShowsNoWindowAndStartNewSessionReplacesTheSession()
+    public void ScriptedXRStartShowsNoWindowAndOnlyStartNewSessionReplacesTheSession()
     {
         PluginHost.Load();
         StandInHost.NewDocument();
@@ -144,6 +148,8 @@ public class RhinoPluginJobTests
         var first = XRSession.Instance;
         Assert.Equal(SessionState.Connected, first.Session.State);
         Assert.Same(window, CodeWindow);
+        Assert.Equal(Result.Cancel, StandInHost.RunCommand("-XRStart Esc"));
+        Assert.Same(first, XRSession.Instance);
 
         Assert.Equal(Result.Success, StandInHost.RunCommand("-XRStart StartNewSession Online"));
         Assert.NotSame(first, XRSession.Instance);
@@ -165,6 +171,30 @@ public class RhinoPluginJobTests
             WaitFor(() => XRSession.Instance == null, "the failed session to be disposed");
         }
         finally { PluginHost.Settings.SetString("SignalingAddress", PluginHost.SignalingUrl); }
+    }
+
+    [Fact]
+    public void EscapeCancelsAStartingSession()
+    {
+        PluginHost.Load();
+        StandInHost.NewDocument();
+        // A signaling server that never answers keeps the session starting until Escape is pressed.
+        var silent = new TcpListener(IPAddress.Loopback, 0);
+        silent.Start();
+        PluginHost.Settings.SetString("SignalingAddress", $"ws://127.0.0.1:{((IPEndPoint)silent.LocalEndpoint).Port}/signal");
+        try
+        {
+            StandInHost.TypeLine("Esc");
+            Assert.NotEqual(Result.Success, StandInHost.RunCommand("XRStart"));
+            Assert.False(CodeWindow.Visible);
+            silent.Stop(); // ends the abandoned connection attempt
+            WaitFor(() => XRSession.Instance == null, "the cancelled session to be disposed");
+        }
+        finally
+        {
+            PluginHost.Settings.SetString("SignalingAddress", PluginHost.SignalingUrl);
+            silent.Stop();
+        }
     }
 
     [Fact]
@@ -233,8 +263,8 @@ public class RhinoPluginJobTests
             // The person edits the opened file, then presses Enter at the prompt.
             var person = new Thread(() =>
             {
-                WaitFor(() => File.ReadAllText(opened).Contains(file), "the opened settings file");
-                Edit("TapDuration", 0.75);
+                try { WaitFor(() => File.ReadAllText(opened).Contains(file), "the opened settings file"); Edit("TapDuration", 0.75); }
+                catch (TimeoutException) { }
                 StandInHost.TypeLine("");
             });
             person.Start();
@@ -255,6 +285,7 @@ public class RhinoPluginJobTests
             for (int i = 0; i < Addresses.Length; i++) settings.SetString(Addresses[i], addresses[i]);
             settings.SetBool("LocalSessionDiscovery", false);
             File.Delete(file);
+            File.Delete(opened);
             if (kept != null) File.WriteAllBytes(file, kept);
         }
     }
