@@ -2,7 +2,6 @@ using Grasshopper.GUI.Canvas;
 using Rhino;
 using System.Drawing;
 using System.Drawing.Drawing2D;
-using XR;
 
 namespace Callaro.RhinoCore.GrasshopperPlugin
 {

@@ -77,7 +77,7 @@ namespace Callaro.RhinoCore.GrasshopperPlugin
             DA.SetData(2, new GH_Point(ptr.Value.Ray.To));
             // Unspecified handedness sets a null item rather than false, so downstream components
             // can tell "no hand" apart from "right hand".
-            DA.SetData(3, ptr.Value.Handedness == Handedness.Unspecified ? null : new GH_Boolean(ptr.Value.Handedness == Handedness.Left));
+            DA.SetData(3, ptr.Value.Handedness == Handedness.Unset ? null : new GH_Boolean(ptr.Value.Handedness == Handedness.Left));
             // Pressing is true when the pointer is either selecting or tapping.
             DA.SetData(4, new GH_Boolean(ptr.Value.IsSelecting || ptr.Value.IsTapping));
             // The flags value is split into one list item per set flag.

@@ -25,7 +25,7 @@ public class DynamicTransformGoo : GH_Transform
     public override bool CastTo<Q>(ref Q target)
     {
         // Casts out of the transform are tried through the user helper first, then the base.
-        if (UserUtils.CastTransform(Value, ref target))
+        if (UserUtils.CastTransform(Value, out target))
             return true;
         return base.CastTo(ref target);
     }

@@ -41,7 +41,7 @@ namespace Callaro.RhinoCore.GrasshopperPlugin
                 if (input.Attributes.GetTopLevel is GH_ComponentAttributes attribs &&
                     attribs.Owner is SyncGeometryComponent synced)
                 {
-                    synced.SetDefaultInteractionType(InteractionType.All);
+                    synced.SetDefaultInteractionType(InteractionType.Select | InteractionType.Move | InteractionType.Rotate | InteractionType.Scale);
                 }
             }
 

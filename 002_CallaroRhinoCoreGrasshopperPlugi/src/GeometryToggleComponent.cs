@@ -4,7 +4,6 @@ using Grasshopper.Kernel;
 using Rhino.Geometry.Intersect;
 using System.Windows.Forms;
 using Callaro.RhinoCore;
-using Callaro.RhinoCore.GrasshopperPlugin.Properties;
 using System.Drawing;
 using System.CodeDom;
 

@@ -14,7 +14,7 @@ namespace Callaro.RhinoCore.GrasshopperPlugin
     /// </summary>
     public abstract class GetComponentBase : GH_Component, IGH_PreviewObject, IGH_BakeAwareObject
     {
-        private UpdateEvent m_currentEventType = UpdateEvent.Default;
+        private UpdateEvent m_currentEventType = UpdateEvent.Manual;
         private bool m_outputAllData;
         private bool m_hasBeenAddedToDocument;
         private bool m_updateScheduled;
@@ -46,7 +46,7 @@ namespace Callaro.RhinoCore.GrasshopperPlugin
         protected abstract void OnUpdatedRequested(XRInteractor interactor);
         
         protected virtual bool ExposeDefaultEventType => false;
-        protected virtual UpdateEvent DefaultEventType => UpdateEvent.UpdateOn;
+        protected virtual UpdateEvent DefaultEventType => UpdateEvent.Update;
 
         protected UpdateEvent CurrentEventType
         {
@@ -283,16 +283,16 @@ namespace Callaro.RhinoCore.GrasshopperPlugin
             {
                 switch (x)
                 {
-                    case UpdateEvent.PointerDown:
-                    case UpdateEvent.PointerMove:
-                    case UpdateEvent.PointerUp:
-                    case UpdateEvent.PointerHold:
-                    case UpdateEvent.ApproachBegin:
-                    case UpdateEvent.ApproachEnd:
-                    case UpdateEvent.RetreatBegin:
-                    case UpdateEvent.RetreatEnd:
-                    case UpdateEvent.RangeBegin:
-                    case UpdateEvent.RangeEnd:
+                    case UpdateEvent.Press:
+                    case UpdateEvent.Drag:
+                    case UpdateEvent.Release:
+                    case UpdateEvent.HoldStart:
+                    case UpdateEvent.HoverStart:
+                    case UpdateEvent.Tap:
+                    case UpdateEvent.HoverStop:
+                    case UpdateEvent.DragStart:
+                    case UpdateEvent.DragStop:
+                    case UpdateEvent.HoldStop:
                         return true;
                 }
             }
@@ -346,7 +346,7 @@ namespace Callaro.RhinoCore.GrasshopperPlugin
 
             var allEvents = Enum.GetValues(typeof(UpdateEvent)).Cast<UpdateEvent>();
             // None and Default are excluded because they would match every state through HasFlag.
-            foreach (var x in allEvents.Where(x => x != UpdateEvent.None && x != UpdateEvent.Default))
+            foreach (var x in allEvents.Where(x => x != UpdateEvent.None && x != UpdateEvent.Manual))
             {
                 // One shared flag between the requested events and the interactor's transient
                 // state is enough to request a single update.

@@ -30,9 +30,9 @@ namespace Callaro.RhinoCore.GrasshopperPlugin
 
         protected override IGH_Structure Data => m_data;
         
-        protected override UpdateEvent DefaultEventType => UpdateEvent.UpdateOn;
+        protected override UpdateEvent DefaultEventType => UpdateEvent.Update;
 
-        internal static HashSet<DeviceType> Headsets = new HashSet<DeviceType>() { DeviceType.HMD };
+        internal static HashSet<DeviceType> Headsets = new HashSet<DeviceType>() { DeviceType.HoloLens2, DeviceType.Quest };
 
         protected override void RegisterInputParams(GH_InputParamManager pManager)
         {
@@ -66,7 +66,7 @@ namespace Callaro.RhinoCore.GrasshopperPlugin
 
             // With the Default event the output is rebuilt in every solution; otherwise only
             // events rebuild it.
-            if (CurrentEventType == UpdateEvent.Default)
+            if (CurrentEventType == UpdateEvent.Manual)
             {
                 UpdateOutput(null);
             }
@@ -89,7 +89,7 @@ namespace Callaro.RhinoCore.GrasshopperPlugin
                 return;
             }
 
-            if (CurrentEventType.HasFlag(UpdateEvent.UpdateOn))
+            if (CurrentEventType.HasFlag(UpdateEvent.Update))
             {
                 UpdateOutput(args.NewState);
             }

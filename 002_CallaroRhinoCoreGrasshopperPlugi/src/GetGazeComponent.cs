@@ -23,7 +23,7 @@ namespace Callaro.RhinoCore.GrasshopperPlugin
 
         protected override IGH_Structure Data => m_data;
 
-        protected override UpdateEvent DefaultEventType => UpdateEvent.UpdateOn;
+        protected override UpdateEvent DefaultEventType => UpdateEvent.Update;
 
         protected override void RegisterInputParams(GH_InputParamManager pManager)
         {
@@ -41,7 +41,7 @@ namespace Callaro.RhinoCore.GrasshopperPlugin
             // Gaze is fixed and has no input option, so only gaze interactors pass.
             MatchesFilter = item => item.IsGaze;
 
-            if (CurrentEventType == UpdateEvent.Default)
+            if (CurrentEventType == UpdateEvent.Manual)
             {
                 UpdateOutput(null);
             }
@@ -64,7 +64,7 @@ namespace Callaro.RhinoCore.GrasshopperPlugin
                 return;
             }
 
-            if (CurrentEventType.HasFlag(UpdateEvent.UpdateOn))
+            if (CurrentEventType.HasFlag(UpdateEvent.Update))
             {
                 UpdateOutput(args.NewState);
             }

@@ -29,7 +29,7 @@ namespace Callaro.RhinoCore.GrasshopperPlugin
 
         protected override IGH_Structure Data => m_data;
 
-        protected override UpdateEvent DefaultEventType => UpdateEvent.UpdateOn;
+        protected override UpdateEvent DefaultEventType => UpdateEvent.Update;
 
         protected override void RegisterInputParams(GH_InputParamManager pManager)
         {
@@ -59,7 +59,7 @@ namespace Callaro.RhinoCore.GrasshopperPlugin
             }
             else MatchesFilter = (IXRHanded item) => true;
 
-            if (CurrentEventType == UpdateEvent.Default)
+            if (CurrentEventType == UpdateEvent.Manual)
             {
                 UpdateOutput(null);
             }
@@ -82,7 +82,7 @@ namespace Callaro.RhinoCore.GrasshopperPlugin
                 return;
             }
 
-            if (CurrentEventType.HasFlag(UpdateEvent.UpdateOn))
+            if (CurrentEventType.HasFlag(UpdateEvent.Update))
             {
                 UpdateOutput(args.NewState);
             }

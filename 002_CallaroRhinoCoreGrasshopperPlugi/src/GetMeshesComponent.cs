@@ -1,4 +1,3 @@
-using Callaro.GrasshopperPlugin.Properties;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Data;
 using Grasshopper.Kernel.Parameters;
@@ -7,7 +6,6 @@ using Rhino.Geometry;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using XR.Net;
 
 namespace Callaro.RhinoCore.GrasshopperPlugin
 {
@@ -37,7 +35,7 @@ namespace Callaro.RhinoCore.GrasshopperPlugin
         }
 
         protected override IGH_Structure Data => m_data;
-        protected override UpdateEvent DefaultEventType => UpdateEvent.OnValueUpdated;
+        protected override UpdateEvent DefaultEventType => UpdateEvent.Update;
 
         protected override void RegisterInputParams(GH_InputParamManager pManager)
         {
@@ -71,7 +69,7 @@ namespace Callaro.RhinoCore.GrasshopperPlugin
 
             // Only on-request mode refreshes during the solve; the other modes refresh from the
             // device events.
-            if (CurrentEventType == UpdateEvent.OnRequested)
+            if (CurrentEventType == UpdateEvent.Manual)
             {
                 UpdateOutput(default, default);
             }
@@ -89,7 +87,7 @@ namespace Callaro.RhinoCore.GrasshopperPlugin
             if (args.Deleted)
                 return;
 
-            if (CurrentEventType.HasFlag(UpdateEvent.OnValueUpdated))
+            if (CurrentEventType.HasFlag(UpdateEvent.Update))
             {
                 UpdateOutput(args.NewState, args.NewState.Owner);
             }

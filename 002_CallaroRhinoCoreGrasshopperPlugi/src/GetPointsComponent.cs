@@ -1,13 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Callaro.GrasshopperPlugin.Properties;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Data;
 using Grasshopper.Kernel.Parameters;
 using Grasshopper.Kernel.Types;
 using Rhino.Geometry;
-using XR.Net;
 
 namespace Callaro.RhinoCore.GrasshopperPlugin
 {
@@ -35,7 +33,7 @@ namespace Callaro.RhinoCore.GrasshopperPlugin
             OutputAllData = true;
         }
         protected override IGH_Structure Data => m_data;
-        protected override UpdateEvent DefaultEventType => UpdateEvent.OnValueUpdated;
+        protected override UpdateEvent DefaultEventType => UpdateEvent.Update;
 
         protected override void RegisterInputParams(GH_InputParamManager pManager)
         {
@@ -67,7 +65,7 @@ namespace Callaro.RhinoCore.GrasshopperPlugin
             }
 
             // Only on-request mode refreshes here; the other modes rely on PointsUpdated events.
-            if (CurrentEventType == UpdateEvent.OnRequested)
+            if (CurrentEventType == UpdateEvent.Manual)
             {
                 UpdateOutput(default, default);
             }
@@ -84,7 +82,7 @@ namespace Callaro.RhinoCore.GrasshopperPlugin
             if (args.Deleted)
                 return;
 
-            if (CurrentEventType.HasFlag(UpdateEvent.OnValueUpdated))
+            if (CurrentEventType.HasFlag(UpdateEvent.Update))
             {
                 UpdateOutput(args.NewState, args.NewState.Owner);
             }

@@ -1,11 +1,9 @@
 using System;
 using System.Linq;
-using Callaro.GrasshopperPlugin.Properties;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Data;
 using Grasshopper.Kernel.Parameters;
 using Grasshopper.Kernel.Types;
-using XR.Net;
 
 namespace Callaro.RhinoCore.GrasshopperPlugin
 {
@@ -32,7 +30,7 @@ namespace Callaro.RhinoCore.GrasshopperPlugin
         }
 
         protected override IGH_Structure Data => m_data;
-        protected override UpdateEvent DefaultEventType => UpdateEvent.OnStateChanged;
+        protected override UpdateEvent DefaultEventType => UpdateEvent.Update;
         protected override bool ExposeDefaultEventType => true;
 
         protected override void RegisterInputParams(GH_InputParamManager pManager)
@@ -59,8 +57,8 @@ namespace Callaro.RhinoCore.GrasshopperPlugin
                     && item.IsRay
                     && !item.IsGaze
                     && (
-                    (requireLeftHand.Value == true && item.Handedness == Handedness.LEFT) ||
-                    (requireLeftHand.Value == false && item.Handedness == Handedness.RIGHT));
+                    (requireLeftHand.Value == true && item.Handedness == Handedness.Left) ||
+                    (requireLeftHand.Value == false && item.Handedness == Handedness.Right));
                 };
             }
             else
@@ -69,7 +67,7 @@ namespace Callaro.RhinoCore.GrasshopperPlugin
                 MatchesFilter = item => item.IsRay && !item.IsGaze;
             }
 
-            if (CurrentEventType == UpdateEvent.OnRequested)
+            if (CurrentEventType == UpdateEvent.Manual)
             {
                 UpdateOutput(null);
             }
@@ -92,7 +90,7 @@ namespace Callaro.RhinoCore.GrasshopperPlugin
 
             // State-changed events reach this handler too; only the OnValueUpdated flag triggers a
             // refresh.
-            if (CurrentEventType.HasFlag(UpdateEvent.OnValueUpdated))
+            if (CurrentEventType.HasFlag(UpdateEvent.Update))
             {
                 UpdateOutput(args.NewState);
             }

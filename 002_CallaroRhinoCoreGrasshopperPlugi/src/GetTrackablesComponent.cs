@@ -1,4 +1,3 @@
-using Callaro.GrasshopperPlugin.Properties;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Data;
 using Grasshopper.Kernel.Parameters;
@@ -6,7 +5,6 @@ using Grasshopper.Kernel.Types;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using XR.Net;
 
 namespace Callaro.RhinoCore.GrasshopperPlugin
 {
@@ -30,7 +28,7 @@ namespace Callaro.RhinoCore.GrasshopperPlugin
             OutputAllData = true;
         }
         protected override IGH_Structure Data => m_data;
-        protected override UpdateEvent DefaultEventType => UpdateEvent.OnValueUpdated;
+        protected override UpdateEvent DefaultEventType => UpdateEvent.Update;
 
         protected override void RegisterInputParams(GH_InputParamManager pManager)
         {
@@ -67,7 +65,7 @@ namespace Callaro.RhinoCore.GrasshopperPlugin
                 MatchesFilter = item => true;
             }
 
-            if (CurrentEventType == UpdateEvent.OnRequested)
+            if (CurrentEventType == UpdateEvent.Manual)
             {
                 UpdateOutput(default, default);
             }
@@ -84,7 +82,7 @@ namespace Callaro.RhinoCore.GrasshopperPlugin
             if (args.Deleted)
                 return;
 
-            if (CurrentEventType.HasFlag(UpdateEvent.OnValueUpdated))
+            if (CurrentEventType.HasFlag(UpdateEvent.Update))
             {
                 UpdateOutput(args.NewState, args.NewState.Owner);
             }

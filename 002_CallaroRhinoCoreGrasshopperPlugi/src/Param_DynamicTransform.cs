@@ -1,8 +1,6 @@
 using System;
 using System.Drawing;
-using Callaro.GrasshopperPlugin.Properties;
 using Grasshopper.Kernel;
-using XR.Rhino;
 
 namespace Callaro.RhinoCore.GrasshopperPlugin
 {

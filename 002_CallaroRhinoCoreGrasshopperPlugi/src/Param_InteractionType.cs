@@ -28,9 +28,9 @@ public class Param_InteractionType
 public class InteractionTypeGoo : EnumGoo<InteractionType>
 {
     /// <summary>
-    /// Live is the default, and it is also what a newly placed floating parameter shows.
+    /// None is the default, and it is also what a newly placed floating parameter shows.
     /// </summary>
-    public InteractionTypeGoo() { m_value = InteractionType.Live; }
+    public InteractionTypeGoo() { m_value = InteractionType.None; }
 
     public InteractionTypeGoo(InteractionType InteractionType) : base(InteractionType) { }
 

@@ -31,7 +31,7 @@ public class UpdateEventGoo : EnumGoo<UpdateEvent>
     /// <summary>
     /// HandleTriggerRelease is the default that a newly placed floating parameter shows.
     /// </summary>
-    public UpdateEventGoo() { m_value = UpdateEvent.HandleTriggerRelease; }
+    public UpdateEventGoo() { m_value = UpdateEvent.Release; }
 
     public UpdateEventGoo(UpdateEvent UpdateEvent) : base(UpdateEvent) { }
 

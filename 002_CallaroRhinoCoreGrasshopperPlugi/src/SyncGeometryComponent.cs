@@ -2,8 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
-using Callaro.RhinoCore.GrasshopperPlugin.Properties;
 using Callaro.Schema;
+using Color = System.Drawing.Color;
 using Grasshopper;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Attributes;
@@ -143,8 +143,8 @@ namespace Callaro.RhinoCore.GrasshopperPlugin
                 {
                     case DisplayMode.Wireframe:
                     case DisplayMode.Shaded:
-                    case DisplayMode.Ghosted:
-                    case DisplayMode.XRay:
+                    case DisplayMode.RenderedWireframe:
+                    case DisplayMode.OccludedWireframe:
 
                         // For these display modes, overwrite the color if a material is supplied
                         obj.SetColor(material?.Material.Diffuse ?? Color.White);

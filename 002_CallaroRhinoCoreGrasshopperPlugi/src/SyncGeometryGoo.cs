@@ -1,3 +1,4 @@
+using Grasshopper;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Types;
 using Microsoft.Extensions.Logging;
@@ -265,13 +266,13 @@ namespace Callaro.RhinoCore.GrasshopperPlugin
                 Schema.IGeometry iGeometry = Conversion.ExtractGeometry(((GH_Goo<GeometryBase>)this).m_value, Conversion.TransformToCallaro(RhinoDoc.ActiveDoc), referencedGeometry);
                 if (iGeometry != null)
                 {
-                    owner.SetGeometry(m_geometryId, iGeometry, withUndo: true);
+                    owner.SetGeometry(m_geometryId, iGeometry, broadcast: true);
                 }
                 else
                 {
                     // An unconvertible geometry still writes a null record under the id, which
                     // clears anything stored there before.
-                    owner.SetGeometry(m_geometryId, null, withUndo: true);
+                    owner.SetGeometry(m_geometryId, null, broadcast: true);
                 }
             }
         }
@@ -313,12 +314,12 @@ namespace Callaro.RhinoCore.GrasshopperPlugin
                     MaterialId = m_materialId,
                     Transform = Conversion.ExtractTransform(xform, Conversion.ScaleToCallaro),
                     GeometryId = m_geometryId,
-                    Interactions = m_interactions,
-                    DisplayMode = m_displayMode,
+                    Interactions = (Schema.InteractionType)m_interactions,
+                    DisplayMode = (Schema.DisplayMode)m_displayMode,
                     Visible = m_visible,
                     ParentId = m_parent?.NodeId ?? ""
                 };
-                owner.SetNode(m_nodeId, iNode, withUndo: true);
+                owner.SetNode(m_nodeId, iNode, broadcast: true);
             }
         }
 
@@ -331,7 +332,7 @@ namespace Callaro.RhinoCore.GrasshopperPlugin
             if (m_nodeSynchronized)
             {
                 m_nodeSynchronized = false;
-                m_xrDocument.SetNode(m_nodeId, null, withUndo: true);
+                m_xrDocument.SetNode(m_nodeId, null, broadcast: true);
             }
         }
 
@@ -344,7 +345,7 @@ namespace Callaro.RhinoCore.GrasshopperPlugin
             if (m_geometrySynchronized)
             {
                 m_geometrySynchronized = false;
-                m_xrDocument.SetGeometry(m_geometryId, null, withUndo: true);
+                m_xrDocument.SetGeometry(m_geometryId, null, broadcast: true);
             }
         }
 
@@ -569,7 +570,7 @@ namespace Callaro.RhinoCore.GrasshopperPlugin
             return true;
         }
 
-        public override bool CastTo<Q>(out Q target)
+        public override bool CastTo<Q>(ref Q target)
         {
             target = default(Q);
             // Geometric targets are created and filled from the transformed preview; other targets
@@ -582,7 +583,7 @@ namespace Callaro.RhinoCore.GrasshopperPlugin
                     return true;
                 }
             }
-            return UserUtils.CastTransform<Q>(m_xfm, ref target);
+            return UserUtils.CastTransform<Q>(m_xfm, out target);
         }
 
         public override bool CastFrom(object source)

@@ -93,7 +93,7 @@ namespace Callaro.RhinoCore.GrasshopperPlugin
                     ESchema.ITexture iTexture = Conversion.ExtractTexture(bitmapTexture);
                     if (iTexture != null)
                     {
-                        owner.SetTexture(m_materialId, iTexture, withUndo: true);
+                        owner.SetTexture(m_materialId, iTexture, broadcast: true);
                         // The texture is stored under the material's own id, so one material owns
                         // at most one texture record.
                         m_textureId = m_materialId;
@@ -110,7 +110,7 @@ namespace Callaro.RhinoCore.GrasshopperPlugin
                 ESchema.PbrMetallicRoughness pbrMetallicRoughness = Conversion.ExtractMaterial(Material);
                 // A null texture id clears any diffuse texture in the sent material.
                 pbrMetallicRoughness.DiffuseTextureId = m_textureId;
-                owner.SetMaterial(m_materialId, pbrMetallicRoughness, withUndo: true);
+                owner.SetMaterial(m_materialId, pbrMetallicRoughness, broadcast: true);
             }
         }
 
@@ -123,12 +123,12 @@ namespace Callaro.RhinoCore.GrasshopperPlugin
             if (m_materialSynchronized)
             {
                 m_materialSynchronized = false;
-                m_xrDoc.SetMaterial(m_materialId, null, withUndo: true);
+                m_xrDoc.SetMaterial(m_materialId, null, broadcast: true);
                 // The texture record is only removed when one was sent, so no null write goes to
                 // an id never used for textures.
                 if (m_textureId != null)
                 {
-                    m_xrDoc.SetTexture(m_textureId, null, withUndo: true);
+                    m_xrDoc.SetTexture(m_textureId, null, broadcast: true);
                 }
                 m_xrDoc = null;
             }

@@ -1,4 +1,3 @@
-using Callaro.Utils;
 using Grasshopper;
 using Grasshopper.GUI.Canvas;
 using Grasshopper.Kernel;
@@ -56,7 +55,7 @@ namespace Callaro.RhinoCore.GrasshopperPlugin {
         return found;
 
       // Created at most once per document; later calls return the cached instance.
-      var doc = new DocumentManager(ghDoc.XRId(), new Callaro.Schema.Document());
+      var doc = new DocumentManager(ghDoc.XRId(), new Callaro.Schema.Document(), (Client)null);
       docLookup.Add(ghDoc, doc);
 
       TryActivateDocument(ghDoc);

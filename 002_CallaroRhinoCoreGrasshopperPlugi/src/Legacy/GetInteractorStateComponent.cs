@@ -1,6 +1,5 @@
 namespace Callaro.RhinoCore.GrasshopperPlugin.Legacy
 {
-    using Callaro.RhinoCore.GrasshopperPlugin.Properties;
     using Grasshopper.Kernel;
     using Grasshopper.Kernel.Data;
     using Grasshopper.Kernel.Parameters;
@@ -11,8 +10,7 @@ namespace Callaro.RhinoCore.GrasshopperPlugin.Legacy
     using System.Linq;
     using System.Runtime.Remoting;
     using System.Windows.Forms;
-    using XR;
-    using static XR.XREvent;
+    using static Callaro.RhinoCore.XREvent;
 
     /// <summary>
     /// Reports per-user ray interactor state changes, one change per interactor per solve, so a
@@ -67,7 +65,7 @@ namespace Callaro.RhinoCore.GrasshopperPlugin.Legacy
 
         protected override IGH_Structure Data => m_data;
 
-        protected override UpdateEvent DefaultEventType => UpdateEvent.State;
+        protected override UpdateEvent DefaultEventType => UpdateEvent.Update;
 
         protected override void RegisterInputParams(GH_InputParamManager pManager) { }
 

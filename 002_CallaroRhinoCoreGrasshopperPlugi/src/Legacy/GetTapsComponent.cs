@@ -1,17 +1,14 @@
 namespace Callaro.RhinoCore.GrasshopperPlugin.Legacy
 {
-    using Callaro.RhinoCore.GrasshopperPlugin.Properties;
     using Grasshopper.Kernel;
     using Grasshopper.Kernel.Data;
     using Grasshopper.Kernel.Parameters;
     using Grasshopper.Kernel.Types;
-    using GrasshopperCore.Kernel;
     using System;
     using System.Collections.Generic;
     using System.Drawing;
     using System.Linq;
     using System.Windows.Forms;
-    using XR;
 
     /// <summary>
     /// Reports the indexes of input geometry tapped since the last solve; it needs interactive

@@ -70,30 +70,30 @@ namespace Callaro.RhinoCore.GrasshopperPlugin.Legacy
             }
 
             // Copy over props
-            var displayMode = DisplayMode.None;
+            var displayMode = DisplayMode.Rendered;
             // Outline alone maps to Occluded, the same as occlusion alone.
             if (occlusion && outline)
-                displayMode = DisplayMode.Occluded | DisplayMode.Outline;
+                displayMode = DisplayMode.OccludedSilhouette;
             else if (occlusion)
                 displayMode = DisplayMode.Occluded;
             else if (outline)
                 displayMode = DisplayMode.Occluded;
 
             var interaction = InteractionType.None;
-            // Grabbable implies Movable and Collidable; Movable implies Collidable.
+            // Grabbable implies Movable.
             if (grabbable)
-                interaction |= InteractionType.Grabbable | InteractionType.Movable | InteractionType.Collidable;
+                interaction |= InteractionType.Rotate | InteractionType.Move;
             if (movable)
-                interaction |= InteractionType.Movable | InteractionType.Collidable;
+                interaction |= InteractionType.Move;
             if (clickable)
-                interaction |= InteractionType.Clickable;
+                interaction |= InteractionType.Select;
 
             // Only update from default value if needed.
             if (interaction != InteractionType.None)
-                (syncGeomComponent.Params.Input[syncGeomComponent.InputParamIndexInteraction] as Param_InteractionType).SetPersistentValue(interaction, addRecorder: false);
+                (syncGeomComponent.Params.Input[syncGeomComponent.InputParamIndexInteraction] as Param_InteractionType).SetPersistentValue(interaction, recompute: false);
 
-            if (displayMode != DisplayMode.None)
-                (syncGeomComponent.Params.Input[syncGeomComponent.InputParamIndexDisplayMode] as Param_DisplayMode).SetPersistentValue(displayMode, addRecorder: false);
+            if (displayMode != DisplayMode.Rendered)
+                (syncGeomComponent.Params.Input[syncGeomComponent.InputParamIndexDisplayMode] as Param_DisplayMode).SetPersistentValue(displayMode, recompute: false);
 
             doc.RemoveObject(this, false);
             yield return syncGeomComponent;

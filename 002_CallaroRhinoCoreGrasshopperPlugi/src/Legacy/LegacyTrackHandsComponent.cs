@@ -1,6 +1,5 @@
 namespace Callaro.RhinoCore.GrasshopperPlugin.Legacy
 {
-    using Callaro.RhinoCore.GrasshopperPlugin.Properties;
     using Grasshopper.Kernel;
     using Grasshopper.Kernel.Parameters;
     using Grasshopper.Kernel.Special;

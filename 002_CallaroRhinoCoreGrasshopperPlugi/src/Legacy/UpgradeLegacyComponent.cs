@@ -164,7 +164,7 @@ namespace Callaro.RhinoCore.GrasshopperPlugin.Legacy
                 var button = Eto.Forms.MessageBox.Show("This definition has been upgraded to the new Callaro component set. We recommend you save this file as a copy without overwriting the original. Would you like to learn more about the differences between the old and new Callaro?", "Callaro Components Upgraded", Eto.Forms.MessageBoxButtons.YesNo, MessageBoxType.Information);
 
                 if (button == Eto.Forms.DialogResult.Yes) {
-                    Callaro.RhinoCore.GrasshopperPlugin.Utils.StartProcess("https://docs.vendor.example");
+                    Callaro.RhinoCore.Utils.StartProcess("https://docs.vendor.example");
                 }
             }
         }

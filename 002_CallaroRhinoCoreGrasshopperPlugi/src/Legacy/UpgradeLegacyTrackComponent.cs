@@ -50,7 +50,7 @@ namespace Callaro.RhinoCore.GrasshopperPlugin.Legacy
         protected void ConfigureUpdateEvent(GetComponentBase newComponent)
         {
             // Also serves as the fallback for unknown stored modes.
-            UpdateEvent updateEvent = UpdateEvent.TrackQuery;
+            UpdateEvent updateEvent = UpdateEvent.Manual;
 
             switch (UpdateMode)
             {
@@ -58,27 +58,27 @@ namespace Callaro.RhinoCore.GrasshopperPlugin.Legacy
                     updateEvent = UpdateEvent.Manual;
                     break;
                 case UpdateModeType.OnUpdated:
-                    updateEvent = UpdateEvent.TrackQuery;
+                    updateEvent = UpdateEvent.Manual;
                     break;
 
                 case UpdateModeType.OnPointerPressed:
-                    updateEvent = UpdateEvent.OnPointerPressed;
+                    updateEvent = UpdateEvent.Press;
                     break;
 
                 case UpdateModeType.OnPointerDragStarted:
-                    updateEvent = UpdateEvent.OnPointerDragStarted;
+                    updateEvent = UpdateEvent.DragStart;
                     break;
 
                 case UpdateModeType.OnPointerDragUpdated:
-                    updateEvent = UpdateEvent.OnPointerDragUpdated;
+                    updateEvent = UpdateEvent.Drag;
                     break;
 
                 case UpdateModeType.OnPointerHoldStarted:
-                    updateEvent = UpdateEvent.OnPointerHoldStarted;
+                    updateEvent = UpdateEvent.HoldStart;
                     break;
 
                 case UpdateModeType.OnPointerReleased:
-                    updateEvent = UpdateEvent.OnPointerReleased;
+                    updateEvent = UpdateEvent.Release;
                     break;
                 default:
                     break;
