@@ -1,7 +1,6 @@
 using Rhino.Geometry;
 using System;
 using Grasshopper.Kernel;
-using Rhino.Geometry.Intersect;
 using System.Windows.Forms;
 using Callaro.RhinoCore;
 using System.Drawing;

@@ -6,6 +6,7 @@ using Rhino;
 using Rhino.DocObjects;
 using Rhino.Display;
 using Rhino.Geometry;
+using Rhino.Runtime;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
