@@ -46,7 +46,7 @@ namespace Callaro.RhinoCore.GrasshopperPlugin
         }
         protected override void RegisterOutputParams(GH_OutputParamManager pManager)
         {
-            pManager.AddParameter(new Param_Mesh(), "Meshes", "M", "The environment meshes.", GH_ParamAccess.tree);
+            pManager.AddParameter(new Param_XRGeometry(), "Meshes", "M", "The environment meshes.", GH_ParamAccess.tree);
         }
 
         protected override void Solve(IGH_DataAccess DA)

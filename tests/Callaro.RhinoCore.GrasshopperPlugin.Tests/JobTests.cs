@@ -6,8 +6,13 @@ using System.Reflection;
 using System.Windows.Forms;
 using Grasshopper.GUI.Canvas;
 using Grasshopper.Kernel;
+using Grasshopper.Kernel.Data;
 using Grasshopper.Kernel.Parameters;
+using Grasshopper.Kernel.Types;
+using Callaro.Schema;
 using Xunit;
+using Mesh = Callaro.Schema.Mesh;
+using Color = System.Drawing.Color;
 using static Callaro.RhinoCore.GrasshopperPlugin.Tests.Studio;
 
 namespace Callaro.RhinoCore.GrasshopperPlugin.Tests
@@ -40,6 +45,76 @@ namespace Callaro.RhinoCore.GrasshopperPlugin.Tests
                 for (var y = area.Top; y < area.Bottom; y++)
                     if (match(bitmap.GetPixel(x, y))) n++;
             return n;
+        }
+
+        internal static List<IGH_Goo> Out(IGH_Component c, int index = 0) => c.Params.Output[index].VolatileData.AllData(true).ToList();
+
+        /// <summary>What the phone sends: its pose, a gaze, a right hand ray, a right hand; markers and scans go in its environment.</summary>
+        internal static UserState PhoneState(Studio studio, bool pressed = false, string target = null)
+        {
+            // Taken away and put back, so the host sees them arrive whatever an earlier test left.
+            foreach (var id in new[] { "marker-A", "room", "cloud" }) studio.Environment.SetNode(id, null);
+            studio.Environment.SetNode("marker-A", new TrackableNode { Label = "A", TrackableType = Schema.TrackableType.QRCode, SideLength = 0.1f, Transform = At(1, 0, 0), Visible = true });
+            studio.Environment.SetGeometry("room", new Mesh { Vertices = Floats(0, 0, 0, 1, 0, 0, 0, 0, 1), Triangles = new QuantizedArray { ComponentType = ComponentType.UnsignedInteger, Buffer = new uint[] { 0, 1, 2 }.SelectMany(BitConverter.GetBytes).ToArray() } });
+            studio.Environment.SetNode("room", new GeometryNode { GeometryId = "room", Transform = At(0, 0, 0), Visible = true });
+            studio.Environment.SetGeometry("cloud", new Points { Vertices = Floats(0, 0, 0, 0, 1, 0) });
+            studio.Environment.SetNode("cloud", new GeometryNode { GeometryId = "cloud", Transform = At(0, 0, 0), Visible = true });
+            return new UserState
+            {
+                Timestamp = System.Environment.TickCount,
+                Pose = At(0, 1.5f, 0),
+                Interactors = new Dictionary<string, Interactor> { ["gaze"] = Pointer(Schema.InteractorType.Gaze, 0), ["right"] = Pointer(Schema.InteractorType.HandRay, 0.2f, pressed, target) },
+                Hands = new Dictionary<string, Hand> { ["right"] = new Hand { Type = Schema.HandType.ArticulatedHand, Handedness = Schema.Handedness.Right, Joints = Enumerable.Range(0, 26).Select(i => new Vector3 { X = 0.2f, Y = 1, Z = 0.01f * i }).ToArray() } },
+            };
+        }
+
+        [Fact]
+        public void GetComponentsOutputTheUsersDevicesGazeHandsPointersCodesEnvironmentAndScan()
+        {
+            var doc = studio.Show();
+            var getters = new GetComponentBase[] { new GetDevicesComponent(), new GetGazeComponent(), new GetHandsComponent(), new GetRaysComponent(), new GetTrackablesComponent(), new GetMeshesComponent(), new GetPointsComponent() };
+            foreach (var g in getters) studio.Add(doc, g);
+            studio.Solve(doc);
+            studio.Stream(PhoneState(studio), () => getters.All(g => Out(g).Count > 0), "every getter's output");
+
+            Assert.All(getters, g => Assert.Equal(new[] { new GH_Path(0) }, g.Params.Output[0].VolatileData.Paths));
+            Assert.Equal(new[] { typeof(XRDeviceGoo), typeof(XRInteractorGoo), typeof(XRHandGoo), typeof(XRInteractorGoo), typeof(XRTrackableGoo), typeof(XRGeometryGoo), typeof(XRGeometryGoo) },
+                getters.Select(g => Out(g).Single().GetType()));
+            Assert.True(((XRInteractorGoo)Out(getters[1])[0]).Value.IsGaze);
+            Assert.False(((XRInteractorGoo)Out(getters[3])[0]).Value.IsGaze);
+            Assert.Equal("A", ((XRTrackableGoo)Out(getters[4])[0]).Value.Label);
+            Assert.IsType<Rhino.Geometry.Mesh>(((XRGeometryGoo)Out(getters[5])[0]).Value);
+            Assert.IsType<Rhino.Geometry.PointCloud>(((XRGeometryGoo)Out(getters[6])[0]).Value);
+        }
+
+        [Fact]
+        public void DeconstructComponentsTakeTheGettersOutputsApart()
+        {
+            var doc = studio.Show();
+            var getters = new GetComponentBase[] { new GetDevicesComponent(), new GetGazeComponent(), new GetHandsComponent(), new GetRaysComponent(), new GetTrackablesComponent(), new GetMeshesComponent(), new GetPointsComponent() };
+            var inputs = new GH_Component[] { new DeconstructDeviceComponent(), new DeconstructGazeComponent(), new DeconstructHandComponent(), new DeconstructRayComponent(), new DeconstructTrackableComponent(), new DeconstructEnvironmentMeshComponent(), new DeconstructEnvironmentPointsComponent() };
+            for (var i = 0; i < getters.Length; i++)
+            {
+                studio.Add(doc, getters[i]);
+                studio.Add(doc, inputs[i]).Params.Input[0].AddSource(getters[i].Params.Output[0]);
+            }
+            studio.Solve(doc);
+            studio.Stream(PhoneState(studio), () => inputs.All(c => Out(c, 1).Count > 0), "every deconstruction");
+
+            var (device, gazeOut, hand, ray, code, mesh, cloud) = (inputs[0], inputs[1], inputs[2], inputs[3], inputs[4], inputs[5], inputs[6]);
+            Assert.Equal(1.5, ((GH_Plane)Out(device)[0]).Value.Origin.Z, 3);
+            Assert.Equal("b-phone", Out(device, 1)[0].ToString());
+            Assert.Equal("iOS", Out(device, 2)[0].ToString());
+            Assert.Single(Out(gazeOut));
+            Assert.Equal(26, Out(hand, 1).Count);
+            Assert.False(((GH_Boolean)Out(hand, 2)[0]).Value);
+            Assert.False(((GH_Boolean)Out(ray, 3)[0]).Value);
+            Assert.False(((GH_Boolean)Out(ray, 4)[0]).Value);
+            Assert.Equal("A", Out(code, 2)[0].ToString());
+            var side = ((GH_Rectangle)Out(code, 1)[0]).Value.ToPolyline();
+            Assert.Equal(0.1, side[0].DistanceTo(side[1]), 3);
+            Assert.Equal(1, ((GH_Mesh)Out(mesh, 1)[0]).Value.Faces.Count);
+            Assert.Equal(2, ((GH_PointCloud)Out(cloud, 1)[0]).Value.Count);
         }
 
         [Fact]

@@ -71,6 +71,9 @@ namespace Callaro.RhinoCore.GrasshopperPlugin.Tests
             Environment = new DocumentManager("env-phone", new Document { Properties = new DocumentProperties { Type = DocumentType.Environment, Name = "phone" } }, null);
             Phone.AddDocument(Environment);
             Assert.True(Phone.Connect(Request("b-phone", Schema.DeviceType.iOS), CancellationToken.None).Result);
+            foreach (var session in new[] { Xr.Session, Phone })
+                For(() => session.Clients.Length == 1 && session.Clients[0].Channels.Length == 3 && session.Clients[0].Channels.All(c => c.State == ChannelState.Open)
+                    && session.Clients[0].Properties.IncomingFeatures != null, "clients, channels and properties");
             For(() => Xr.Users.Length == 1, "the phone user");
         }
 

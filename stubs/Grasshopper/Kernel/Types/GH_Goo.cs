@@ -34,7 +34,7 @@ namespace Grasshopper.Kernel.Types
             set => m_value = value;
         }
 
-        public virtual bool IsValid => m_value != null;
+        public virtual bool IsValid => Value != null;
         public virtual string IsValidWhyNot => IsValid ? "" : "No value";
         public abstract string TypeName { get; }
         public abstract string TypeDescription { get; }
