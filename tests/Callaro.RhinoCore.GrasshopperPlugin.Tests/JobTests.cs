@@ -117,6 +117,60 @@ namespace Callaro.RhinoCore.GrasshopperPlugin.Tests
             Assert.Equal(2, ((GH_PointCloud)Out(cloud, 1)[0]).Value.Count);
         }
 
+        internal static Rhino.Geometry.Mesh Quad()
+        {
+            var mesh = new Rhino.Geometry.Mesh();
+            mesh.Vertices.Add(0, 0, 0); mesh.Vertices.Add(1, 0, 0); mesh.Vertices.Add(1, 1, 0); mesh.Vertices.Add(0, 1, 0);
+            mesh.Faces.AddFace(0, 1, 2, 3);
+            return mesh;
+        }
+
+        /// <summary>A quad synchronized by a Sync Geometry component with the given interactions.</summary>
+        internal static SyncGeometryComponent Synced(Studio studio, GH_Document doc, InteractionType interactions)
+        {
+            var sync = studio.Add(doc, new SyncGeometryComponent());
+            var mesh = studio.Add(doc, new Param_Mesh());
+            var colour = studio.Add(doc, new Param_Colour());
+            var move = studio.Add(doc, new Param_Vector());
+            studio.Ui(() =>
+            {
+                mesh.SetPersistentData(new GH_Mesh(Quad()));
+                colour.SetPersistentData(new GH_Colour(Color.Red));
+                move.SetPersistentData(new GH_Vector(new Rhino.Geometry.Vector3d(0, 0, 2)));
+                sync.Params.Input[sync.InputParamIndexGeometry].AddSource(mesh);
+                sync.Params.Input[sync.InputParamIndexMaterial].AddSource(colour);
+                sync.Params.Input[sync.InputParamIndexTransform].AddSource(move);
+                ((Param_InteractionType)sync.Params.Input[sync.InputParamIndexInteraction]).SetPersistentValue(interactions);
+                ((Param_DisplayMode)sync.Params.Input[sync.InputParamIndexDisplayMode]).SetPersistentValue(DisplayMode.Shaded);
+            });
+            studio.Solve(doc);
+            return sync;
+        }
+
+        [Fact]
+        public void SyncGeometryReachesThePhoneFollowsItsMoveAndLeavesWhenDeleted()
+        {
+            var doc = studio.Show();
+            var sync = Synced(studio, doc, InteractionType.Move);
+            var goo = (SyncGeometryGoo)Out(sync).Single();
+            For(() => studio.OnPhone(doc)?.Document.Nodes.ContainsKey(goo.NodeId) == true, "the node on the phone");
+            var onPhone = studio.OnPhone(doc);
+            var node = (GeometryNode)onPhone.Document.Nodes[goo.NodeId];
+            Assert.IsType<Mesh>(onPhone.Document.Geometry[node.GeometryId]);
+            Assert.Equal((Schema.InteractionType.Move, Schema.DisplayMode.Shaded), (node.Interactions, node.DisplayMode));
+            Assert.Equal(new Schema.Color { R = 255, A = 255 }, node.Color);
+            Assert.Equal(2, node.Transform.Translation.Value.Y, 3);
+
+            onPhone.SetNode(goo.NodeId, new GeometryNode { Transform = At(1, 0, 0) });
+            For(() => sync.Message == "Modified", "the phone's move");
+            var plane = Rhino.Geometry.Plane.WorldXY;
+            Assert.True(goo.CastTo(ref plane));
+            Assert.Equal(new Rhino.Geometry.Point3d(1, 0, 0), plane.Origin);
+
+            studio.Ui(() => doc.RemoveObject(sync, true));
+            For(() => !studio.OnPhone(doc).Document.Nodes.ContainsKey(goo.NodeId), "the node to leave the phone");
+        }
+
         [Fact]
         public void MenuItemsToggleRedrawFpsAndLiveTracingAndDrawOnTheCanvas()
         {
