@@ -172,6 +172,97 @@ namespace Callaro.RhinoCore.GrasshopperPlugin.Tests
         }
 
         [Fact]
+        public void OnHoverTapAndToggleAnswerThePhonesPointer()
+        {
+            var doc = studio.Show();
+            var sync = Synced(studio, doc, InteractionType.Select);
+            var events = new GH_Component[] { new GeometryHoverComponent(), new GeometryTapComponent(), new GeometryToggleComponent() };
+            foreach (var e in events) studio.Add(doc, e).Params.Input[0].AddSource(sync.Params.Output[0]);
+            var tapped = false;
+            doc.SolutionEnd += (s, e) => tapped |= Out(events[1]).Cast<GH_Boolean>().Any(b => b.Value);
+            studio.Solve(doc);
+            var id = ((SyncGeometryGoo)Out(sync).Single()).NodeId;
+            bool Output(int i) => ((GH_Boolean)Out(events[i]).Single()).Value;
+            Assert.Equal(new[] { false, false, false }, new[] { 0, 1, 2 }.Select(Output));
+
+            UserState Pointing(bool hover, bool pressed, int time)
+            {
+                var ray = Pointer(Schema.InteractorType.HandRay, 0, pressed, id);
+                ray.IsHoverActive = hover;
+                return new UserState { Timestamp = time, Pose = At(0, 1.5f, 0), Interactors = new Dictionary<string, Interactor> { ["right"] = ray } };
+            }
+            var now = System.Environment.TickCount;
+            studio.Stream(Pointing(true, false, now), () => Output(0), "the hover");
+            studio.Phone.SetUserState(Pointing(true, true, now + 10));
+            studio.Stream(Pointing(true, false, now + 60), () => Output(2) && tapped, "the tap");
+            For(() => !Output(1), "the tap to end");
+            Assert.True(Output(2));
+        }
+
+        [Fact]
+        public void ConstructPointCloudAndTheDynamicTransformParameter()
+        {
+            var doc = studio.Show();
+            var cloud = studio.Add(doc, new ConstructPointCloudComponent());
+            var points = studio.Add(doc, new Param_Point());
+            var colours = studio.Add(doc, new Param_Colour());
+            var transform = studio.Add(doc, new Param_DynamicTransform());
+            studio.Ui(() =>
+            {
+                points.SetPersistentData(new GH_Point(new Rhino.Geometry.Point3d(0, 0, 0)), new GH_Point(new Rhino.Geometry.Point3d(1, 0, 0)), new GH_Point(new Rhino.Geometry.Point3d(2, 0, 0)));
+                colours.SetPersistentData(new GH_Colour(Color.Red), new GH_Colour(Color.Blue));
+                cloud.Params.Input[0].AddSource(points);
+                cloud.Params.Input[2].AddSource(colours);
+                transform.AddSource(points);
+            });
+            studio.Solve(doc);
+
+            var made = ((GH_PointCloud)Out(cloud).Single()).Value;
+            Assert.Equal(new[] { 0.0, 1, 2 }, made.Select(p => p.Location.X));
+            Assert.Equal(new[] { Color.Red.ToArgb(), Color.Blue.ToArgb(), Color.Red.ToArgb() }, made.Select(p => p.Color.ToArgb()));
+            Assert.Equal(new[] { 0.0, 1, 2 }, transform.VolatileData.AllData(true).Cast<DynamicTransformGoo>().Select(t => t.Value.M03));
+        }
+
+        /// <summary>A left click on the canvas where the plug-in draws an object's sync box.</summary>
+        internal static void ClickSyncBox(Studio studio, IGH_DocumentObject obj) => studio.Ui(() =>
+        {
+            var box = AugmentedCanvas.GetHitBox(obj);
+            var at = studio.Editor.Canvas.Viewport.ProjectPoint(new PointF(box.X + box.Width / 2, box.Y + box.Height / 2));
+            typeof(Control).GetMethod("OnMouseDown", BindingFlags.Instance | BindingFlags.NonPublic)
+                .Invoke(studio.Editor.Canvas, new object[] { new MouseEventArgs(MouseButtons.Left, 1, (int)at.X, (int)at.Y, 0) });
+        });
+
+        [Fact]
+        public void SyncXRParametersSendsCheckedControlsAndAppliesThePhonesChanges()
+        {
+            var doc = studio.Show();
+            var slider = studio.Add(doc, new Grasshopper.Kernel.Special.GH_NumberSlider { NickName = "Size" });
+            slider.Slider.Maximum = 10;
+            var toggle = studio.Add(doc, new Grasshopper.Kernel.Special.GH_BooleanToggle());
+            var button = studio.Add(doc, new Grasshopper.Kernel.Special.GH_ButtonObject());
+            var list = studio.Add(doc, new Grasshopper.Kernel.Special.GH_ValueList());
+            list.ListItems.Add(new Grasshopper.Kernel.Special.GH_ValueListItem("a", "1"));
+            list.ListItems.Add(new Grasshopper.Kernel.Special.GH_ValueListItem("b", "2"));
+            var pressed = false;
+            doc.SolutionEnd += (s, e) => pressed |= button.ButtonDown;
+            studio.Solve(doc);
+            foreach (var obj in new IGH_DocumentObject[] { slider, toggle, button, list }) ClickSyncBox(studio, obj);
+            For(() => studio.OnPhone(doc)?.Document.Parameters.Count == 4, "the four parameters on the phone");
+
+            var onPhone = studio.OnPhone(doc);
+            var sent = onPhone.Document.Parameters;
+            Assert.Equal(new[] { "Button", "Select", "Slider", "Toggle" }, sent.Values.Select(p => p.GetType().Name).OrderBy(n => n));
+            Assert.Equal(new[] { "a", "b" }, sent.Values.OfType<Select>().Single().Values);
+            Assert.Equal(("Size", 10f), sent.Values.OfType<Slider>().Select(p => (p.Name, p.Max.Value)).Single());
+            string Id(Type type) => sent.Single(p => p.Value.GetType() == type).Key;
+            onPhone.SetParameter(Id(typeof(Slider)), new Slider { Value = 7 });
+            onPhone.SetParameter(Id(typeof(Toggle)), new Toggle { State = true });
+            onPhone.SetParameter(Id(typeof(Select)), new Select { Index = 1 });
+            onPhone.SetParameter(Id(typeof(Schema.Button)), new Schema.Button { Count = 1 });
+            For(() => slider.Slider.Value == 7 && toggle.Value && list.FirstSelectedItem?.Name == "b" && pressed && !button.ButtonDown, "the phone's changes");
+        }
+
+        [Fact]
         public void MenuItemsToggleRedrawFpsAndLiveTracingAndDrawOnTheCanvas()
         {
             var doc = studio.Show();
