@@ -130,8 +130,8 @@ namespace Callaro.RhinoCore.GrasshopperPlugin
                     }
                 }
             }
-            // Does not schedule a new solution while the document is still blank.
-            if (Phase != GH_SolutionPhase.Blank)
+            // Does not schedule a new solution from inside its own solution.
+            if (Phase != GH_SolutionPhase.Computing)
             {
                 ScheduleUpdate();
             }

@@ -121,7 +121,7 @@ namespace Callaro.RhinoCore.GrasshopperPlugin
                     m_data.EnsurePath(i).AddRange(interactors);
                 }
             }
-            if (Phase != GH_SolutionPhase.Blank)
+            if (Phase != GH_SolutionPhase.Computing)
             {
                 ScheduleUpdate();
             }

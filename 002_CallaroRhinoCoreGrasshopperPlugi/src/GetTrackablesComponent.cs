@@ -122,7 +122,7 @@ namespace Callaro.RhinoCore.GrasshopperPlugin
                     }
                 }
             }
-            if (Phase != GH_SolutionPhase.Blank)
+            if (Phase != GH_SolutionPhase.Computing)
             {
                 ScheduleUpdate();
             }

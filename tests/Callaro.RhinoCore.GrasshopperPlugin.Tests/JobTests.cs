@@ -262,6 +262,47 @@ namespace Callaro.RhinoCore.GrasshopperPlugin.Tests
             For(() => slider.Slider.Value == 7 && toggle.Value && list.FirstSelectedItem?.Name == "b" && pressed && !button.ButtonDown, "the phone's changes");
         }
 
+        /// <summary>The definition saved and opened again, shown on the canvas as an opened file is.</summary>
+        internal static GH_Document Reopen(Studio studio, GH_Document doc)
+        {
+            var archive = new GH_IO.Serialization.GH_Archive();
+            archive.AppendObject(doc, "Definition");
+            var saved = new GH_IO.Serialization.GH_Archive();
+            Assert.True(saved.Deserialize_Binary(archive.Serialize_Binary()));
+            var opened = new GH_Document();
+            Assert.True(saved.ExtractObject(opened, "Definition"));
+            studio.Ui(() => studio.Editor.Canvas.Document = opened);
+            return opened;
+        }
+
+        [Fact]
+        public void ADefinitionOfLegacyComponentsOpensUpgraded()
+        {
+            var doc = new GH_Document();
+            var legacy = new GH_Component[] { new Legacy.LegacySyncObjectComponent(), new Legacy.LegacySyncTextTagComponent(), new Legacy.LegacySyncMaterialComponent(),
+                new Legacy.LegacyAssignMaterialComponent(), new Legacy.LegacyAssignTransformComponent(), new Legacy.LegacyTrackDeviceComponent(), new Legacy.LegacyTrackHandsComponent(),
+                new Legacy.LegacyTrackInteractorsComponent(), new Legacy.LegacyTrackMarkersComponent(), new Legacy.LegacyTrackScanComponent(), new Legacy.LegacyTrackStateComponent(),
+                new Legacy.LegacyTrackTapsComponent(), new Legacy.LegacyTrackConnectionsComponent(), new Legacy.LegacyTrackControllersComponent(), new Legacy.LegacyTrackParameterChangeComponent() };
+            foreach (var c in legacy) doc.AddObject(c, false);
+            var mesh = new Param_Mesh();
+            var sink = new Param_GenericObject();
+            doc.AddObject(mesh, false);
+            doc.AddObject(sink, false);
+            legacy[0].Params.Input[0].AddSource(mesh);
+            sink.AddSource(legacy[0].Params.Output[0]);
+            lock (Eto.Headless.HeadlessPlatform.Answers) Eto.Headless.HeadlessPlatform.Answers.Enqueue(Eto.Forms.DialogResult.No);
+
+            var opened = Reopen(studio, doc);
+            var names = opened.Objects.Select(o => o.GetType().Name).OrderBy(n => n).ToArray();
+            Assert.Equal(new[] { "ConstructTextDotComponent", "DeconstructHandComponent", "GetDevicesComponent", "GetHandsComponent", "GetInteractorStateComponent", "GetMeshesComponent", "GetRaysComponent",
+                "GetTapsComponent", "GetTrackablesComponent", "Param_GenericObject", "Param_Mesh", "Param_SyncMaterial", "SyncGeometryComponent", "SyncGeometryComponent", "SyncGeometryComponent", "SyncGeometryComponent" }, names);
+            var fromObject = opened.Objects.OfType<SyncGeometryComponent>().Single(s => s.Params.Input[0].SourceCount == 1 && s.Params.Input[0].Sources[0] is Param_Mesh);
+            Assert.IsType<Param_GenericObject>(fromObject.Params.Output[0].Recipients.Single());
+            Assert.Equal(UpdateEvent.Manual, ((Param_UpdateEvent)opened.Objects.OfType<GetDevicesComponent>().Single().Params.Input[0]).PersistentValue.Value);
+            Assert.True(opened.IsModified);
+            lock (Eto.Headless.HeadlessPlatform.Messages) Assert.Contains(Eto.Headless.HeadlessPlatform.Messages, m => m.Contains("upgraded to the new Callaro component set"));
+        }
+
         [Fact]
         public void MenuItemsToggleRedrawFpsAndLiveTracingAndDrawOnTheCanvas()
         {
