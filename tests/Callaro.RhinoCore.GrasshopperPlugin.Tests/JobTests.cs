@@ -47,7 +47,8 @@ namespace Callaro.RhinoCore.GrasshopperPlugin.Tests
             return n;
         }
 
-        internal static List<IGH_Goo> Out(IGH_Component c, int index = 0) => c.Params.Output[index].VolatileData.AllData(true).ToList();
+        /// <summary>An output's items, read on the UI thread (never in the middle of a solution).</summary>
+        internal static List<IGH_Goo> Out(IGH_Component c, int index = 0) => Instance.Ui(() => c.Params.Output[index].VolatileData.AllData(true).ToList());
 
         /// <summary>What the phone sends: its pose, a gaze, a right hand ray, a right hand; markers and scans go in its environment.</summary>
         internal static UserState PhoneState(Studio studio, bool pressed = false, string target = null)
@@ -301,6 +302,30 @@ namespace Callaro.RhinoCore.GrasshopperPlugin.Tests
             Assert.Equal(UpdateEvent.Manual, ((Param_UpdateEvent)opened.Objects.OfType<GetDevicesComponent>().Single().Params.Input[0]).PersistentValue.Value);
             Assert.True(opened.IsModified);
             lock (Eto.Headless.HeadlessPlatform.Messages) Assert.Contains(Eto.Headless.HeadlessPlatform.Messages, m => m.Contains("upgraded to the new Callaro component set"));
+        }
+
+        [Fact]
+        public void GetTapsAndGetStateChangeStillLoadAndRun()
+        {
+            var doc = studio.Show();
+            var sync = Synced(studio, doc, InteractionType.Select);
+            studio.Add(doc, new Legacy.GetTapsComponent()).Params.Input[0].AddSource(sync.Params.Output[0]);
+            studio.Add(doc, new Legacy.GetInteractorStateComponent());
+            var opened = Reopen(studio, doc);
+            var taps = opened.Objects.OfType<Legacy.GetTapsComponent>().Single();
+            var states = opened.Objects.OfType<Legacy.GetInteractorStateComponent>().Single();
+            sync = opened.Objects.OfType<SyncGeometryComponent>().Single();
+            var tapped = new List<string>();
+            opened.SolutionEnd += (s, e) => { lock (tapped) tapped.AddRange(Out(taps).Concat(Out(states)).Select(g => g.ToString())); };
+            studio.Solve(opened);
+            var id = ((SyncGeometryGoo)Out(sync).Single()).NodeId;
+
+            UserState Pressing(bool pressed, int time) => new UserState { Timestamp = time, Pose = At(0, 1.5f, 0), Interactors = new Dictionary<string, Interactor> { ["tapper"] = Pointer(Schema.InteractorType.HandRay, 0, pressed, id) } };
+            var now = System.Environment.TickCount;
+            studio.Stream(Pressing(false, now), () => { lock (tapped) return tapped.Contains("Detected"); }, "the pointer's detection");
+            studio.Phone.SetUserState(Pressing(true, now + 10));
+            studio.Stream(Pressing(false, now + 60), () => { lock (tapped) return tapped.Contains("0") && tapped.Contains("Release"); }, "the tap");
+            lock (tapped) Assert.Equal(new[] { "Detected", "Press", "Release" }, tapped.Where(t => t != "0" && t != "Lost").Distinct());
         }
 
         [Fact]

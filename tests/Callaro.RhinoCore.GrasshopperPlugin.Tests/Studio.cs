@@ -37,6 +37,7 @@ namespace Callaro.RhinoCore.GrasshopperPlugin.Tests
         /// <summary>The phone's environment document: its markers and scans.</summary>
         public readonly DocumentManager Environment;
         public GH_DocumentEditor Editor { get; private set; }
+        public static Studio Instance { get; private set; }
 
         public Studio()
         {
@@ -44,6 +45,7 @@ namespace Callaro.RhinoCore.GrasshopperPlugin.Tests
             System.Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", System.IO.Path.Combine(System.IO.Path.GetTempPath(), "callaro-gh-" + Guid.NewGuid().ToString("N")));
             PersistentSettings.FromPlugInId(new Guid("468A328B-20D9-494B-B9E1-CBE9F827D3A2")).SetBool("LocalSessionDiscovery", false);
             Rhino = StandInHost.NewDocument(UnitSystem.Meters);
+            Instance = this;
 
             var ready = new ManualResetEventSlim();
             var ui = new Thread(() =>
