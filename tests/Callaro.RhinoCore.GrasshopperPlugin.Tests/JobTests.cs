@@ -261,6 +261,8 @@ namespace Callaro.RhinoCore.GrasshopperPlugin.Tests
             onPhone.SetParameter(Id(typeof(Select)), new Select { Index = 1 });
             onPhone.SetParameter(Id(typeof(Schema.Button)), new Schema.Button { Count = 1 });
             For(() => slider.Slider.Value == 7 && toggle.Value && list.FirstSelectedItem?.Name == "b" && pressed && !button.ButtonDown, "the phone's changes");
+            ClickSyncBox(studio, slider);
+            For(() => studio.OnPhone(doc).Document.Parameters.Count == 3, "the unchecked slider to leave the phone");
         }
 
         /// <summary>The definition saved and opened again, shown on the canvas as an opened file is.</summary>
