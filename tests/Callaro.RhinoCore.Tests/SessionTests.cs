@@ -228,13 +228,11 @@ namespace Callaro.RhinoCore.Tests
                 env.SetNode("scan", new GeometryNode { GeometryId = "scan" });
                 env.SetNode("qr", new TrackableNode { Label = "A1", TrackableType = Schema.TrackableType.QRCode, SideLength = 0.2f, Transform = new Schema.Transform { Translation = new Schema.Vector3 { X = 1, Y = 0, Z = 0 } } });
                 studio.Phone.AddDocument(env);
-                Wait.For(() => user.Environment.Geometry.ContainsKey("scan") && user.Environment.Trackables.ContainsKey("qr"), "the environment");
+                Wait.For(() => { lock (meshes) lock (trackables) return meshes.Any(m => m?.Id == "scan") && trackables.Any(t => t?.Label == "A1"); }, "the environment");
                 Assert.Equal(4, ((Mesh)user.Environment.Geometry["scan"].Value).Vertices.Count);
                 var qr = user.Environment.Trackables["qr"].Value;
                 Assert.Equal(("A1", TrackableType.QRCode, 0.2), (qr.Label, qr.Type, Math.Round(qr.SideLength, 3)));
                 Assert.Equal(new Point3d(1, 0, 0), qr.Transform.ToPoint());
-                Assert.Contains(meshes, m => m?.Id == "scan");
-                Assert.Contains(trackables, t => t?.Label == "A1");
             }
             finally
             {
