@@ -104,7 +104,8 @@ namespace Callaro.RhinoCore.Tests
         {
             var console = Console.Out;
             var captured = new StringWriter();
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Path.GetTempPath(), "callaro-tests-" + Guid.NewGuid().ToString("N")));
+            var root = Path.Combine(Path.GetTempPath(), "callaro-tests-" + Guid.NewGuid().ToString("N"));
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", root);
             Console.SetOut(captured);
             try
             {
@@ -118,10 +119,10 @@ namespace Callaro.RhinoCore.Tests
                 LogFactory.Set(Microsoft.Extensions.Logging.Abstractions.NullLoggerFactory.Instance);
                 LogFactory.SetInnerLogFactory(Microsoft.Extensions.Logging.Abstractions.NullLoggerFactory.Instance);
             }
-            Assert.StartsWith(Path.GetTempPath(), Logger.PrimaryLogPath);
+            Assert.StartsWith(root, Logger.PrimaryLogPath);
             Assert.Contains("[Callaro] written 42", captured.ToString());
-            using var file = new StreamReader(new FileStream(Logger.PrimaryLogPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
-            Assert.Contains("written 42", file.ReadToEnd());
+            Assert.Contains("written 42", File.ReadAllText(Logger.PrimaryLogPath));
+            Directory.Delete(root, true);
         }
     }
 }
