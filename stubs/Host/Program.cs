@@ -3,11 +3,20 @@
 // ("-Name" runs it scripted); the lines after it answer its prompts. Host commands give the jobs input:
 //   Point x,y,z | Dot text x,y,z | Box x,y,z size | Move id dx,dy,dz | Hide id | Show id | Delete id
 //   Layer name [on|off] | SetLayer id name | Select id|all | SelNone | List | New | Save path | Open path | Draw
+// and, with a display (xvfb-run), Grasshopper's editor with the two .gha plug-ins loaded:
+//   GhAdd name | GhConnect from output to input | GhSet object input value... | GhSlider object value | GhToggle object on|off
+//   GhPick object index | GhSolve | GhPrint object | GhMenu item | GhSave path | GhOpen path   (objects by the number GhAdd prints)
 using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
+using System.Windows.Forms;
+using Grasshopper;
+using Grasshopper.GUI;
+using Grasshopper.Kernel;
+using Grasshopper.Kernel.Special;
+using GH_IO.Serialization;
 using Rhino;
 using Rhino.DocObjects;
 using Rhino.Geometry;
@@ -21,6 +30,14 @@ static class Program
         StandInHost.NewDocument();
         var dir = AppDomain.CurrentDomain.BaseDirectory;
         StandInHost.LoadPlugIn(Assembly.LoadFrom(Path.Combine(dir, "Callaro.RhinoCore.RhinoPlugin.dll")));
+        if (Environment.GetEnvironmentVariable("DISPLAY") != null)
+        {
+            new GH_DocumentEditor().Show();
+            foreach (var gha in new[] { "Callaro.RhinoCore.GrasshopperPlugin.gha", "Callaro.GrasshopperUtils.gha" })
+                Instances.ComponentServer.LoadAssembly(Assembly.LoadFrom(Path.Combine(dir, gha)));
+            Instances.ActiveCanvas.Document = new GH_Document();
+        }
+        else Console.WriteLine("No display: Grasshopper is not loaded (run under xvfb-run).");
         new Thread(() =>
         {
             string typed;
@@ -54,10 +71,62 @@ static class Program
 
     static void Added(Guid id) => Console.WriteLine($"Added {id}");
 
+    static GH_Document Definition => Instances.ActiveCanvas.Document;
+    static IGH_DocumentObject Gh(string number) => Definition.Objects[int.Parse(number)];
+    static IGH_Param Param(string number, bool input, string index)
+    {
+        var obj = Gh(number);
+        if (obj is IGH_Param param) return param;
+        var parameters = input ? ((IGH_Component)obj).Params.Input : ((IGH_Component)obj).Params.Output;
+        return parameters[int.Parse(index)];
+    }
+
     static bool HostCommand(string[] w)
     {
         switch (w[0].ToLowerInvariant())
         {
+            case "ghadd":
+                var added = Instances.ComponentServer.EmitObject(string.Join(" ", w.Skip(1)));
+                Definition.AddObject(added, false);
+                Console.WriteLine($"#{Definition.Objects.IndexOf(added)} {added.Name}");
+                return true;
+            case "ghconnect": Param(w[3], true, w[4]).AddSource(Param(w[1], false, w[2])); return true;
+            case "ghset": ((IGH_PersistentParam)Param(w[1], true, w[2])).SetPersistentData(w.Skip(3).Select(v => double.TryParse(v, out var n) ? (object)n : v).ToArray()); Gh(w[1]).ExpireSolution(false); return true;
+            case "ghslider": ((GH_NumberSlider)Gh(w[1])).SetSliderValue(decimal.Parse(w[2])); return true;
+            case "ghtoggle": ((GH_BooleanToggle)Gh(w[1])).Value = w[2] == "on"; Gh(w[1]).ExpireSolution(false); return true;
+            case "ghpick":
+                var list = (GH_ValueList)Gh(w[1]);
+                for (int i = 0; i < list.ListItems.Count; i++) list.ListItems[i].Selected = i == int.Parse(w[2]);
+                list.ExpireSolution(false);
+                return true;
+            case "ghsolve": Definition.NewSolution(false); return true;
+            case "ghprint":
+                var outputs = Gh(w[1]) is IGH_Component component ? component.Params.Output : new System.Collections.Generic.List<IGH_Param> { (IGH_Param)Gh(w[1]) };
+                foreach (var output in outputs)
+                    foreach (var path in output.VolatileData.Paths)
+                        Console.WriteLine($"{output.NickName} {path}: {string.Join(" | ", output.VolatileData.get_Branch(path).Cast<object>())}");
+                foreach (GH_RuntimeMessageLevel level in Enum.GetValues(typeof(GH_RuntimeMessageLevel)))
+                    if (Gh(w[1]) is GH_ActiveObject active) foreach (var m in active.RuntimeMessages(level)) Console.WriteLine($"{level}: {m}");
+                return true;
+            case "ghmenu":
+                var name = string.Join(" ", w.Skip(1));
+                var items = Instances.DocumentEditor.MainMenuStrip.Items.OfType<ToolStripMenuItem>().SelectMany(m => m.DropDownItems.OfType<ToolStripMenuItem>());
+                var item = items.First(m => m.Text.StartsWith(name, StringComparison.OrdinalIgnoreCase));
+                item.PerformClick();
+                Console.WriteLine($"{item.Text}: {(item.Checked ? "on" : "off")}");
+                return true;
+            case "ghsave":
+                var archive = new GH_Archive();
+                archive.AppendObject(Definition, "Definition");
+                archive.WriteToFile(w[1]);
+                return true;
+            case "ghopen":
+                var opened = new GH_Archive();
+                opened.ReadFromFile(w[1]);
+                var definition = new GH_Document();
+                opened.ExtractObject(definition, "Definition");
+                Instances.ActiveCanvas.Document = definition;
+                return true;
             case "point": Added(Doc.Objects.Add(new Rhino.Geometry.Point(P(w[1])), null)); return true;
             case "dot": Added(Doc.Objects.AddTextDot(w[1], P(w[2]), null)); return true;
             case "box":
