@@ -262,7 +262,7 @@ static class Device
                 var d = dm.Document;
                 Print($"  doc {dm.DocumentId} {d.Properties?.Type} \"{d.Properties?.Name}\": {d.Nodes.Count} nodes, {d.Geometry.Count} geometry, {d.Materials.Count} materials, {d.Parameters.Count} parameters");
                 foreach (var n in d.Nodes)
-                    Print("    node " + Describe(n.Key, n.Value) + (n.Value is GeometryNode g && g.GeometryId != null && d.Geometry.TryGetValue(g.GeometryId, out var geo) ? " " + Geometry(geo) : ""));
+                    Print("    node " + Describe(n.Key, n.Value) + (n.Value is GeometryNode g && d.Geometry.TryGetValue(g.GeometryId ?? n.Key, out var geo) ? " " + Geometry(geo) : ""));
                 foreach (var p in d.Parameters) Print("    param " + Param(p.Key, p.Value));
             }
         }

@@ -63,7 +63,9 @@ static class Program
             case "box":
                 var c = P(w[1]); var h = double.Parse(w[2]) / 2;
                 var box = new BoundingBox(new Point3d(c.X - h, c.Y - h, c.Z - h), new Point3d(c.X + h, c.Y + h, c.Z + h));
-                Added(Doc.Objects.Add(Mesh.CreateFromBrep(Brep.CreateFromBox(box), null)[0], null));
+                var mesh = new Mesh();
+                foreach (var face in Mesh.CreateFromBrep(Brep.CreateFromBox(box), null)) mesh.Append(face);
+                Added(Doc.Objects.Add(mesh, null));
                 return true;
             case "move": Doc.Objects.Transform(Guid.Parse(w[1]), Transform.Translation((Vector3d)P(w[2])), true); return true;
             case "hide": Doc.Objects.Hide(Doc.Objects.Find(Guid.Parse(w[1])), true); return true;

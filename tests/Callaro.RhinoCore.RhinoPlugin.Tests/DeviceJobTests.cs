@@ -30,8 +30,10 @@ public class DeviceJobTests
 {
     static void Until(Func<bool> done, string what)
     {
+        // The phone's tables change on its network threads: a read that meets a change is tried again.
+        bool Done() { try { return done(); } catch (InvalidOperationException) { return false; } }
         var clock = Stopwatch.StartNew();
-        while (!done())
+        while (!Done())
         {
             if (clock.Elapsed > TimeSpan.FromSeconds(60)) throw new TimeoutException("Timed out waiting for " + what);
             Thread.Sleep(20);
