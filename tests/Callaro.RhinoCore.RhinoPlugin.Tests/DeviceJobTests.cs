@@ -26,8 +26,11 @@ using Transform = Rhino.Geometry.Transform;
 /// The device-facing jobs (issue 6), run as the start runs them: a new document, -XRStart, then a
 /// phone (the core library's own Session) joining the room XRStart opened.
 /// </summary>
-public class DeviceJobTests
+public class DeviceJobTests : IDisposable
 {
+    /// <summary>Each test leaves no session running for the tests after it.</summary>
+    public void Dispose() => StandInHost.RunCommand("XRStop");
+
     static void Until(Func<bool> done, string what)
     {
         // The phone's tables change on its network threads: a read that meets a change is tried again.
