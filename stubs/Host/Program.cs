@@ -1,5 +1,5 @@
 // Stand-in for the Rhino application (the host's part only): loads the Callaro plug-ins as Rhino and
-// Grasshopper do and runs a command line on standard input. A line names a command by its English name
+// Grasshopper do and runs a command line on standard input; the plug-in's saved settings may be given as a JSON file. A line names a command by its English name
 // ("-Name" runs it scripted); the lines after it answer its prompts. Host commands give the jobs input:
 //   Point x,y,z | Dot text x,y,z | Box x,y,z size | Move id dx,dy,dz | Hide id | Show id | Delete id
 //   Layer name [on|off] | SetLayer id name | Select id|all | SelNone | List | New | Save path | Open path | Draw
@@ -29,7 +29,19 @@ static class Program
         StandInHost.Start();
         StandInHost.NewDocument();
         var dir = AppDomain.CurrentDomain.BaseDirectory;
-        StandInHost.LoadPlugIn(Assembly.LoadFrom(Path.Combine(dir, "Callaro.RhinoCore.RhinoPlugin.dll")));
+        var plugin = Assembly.LoadFrom(Path.Combine(dir, "Callaro.RhinoCore.RhinoPlugin.dll"));
+        // Rhino keeps each plug-in's settings between runs: here they come from a JSON object given as the first argument.
+        if (args.Length > 0)
+        {
+            var settings = PersistentSettings.FromPlugInId(new Guid(plugin.GetCustomAttribute<System.Runtime.InteropServices.GuidAttribute>().Value));
+            foreach (var setting in Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(args[0])).Properties())
+            {
+                if (setting.Value.Type == Newtonsoft.Json.Linq.JTokenType.Boolean) settings.SetBool(setting.Name, (bool)setting.Value);
+                else if (setting.Value.Type == Newtonsoft.Json.Linq.JTokenType.String) settings.SetString(setting.Name, (string)setting.Value);
+                else settings.SetDouble(setting.Name, (double)setting.Value);
+            }
+        }
+        StandInHost.LoadPlugIn(plugin);
         if (Environment.GetEnvironmentVariable("DISPLAY") != null)
         {
             new GH_DocumentEditor().Show();
