@@ -17,7 +17,7 @@ namespace Callaro.RhinoCore.RhinoPlugin
     /// Publishes the current session's model to a web page by serving the packaged model and
     /// thumbnail from a local HTTP server.
     /// </summary>
-    public class XRPublishCommand : Command
+    public class XRPublishCommand : Rhino.Commands.Command
     {
         public XRPublishCommand()
         {
@@ -84,6 +84,7 @@ namespace Callaro.RhinoCore.RhinoPlugin
             {
                 MessageBox.Show("This model does not contain any geometry suitable for publishing. Please try again.",
                     "No Geometry", MessageBoxType.Information);
+                if (createdSession) session.Dispose();
                 return Result.Cancel;
             }
 
@@ -144,7 +145,7 @@ namespace Callaro.RhinoCore.RhinoPlugin
                     RhinoApp.WriteLine("Launching " + url);
                     // The page is opened before the server starts, so it must fetch "/model" and
                     // "/image" within the 20 second window below.
-                    Utils.StartProcess(url);
+                    RhinoCore.Utils.StartProcess(url);
 
                     using (var cts = new CancellationTokenSource())
                     {
