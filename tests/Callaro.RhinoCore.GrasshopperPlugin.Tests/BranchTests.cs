@@ -59,7 +59,7 @@ namespace Callaro.RhinoCore.GrasshopperPlugin.Tests
             var tap = studio.Add(doc, new GeometryTapComponent());
             studio.Ui(() => { mesh.SetPersistentData(new GH_Mesh(Quad())); tap.Params.Input[0].AddSource(mesh); });
             studio.Solve(doc);
-            Assert.Contains("Try using a \"Sync Geometry\" component first", tap.RuntimeMessages(GH_RuntimeMessageLevel.Error).Single());
+            Assert.Contains("Try using a \"Sync Geometry\" component first", studio.Ui(() => tap.RuntimeMessages(GH_RuntimeMessageLevel.Error).Single()));
             Assert.Empty(Out(tap));
         }
     }

@@ -28,7 +28,7 @@ namespace Callaro.RhinoCore.GrasshopperPlugin.Tests
         /// <summary>The canvas as the editor paints it.</summary>
         internal static Bitmap Paint(Studio studio)
         {
-            var canvas = studio.Editor.Canvas;
+            var canvas = studio.Canvas;
             return studio.Ui(() =>
             {
                 var bitmap = new Bitmap(canvas.Width, canvas.Height);
@@ -78,7 +78,7 @@ namespace Callaro.RhinoCore.GrasshopperPlugin.Tests
             studio.Solve(doc);
             studio.Stream(PhoneState(studio), () => getters.All(g => Out(g).Count > 0), "every getter's output");
 
-            Assert.All(getters, g => Assert.Equal(new[] { new GH_Path(0) }, g.Params.Output[0].VolatileData.Paths));
+            Assert.All(studio.Ui(() => getters.Select(g => g.Params.Output[0].VolatileData.Paths.ToArray()).ToArray()), paths => Assert.Equal(new[] { new GH_Path(0) }, paths));
             Assert.Equal(new[] { typeof(XRDeviceGoo), typeof(XRInteractorGoo), typeof(XRHandGoo), typeof(XRInteractorGoo), typeof(XRTrackableGoo), typeof(XRGeometryGoo), typeof(XRGeometryGoo) },
                 getters.Select(g => Out(g).Single().GetType()));
             Assert.True(((XRInteractorGoo)Out(getters[1])[0]).Value.IsGaze);
@@ -113,7 +113,7 @@ namespace Callaro.RhinoCore.GrasshopperPlugin.Tests
             Assert.False(((GH_Boolean)Out(ray, 4)[0]).Value);
             Assert.Equal("A", Out(code, 2)[0].ToString());
             var side = ((GH_Rectangle)Out(code, 1)[0]).Value.ToPolyline();
-            Assert.Equal(0.1, side[0].DistanceTo(side[1]), 3);
+            Assert.Equal(0.1, (side[0] - side[1]).Length, 3);
             Assert.Equal(1, ((GH_Mesh)Out(mesh, 1)[0]).Value.Faces.Count);
             Assert.Equal(2, ((GH_PointCloud)Out(cloud, 1)[0]).Value.Count);
         }
@@ -221,16 +221,16 @@ namespace Callaro.RhinoCore.GrasshopperPlugin.Tests
             var made = ((GH_PointCloud)Out(cloud).Single()).Value;
             Assert.Equal(new[] { 0.0, 1, 2 }, made.Select(p => p.Location.X));
             Assert.Equal(new[] { Color.Red.ToArgb(), Color.Blue.ToArgb(), Color.Red.ToArgb() }, made.Select(p => p.Color.ToArgb()));
-            Assert.Equal(new[] { 0.0, 1, 2 }, transform.VolatileData.AllData(true).Cast<DynamicTransformGoo>().Select(t => t.Value.M03));
+            Assert.Equal(new[] { 0.0, 1, 2 }, studio.Ui(() => transform.VolatileData.AllData(true).Cast<DynamicTransformGoo>().Select(t => t.Value.M03).ToArray()));
         }
 
         /// <summary>A left click on the canvas where the plug-in draws an object's sync box.</summary>
         internal static void ClickSyncBox(Studio studio, IGH_DocumentObject obj) => studio.Ui(() =>
         {
             var box = AugmentedCanvas.GetHitBox(obj);
-            var at = studio.Editor.Canvas.Viewport.ProjectPoint(new PointF(box.X + box.Width / 2, box.Y + box.Height / 2));
+            var at = studio.Canvas.Viewport.ProjectPoint(new PointF(box.X + box.Width / 2, box.Y + box.Height / 2));
             typeof(Control).GetMethod("OnMouseDown", BindingFlags.Instance | BindingFlags.NonPublic)
-                .Invoke(studio.Editor.Canvas, new object[] { new MouseEventArgs(MouseButtons.Left, 1, (int)at.X, (int)at.Y, 0) });
+                .Invoke(studio.Canvas, new object[] { new MouseEventArgs(MouseButtons.Left, 1, (int)at.X, (int)at.Y, 0) });
         });
 
         [Fact]
@@ -274,7 +274,7 @@ namespace Callaro.RhinoCore.GrasshopperPlugin.Tests
             Assert.True(saved.Deserialize_Binary(archive.Serialize_Binary()));
             var opened = new GH_Document();
             Assert.True(saved.ExtractObject(opened, "Definition"));
-            studio.Ui(() => studio.Editor.Canvas.Document = opened);
+            studio.Ui(() => studio.Canvas.Document = opened);
             return opened;
         }
 
@@ -338,7 +338,7 @@ namespace Callaro.RhinoCore.GrasshopperPlugin.Tests
             var items = studio.Ui(() => studio.Editor.MainMenuStrip.Items.Cast<ToolStripMenuItem>().Single(i => i.Name == "Callaro")
                 .DropDownItems.Cast<ToolStripMenuItem>().ToDictionary(i => i.Text));
             Assert.Equal(new[] { "Live Tracing", "Redraw Viewports (Beta)", "Show FPS", "Sync XR Parameters" }, items.Keys.OrderBy(k => k));
-            var whole = new Rectangle(0, 0, studio.Editor.Canvas.Width, studio.Editor.Canvas.Height);
+            var whole = new Rectangle(0, 0, studio.Canvas.Width, studio.Canvas.Height);
             var corner = new Rectangle(0, 0, 40, 30);
             var box = Rectangle.Round(slider.Attributes.Bounds);
             box.Inflate(6, 6);

@@ -38,6 +38,7 @@ namespace Callaro.RhinoCore.GrasshopperPlugin.Tests
         public readonly DocumentManager Environment;
         public GH_DocumentEditor Editor { get; private set; }
         public static Studio Instance { get; private set; }
+        public Grasshopper.GUI.Canvas.GH_Canvas Canvas => Instances.ActiveCanvas;
 
         public Studio()
         {
@@ -98,7 +99,7 @@ namespace Callaro.RhinoCore.GrasshopperPlugin.Tests
         public GH_Document Show()
         {
             var doc = new GH_Document();
-            Ui(() => Editor.Canvas.Document = doc);
+            Ui(() => Canvas.Document = doc);
             return doc;
         }
 
