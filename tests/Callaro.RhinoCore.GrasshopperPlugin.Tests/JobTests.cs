@@ -149,7 +149,7 @@ namespace Callaro.RhinoCore.GrasshopperPlugin.Tests
         }
 
         [Fact]
-        public void SyncGeometryReachesThePhoneFollowsItsMoveAndLeavesWhenDeleted()
+        public void SyncGeometryReachesThePhoneFollowsItsMoveAndLeavesWhenDisabledOrDeleted()
         {
             var doc = studio.Show();
             var sync = Synced(studio, doc, InteractionType.Move);
@@ -168,8 +168,12 @@ namespace Callaro.RhinoCore.GrasshopperPlugin.Tests
             Assert.True(goo.CastTo(ref plane));
             Assert.Equal(new Rhino.Geometry.Point3d(1, 0, 0), plane.Origin);
 
+            studio.Ui(() => { sync.Locked = true; sync.ExpireSolution(true); });
+            For(() => studio.OnPhone(doc).Document.Nodes.Count == 0, "the disabled node to leave the phone");
+            studio.Ui(() => { sync.Locked = false; sync.ExpireSolution(true); });
+            For(() => studio.OnPhone(doc).Document.Nodes.Count == 1, "the node back on the phone");
             studio.Ui(() => doc.RemoveObject(sync, true));
-            For(() => !studio.OnPhone(doc).Document.Nodes.ContainsKey(goo.NodeId), "the node to leave the phone");
+            For(() => studio.OnPhone(doc).Document.Nodes.Count == 0, "the deleted node to leave the phone");
         }
 
         [Fact]
