@@ -1,7 +1,8 @@
 // Stand-in for the web services the plug-in talks to: quick links (LinkAddress), session thumbnails
 // (ThumbnailAddress), log reports (LogReportAddress), the publishing page (PublishingAddress), the marker
-// print page (QRMarkersAddress), the package feed (PackageFeedAddress) and the licence service (always refuses).
-// Usage: mono WebServices.exe <port> <dataFolder> [linkLifetimeSeconds, default 600]; serves http://127.0.0.1:<port>/
+// print page (QRMarkersAddress), the package feed (PackageFeedAddress) and the licence service (always refuses);
+// the signaling service (SignalingAddress) is the suite's own LocalServer, at ws://127.0.0.1:<signalingPort>/signal.
+// Usage: mono WebServices.exe <port> <dataFolder> [linkLifetimeSeconds, default 600] [signalingPort]; serves http://127.0.0.1:<port>/
 using System;
 using System.Collections.Specialized;
 using System.Globalization;
@@ -25,6 +26,7 @@ static class WebServices
 		data = Path.GetFullPath(args[1]);
 		if (args.Length > 2) linkSeconds = double.Parse(args[2], CultureInfo.InvariantCulture);
 		Directory.CreateDirectory(data);
+		if (args.Length > 3) new Callaro.LocalServer().Start(int.Parse(args[3]));
 		var listener = new HttpListener();
 		listener.Prefixes.Add($"http://127.0.0.1:{int.Parse(args[0])}/");
 		listener.Start();
