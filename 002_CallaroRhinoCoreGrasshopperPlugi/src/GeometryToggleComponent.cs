@@ -1,10 +1,8 @@
 using Rhino.Geometry;
 using System;
 using Grasshopper.Kernel;
-using Rhino.Geometry.Intersect;
 using System.Windows.Forms;
 using Callaro.RhinoCore;
-using Callaro.RhinoCore.GrasshopperPlugin.Properties;
 using System.Drawing;
 using System.CodeDom;
 
