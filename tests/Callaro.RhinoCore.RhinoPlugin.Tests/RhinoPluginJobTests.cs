@@ -58,6 +58,14 @@ public class RhinoPluginJobTests
         return phone;
     }
 
+    /// <summary>The loaded plug-in with no session running (an earlier test may have left one) and a new document.</summary>
+    static RhinoDoc NoSessionNewDocument()
+    {
+        PluginHost.Load();
+        if (XRSession.Instance != null) StandInHost.RunCommand("XRStop");
+        return StandInHost.NewDocument();
+    }
+
     static Text PhoneText(Session phone, string content) => phone.Clients.SelectMany(c => c.Documents)
         .Where(d => d.Document.Properties.Type == DocumentType.Scene)
         .SelectMany(d => d.Document.Geometry.Values).OfType<Text>().FirstOrDefault(t => t.Content == content);
@@ -108,8 +116,7 @@ public class RhinoPluginJobTests
     [Fact]
     public void XRStartConnectsShowsTheCodeAndMirrorsTheDocumentThenXRStopEndsIt()
     {
-        PluginHost.Load();
-        var doc = StandInHost.NewDocument();
+        var doc = NoSessionNewDocument();
         doc.Objects.AddTextDot("hello", new Point3d(1, 2, 3), null);
 
         Assert.Equal(Result.Success, StandInHost.RunCommand("XRStart"));
@@ -141,8 +148,7 @@ public class RhinoPluginJobTests
     [Fact]
     public void ScriptedXRStartShowsNoWindowAndOnlyStartNewSessionReplacesTheSession()
     {
-        PluginHost.Load();
-        StandInHost.NewDocument();
+        NoSessionNewDocument();
         var window = CodeWindow;
         Assert.Equal(Result.Success, StandInHost.RunCommand("-XRStart Online"));
         var first = XRSession.Instance;
@@ -161,8 +167,7 @@ public class RhinoPluginJobTests
     [Fact]
     public void XRStartFailsAndClosesTheWindowWhenSignalingIsUnreachable()
     {
-        PluginHost.Load();
-        StandInHost.NewDocument();
+        NoSessionNewDocument();
         PluginHost.Settings.SetString("SignalingAddress", $"ws://127.0.0.1:{PluginHost.FreePort()}/signal");
         try
         {
@@ -176,8 +181,7 @@ public class RhinoPluginJobTests
     [Fact]
     public void EscapeCancelsAStartingSession()
     {
-        PluginHost.Load();
-        StandInHost.NewDocument();
+        NoSessionNewDocument();
         // A signaling server that never answers keeps the session starting until Escape is pressed.
         var silent = new TcpListener(IPAddress.Loopback, 0);
         silent.Start();
@@ -200,8 +204,7 @@ public class RhinoPluginJobTests
     [Fact]
     public void XRMarkerMarksPointsAndSelMarkerSelectsThem()
     {
-        PluginHost.Load();
-        var doc = StandInHost.NewDocument();
+        var doc = NoSessionNewDocument();
         doc.Objects.Select(new[] { doc.Objects.Add(new Rhino.Geometry.Point(new Point3d(0, 0, 0)), null), doc.Objects.Add(new Rhino.Geometry.Point(new Point3d(1, 0, 0)), null) });
         Assert.Equal(Result.Success, StandInHost.RunCommand("XRMarker"));
         var markers = XRMarkerSelectCommand.GetVisibleMarkers(doc).ToList();
@@ -221,10 +224,11 @@ public class RhinoPluginJobTests
     [Fact]
     public void XRPropertiesSetsEachOptionAndRefusesAnOutOfRangeValue()
     {
-        PluginHost.Load();
-        StandInHost.NewDocument();
+        NoSessionNewDocument();
+        // 5000 is beyond Scale's limit and is asked again; Inherit drops the toggles picked before it.
         foreach (var answer in new[] { "Scale=5000", "Scale=2", "Alignment", "MaxTextureSize=2048", "FarClip=50", "ObjectDisplay=Wireframe",
-            "ViewportDisplay", "Meshes", "", "Interactivity", "Move", "Select", "", "" })
+            "ViewportDisplay", "Meshes", "", "Interactivity", "Move", "Select", "",
+            "ViewportDisplay", "Points", "Inherit", "" })
             StandInHost.TypeLine(answer);
         Assert.Equal(Result.Success, StandInHost.RunCommand("XRProperties"));
         var p = XRProperties.Instance;
@@ -293,8 +297,7 @@ public class RhinoPluginJobTests
     [Fact]
     public void SavedDocumentKeepsItsXRPropertiesAndANewDocumentResetsThem()
     {
-        PluginHost.Load();
-        StandInHost.NewDocument();
+        NoSessionNewDocument();
         StandInHost.TypeLine("");
         Assert.Equal(Result.Success, StandInHost.RunCommand("-XRProperties Scale=3 FarClip=20"));
         var path = Path.GetTempFileName();
@@ -313,8 +316,7 @@ public class RhinoPluginJobTests
     [Fact]
     public void CallaroPanelFollowsTheSessionAndListsConnectedUsers()
     {
-        PluginHost.Load();
-        StandInHost.NewDocument();
+        NoSessionNewDocument();
         Assert.Equal(Result.Success, StandInHost.RunCommand("Callaro"));
         var panel = (MainView)StandInHost.GetPanel(typeof(MainView));
         var status = Field<Eto.Forms.Label>(panel, "connectionStatusDescription");
