@@ -89,7 +89,7 @@ namespace Callaro.RhinoCore.RhinoPlugin
                     // This does call .Dispose()
                     listener.Close();
                 }
-            }, token);
+            }, token).Unwrap();
 
             await serving;
             return serving.IsCompleted && !serving.IsFaulted && !serving.IsCanceled;
