@@ -42,12 +42,19 @@ public class WebServiceJobTests : IDisposable
 
     public void Dispose()
     {
+        PluginHost.Settings.SetString("LinkAddress", PluginHost.WebBase + "/api/links/create");
+        PluginHost.Settings.SetString("PackageFeedAddress", PluginHost.WebBase);
+        if (second != null)
+        {
+            second.Kill();
+            second.WaitForExit();
+            Directory.Delete(secondData, true);
+        }
         XRSession.Instance?.Dispose();
         if (View?.Visible == true) View.Close();
         StandInHost.PumpUiThread();
         typeof(RhinoApp).GetField("UiThread", All).SetValue(null, null); // PluginHost's tests run without a UI thread
         File.Delete(openerLog);
-        File.Delete(Path.Combine(PluginHost.WebData, "packages.json"));
     }
 
     static object Peek(object target, string name, Type type = null)
@@ -83,38 +90,46 @@ public class WebServiceJobTests : IDisposable
         return File.ReadAllLines(openerLog).Select(l => l.Split('\t')).ToArray();
     }
 
-    /// <summary>A second web services stand-in whose links live for the given seconds; its link service becomes LinkAddress.</summary>
-    static Process LinkService(double seconds)
-    {
-        var port = PluginHost.FreePort();
-        var exe = Path.Combine(Repo, "stubs/WebServices/bin/Debug/WebServices.exe");
-        var web = new Process { StartInfo = new ProcessStartInfo("mono", $"\"{exe}\" {port} \"{PluginHost.WebData}-{port}\" {seconds.ToString(CultureInfo.InvariantCulture)}") { UseShellExecute = false, RedirectStandardOutput = true } };
-        var ready = new ManualResetEventSlim();
-        web.OutputDataReceived += (s, e) => ready.Set();
-        web.Start();
-        web.BeginOutputReadLine();
-        Assert.True(ready.Wait(30000), "link service did not start");
-        PluginHost.Settings.SetString("LinkAddress", $"http://127.0.0.1:{port}/api/links/create");
-        return web;
-    }
+    Process second;
+    string secondAddress, secondData;
 
-    static void EndLinkService(Process web)
+    /// <summary>A second web services stand-in with its own data, its links living the given seconds; Dispose ends it.</summary>
+    (string address, string data) Second(double linkSeconds = 600)
     {
-        PluginHost.Settings.SetString("LinkAddress", PluginHost.WebBase + "/api/links/create");
-        web.Kill();
-        web.WaitForExit();
-        Directory.Delete(Directory.GetParent(PluginHost.WebData).GetDirectories(Path.GetFileName(PluginHost.WebData) + "-*").Single().FullName, true);
+        if (second != null) return (secondAddress, secondData);
+        var port = PluginHost.FreePort();
+        (secondAddress, secondData) = ($"http://127.0.0.1:{port}", $"{PluginHost.WebData}-{port}");
+        var exe = Path.Combine(Repo, "stubs/WebServices/bin/Debug/WebServices.exe");
+        var args = $"\"{exe}\" {port} \"{secondData}\" {linkSeconds.ToString(CultureInfo.InvariantCulture)}";
+        second = new Process { StartInfo = new ProcessStartInfo("mono", args) { UseShellExecute = false, RedirectStandardOutput = true } };
+        var ready = new ManualResetEventSlim();
+        second.OutputDataReceived += (s, e) => ready.Set();
+        second.Start();
+        second.BeginOutputReadLine();
+        Assert.True(ready.Wait(30000), "the second web services stand-in did not start");
+        return (secondAddress, secondData);
     }
 
     static readonly Version Installed = Version.Parse(XRPlugin.Instance?.Version ?? typeof(XRPlugin).Assembly.GetName().Version.ToString());
     static string Newer(int build) => $"{Installed.Major}.{Installed.Minor}.{Installed.Build + build}";
 
-    /// <summary>The package feed's data; first waits until the load-time check (made before any feed exists) has failed.</summary>
-    static void Feed(params (string version, bool prerelease)[] versions)
+    /// <summary>The package feed's list, served by the second stand-in (the check at plug-in load asked the first one).</summary>
+    void Feed(params (string version, bool prerelease)[] versions)
     {
-        Until(() => ReadShared(LogPath).Contains("Exception while checking for updates"), "the update check at load");
         var list = new JArray(versions.Select(v => new JObject { ["version"] = v.version, ["prerelease"] = v.prerelease }));
-        File.WriteAllText(Path.Combine(PluginHost.WebData, "packages.json"), new JObject { ["callaro"] = list }.ToString());
+        File.WriteAllText(Path.Combine(Second().data, "packages.json"), new JObject { ["callaro"] = list }.ToString());
+        PluginHost.Settings.SetString("PackageFeedAddress", Second().address);
+    }
+
+    /// <summary>What the plug-in writes on the command line (its log at Information and above) while run runs.</summary>
+    static string CommandLine(Action run)
+    {
+        var console = Console.Out;
+        var captured = new StringWriter();
+        Console.SetOut(TextWriter.Synchronized(captured));
+        try { run(); }
+        finally { Console.SetOut(console); }
+        return captured.ToString();
     }
 
     static List<string> UpdateMessages(Action run)
@@ -164,15 +179,11 @@ public class WebServiceJobTests : IDisposable
     [Fact]
     public void XRStartClosesTheWindowWhenTheCodeHasAlreadyExpired()
     {
-        var web = LinkService(-60);
-        try
-        {
-            Run("XRStart");
-            var view = View;
-            Until(() => !view.Visible, "the window to close");
-            Assert.NotEqual("••••", Code(view));
-        }
-        finally { EndLinkService(web); }
+        PluginHost.Settings.SetString("LinkAddress", Second(-60).address + "/api/links/create");
+        Run("XRStart");
+        var view = View;
+        Until(() => !view.Visible, "the window to close");
+        Assert.NotEqual("••••", Code(view));
     }
 
     // 2. XRPublish
@@ -220,10 +231,9 @@ public class WebServiceJobTests : IDisposable
     public void XRLogsOpensLatestLogAndFolderAndSubmitsTheReport()
     {
         Assert.Equal(Result.Success, Run("XRLogs OpenLatest"));
+        Assert.Equal(new[] { "file", LogPath, "exists" }, Opened(1)[0].Skip(1).Take(3));
         Assert.Equal(Result.Success, Run("XRLogs OpenFolder"));
-        var opened = Opened(2);
-        Assert.Equal(new[] { "file", LogPath, "exists" }, opened[0].Skip(1).Take(3));
-        Assert.Equal(new[] { "folder", Path.GetDirectoryName(LogPath), "exists" }, opened[1].Skip(1).Take(3));
+        Assert.Equal(new[] { "folder", Path.GetDirectoryName(LogPath), "exists" }, Opened(2)[1].Skip(1).Take(3));
 
         Assert.Equal(Result.Success, Run("XRLogs SubmitReport"));
         var folder = Directory.GetDirectories(Path.Combine(PluginHost.WebData, "logs")).OrderBy(d => int.Parse(Path.GetFileName(d))).Last();
@@ -287,15 +297,14 @@ public class WebServiceJobTests : IDisposable
     public void XRUpdateLogsAFeedErrorAndFailsCleanlyOnAnUnreadableList()
     {
         Feed();
-        File.WriteAllText(Path.Combine(PluginHost.WebData, "packages.json"), "{}"); // the feed answers 404
-        int Logged() => ReadShared(LogPath).Split('\n').Count(l => l.Contains("Exception while checking for updates"));
-        var before = Logged();
+        File.WriteAllText(Path.Combine(Second().data, "packages.json"), "{}"); // the feed answers 404
         // CheckForUpdates logs the failed request and reports no update.
-        Assert.Empty(UpdateMessages(() => Assert.Equal(Result.Success, Run("XRUpdate"))));
-        Assert.Equal(before + 1, Logged());
+        var told = new List<string>();
+        Assert.Contains("Exception while checking for updates", CommandLine(() => told = UpdateMessages(() => Assert.Equal(Result.Success, Run("XRUpdate")))));
+        Assert.Empty(told);
         Feed(("latest", false));
-        Assert.Empty(UpdateMessages(() => Assert.Equal(Result.Failure, Run("XRUpdate"))));
-        Assert.Contains("Update check failed", ReadShared(LogPath));
+        Assert.Contains("Update check failed", CommandLine(() => told = UpdateMessages(() => Assert.Equal(Result.Failure, Run("XRUpdate")))));
+        Assert.Empty(told);
     }
 
     // Rules
@@ -312,18 +321,14 @@ public class WebServiceJobTests : IDisposable
     [Fact]
     public void TheWindowClosesTenSecondsBeforeTheLinkExpires()
     {
-        var web = LinkService(13);
-        try
-        {
-            var shown = Stopwatch.StartNew();
-            Run("XRStart");
-            var view = View;
-            Until(() => Code(view) != "••••", "the quick link code");
-            Assert.True(view.Visible);
-            Until(() => !view.Visible, "the window to close", 20);
-            Assert.InRange(shown.Elapsed.TotalSeconds, 2, 6);
-        }
-        finally { EndLinkService(web); }
+        PluginHost.Settings.SetString("LinkAddress", Second(13).address + "/api/links/create");
+        var shown = Stopwatch.StartNew();
+        Run("XRStart");
+        var view = View;
+        Until(() => Code(view) != "••••", "the quick link code");
+        Assert.True(view.Visible);
+        Until(() => !view.Visible, "the window to close", 20);
+        Assert.InRange(shown.Elapsed.TotalSeconds, 2, 6);
     }
 
     static string Served(string name, string text)
