@@ -111,7 +111,7 @@ static class Program
                 for (int i = 0; i < list.ListItems.Count; i++) list.ListItems[i].Selected = i == int.Parse(w[2]);
                 list.ExpireSolution(false);
                 return true;
-            case "ghsolve": Definition.NewSolution(false); return true;
+            case "ghsolve": Definition.NewSolution(true); return true;
             case "ghprint":
                 var outputs = Gh(w[1]) is IGH_Component component ? component.Params.Output : new System.Collections.Generic.List<IGH_Param> { (IGH_Param)Gh(w[1]) };
                 foreach (var output in outputs)
