@@ -204,7 +204,7 @@ public class DeviceJobTests : IDisposable
             env.SetNode("qr", new TrackableNode { Label = "M1", TrackableType = Schema.TrackableType.QRCode, SideLength = 0.1f, Transform = new Schema.Transform { Translation = new Schema.Vector3 { X = 1 }, Rotation = new Vector4 { W = 1 } } });
             phone.Session.AddDocument(env);
 
-            Until(() => user.Environment.Geometry.Count == 2 && user.Environment.Trackables.Count == 1, "the scans and the marker");
+            Until(() => user.Environment.Geometry.Count == 2 && user.Environment.Trackables.TryGetValue("qr", out var qr) && qr.Value.Label != null, "the scans and the marker");
             Assert.Equal(3, ((Mesh)user.Environment.Geometry["mesh"].Value).Vertices.Count);
             Assert.Equal(2, ((PointCloud)user.Environment.Geometry["points"].Value).Count);
             Assert.Equal(("M1", TrackableType.QRCode), (user.Environment.Trackables["qr"].Value.Label, user.Environment.Trackables["qr"].Value.Type));

@@ -1,5 +1,6 @@
 using System;
-using System.Diagnostics;
+using System.Reflection;
+using System.Threading;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -50,10 +51,13 @@ static class PluginHost
             Settings.SetBool("LocalSessionDiscovery", false);
             var webPort = FreePort();
             WebBase = $"http://127.0.0.1:{webPort}";
+            // In this process, so it ends with the test run.
             var exe = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/WebServices/bin/Debug/WebServices.exe"));
-            var web = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" {webPort} \"{WebData}\"") { UseShellExecute = false, RedirectStandardOutput = true });
-            web.StandardOutput.ReadLine(); // "Listening on ..."
-            AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { web.Kill(); } catch { } };
+            var main = Assembly.LoadFrom(exe).GetType("WebServices").GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
+            new Thread(() => main.Invoke(null, new object[] { new[] { webPort.ToString(), WebData } })) { IsBackground = true }.Start();
+            for (var tries = 0; ; tries++)
+                try { using (new TcpClient("127.0.0.1", webPort)) break; }
+                catch (SocketException) when (tries < 100) { Thread.Sleep(100); }
             foreach (var (key, path) in new[] { ("PublishingAddress", "/publish"), ("LogReportAddress", "/api/logs"),
                 ("ThumbnailAddress", "/api/sessions/thumbnail"), ("LinkAddress", "/api/links/create"),
                 ("QRMarkersAddress", "/markers"), ("PackageFeedAddress", ""), ("UpdateAddress", "/api/downloads/rhino") })
