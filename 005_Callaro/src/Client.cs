@@ -342,10 +342,16 @@ namespace Callaro
 
         internal void OnPropertiesChanged()
         {
-            CheckEnvironmentRequirements();
-            CheckSceneRequirements();
-            CheckUserStateRequirements();
+            // Channel and control threads both get here: the checks toggle their flags, so they take turns.
+            lock (requirementsLock)
+            {
+                CheckEnvironmentRequirements();
+                CheckSceneRequirements();
+                CheckUserStateRequirements();
+            }
         }
+
+        private readonly object requirementsLock = new object();
 
         /// <summary>
         /// The flag is required when we send the feature, the peer accepts it and the document
