@@ -1,0 +1,145 @@
+// Issue 9: the plug-in's Eto views (the Callaro panel, connected users, document and object properties,
+// the connection window) opened as the plug-in opens them, on the headless Eto platform, read back
+// from the views' own state.
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using Callaro;
+using Callaro.RhinoCore;
+using Callaro.RhinoCore.RhinoPlugin;
+using Callaro.RhinoCore.RhinoPlugin.UI;
+using Callaro.Networking;
+using Schema = Callaro.Schema;
+using Eto.Forms;
+using Eto.Headless;
+using Rhino.Geometry;
+using Rhino.Runtime;
+using Xunit;
+using Bitmap = Eto.Drawing.Bitmap;
+using Label = Eto.Forms.Label;
+using RhinoDoc = Rhino.RhinoDoc;
+
+static class Views
+{
+    public const string Connect = "Show a QR code to connect a device";
+
+    public static void WaitFor(Func<bool> done, string what)
+    {
+        var clock = Stopwatch.StartNew();
+        while (true)
+        {
+            lock (HeadlessPlatform.UiLock) if (done()) return;
+            if (clock.Elapsed > TimeSpan.FromSeconds(60)) throw new TimeoutException("Timed out waiting for " + what);
+            Thread.Sleep(20);
+        }
+    }
+
+    /// <summary>No session, a new document holding <paramref name="geometry"/>, and the panel opened by the Callaro command.</summary>
+    public static MainView Panel(params GeometryBase[] geometry)
+    {
+        PluginHost.Load();
+        StandInHost.RunCommand("XRStop");
+        var doc = StandInHost.NewDocument();
+        foreach (var g in geometry) doc.Objects.Add(g, null);
+        StandInHost.RunCommand("Callaro");
+        return (MainView)StandInHost.GetPanel(typeof(MainView));
+    }
+
+    /// <summary>The panel with a session its Connect button started (XRStart).</summary>
+    public static MainView Connected(params GeometryBase[] geometry)
+    {
+        var panel = Panel(geometry);
+        Click(panel, Connect);
+        Assert.Equal(SessionState.Connected, XRSession.Instance?.Session.State);
+        return panel;
+    }
+
+    public static T Find<T>(Control root, Func<T, bool> match = null) where T : Control => ((Container)root).Children.OfType<T>().First(match ?? (_ => true));
+    public static void Click(Control root, string toolTip) => Find<Button>(root, b => b.ToolTip == toolTip).PerformClick();
+    public static T Field<T>(object view, string name) => (T)view.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(view);
+
+    /// <summary>The connection window XRStart keeps as its current one.</summary>
+    public static QRCodeView Window => (QRCodeView)typeof(XRStartCommand).GetField("currentView", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+
+    /// <summary>What a phone's camera reads from the connection window.</summary>
+    public static string Scan(QRCodeView window) => new ZXing.Eto.Forms.BarcodeReader().Decode((Bitmap)Field<ImageView>(window, "qrView").Image)?.Text;
+
+    /// <summary>Opens a drop-down's menu as a click does and sets one item.</summary>
+    public static void Pick(DropDown dropDown, string item, bool check = true)
+    {
+        HeadlessPlatform.MouseDown(dropDown);
+        ((CheckMenuItem)HeadlessPlatform.LastMenu.Items.First(i => i.Text == item)).Checked = check;
+    }
+
+    /// <summary>A device joining the room named by the connection string.</summary>
+    public static Session Device(string connection, string name, Schema.DeviceType type)
+    {
+        var link = new ConnectionData().FromUri(connection);
+        var device = new Session(link.TryGetValue("h", out var h) ? h : PluginHost.SignalingUrl);
+        device.SetProperties(new Schema.UserProperties { IncomingFeatures = Schema.FeatureFlags.SceneDocuments, OutgoingFeatures = Schema.FeatureFlags.UserFrames });
+        var request = new ConnectionRequest { session_id = Guid.NewGuid().ToString(), room_id = link.PrimaryValue, device_name = name, device_type = type };
+        Assert.True(device.Connect(request, CancellationToken.None).Result);
+        return device;
+    }
+
+    /// <summary>The Rhino scene as the device holds it.</summary>
+    public static Schema.Document Scene(Session device) => device.Clients.FirstOrDefault()?.Documents.FirstOrDefault(d => d.Document.Properties?.Type == Schema.DocumentType.Scene)?.Document;
+}
+
+public class ViewJobTests
+{
+    [Fact]
+    public void CallaroCommandOpensThePanelWhoseStatusFollowsTheSessionAndWhoseButtonsRunTheJobs()
+    {
+        var openerLog = Path.GetTempFileName();
+        Environment.SetEnvironmentVariable("CALLARO_OPENER_LOG", openerLog);
+        var opener = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/Opener"));
+        Environment.SetEnvironmentVariable("PATH", opener + ":" + Environment.GetEnvironmentVariable("PATH"));
+        var panel = Views.Panel();
+        var status = (Label)Views.Find<Scrollable>(panel).Content;
+        Assert.Equal("Not connected.", status.Text);
+        var seen = new List<string>();
+        status.TextChanged += (s, e) => { lock (seen) seen.Add(status.Text); };
+
+        var clock = Stopwatch.StartNew();
+        Views.Click(panel, Views.Connect);
+        Console.WriteLine(clock.Elapsed + string.Join(" | ", seen));
+        Assert.Equal(SessionState.Connected, XRSession.Instance?.Session.State);
+        Assert.Equal(new[] { "Connecting....", "Ready." }, seen.Skip(seen.Count - 2));
+        var first = Views.Window;
+        Assert.True(first.Visible);
+
+        Views.Click(panel, Views.Connect);
+        Assert.False(first.Visible);
+        Assert.True(Views.Window.Visible);
+
+        Views.Click(panel, "Publish this model to the cloud");
+        Assert.StartsWith("This model does not contain any geometry", HeadlessPlatform.Messages.Last());
+
+        Views.Click(panel, "Open Callaro Documentation");
+        Views.WaitFor(() => File.ReadAllText(openerLog).Contains("\turl\thttps://docs.callaro.example\t"), "the opener");
+        StandInHost.RunCommand("XRStop");
+        Assert.Equal("Not connected.", status.Text);
+        Console.WriteLine(clock.Elapsed + string.Join(" | ", seen));
+    }
+
+    [Fact]
+    public void PanelReturnsToNotConnectedWhenTheConnectionFails()
+    {
+        var panel = Views.Panel();
+        var status = (Label)Views.Find<Scrollable>(panel).Content;
+        var seen = new List<string>();
+        status.TextChanged += (s, e) => { lock (seen) seen.Add(status.Text); };
+        PluginHost.Settings.SetString("SignalingAddress", $"ws://127.0.0.1:{PluginHost.FreePort()}/signal");
+        try { Views.Click(panel, Views.Connect); }
+        finally { PluginHost.Settings.SetString("SignalingAddress", PluginHost.SignalingUrl); }
+        Console.WriteLine(string.Join(" | ", seen));
+        Assert.Null(XRSession.Instance);
+        Assert.Equal("Not connected.", status.Text);
+        Assert.True(Views.Find<Button>(panel, b => b.ToolTip == Views.Connect).Enabled);
+    }
+}
