@@ -142,4 +142,27 @@ public class ViewJobTests
         Assert.Equal("Not connected.", status.Text);
         Assert.True(Views.Find<Button>(panel, b => b.ToolTip == Views.Connect).Enabled);
     }
+
+    static Eto.Drawing.Color Icon(ConnectedUserView view) => ((Bitmap)Views.Find<ImageView>(view).Image).GetPixel(8, 8);
+
+    [Fact]
+    public void ConnectedUsersAreListedWithNameIconAndStateUntilTheyLeave()
+    {
+        var panel = Views.Connected();
+        var connection = Views.Scan(Views.Window);
+        var phone = Views.Device(connection, "Ada's phone", Schema.DeviceType.iOS);
+        var rig = Views.Device(connection, "Bench rig", Schema.DeviceType.Unity);
+        ConnectedUserView[] users = null;
+        Views.WaitFor(() => (users = panel.Children.OfType<ConnectedUserView>().ToArray()).Length == 2
+            && users.All(u => Views.Field<Label>(u, "status").Text == "Connected"), "two users listed as connected");
+        var ada = users.Single(u => Views.Field<Label>(u, "name").Text == "Ada's phone");
+        var bench = users.Single(u => Views.Field<Label>(u, "name").Text == "Bench rig");
+        Assert.Equal(MainView.LoadBitmap("Icon_iPhone.png").GetPixel(8, 8), Icon(ada));
+        Assert.Equal(MainView.LoadBitmap("Icon_QuestionMark.png").GetPixel(8, 8), Icon(bench));
+
+        phone.Dispose();
+        Views.WaitFor(() => panel.Children.OfType<ConnectedUserView>().SequenceEqual(new[] { bench }), "the phone's view removed");
+        rig.Dispose();
+        StandInHost.RunCommand("XRStop");
+    }
 }
