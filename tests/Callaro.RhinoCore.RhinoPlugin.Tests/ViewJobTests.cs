@@ -165,4 +165,32 @@ public class ViewJobTests
         rig.Dispose();
         StandInHost.RunCommand("XRStop");
     }
+
+    [Fact]
+    public void DocumentPropertiesMenusChangeXRPropertiesAndWhatDevicesReceive()
+    {
+        var panel = Views.Connected(new LineCurve(new Point3d(0, 0, 0), new Point3d(1, 0, 0)));
+        var device = Views.Device(Views.Scan(Views.Window), "Ada's phone", Schema.DeviceType.iOS);
+        Views.WaitFor(() => Views.Scene(device)?.Nodes.Values.OfType<Schema.GeometryNode>().Any() == true, "the scene on the device");
+        // scale, visualization (user display), interactivity, display mode
+        var menus = Views.Find<DocumentPropertiesView>(panel).Children.OfType<DropDown>().ToArray();
+
+        Views.Pick(menus[0], "1 : 100");
+        var redraws = StandInHost.RedrawCount;
+        Views.Pick(menus[1], "Meshes");
+        Assert.True(StandInHost.RedrawCount > redraws);
+        Views.Pick(menus[2], "Rotate");
+        Views.Pick(menus[3], "Wireframe");
+
+        var properties = XRProperties.Instance;
+        Assert.Equal((0.01f, XRProperties.FeatureFlags.Users | XRProperties.FeatureFlags.Meshes, InteractionType.Rotate, DisplayMode.Wireframe),
+            (properties.Scale, properties.UserDisplay, properties.Interactivity, properties.ObjectDisplay));
+        Assert.Equal(new object[] { "1 : 100", "Users, Meshes", InteractionType.Rotate, "Wireframe" }, menus.Select(m => m.SelectedValue));
+        var rhino = device.Clients[0];
+        Views.WaitFor(() => Views.Scene(device).Properties.Scale == 0.01f
+            && Views.Scene(device).Nodes.Values.OfType<Schema.GeometryNode>().All(n => n.Interactions == Schema.InteractionType.Rotate && n.DisplayMode == Schema.DisplayMode.Wireframe)
+            && (rhino.Properties.IncomingFeatures & Schema.FeatureFlags.EnvironmentMeshes) != 0, "the device to receive the properties");
+        device.Dispose();
+        StandInHost.RunCommand("XRStop");
+    }
 }
