@@ -193,4 +193,43 @@ public class ViewJobTests
         device.Dispose();
         StandInHost.RunCommand("XRStop");
     }
+
+    [Fact]
+    public void ObjectPropertiesOverrideTheSelectedObjectsAndReachTheDevices()
+    {
+        var panel = Views.Connected(new LineCurve(new Point3d(0, 0, 0), new Point3d(1, 0, 0)), new LineCurve(new Point3d(0, 1, 0), new Point3d(1, 1, 0)), new Rhino.Geometry.Point(new Point3d(2, 2, 2)));
+        var device = Views.Device(Views.Scan(Views.Window), "Ada's phone", Schema.DeviceType.iOS);
+        var doc = RhinoDoc.ActiveDoc;
+        var ids = doc.Objects.GetObjectList(new Rhino.DocObjects.ObjectEnumeratorSettings()).Select(o => o.Id).ToArray();
+        var view = Views.Find<ObjectPropertiesView>(panel);
+        var title = Views.Field<Label>(view, "configLabel");
+        var menus = view.Children.OfType<DropDown>().ToArray(); // interactivity, display mode
+        IEnumerable<Schema.GeometryNode> Nodes() => Views.Scene(device)?.Nodes.Values.OfType<Schema.GeometryNode>() ?? new Schema.GeometryNode[0];
+        Views.WaitFor(() => Nodes().Count() == 2, "the curves on the device");
+        Assert.False(view.Visible);
+
+        doc.Objects.Select(ids);
+        Views.WaitFor(() => view.Visible && title.Text == "Overrides (2 objects)", "the overrides of the two curves");
+        Assert.Equal(new object[] { "Inherited", "Inherited" }, menus.Select(m => m.SelectedValue));
+        Views.Pick(menus[0], "Scale");
+        Views.Pick(menus[1], "Shaded");
+        foreach (var id in ids.Take(2))
+        {
+            var set = (XRObjectProperties)doc.Objects.FindId(id).XRGetProperties();
+            Assert.Equal((InteractionType.Scale, DisplayMode.Shaded), (set.Interactivity, set.DisplayMode));
+        }
+        Views.WaitFor(() => Nodes().All(n => n.Interactions == Schema.InteractionType.Scale && n.DisplayMode == Schema.DisplayMode.Shaded), "the overrides on the device");
+
+        doc.Objects.UnselectAll();
+        Views.WaitFor(() => !view.Visible, "the overrides hidden");
+        doc.Objects.Select(ids[0]);
+        Views.WaitFor(() => view.Visible && title.Text == "Overrides (1 object)", "the overrides of one curve");
+        Views.Pick(menus[1], "Inherited");
+        doc.Objects.Select(ids[1]);
+        Views.WaitFor(() => title.Text == "Overrides (2 objects)" && (menus[1].SelectedValue as string) == "<varies>", "a display mode that varies");
+        Assert.Equal(InteractionType.Scale, menus[0].SelectedValue);
+        Views.WaitFor(() => Nodes().Select(n => n.DisplayMode).OrderBy(m => m).SequenceEqual(new Schema.DisplayMode?[] { Schema.DisplayMode.Rendered, Schema.DisplayMode.Shaded }), "the inherited display mode on the device");
+        device.Dispose();
+        StandInHost.RunCommand("XRStop");
+    }
 }
