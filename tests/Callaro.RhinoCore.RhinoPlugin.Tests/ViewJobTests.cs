@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Reflection;
 using System.Threading;
 using Callaro;
@@ -16,6 +17,7 @@ using Callaro.Networking;
 using Schema = Callaro.Schema;
 using Eto.Forms;
 using Eto.Headless;
+using Newtonsoft.Json.Linq;
 using Rhino.Geometry;
 using Rhino.Runtime;
 using Xunit;
@@ -229,6 +231,69 @@ public class ViewJobTests
         Views.WaitFor(() => title.Text == "Overrides (2 objects)" && (menus[1].SelectedValue as string) == "<varies>", "a display mode that varies");
         Assert.Equal(InteractionType.Scale, menus[0].SelectedValue);
         Views.WaitFor(() => Nodes().Select(n => n.DisplayMode).OrderBy(m => m).SequenceEqual(new Schema.DisplayMode?[] { Schema.DisplayMode.Rendered, Schema.DisplayMode.Shaded }), "the inherited display mode on the device");
+        device.Dispose();
+        StandInHost.RunCommand("XRStop");
+    }
+
+    [Fact]
+    public void ConnectionWindowShowsTheCodeTheQuickLinkTheThumbnailAndTheStats()
+    {
+        Views.Connected(new LineCurve(new Point3d(0, 0, 0), new Point3d(1, 0, 0)), new LineCurve(new Point3d(0, 1, 0), new Point3d(1, 1, 0)));
+        var window = Views.Window;
+        var room = new ConnectionData().FromUri(Views.Scan(window)).PrimaryValue;
+        var code = Views.Field<Label>(window, "quickLinkCode");
+        Views.WaitFor(() => code.Text != "••••", "the quick-link code");
+        var link = JObject.Parse(new WebClient().DownloadString(PluginHost.WebBase + "/api/links/" + code.Text));
+        Assert.Equal(room, (string)link["data"]);
+
+        var thumbnail = (Bitmap)Views.Field<ImageView>(window, "thumbView").Image;
+        Assert.Equal(new Eto.Drawing.Size(640, 640), thumbnail.Size);
+        using (var pixels = thumbnail.Lock())
+            Assert.Contains(Enumerable.Range(0, 640 * 640), i => pixels.GetPixel(i % 640, i / 640).A > 0);
+
+        var grid = Views.Field<GridView>(window, "statsView");
+        Assert.False(grid.Visible);
+        HeadlessPlatform.MouseDown(Views.Find<Label>(window, l => l.Text == "Stats for Nerds"));
+        Assert.True(grid.Visible);
+        var rows = grid.DataStore.Cast<QRCodeView.Statistic>().ToDictionary(r => r.Name, r => r.Value);
+        Console.WriteLine(string.Join(", ", rows.Select(r => r.Key + "=" + r.Value)));
+        var stats = ModelStats.GetStats(XRSession.Instance.Session);
+        Assert.Equal(typeof(ModelStats).GetFields().Select(f => f.GetValue(stats).ToString()), rows.Values);
+        Assert.Equal("2", rows["Polyline"]);
+        Assert.True(Views.Field<Panel>(window, "markerWarningPanel").Visible);
+        StandInHost.RunCommand("XRStop");
+    }
+
+    [Fact]
+    public void ConnectionWindowShowsAPlaceholderWhileConnectingClosesWhenADeviceJoinsAndKeepsItsPlace()
+    {
+        var panel = Views.Panel();
+        bool? placeholder = null;
+        Action<XRSession> created = s => s.Session.StateChanged += (o, e) =>
+        {
+            if (e.Session.State == SessionState.Connecting) placeholder = Views.Window.Content == Views.Field<Panel>(Views.Window, "placeholderContent");
+        };
+        XRSession.Created += created;
+        try { Views.Click(panel, Views.Connect); }
+        finally { XRSession.Created -= created; }
+        var window = Views.Window;
+        Assert.True(placeholder);
+        Assert.Same(Views.Field<Panel>(window, "mainContent"), window.Content);
+
+        window.WindowState = WindowState.Normal;
+        window.Location = new Eto.Drawing.Point(120, 80);
+        window.Size = new Eto.Drawing.Size(900, 700);
+        var device = Views.Device(Views.Scan(window), "Ada's phone", Schema.DeviceType.Quest);
+        Views.WaitFor(() => !window.Visible, "the window to close when the device joins");
+        Assert.True(PluginHost.Settings.TryGetRectangle("QRWindowRestoreBounds", out var kept));
+        Assert.Equal(new System.Drawing.Rectangle(120, 80, 900, 700), kept);
+
+        StandInHost.RunCommand("XRMarker 1,2,3 M1");
+        Views.Click(panel, Views.Connect);
+        var again = Views.Window;
+        Assert.True(again.Visible);
+        Assert.Equal((new Eto.Drawing.Rectangle(120, 80, 900, 700), WindowState.Normal), (again.Bounds, again.WindowState));
+        Assert.False(Views.Field<Panel>(again, "markerWarningPanel").Visible);
         device.Dispose();
         StandInHost.RunCommand("XRStop");
     }
