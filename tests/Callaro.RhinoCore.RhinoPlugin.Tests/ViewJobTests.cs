@@ -100,16 +100,15 @@ public class ViewJobTests
         var openerLog = Path.GetTempFileName();
         Environment.SetEnvironmentVariable("CALLARO_OPENER_LOG", openerLog);
         var opener = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/Opener"));
-        Environment.SetEnvironmentVariable("PATH", opener + ":" + Environment.GetEnvironmentVariable("PATH"));
+        var path = Environment.GetEnvironmentVariable("PATH");
+        if (!path.StartsWith(opener)) Environment.SetEnvironmentVariable("PATH", opener + ":" + path);
         var panel = Views.Panel();
         var status = (Label)Views.Find<Scrollable>(panel).Content;
         Assert.Equal("Not connected.", status.Text);
         var seen = new List<string>();
         status.TextChanged += (s, e) => { lock (seen) seen.Add(status.Text); };
 
-        var clock = Stopwatch.StartNew();
         Views.Click(panel, Views.Connect);
-        Console.WriteLine(clock.Elapsed + string.Join(" | ", seen));
         Assert.Equal(SessionState.Connected, XRSession.Instance?.Session.State);
         Assert.Equal(new[] { "Connecting....", "Ready." }, seen.Skip(seen.Count - 2));
         var first = Views.Window;
@@ -126,7 +125,6 @@ public class ViewJobTests
         Views.WaitFor(() => File.ReadAllText(openerLog).Contains("\turl\thttps://docs.callaro.example\t"), "the opener");
         StandInHost.RunCommand("XRStop");
         Assert.Equal("Not connected.", status.Text);
-        Console.WriteLine(clock.Elapsed + string.Join(" | ", seen));
     }
 
     [Fact]
@@ -139,9 +137,9 @@ public class ViewJobTests
         PluginHost.Settings.SetString("SignalingAddress", $"ws://127.0.0.1:{PluginHost.FreePort()}/signal");
         try { Views.Click(panel, Views.Connect); }
         finally { PluginHost.Settings.SetString("SignalingAddress", PluginHost.SignalingUrl); }
-        Console.WriteLine(string.Join(" | ", seen));
         Assert.Null(XRSession.Instance);
-        Assert.Equal("Not connected.", status.Text);
+        Assert.False(Views.Window.Visible);
+        Assert.Equal(new[] { "Connecting....", "Not connected." }, seen.Skip(seen.Count - 2));
         Assert.True(Views.Find<Button>(panel, b => b.ToolTip == Views.Connect).Enabled);
     }
 
@@ -256,7 +254,6 @@ public class ViewJobTests
         HeadlessPlatform.MouseDown(Views.Find<Label>(window, l => l.Text == "Stats for Nerds"));
         Assert.True(grid.Visible);
         var rows = grid.DataStore.Cast<QRCodeView.Statistic>().ToDictionary(r => r.Name, r => r.Value);
-        Console.WriteLine(string.Join(", ", rows.Select(r => r.Key + "=" + r.Value)));
         var stats = ModelStats.GetStats(XRSession.Instance.Session);
         Assert.Equal(typeof(ModelStats).GetFields().Select(f => f.GetValue(stats).ToString()), rows.Values);
         Assert.Equal("2", rows["Polyline"]);
