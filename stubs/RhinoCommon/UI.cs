@@ -54,9 +54,13 @@ namespace Rhino.UI
                 RhinoApp.WriteLine($"Panel {panelType.Name} is not registered.");
                 return;
             }
-            e.Control ??= Activator.CreateInstance(panelType);
-            if (e.Visible) return;
-            e.Visible = true;
+            // Rhino opens panels on its one UI thread; callers here may come from two threads at once.
+            lock (e)
+            {
+                e.Control ??= Activator.CreateInstance(panelType);
+                if (e.Visible) return;
+                e.Visible = true;
+            }
             RhinoApp.Fire(Show, null, new ShowPanelEventArgs(PanelId(panelType), true));
         }
 
