@@ -71,13 +71,13 @@ static class Views
     public static string Scan(QRCodeView window) => new ZXing.Eto.Forms.BarcodeReader().Decode((Bitmap)Field<ImageView>(window, "qrView").Image)?.Text;
 
     /// <summary>Opens a drop-down's menu as a click does and sets one item.</summary>
-    public static void Pick(DropDown dropDown, string item, bool check = true)
+    public static void Pick(DropDown dropDown, string item)
     {
         HeadlessPlatform.MouseDown(dropDown);
-        ((CheckMenuItem)HeadlessPlatform.LastMenu.Items.First(i => i.Text == item)).Checked = check;
+        ((CheckMenuItem)HeadlessPlatform.LastMenu.Items.First(i => i.Text == item)).Checked = true;
     }
 
-    /// <summary>A device joining the room named by the connection string.</summary>
+    /// <summary>A device joining the room named by the connection string (no host: the default signaling address, here PluginHost's).</summary>
     public static Session Device(string connection, string name, Schema.DeviceType type)
     {
         var link = new ConnectionData().FromUri(connection);
