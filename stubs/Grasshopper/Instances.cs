@@ -34,7 +34,12 @@ namespace Grasshopper
             else canvas.Invalidate();
         }
 
-        /// <summary>Runs the action on Rhino's UI thread (at its next pump), or right away when there is none.</summary>
-        internal static void Dispatch(Action action) => RhinoApp.InvokeOnUiThread(action);
+        /// <summary>Runs the action on the editor's thread once there is an editor (it solves there, as Grasshopper does),
+        /// else on Rhino's UI thread (at its next pump), or right away when there is none.</summary>
+        internal static void Dispatch(Action action)
+        {
+            if (DocumentEditor != null && DocumentEditor.IsHandleCreated && !DocumentEditor.IsDisposed) DocumentEditor.BeginInvoke(action);
+            else RhinoApp.InvokeOnUiThread(action);
+        }
     }
 }
