@@ -33,22 +33,29 @@ namespace Callaro.RhinoCore
       // A repeat call only swaps the stored action and does not restart the delay. With a delay of
       // 500 and calls at 0 ms and 400 ms, the second action runs at about 500 ms and the first
       // never runs.
-      if (pending.TryGetValue(key, out var storedValue))
+      lock (pending)
       {
-        pending[key] = (storedValue.Item1, action); // update the pending action to the latest one
-        return;
-      }
+        if (pending.TryGetValue(key, out var storedValue))
+        {
+          pending[key] = (storedValue.Item1, action); // update the pending action to the latest one
+          return;
+        }
 
-      var newTask = Task.Run(async () =>
-      {
-        await Task.Delay(DelayMilliseconds);
-        // The action is read at run time so that the most recent one for the key is used.
-        var latest = pending.TryGetValue(key, out var current) ? current.Item2 : action;
-        latest();
-        // The key is removed only after running, so a later call starts a fresh delay.
-        pending.Remove(key);
-      });
-      pending[key] = (newTask, action);
+        var newTask = Task.Run(async () =>
+        {
+          await Task.Delay(DelayMilliseconds);
+          // The action is read at run time so that the most recent one for the key is used, and the
+          // key is removed before it runs, so a call made while it runs starts a fresh delay.
+          Action latest;
+          lock (pending)
+          {
+            latest = pending.TryGetValue(key, out var current) ? current.Item2 : action;
+            pending.Remove(key);
+          }
+          latest();
+        });
+        pending[key] = (newTask, action);
+      }
     }
   }
 }
