@@ -154,7 +154,7 @@ namespace Callaro.RhinoCore.GrasshopperPlugin.Tests
             var doc = studio.Show();
             var sync = Synced(studio, doc, InteractionType.Move);
             var goo = (SyncGeometryGoo)Out(sync).Single();
-            For(() => studio.OnPhone(doc)?.Document.Nodes.ContainsKey(goo.NodeId) == true, "the node on the phone");
+            Wait.For(() => studio.OnPhone(doc)?.Document.Nodes.ContainsKey(goo.NodeId) == true, "the node on the phone");
             var onPhone = studio.OnPhone(doc);
             var node = (GeometryNode)onPhone.Document.Nodes[goo.NodeId];
             Assert.IsType<Mesh>(onPhone.Document.Geometry[node.GeometryId]);
@@ -163,17 +163,17 @@ namespace Callaro.RhinoCore.GrasshopperPlugin.Tests
             Assert.Equal(2, node.Transform.Translation.Value.Y, 3);
 
             onPhone.SetNode(goo.NodeId, new GeometryNode { Transform = At(1, 0, 0) });
-            For(() => sync.Message == "Modified", "the phone's move");
+            Wait.For(() => sync.Message == "Modified", "the phone's move");
             var plane = Rhino.Geometry.Plane.WorldXY;
             Assert.True(goo.CastTo(ref plane));
             Assert.Equal(new Rhino.Geometry.Point3d(1, 0, 0), plane.Origin);
 
             studio.Ui(() => { sync.Locked = true; sync.ExpireSolution(true); });
-            For(() => studio.OnPhone(doc).Document.Nodes.Count == 0, "the disabled node to leave the phone");
+            Wait.For(() => studio.OnPhone(doc).Document.Nodes.Count == 0, "the disabled node to leave the phone");
             studio.Ui(() => { sync.Locked = false; sync.ExpireSolution(true); });
-            For(() => studio.OnPhone(doc).Document.Nodes.Count == 1, "the node back on the phone");
+            Wait.For(() => studio.OnPhone(doc).Document.Nodes.Count == 1, "the node back on the phone");
             studio.Ui(() => doc.RemoveObject(sync, true));
-            For(() => studio.OnPhone(doc).Document.Nodes.Count == 0, "the deleted node to leave the phone");
+            Wait.For(() => studio.OnPhone(doc).Document.Nodes.Count == 0, "the deleted node to leave the phone");
         }
 
         [Fact]
@@ -200,7 +200,7 @@ namespace Callaro.RhinoCore.GrasshopperPlugin.Tests
             studio.Stream(Pointing(true, false, now), () => Output(0), "the hover");
             studio.Phone.SetUserState(Pointing(true, true, now + 10));
             studio.Stream(Pointing(true, false, now + 60), () => Output(2) && tapped, "the tap");
-            For(() => !Output(1), "the tap to end");
+            Wait.For(() => !Output(1), "the tap to end");
             Assert.True(Output(2));
         }
 
@@ -252,7 +252,7 @@ namespace Callaro.RhinoCore.GrasshopperPlugin.Tests
             doc.SolutionEnd += (s, e) => pressed |= button.ButtonDown;
             studio.Solve(doc);
             foreach (var obj in new IGH_DocumentObject[] { slider, toggle, button, list }) ClickSyncBox(studio, obj);
-            For(() => studio.OnPhone(doc)?.Document.Parameters.Count == 4, "the four parameters on the phone");
+            Wait.For(() => studio.OnPhone(doc)?.Document.Parameters.Count == 4, "the four parameters on the phone");
 
             var onPhone = studio.OnPhone(doc);
             var sent = onPhone.Document.Parameters;
@@ -264,9 +264,9 @@ namespace Callaro.RhinoCore.GrasshopperPlugin.Tests
             onPhone.SetParameter(Id(typeof(Toggle)), new Toggle { State = true });
             onPhone.SetParameter(Id(typeof(Select)), new Select { Index = 1 });
             onPhone.SetParameter(Id(typeof(Schema.Button)), new Schema.Button { Count = 1 });
-            For(() => slider.Slider.Value == 7 && toggle.Value && list.FirstSelectedItem?.Name == "b" && pressed && !button.ButtonDown, "the phone's changes");
+            Wait.For(() => slider.Slider.Value == 7 && toggle.Value && list.FirstSelectedItem?.Name == "b" && pressed && !button.ButtonDown, "the phone's changes");
             ClickSyncBox(studio, slider);
-            For(() => studio.OnPhone(doc).Document.Parameters.Count == 3, "the unchecked slider to leave the phone");
+            Wait.For(() => studio.OnPhone(doc).Document.Parameters.Count == 3, "the unchecked slider to leave the phone");
         }
 
         /// <summary>The definition saved and opened again, shown on the canvas as an opened file is.</summary>

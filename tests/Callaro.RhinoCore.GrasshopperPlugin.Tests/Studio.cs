@@ -62,7 +62,7 @@ namespace Callaro.RhinoCore.GrasshopperPlugin.Tests
             ui.Start();
             ready.Wait();
 
-            var port = FreePort();
+            var port = Wait.FreePort();
             Server.Start(port);
             var url = $"ws://127.0.0.1:{port}/signal";
             Xr = (XRSession)typeof(XRSession).GetConstructor(BindingFlags.Instance | BindingFlags.NonPublic, null, new[] { typeof(string), typeof(string), typeof(string) }, null)
@@ -75,21 +75,12 @@ namespace Callaro.RhinoCore.GrasshopperPlugin.Tests
             Phone.AddDocument(Environment);
             Assert.True(Phone.Connect(Request("b-phone", Schema.DeviceType.iOS), CancellationToken.None).Result);
             foreach (var session in new[] { Xr.Session, Phone })
-                For(() => session.Clients.Length == 1 && session.Clients[0].Channels.Length == 3 && session.Clients[0].Channels.All(c => c.State == ChannelState.Open)
+                Wait.For(() => session.Clients.Length == 1 && session.Clients[0].Channels.Length == 3 && session.Clients[0].Channels.All(c => c.State == ChannelState.Open)
                     && session.Clients[0].Properties.IncomingFeatures != null, "clients, channels and properties");
-            For(() => Xr.Users.Length == 1, "the phone user");
+            Wait.For(() => Xr.Users.Length == 1, "the phone user");
         }
 
         static ConnectionRequest Request(string id, Schema.DeviceType type) => new ConnectionRequest { session_id = id, room_id = "room", device_name = id, device_type = type };
-
-        static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
 
         /// <summary>Runs on Grasshopper's UI thread, as the editor would.</summary>
         public T Ui<T>(Func<T> f) => (T)Editor.Invoke(f);
@@ -115,19 +106,9 @@ namespace Callaro.RhinoCore.GrasshopperPlugin.Tests
         public DocumentManager OnPhone(GH_Document doc)
             => Phone.Clients.FirstOrDefault()?.Documents.FirstOrDefault(d => d.DocumentId == XRDocumentManager.GetDocument(doc).DocumentId);
 
-        public static void For(Func<bool> done, string what)
-        {
-            var clock = Stopwatch.StartNew();
-            while (!done())
-            {
-                if (clock.Elapsed > TimeSpan.FromSeconds(60)) throw new TimeoutException("Timed out waiting for " + what);
-                Thread.Sleep(20);
-            }
-        }
-
         /// <summary>Sends the phone's user state again and again (as a device streams it) until done.</summary>
         public void Stream(UserState state, Func<bool> done, string what)
-            => For(() => { Phone.SetUserState(state); return done(); }, what);
+            => Wait.For(() => { Phone.SetUserState(state); return done(); }, what);
 
         public static Schema.Transform At(float x, float y, float z) => new Schema.Transform { Translation = new Vector3 { X = x, Y = y, Z = z }, Rotation = new Vector4 { W = 1 } };
 

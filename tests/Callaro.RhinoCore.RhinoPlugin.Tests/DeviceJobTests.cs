@@ -35,12 +35,7 @@ public class DeviceJobTests : IDisposable
     {
         // The phone's tables change on its network threads: a read that meets a change is tried again.
         bool Done() { try { return done(); } catch (InvalidOperationException) { return false; } }
-        var clock = Stopwatch.StartNew();
-        while (!Done())
-        {
-            if (clock.Elapsed > TimeSpan.FromSeconds(60)) throw new TimeoutException("Timed out waiting for " + what);
-            Thread.Sleep(20);
-        }
+        Wait.For(Done, what);
     }
 
     /// <summary>A new document with a session started on it by XRStart (replacing a running one).</summary>

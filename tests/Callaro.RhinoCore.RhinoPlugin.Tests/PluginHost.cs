@@ -28,28 +28,19 @@ static class PluginHost
 
     public static PersistentSettings Settings => PersistentSettings.FromPlugInId(new Guid("468A328B-20D9-494B-B9E1-CBE9F827D3A2"));
 
-    public static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
-
     /// <summary>Starts the web services stand-in, then loads the plug-in (once).</summary>
     public static void Load()
     {
         lock (gate)
         {
             if (loaded) return;
-            var port = FreePort();
+            var port = Wait.FreePort();
             Signaling = new LocalServer();
             Signaling.Start(port);
             SignalingUrl = $"ws://127.0.0.1:{port}/signal";
             Settings.SetString("SignalingAddress", SignalingUrl);
             Settings.SetBool("LocalSessionDiscovery", false);
-            var webPort = FreePort();
+            var webPort = Wait.FreePort();
             WebBase = $"http://127.0.0.1:{webPort}";
             // In this process, so it ends with the test run.
             var exe = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/WebServices/bin/Debug/WebServices.exe"));

@@ -168,7 +168,7 @@ public class RhinoPluginJobTests
     public void XRStartFailsAndClosesTheWindowWhenSignalingIsUnreachable()
     {
         NoSessionNewDocument();
-        PluginHost.Settings.SetString("SignalingAddress", $"ws://127.0.0.1:{PluginHost.FreePort()}/signal");
+        PluginHost.Settings.SetString("SignalingAddress", $"ws://127.0.0.1:{Wait.FreePort()}/signal");
         try
         {
             Assert.Equal(Result.Failure, StandInHost.RunCommand("XRStart"));

@@ -134,7 +134,7 @@ public class ViewJobTests
         var status = (Label)Views.Find<Scrollable>(panel).Content;
         var seen = new List<string>();
         status.TextChanged += (s, e) => { lock (seen) seen.Add(status.Text); };
-        PluginHost.Settings.SetString("SignalingAddress", $"ws://127.0.0.1:{PluginHost.FreePort()}/signal");
+        PluginHost.Settings.SetString("SignalingAddress", $"ws://127.0.0.1:{Wait.FreePort()}/signal");
         try { Views.Click(panel, Views.Connect); }
         finally { PluginHost.Settings.SetString("SignalingAddress", PluginHost.SignalingUrl); }
         Assert.Null(XRSession.Instance);
@@ -197,6 +197,8 @@ public class ViewJobTests
     [Fact]
     public void ObjectPropertiesOverrideTheSelectedObjectsAndReachTheDevices()
     {
+        // An earlier test's selection is let go first, as a person would before opening a new model.
+        RhinoDoc.ActiveDoc?.Objects.UnselectAll();
         var panel = Views.Connected(new LineCurve(new Point3d(0, 0, 0), new Point3d(1, 0, 0)), new LineCurve(new Point3d(0, 1, 0), new Point3d(1, 1, 0)), new Rhino.Geometry.Point(new Point3d(2, 2, 2)));
         var device = Views.Device(Views.Scan(Views.Window), "Ada's phone", Schema.DeviceType.iOS);
         var doc = RhinoDoc.ActiveDoc;

@@ -97,7 +97,7 @@ public class WebServiceJobTests : IDisposable
     (string address, string data) Second(double linkSeconds = 600)
     {
         if (second != null) return (secondAddress, secondData);
-        var port = PluginHost.FreePort();
+        var port = Wait.FreePort();
         (secondAddress, secondData) = ($"http://127.0.0.1:{port}", $"{PluginHost.WebData}-{port}");
         var exe = Path.Combine(Repo, "stubs/WebServices/bin/Debug/WebServices.exe");
         var args = $"\"{exe}\" {port} \"{secondData}\" {linkSeconds.ToString(CultureInfo.InvariantCulture)}";

@@ -20,49 +20,30 @@ using Color = System.Drawing.Color;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-namespace Callaro.RhinoCore.Tests
+static partial class Wait
 {
-    static class Wait
+    /// <summary>The store XRSettings reads; LAN discovery stays off in tests.</summary>
+    public static PersistentSettings Settings
     {
-        public static void For(Func<bool> done, string what)
+        get
         {
-            var clock = Stopwatch.StartNew();
-            while (!done())
-            {
-                if (clock.Elapsed > TimeSpan.FromSeconds(60)) throw new TimeoutException("Timed out waiting for " + what);
-                Thread.Sleep(20);
-            }
-        }
-
-        public static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
-
-        /// <summary>The store XRSettings reads; LAN discovery stays off in tests.</summary>
-        public static PersistentSettings Settings
-        {
-            get
-            {
-                var s = PersistentSettings.FromPlugInId(new Guid("468A328B-20D9-494B-B9E1-CBE9F827D3A2"));
-                s.SetBool("LocalSessionDiscovery", false);
-                return s;
-            }
-        }
-
-        public static Mesh Quad()
-        {
-            var mesh = new Mesh();
-            mesh.Vertices.Add(0, 0, 0); mesh.Vertices.Add(2, 0, 0); mesh.Vertices.Add(2, 1, 0.5); mesh.Vertices.Add(0, 1, 0.5);
-            mesh.Faces.AddFace(0, 1, 2, 3);
-            return mesh;
+            var s = PersistentSettings.FromPlugInId(new Guid("468A328B-20D9-494B-B9E1-CBE9F827D3A2"));
+            s.SetBool("LocalSessionDiscovery", false);
+            return s;
         }
     }
 
+    public static Mesh Quad()
+    {
+        var mesh = new Mesh();
+        mesh.Vertices.Add(0, 0, 0); mesh.Vertices.Add(2, 0, 0); mesh.Vertices.Add(2, 1, 0.5); mesh.Vertices.Add(0, 1, 0.5);
+        mesh.Faces.AddFace(0, 1, 2, 3);
+        return mesh;
+    }
+}
+
+namespace Callaro.RhinoCore.Tests
+{
     /// <summary>A Rhino document in an XRSession and a phone (a core-library Session) joined through LocalServer on 127.0.0.1.</summary>
     public sealed class Studio : IDisposable
     {

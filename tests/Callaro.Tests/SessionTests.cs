@@ -12,28 +12,6 @@ using Xunit;
 
 namespace Callaro.Tests
 {
-    static class Wait
-    {
-        public static void For(Func<bool> done, string what)
-        {
-            var clock = Stopwatch.StartNew();
-            while (!done())
-            {
-                if (clock.Elapsed > TimeSpan.FromSeconds(60)) throw new TimeoutException("Timed out waiting for " + what);
-                Thread.Sleep(20);
-            }
-        }
-
-        public static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
-    }
-
     /// <summary>A desktop session and a phone session joined through the project's LocalServer on 127.0.0.1.</summary>
     public class Room : IDisposable
     {
