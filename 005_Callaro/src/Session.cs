@@ -245,7 +245,7 @@ namespace Callaro
                 {
                     client.SendControlMessage(LocalProperties);
                 }
-                foreach (var client in clients.Values)
+                foreach (var client in Clients)
                 {
                     client.OnPropertiesChanged();
                 }
