@@ -52,7 +52,7 @@ namespace Callaro.GrasshopperUtils
 
             Parallel.For(0, decimated.Length, (i) =>
             {
-                var m = rhinoMeshes[i];
+                var m = rhinoMeshes[i].DuplicateMesh();
                 // Reductions repeat cyclically over the meshes; with 3 meshes and values [0.2,
                 // 0.5], mesh 2 gets 0.2.
                 var r = reductionPercentage[i % reductionPercentage.Count];
@@ -60,7 +60,7 @@ namespace Callaro.GrasshopperUtils
                 // Target face count keeps the fraction 1 - r; 1000 faces at r = 0.25 gives 750.
                 // Truncation rounds down.
                 int count = (int)(m.Faces.Count * (1 - r));
-                // The mesh from the input list is reduced in place and then output.
+                // A duplicate is reduced and output, so the input mesh keeps its faces.
                 m.Reduce(count, true, 10, false, false);
                 decimated[i] = m;
             });

@@ -91,7 +91,7 @@ namespace Callaro
         {
             var content = new FileBinaryContent()
             {
-                Documents = session.Documents.Where((x) => x.Value.Document.Properties?.Type == DocumentType.Scene)
+                Documents = session.Documents.Where((x) => (x.Value.Document.Properties?.Type ?? DocumentType.Scene) == DocumentType.Scene)
                 .ToDictionary(kvp => kvp.Key, kvp => kvp.Value.Document)
             };
 

@@ -291,6 +291,7 @@ class DocumentWatcher : IDisposable
     private void OnNewDocument(object sender, Rhino.DocumentEventArgs e)
     {
         log.LogTrace("RhinoDoc.NewDocument");
+        Unsubscribe();
         SetInitialState(e.Document);
         Subscribe();
     }

@@ -191,8 +191,12 @@ namespace Callaro.GrasshopperUtils.Tests
             var legacy = Add(doc, new LegacyGetRhinoMaterialComponent());
             Input<Param_Geometry>(doc, legacy.Params.Input[0], new GH_Point(new Point3d(1, 2, 3)) { ReferenceID = id });
             doc.NewSolution(false);
-            Assert.InRange(((Mesh)Out(decimate.Params.Output[0]).Single()).Faces.Count, 1, 8);
+            var decimated = ((Mesh)Out(decimate.Params.Output[0]).Single()).Faces.Count;
+            Assert.InRange(decimated, 1, 8);
             Assert.Equal(Color.Blue.ToArgb(), ((Rhino.Display.DisplayMaterial)Out(legacy.Params.Output[0]).Single()).Diffuse.ToArgb());
+            // The input mesh keeps its faces: solving again gives the same.
+            doc.NewSolution(true);
+            Assert.Equal(decimated, ((Mesh)Out(decimate.Params.Output[0]).Single()).Faces.Count);
         }
     }
 }

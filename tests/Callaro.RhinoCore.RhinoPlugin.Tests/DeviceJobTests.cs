@@ -31,12 +31,8 @@ public class DeviceJobTests : IDisposable
     /// <summary>Each test leaves no session running for the tests after it.</summary>
     public void Dispose() => StandInHost.RunCommand("XRStop");
 
-    static void Until(Func<bool> done, string what)
-    {
-        // The phone's tables change on its network threads: a read that meets a change is tried again.
-        bool Done() { try { return done(); } catch (InvalidOperationException) { return false; } }
-        Wait.For(Done, what);
-    }
+    /// <summary>The phone's tables change on its network threads: Wait.For tries a read that meets a change again.</summary>
+    static void Until(Func<bool> done, string what) => Wait.For(done, what);
 
     /// <summary>A new document with a session started on it by XRStart (replacing a running one).</summary>
     static RhinoDoc Start(UnitSystem units = UnitSystem.Millimeters)
@@ -118,6 +114,19 @@ public class DeviceJobTests : IDisposable
             Until(() => !red.IsVisible && doc.Objects.FindId(id).Geometry.GetBoundingBox(true).Min != Point3d.Origin, "the move and the hidden layer");
             Assert.Equal(new Point3d(1000, 3000, 2000), doc.Objects.FindId(id).Geometry.GetBoundingBox(true).Min);
             Assert.Equal(new[] { "Apply remote transform" }, StandInHost.UndoRecords(doc).Skip(undos));
+        }
+    }
+
+    [Fact]
+    public void NewDocumentsDuringASessionAreMirroredToo()
+    {
+        Start();
+        using (var phone = new Phone("phone"))
+        {
+            StandInHost.NewDocument();
+            var doc = StandInHost.NewDocument();
+            doc.Objects.Add(new LineCurve(new Point3d(0, 0, 0), new Point3d(10, 0, 0)), null);
+            Until(() => phone.Keys<GeometryNode>().Length == 1, "the line of the second new document");
         }
     }
 

@@ -28,16 +28,6 @@ public class RhinoPluginJobTests
         "LinkAddress", "QRMarkersAddress", "PackageFeedAddress", "UpdateAddress" };
     static readonly string WorkingFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Callaro", "XR", "Rhino");
 
-    static void WaitFor(Func<bool> done, string what)
-    {
-        var clock = Stopwatch.StartNew();
-        while (!done())
-        {
-            if (clock.Elapsed > TimeSpan.FromSeconds(60)) throw new TimeoutException("Timed out waiting for " + what);
-            Thread.Sleep(20);
-        }
-    }
-
     static T Field<T>(object owner, string name, Type type = null)
         => (T)(type ?? owner.GetType()).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static).GetValue(owner);
 
@@ -106,7 +96,7 @@ public class RhinoPluginJobTests
         var session = XRSession.Instance;
         domain.SetData("connected", session?.Session.State == SessionState.Connected);
         // A first load counts as an update: the panel opens a second after loading.
-        WaitFor(() => StandInHost.GetPanel(typeof(MainView)) != null, "the panel");
+        Wait.For(() => StandInHost.GetPanel(typeof(MainView)) != null, "the panel");
         domain.SetData("modified", settings.ContainsModifiedValues(settings));
         StandInHost.Shutdown();
         domain.SetData("modifiedAfter", settings.ContainsModifiedValues(settings));
@@ -129,7 +119,7 @@ public class RhinoPluginJobTests
         var phone = Phone(code);
         try
         {
-            WaitFor(() => PhoneText(phone, "hello") != null, "the document on the phone");
+            Wait.For(() => PhoneText(phone, "hello") != null, "the document on the phone");
 
             StandInHost.TypeLine("ShowConnectionCode");
             Assert.Equal(Result.Success, StandInHost.RunCommand("XRStart"));
@@ -139,7 +129,7 @@ public class RhinoPluginJobTests
 
             Assert.Equal(Result.Success, StandInHost.RunCommand("XRStop"));
             Assert.Null(XRSession.Instance);
-            WaitFor(() => phone.Clients.Length == 0, "Rhino leaving the phone's room");
+            Wait.For(() => phone.Clients.Length == 0, "Rhino leaving the phone's room");
             Assert.Equal(Result.Failure, StandInHost.RunCommand("XRStop"));
         }
         finally { phone.Dispose(); }
@@ -173,7 +163,7 @@ public class RhinoPluginJobTests
         {
             Assert.Equal(Result.Failure, StandInHost.RunCommand("XRStart"));
             Assert.False(CodeWindow.Visible);
-            WaitFor(() => XRSession.Instance == null, "the failed session to be disposed");
+            Wait.For(() => XRSession.Instance == null, "the failed session to be disposed");
         }
         finally { PluginHost.Settings.SetString("SignalingAddress", PluginHost.SignalingUrl); }
     }
@@ -192,7 +182,7 @@ public class RhinoPluginJobTests
             Assert.NotEqual(Result.Success, StandInHost.RunCommand("XRStart"));
             Assert.False(CodeWindow.Visible);
             silent.Stop(); // ends the abandoned connection attempt
-            WaitFor(() => XRSession.Instance == null, "the cancelled session to be disposed");
+            Wait.For(() => XRSession.Instance == null, "the cancelled session to be disposed");
         }
         finally
         {
@@ -267,7 +257,7 @@ public class RhinoPluginJobTests
             // The person edits the opened file, then presses Enter at the prompt.
             var person = new Thread(() =>
             {
-                try { WaitFor(() => File.ReadAllText(opened).Contains(file), "the opened settings file"); Edit("TapDuration", 0.75); }
+                try { Wait.For(() => File.ReadAllText(opened).Contains(file), "the opened settings file"); Edit("TapDuration", 0.75); }
                 catch (TimeoutException) { }
                 StandInHost.TypeLine("");
             });
@@ -328,7 +318,7 @@ public class RhinoPluginJobTests
         var phone = Phone(ScanCode(CodeWindow));
         try
         {
-            WaitFor(() => users.Items.Count == 1, "the phone in the user list");
+            Wait.For(() => users.Items.Count == 1, "the phone in the user list");
             Assert.Equal("phone", Field<Eto.Forms.Label>(users.Items[0].Control, "name").Text);
             Assert.Equal(Result.Success, StandInHost.RunCommand("XRStop"));
             Assert.Equal("Not connected.", status.Text);

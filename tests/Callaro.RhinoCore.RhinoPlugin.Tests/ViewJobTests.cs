@@ -29,16 +29,8 @@ static class Views
 {
     public const string Connect = "Show a QR code to connect a device";
 
-    public static void WaitFor(Func<bool> done, string what)
-    {
-        var clock = Stopwatch.StartNew();
-        while (true)
-        {
-            lock (HeadlessPlatform.UiLock) if (done()) return;
-            if (clock.Elapsed > TimeSpan.FromSeconds(60)) throw new TimeoutException("Timed out waiting for " + what);
-            Thread.Sleep(20);
-        }
-    }
+    /// <summary>Waits with the views held still; a read of the device's document that meets a change is tried again.</summary>
+    public static void WaitFor(Func<bool> done, string what) => Wait.For(() => { lock (HeadlessPlatform.UiLock) return done(); }, what);
 
     /// <summary>No session, a new document holding <paramref name="geometry"/>, and the panel opened by the Callaro command.</summary>
     public static MainView Panel(params GeometryBase[] geometry)

@@ -35,6 +35,7 @@ public class WebServiceJobTests : IDisposable
         XRSession.Instance?.Dispose();
         StandInHost.NewDocument();
         Environment.SetEnvironmentVariable("CALLARO_OPENER_LOG", openerLog);
+        typeof(XRUpdateCheckCommand).GetProperty("HasPromptedUserForUpdate").SetValue(null, false); // each test starts with the user not yet told
         var opener = Path.Combine(Repo, "stubs", "Opener");
         var path = Environment.GetEnvironmentVariable("PATH");
         if (!path.StartsWith(opener + ":")) Environment.SetEnvironmentVariable("PATH", opener + ":" + path);
@@ -276,6 +277,19 @@ public class WebServiceJobTests : IDisposable
             Run("Callaro");
         });
         Assert.EndsWith($"> {Newer(2)}", told.Single());
+    }
+
+    [Fact]
+    public void AfterXRUpdateTellsOfTheVersionTheCheckAtLoadDoesNotTellAgain()
+    {
+        Feed((Newer(2), false));
+        var told = UpdateMessages(() =>
+        {
+            Assert.Equal(Result.Success, Run("XRUpdate"));
+            ((System.Threading.Tasks.Task)typeof(XRPlugin).GetMethod("CheckForUpdates", All).Invoke(XRPlugin.Instance, null)).Wait();
+            Run("Callaro");
+        });
+        Assert.Single(told);
     }
 
     [Fact]

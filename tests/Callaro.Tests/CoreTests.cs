@@ -42,6 +42,22 @@ namespace Callaro.Tests
         }
 
         [Fact]
+        public async Task ADocumentWithoutATypeIsSavedAsAScene()
+        {
+            // The Grasshopper plug-in's document gives no type.
+            var session = new Session("ws://127.0.0.1:1/signal");
+            var grasshopper = new DocumentManager("gh", new Document(), null);
+            grasshopper.SetGeometry("g", new Text { Content = "dot" });
+            session.AddDocument(grasshopper);
+            var file = new MemoryStream();
+            await session.Save(file);
+
+            file.Position = 0;
+            Assert.True(Serialization.Load(file, out var loaded));
+            Assert.Equal("dot", ((Text)Assert.Single(loaded).Value.Document.Geometry["g"]).Content);
+        }
+
+        [Fact]
         public async Task SaveWithoutSceneDocumentsThrowsAndLoadRejectsOtherFiles()
         {
             await Assert.ThrowsAsync<ArgumentException>(() => new Session("ws://127.0.0.1:1/signal").Save(new MemoryStream()));

@@ -127,6 +127,7 @@ namespace Callaro.RhinoCore.RhinoPlugin
 
         public static void AlertUserOfNewVersion(Version version)
         {
+            HasPromptedUserForUpdate = true;
             // Runs on the UI thread.
             Application.Instance.InvokeAsync(new Action(() =>
             {
