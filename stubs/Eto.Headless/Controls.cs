@@ -272,10 +272,11 @@ namespace Eto.Headless
     public void Update() { }
   }
 
-  /// <summary>A window: Show makes it visible and raises Shown; Close raises Closing, then Closed.</summary>
+  /// <summary>A window: Show makes it visible, lists it in HeadlessPlatform.Windows and raises Shown; Close raises Closing, then Closed.</summary>
   class FormHandler : PanelHandler<Form>, Form.IHandler
   {
     WindowState windowState;
+    Rectangle? restoreBounds;
 
     public FormHandler() { Visible = false; }
 
@@ -284,6 +285,7 @@ namespace Eto.Headless
     public void Show()
     {
       Visible = true;
+      lock (HeadlessPlatform.Windows) if (!HeadlessPlatform.Windows.Contains(Widget)) HeadlessPlatform.Windows.Add(Widget);
       ControlCallback.OnShown(Widget, EventArgs.Empty);
     }
 
@@ -293,6 +295,7 @@ namespace Eto.Headless
       WindowCallback.OnClosing(Widget, e);
       if (e.Cancel) return;
       Visible = false;
+      lock (HeadlessPlatform.Windows) HeadlessPlatform.Windows.Remove(Widget);
       WindowCallback.OnClosed(Widget, EventArgs.Empty);
     }
 
@@ -302,6 +305,9 @@ namespace Eto.Headless
       set
       {
         if (windowState == value) return;
+        // A maximized window fills the screen (1280x1024, xvfb-run's); leaving that state brings back its bounds before.
+        if (value == WindowState.Maximized) { restoreBounds = restoreBounds ?? Bounds; Bounds = new Rectangle(0, 0, 1280, 1024); }
+        else if (restoreBounds is Rectangle before) { restoreBounds = null; Bounds = before; }
         windowState = value;
         WindowCallback.OnWindowStateChanged(Widget, EventArgs.Empty);
       }
@@ -311,8 +317,7 @@ namespace Eto.Headless
       get => new Rectangle(Location, Size);
       set { Location = value.Location; Size = value.Size; }
     }
-    // Maximizing changes no stored geometry here, so the bounds before maximizing are the bounds.
-    public Rectangle RestoreBounds => Bounds;
+    public Rectangle RestoreBounds => restoreBounds ?? Bounds;
     public string Title { get; set; }
     public Icon Icon { get; set; }
     public ToolBar ToolBar { get; set; }

@@ -18,6 +18,9 @@ namespace Eto.Headless
     /// <summary>Answers the next message boxes give; when empty a box answers its default (OK/Yes).</summary>
     public static readonly Queue<DialogResult> Answers = new Queue<DialogResult>();
 
+    /// <summary>The windows shown (Show) and not closed since, in the order they were shown.</summary>
+    public static readonly List<Window> Windows = new List<Window>();
+
     /// <summary>The context menu shown last (ContextMenu.Show).</summary>
     public static ContextMenu LastMenu { get; internal set; }
 
