@@ -3,6 +3,7 @@
 // ("-Name" runs it scripted); the lines after it answer its prompts. Host commands give the jobs input:
 //   Point x,y,z | Dot text x,y,z | Box x,y,z size | Move id dx,dy,dz | Hide id | Show id | Delete id
 //   Layer name [on|off] | SetLayer id name | Select id|all | SelNone | List | New | Save path | Open path | Draw
+//   Windows (prints the open panel and windows, controls numbered) | Click N | Click menu item text   (see Views.cs)
 // and, with a display (xvfb-run), Grasshopper's editor with the two .gha plug-ins loaded:
 //   GhAdd name | GhConnect from output to input | GhSet object input value... | GhSlider object value | GhToggle object on|off
 //   GhPick object index | GhSolve | GhPrint object | GhMenu item | GhSave path | GhOpen path   (objects by the number GhAdd prints)
@@ -170,8 +171,13 @@ static class Program
             case "selnone": Doc.Objects.UnselectAll(); return true;
             case "list":
                 foreach (var o in Doc.Objects.GetObjectList(new ObjectEnumeratorSettings()))
-                    Console.WriteLine($"{o.Id} {o.Geometry.GetType().Name} layer={Doc.Layers[o.Attributes.LayerIndex].Name}");
+                {
+                    var bounds = o.Geometry.GetBoundingBox(true);
+                    Console.WriteLine($"{o.Id} {o.Geometry.GetType().Name} layer={Doc.Layers[o.Attributes.LayerIndex].Name} centre={bounds.Min + (bounds.Max - bounds.Min) * 0.5}");
+                }
                 return true;
+            case "windows": Views.Print(); return true;
+            case "click": Views.Click(string.Join(" ", w.Skip(1))); return true;
             case "new": StandInHost.NewDocument(); return true;
             case "save": StandInHost.SaveDocument(w[1]); return true;
             case "open": StandInHost.OpenDocument(w[1]); return true;
