@@ -118,23 +118,15 @@ namespace Callaro.RhinoCore
       if (documentTransforms is null)
         return;
 
-      var transform = Transform.Identity;
-      // Without an active session document or a transform for it, identity is passed on and the
-      // origin is left unchanged.
+      // Without an active session document or a transform for it, the origin is left unchanged.
       if (
         XRSession.Instance?.DocumentWatcher?.DocManager is {} doc &&
         documentTransforms.TryGetValue(doc.DocumentId, out var docTform)
-      ) transform = Conversion.ParseTransform(docTform);
-
-      OnOriginUpdated(transform);
+      ) OnOriginUpdated(Conversion.ParseTransform(docTform));
     }
 
     public void OnOriginUpdated(Transform origin)
     {
-      // Identity is ignored, so the origin can never be reset to identity once set.
-      if (origin == Transform.Identity)
-        return;
-
       // The session origin is applied first and then scaled into document units, about the world
       // origin.
       m_originXfm = Transform.Scale(Point3d.Origin, Conversion.ScaleToRhino) * origin;

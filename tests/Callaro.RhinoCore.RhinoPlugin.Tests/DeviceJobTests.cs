@@ -181,6 +181,29 @@ public class DeviceJobTests : IDisposable
     }
 
     [Fact]
+    public void DeviceThatPlacesTheModelIsFoundInDocumentUnits()
+    {
+        Start(UnitSystem.Millimeters);
+        using (var phone = new Phone("phone"))
+        {
+            phone.WaitWanted(FeatureFlags.UserFrames);
+            Until(() => XRSession.Instance.Users.Length == 1 && phone.Scene != null, "the user in Rhino and the scene on the phone");
+            var user = XRSession.Instance.Users.Single();
+            // The phone, 1 m along its room's X, put the received model down where its room starts.
+            var placed = new Schema.Transform { Translation = new Schema.Vector3(), Rotation = new Vector4 { W = 1 } };
+            phone.Session.SetUserState(new UserState
+            {
+                Pose = new Schema.Transform { Translation = new Schema.Vector3 { X = 1 }, Rotation = new Vector4 { W = 1 } },
+                DocumentTransforms = new Dictionary<string, Schema.Transform> { [phone.Scene.DocumentId] = placed },
+            });
+            Until(() => user.Device?.IsTracked == true, "the device's pose");
+            var at = Point3d.Origin;
+            at.Transform(user.Device.Transform);
+            Assert.Equal(new Point3d(1000, 0, 0), at);
+        }
+    }
+
+    [Fact]
     public void MarkersAndScansOfTheDeviceAppearInItsEnvironment()
     {
         Start();
