@@ -2,13 +2,16 @@
 // console program joins a room through the signaling server with the project's own core library (005),
 // prints the documents, nodes, geometry, parameters and users it receives, and sends what it is told on
 // standard input, one command a line: properties, user state (pose, hands, gaze, pointers), environment
-// scans and markers, node edits and parameter changes. Coordinates are the device's: metres, Y up.
-// Usage: Callaro.Device <callaro://?r=ROOM[&h=URL] [URL] | URL ROOM> [name] [deviceType]
+// scans and markers, node edits and parameter changes, and where it placed the received model in its room.
+// Coordinates are the device's: metres, Y up. With `lan` it finds the session on the local network (LAN
+// discovery, which multicasts: run it only inside a private network namespace) and joins it with its link.
+// Usage: Callaro.Device <callaro://?r=ROOM[&h=URL] [URL] | URL ROOM | lan [URL]> [name] [deviceType]
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using Callaro;
 using Callaro.Networking;
 using Callaro.Schema;
@@ -16,7 +19,7 @@ using Microsoft.Extensions.Logging;
 
 static class Device
 {
-    const string Help = "commands: props <in-flags> [out-flags] | pose x y z [dx dy dz] | hand left|right x y z|off | gaze x y z [dx dy dz]"
+    const string Help = "commands: props <in-flags> [out-flags] | pose x y z [dx dy dz] | place x y z [yawDegrees] | hand left|right x y z|off | gaze x y z [dx dy dz]"
         + " | pointer <id> x y z [dx dy dz] | press <id> [nodeId] | release <id> | tap <id> [nodeId] | hover <id> <nodeId>|off"
         + " | marker <label> x y z [side] | scan-mesh <id> x y z x y z x y z ... | scan-points <id> x y z ..."
         + " | move <nodeId> dx dy dz | hide <nodeId> | show <nodeId> | param <id> <value> | list | wait <seconds> [id] | quit";
@@ -27,22 +30,27 @@ static class Device
     static readonly Dictionary<string, string> lastState = new Dictionary<string, string>();
     static Session session;
     static DocumentManager environment;
-    static Transform pose;
+    static Transform pose, placed;
 
     static int Main(string[] args)
     {
         CultureInfo.DefaultThreadCurrentCulture = CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
-        if (args.Length == 0) { Console.Error.WriteLine("usage: Callaro.Device <callaro://?r=ROOM[&h=URL] [URL] | URL ROOM> [name] [deviceType]"); return 2; }
+        if (args.Length == 0) { Console.Error.WriteLine("usage: Callaro.Device <callaro://?r=ROOM[&h=URL] [URL] | URL ROOM | lan [URL]> [name] [deviceType]"); return 2; }
         LogFactory.Set(new ErrorLog());
 
         // The room is what the connection string (the QR code) names; h carries a non-default signaling URL.
         var rest = new Queue<string>(args);
-        string url, room, first = rest.Dequeue();
+        string url = null, room, first = rest.Dequeue();
+        if (first == "lan")
+        {
+            if (rest.Count > 0 && rest.Peek().Contains("://")) url = rest.Dequeue();
+            first = FindNearby();
+        }
         if (first.StartsWith("callaro:"))
         {
             var data = new ConnectionData().FromQueryString(first.Substring(first.IndexOf('?')));
             room = data.PrimaryValue;
-            url = data.TryGetValue("h", out var h) ? h : rest.Dequeue();
+            url = data.TryGetValue("h", out var h) ? h : url ?? rest.Dequeue();
         }
         else { url = first; room = rest.Dequeue(); }
         var name = rest.Count > 0 ? rest.Dequeue() : "Device";
@@ -92,6 +100,12 @@ static class Device
                 Print($"props in={session.LocalProperties.IncomingFeatures} out={session.LocalProperties.OutgoingFeatures}");
                 return;
             case "pose": pose = Pose(a, 1); break;
+            case "place":
+                var yaw = a.Length > 4 ? F(a[4]) : 0;
+                placed = Place(Vec(a, 1), yaw);
+                var scenes = SceneIds();
+                Print($"placed the model at {V(Vec(a, 1))} turned {yaw:0.###} degrees in " + (scenes.Length == 0 ? "the scene documents to come" : "scene documents " + string.Join(", ", scenes)));
+                break;
             case "hand":
                 if (a[2] == "off") hands.Remove(a[1]);
                 else
@@ -176,14 +190,32 @@ static class Device
 
     static void SendState()
     {
-        if (pose == null && pointers.Count == 0 && hands.Count == 0) return;
+        if (pose == null && placed == null && pointers.Count == 0 && hands.Count == 0) return;
         session.SetUserState(new UserState
         {
             Timestamp = Environment.TickCount,
             Pose = pose,
             Interactors = new Dictionary<string, Interactor>(pointers),
             Hands = new Dictionary<string, Hand>(hands),
+            // The placement holds for every scene document received, also those received after the place command.
+            DocumentTransforms = placed == null ? null : SceneIds().ToDictionary(id => id, id => placed),
         });
+    }
+
+    static string[] SceneIds() => session.Clients.SelectMany(c => c.Documents).Where(d => d.Document.Properties?.Type == DocumentType.Scene).Select(d => d.DocumentId).Distinct().ToArray();
+
+    // Waits for the first session that a host announces on the local network and returns its link.
+    static string FindNearby()
+    {
+        Print("looking for a session on the local network");
+        var found = new TaskCompletionSource<NearbySession>();
+        using (var finder = new SessionFinder())
+        {
+            finder.OnSessionFound += s => found.TrySetResult(s);
+            var nearby = found.Task.Result;
+            Print($"found session {nearby} {nearby.Link}");
+            return nearby.Link;
+        }
     }
 
     // A pointer named left or right is a hand ray, any other a touch ray, starting at the device.
@@ -329,6 +361,20 @@ static class Device
         var norm = (float)Math.Sqrt(q.X * q.X + q.Y * q.Y + q.W * q.W);
         t.Rotation = norm < 1e-6f ? new Vector4 { Y = 1 } : new Vector4 { X = q.X / norm, Y = q.Y / norm, W = q.W / norm };
         return t;
+    }
+
+    // The model is put down with its origin at the given room point, turned by yaw degrees about the room's up
+    // axis (Y; positive turns +Z toward +X). Rhino maps the device's room coordinates into the document with
+    // this transform, so it is the placement's inverse: the room seen from the model.
+    static Transform Place(Vector3 at, float yawDegrees)
+    {
+        var yaw = yawDegrees * Math.PI / 180;
+        float cos = (float)Math.Cos(yaw), sin = (float)Math.Sin(yaw);
+        return new Transform
+        {
+            Translation = new Vector3 { X = -(at.X * cos - at.Z * sin), Y = -at.Y, Z = -(at.X * sin + at.Z * cos) },
+            Rotation = new Vector4 { Y = -(float)Math.Sin(yaw / 2), W = (float)Math.Cos(yaw / 2) },
+        };
     }
 
     static QuantizedArray Floats(Vector3[] points) => new QuantizedArray
