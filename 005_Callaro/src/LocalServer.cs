@@ -139,27 +139,31 @@ namespace Callaro
             clients.Clear();
         }
 
+        // Each client's socket calls in on a thread of its own: the table is used under its lock.
         public void OnClientConnected(SignalingBehaviour behaviour)
         {
-            clients.Add(behaviour.ClientInfo.session_id, behaviour);
+            lock (clients) clients.Add(behaviour.ClientInfo.session_id, behaviour);
             Log.LogDebug($"Client added. Broadcasting client list ({clients.Count})");
             BroadcastClientList();
         }
 
         public void OnClientDisconnected(SignalingBehaviour behaviour)
         {
-            clients.Remove(behaviour.ClientInfo.session_id);
+            lock (clients) clients.Remove(behaviour.ClientInfo.session_id);
             Log.LogDebug($"Client removed. Broadcasting client list ({clients.Count})");
             BroadcastClientList();
         }
 
         public void BroadcastClientList()
         {
-            var items = clients.Values.Select((client) => client.ClientInfo).ToArray();
-            var msg = new ClientListMessage() { items = items, };
-            foreach (var client in clients.Values)
+            SignalingBehaviour[] targets;
+            lock (clients) targets = clients.Values.ToArray();
+            var msg = new ClientListMessage() { items = targets.Select((client) => client.ClientInfo).ToArray(), };
+            foreach (var client in targets)
             {
-                client.SendMessage(msg);
+                // A client whose socket is closing is no longer Open; its removal sends the list again.
+                try { client.SendMessage(msg); }
+                catch (InvalidOperationException) { }
             }
         }
 
@@ -178,7 +182,9 @@ namespace Callaro
                 }
 
                 SignalingBehaviour dest;
-                if (!clients.TryGetValue(peerMsg.destination, out dest))
+                bool found;
+                lock (clients) found = clients.TryGetValue(peerMsg.destination, out dest);
+                if (!found)
                 {
                     Log.LogError("Received a message for a client that was not connected (" + peerMsg.destination + ")");
                     return;
