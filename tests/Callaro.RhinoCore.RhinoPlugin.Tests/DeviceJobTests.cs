@@ -31,9 +31,6 @@ public class DeviceJobTests : IDisposable
     /// <summary>Each test leaves no session running for the tests after it.</summary>
     public void Dispose() => StandInHost.RunCommand("XRStop");
 
-    /// <summary>The phone's tables change on its network threads: Wait.For tries a read that meets a change again.</summary>
-    static void Until(Func<bool> done, string what) => Wait.For(done, what);
-
     /// <summary>A new document with a session started on it by XRStart (replacing a running one).</summary>
     static RhinoDoc Start(UnitSystem units = UnitSystem.Millimeters)
     {
@@ -61,7 +58,7 @@ public class DeviceJobTests : IDisposable
         public string Layer(string name) => Scene?.Document.Nodes.FirstOrDefault(n => (n.Value as LayerNode)?.Name == name).Key;
 
         /// <summary>Waits until Rhino asks this phone for the given features.</summary>
-        public void WaitWanted(FeatureFlags wanted) => Until(() => ((Rhino?.Properties.IncomingFeatures ?? 0) & wanted) == wanted, "Rhino asking for " + wanted);
+        public void WaitWanted(FeatureFlags wanted) => Wait.For(() => ((Rhino?.Properties.IncomingFeatures ?? 0) & wanted) == wanted, "Rhino asking for " + wanted);
 
         public void Dispose() => Session.Dispose();
     }
@@ -74,27 +71,27 @@ public class DeviceJobTests : IDisposable
         var box = doc.Objects.Add(Mesh.CreateFromBrep(Brep.CreateFromBox(new BoundingBox(0, 0, 0, 10, 10, 10)), null)[0], null);
         using (var phone = new Phone("phone"))
         {
-            Until(() => phone.Keys<GeometryNode>().Length == 1 && phone.Layer("Red") != null, "the document's nodes");
+            Wait.For(() => phone.Keys<GeometryNode>().Length == 1 && phone.Layer("Red") != null, "the document's nodes");
             var boxKey = phone.Keys<GeometryNode>()[0];
 
             var added = doc.Objects.Add(new LineCurve(new Point3d(0, 0, 0), new Point3d(10, 0, 0)), null);
-            Until(() => phone.Keys<GeometryNode>().Length == 2, "the added line");
+            Wait.For(() => phone.Keys<GeometryNode>().Length == 2, "the added line");
             var key = phone.Keys<GeometryNode>().Single(k => k != boxKey);
             doc.Objects.Transform(added, Transform.Translation(new Vector3d(0, 0, 500)), true);
-            Until(() => phone.Node(key)?.Transform?.Translation?.Y == 0.5f, "the move (mm to m, Z up to Y up)");
+            Wait.For(() => phone.Node(key)?.Transform?.Translation?.Y == 0.5f, "the move (mm to m, Z up to Y up)");
             doc.Objects.Hide(doc.Objects.FindId(added), true);
-            Until(() => phone.Node(key)?.Visible == false, "the hide");
+            Wait.For(() => phone.Node(key)?.Visible == false, "the hide");
             doc.Objects.Delete(added, true);
-            Until(() => phone.Node(key) == null, "the delete");
+            Wait.For(() => phone.Node(key) == null, "the delete");
 
             var obj = doc.Objects.FindId(box);
             var attributes = obj.Attributes.Duplicate();
             attributes.LayerIndex = red;
             doc.Objects.ModifyAttributes(obj, attributes, true);
-            Until(() => phone.Node(boxKey)?.ParentId == phone.Layer("Red"), "the layer change");
+            Wait.For(() => phone.Node(boxKey)?.ParentId == phone.Layer("Red"), "the layer change");
 
             Assert.Equal(Result.Success, StandInHost.RunCommand("-XRMarker 1,2,3 M1"));
-            Until(() => phone.Scene.Document.Nodes.Values.OfType<AnchorNode>().Any(a => a.Label == "M1"), "the marker as an anchor");
+            Wait.For(() => phone.Scene.Document.Nodes.Values.OfType<AnchorNode>().Any(a => a.Label == "M1"), "the marker as an anchor");
         }
     }
 
@@ -106,12 +103,12 @@ public class DeviceJobTests : IDisposable
         var id = doc.Objects.Add(new LineCurve(new Point3d(0, 0, 0), new Point3d(10, 0, 0)), new ObjectAttributes { LayerIndex = red.Index });
         using (var phone = new Phone("phone"))
         {
-            Until(() => phone.Keys<GeometryNode>().Length == 1 && phone.Layer("Red") != null, "the line and its layer");
+            Wait.For(() => phone.Keys<GeometryNode>().Length == 1 && phone.Layer("Red") != null, "the line and its layer");
             var undos = StandInHost.UndoRecords(doc).Count;
             phone.Scene.SetNode(phone.Keys<GeometryNode>()[0], new GeometryNode { Transform = new Schema.Transform { Translation = new Schema.Vector3 { X = 1, Y = 2, Z = 3 } } });
             phone.Scene.SetNode(phone.Layer("Red"), new LayerNode { Visible = false });
 
-            Until(() => !red.IsVisible && doc.Objects.FindId(id).Geometry.GetBoundingBox(true).Min != Point3d.Origin, "the move and the hidden layer");
+            Wait.For(() => !red.IsVisible && doc.Objects.FindId(id).Geometry.GetBoundingBox(true).Min != Point3d.Origin, "the move and the hidden layer");
             Assert.Equal(new Point3d(1000, 3000, 2000), doc.Objects.FindId(id).Geometry.GetBoundingBox(true).Min);
             Assert.Equal(new[] { "Apply remote transform" }, StandInHost.UndoRecords(doc).Skip(undos));
         }
@@ -126,7 +123,7 @@ public class DeviceJobTests : IDisposable
             StandInHost.NewDocument();
             var doc = StandInHost.NewDocument();
             doc.Objects.Add(new LineCurve(new Point3d(0, 0, 0), new Point3d(10, 0, 0)), null);
-            Until(() => phone.Keys<GeometryNode>().Length == 1, "the line of the second new document");
+            Wait.For(() => phone.Keys<GeometryNode>().Length == 1, "the line of the second new document");
         }
     }
 
@@ -142,7 +139,7 @@ public class DeviceJobTests : IDisposable
             using (var phone = new Phone("Ann", Schema.DeviceType.Quest))
             {
                 phone.WaitWanted(FeatureFlags.UserFrames);
-                Until(() => XRSession.Instance.Users.Length == 1, "the user in Rhino");
+                Wait.For(() => XRSession.Instance.Users.Length == 1, "the user in Rhino");
                 var user = XRSession.Instance.Users.Single();
                 var pose = new Schema.Transform { Translation = new Schema.Vector3 { X = 1, Y = 2, Z = 3 }, Rotation = new Vector4 { W = 1 } };
                 int updates = 0, sent = 0;
@@ -157,7 +154,7 @@ public class DeviceJobTests : IDisposable
                         Interactors = new Dictionary<string, Interactor> { ["right"] = new Interactor { Type = Schema.InteractorType.HandRay, Handedness = Schema.Handedness.Right, Pose = pose, IsSelectActive = select, Length = 1 } },
                     });
                     sent++;
-                    Until(() => updates == sent, "user state at " + ms);
+                    Wait.For(() => updates == sent, "user state at " + ms);
                 }
                 Send(1000, false);
                 Send(1100, true);
@@ -196,7 +193,7 @@ public class DeviceJobTests : IDisposable
         using (var phone = new Phone("phone"))
         {
             phone.WaitWanted(FeatureFlags.UserFrames);
-            Until(() => XRSession.Instance.Users.Length == 1 && phone.Scene != null, "the user in Rhino and the scene on the phone");
+            Wait.For(() => XRSession.Instance.Users.Length == 1 && phone.Scene != null, "the user in Rhino and the scene on the phone");
             var user = XRSession.Instance.Users.Single();
             // The phone, 1 m along its room's X, put the received model down where its room starts.
             var placed = new Schema.Transform { Translation = new Schema.Vector3(), Rotation = new Vector4 { W = 1 } };
@@ -205,7 +202,7 @@ public class DeviceJobTests : IDisposable
                 Pose = new Schema.Transform { Translation = new Schema.Vector3 { X = 1 }, Rotation = new Vector4 { W = 1 } },
                 DocumentTransforms = new Dictionary<string, Schema.Transform> { [phone.Scene.DocumentId] = placed },
             });
-            Until(() => user.Device?.IsTracked == true, "the device's pose");
+            Wait.For(() => user.Device?.IsTracked == true, "the device's pose");
             var at = Point3d.Origin;
             at.Transform(user.Device.Transform);
             Assert.Equal(new Point3d(1000, 0, 0), at);
@@ -220,7 +217,7 @@ public class DeviceJobTests : IDisposable
         using (var phone = new Phone("phone"))
         {
             phone.WaitWanted(FeatureFlags.EnvironmentDocuments | FeatureFlags.EnvironmentMeshes | FeatureFlags.EnvironmentPoints | FeatureFlags.EnvironmentTrackables);
-            Until(() => XRSession.Instance.Users.Length == 1, "the user in Rhino");
+            Wait.For(() => XRSession.Instance.Users.Length == 1, "the user in Rhino");
             var user = XRSession.Instance.Users.Single();
             Schema.QuantizedArray Floats(params float[] v) => new Schema.QuantizedArray { ComponentType = ComponentType.Float32, Buffer = v.SelectMany(BitConverter.GetBytes).ToArray() };
             var env = new DocumentManager("env", new Document { Properties = { Type = DocumentType.Environment } }, null);
@@ -231,7 +228,7 @@ public class DeviceJobTests : IDisposable
             env.SetNode("qr", new TrackableNode { Label = "M1", TrackableType = Schema.TrackableType.QRCode, SideLength = 0.1f, Transform = new Schema.Transform { Translation = new Schema.Vector3 { X = 1 }, Rotation = new Vector4 { W = 1 } } });
             phone.Session.AddDocument(env);
 
-            Until(() => user.Environment.Geometry.Count == 2 && user.Environment.Trackables.TryGetValue("qr", out var qr) && qr.Value.Label != null, "the scans and the marker");
+            Wait.For(() => user.Environment.Geometry.Count == 2 && user.Environment.Trackables.TryGetValue("qr", out var qr) && qr.Value.Label != null, "the scans and the marker");
             Assert.Equal(3, ((Mesh)user.Environment.Geometry["mesh"].Value).Vertices.Count);
             Assert.Equal(2, ((PointCloud)user.Environment.Geometry["points"].Value).Count);
             Assert.Equal(("M1", TrackableType.QRCode), (user.Environment.Trackables["qr"].Value.Label, user.Environment.Trackables["qr"].Value.Type));
@@ -253,10 +250,10 @@ public class DeviceJobTests : IDisposable
         using (var ann = new Phone("Ann"))
         using (var bob = new Phone("Bob", Schema.DeviceType.iOS))
         {
-            Until(() => Listed().Length == 2, "both devices in the panel");
+            Wait.For(() => Listed().Length == 2, "both devices in the panel");
             Assert.Equal(new[] { "Ann", "Bob" }, Listed());
             bob.Dispose();
-            Until(() => Listed().Length == 1, "Bob leaving");
+            Wait.For(() => Listed().Length == 1, "Bob leaving");
             Assert.Equal(new[] { "Ann" }, Listed());
         }
     }

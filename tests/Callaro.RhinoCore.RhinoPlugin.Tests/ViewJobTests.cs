@@ -3,7 +3,6 @@
 // from the views' own state.
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
