@@ -154,16 +154,19 @@ namespace Callaro
             BroadcastClientList();
         }
 
+        // The list is made and sent under the lock, so that every client gets the lists in the order in which the table changed.
         public void BroadcastClientList()
         {
-            SignalingBehaviour[] targets;
-            lock (clients) targets = clients.Values.ToArray();
-            var msg = new ClientListMessage() { items = targets.Select((client) => client.ClientInfo).ToArray(), };
-            foreach (var client in targets)
+            lock (clients)
             {
-                // A client whose socket is closing is no longer Open; its removal sends the list again.
-                try { client.SendMessage(msg); }
-                catch (InvalidOperationException) { }
+                var items = clients.Values.Select((client) => client.ClientInfo).ToArray();
+                var msg = new ClientListMessage() { items = items, };
+                foreach (var client in clients.Values)
+                {
+                    // A client whose socket is closing is no longer Open; its removal sends the list again.
+                    try { client.SendMessage(msg); }
+                    catch (InvalidOperationException) { }
+                }
             }
         }
 
