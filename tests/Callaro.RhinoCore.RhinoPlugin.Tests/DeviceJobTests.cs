@@ -202,9 +202,9 @@ public class DeviceJobTests : IDisposable
                 Pose = new Schema.Transform { Translation = new Schema.Vector3 { X = 1 }, Rotation = new Vector4 { W = 1 } },
                 DocumentTransforms = new Dictionary<string, Schema.Transform> { [phone.Scene.DocumentId] = placed },
             });
-            Wait.For(() => user.Device?.IsTracked == true, "the device's pose");
+            // The pose is applied on the connection's thread, which marks the device tracked just before it sets its transform.
             var at = Point3d.Origin;
-            at.Transform(user.Device.Transform);
+            Wait.For(() => { at = Point3d.Origin; at.Transform(user.Device?.Transform ?? Transform.Identity); return at != Point3d.Origin; }, "the device's pose");
             Assert.Equal(new Point3d(1000, 0, 0), at);
         }
     }
