@@ -3,10 +3,8 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
 using System.Threading;
 using Callaro;
-using Callaro.Networking;
 using Callaro.RhinoCore;
 using Callaro.RhinoCore.RhinoPlugin;
 using Callaro.RhinoCore.RhinoPlugin.UI;
@@ -26,26 +24,6 @@ public class RhinoPluginJobTests
     static readonly string[] Addresses = { "SignalingAddress", "PublishingAddress", "LogReportAddress", "ThumbnailAddress",
         "LinkAddress", "QRMarkersAddress", "PackageFeedAddress", "UpdateAddress" };
     static readonly string WorkingFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Callaro", "XR", "Rhino");
-
-    static T Field<T>(object owner, string name, Type type = null)
-        => (T)(type ?? owner.GetType()).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static).GetValue(owner);
-
-    static QRCodeView CodeWindow => Field<QRCodeView>(null, "currentView", typeof(XRStartCommand));
-
-    /// <summary>What a phone reads from the QR code in the connection window.</summary>
-    static string ScanCode(QRCodeView view)
-        => new ZXing.Eto.Forms.BarcodeReader().Decode((Eto.Drawing.Bitmap)Field<Eto.Forms.ImageView>(view, "qrView").Image).Text;
-
-    /// <summary>A phone (the core library's Session) joining the room that the code names.</summary>
-    static Session Phone(string code)
-    {
-        var room = new ConnectionData().FromQueryString(code.Substring(code.IndexOf('?'))).PrimaryValue;
-        var phone = new Session(PluginHost.SignalingUrl);
-        phone.SetProperties(new UserProperties { IncomingFeatures = FeatureFlags.SceneDocuments, OutgoingFeatures = FeatureFlags.UserFrames });
-        var request = new ConnectionRequest { session_id = Guid.NewGuid().ToString(), room_id = room, device_name = "phone", device_type = Callaro.Schema.DeviceType.iOS };
-        Assert.True(phone.Connect(request, CancellationToken.None).Result);
-        return phone;
-    }
 
     /// <summary>The loaded plug-in with no session running (an earlier test may have left one) and a new document.</summary>
     static RhinoDoc NoSessionNewDocument()
@@ -111,11 +89,11 @@ public class RhinoPluginJobTests
         Assert.Equal(Result.Success, StandInHost.RunCommand("XRStart"));
         var xr = XRSession.Instance;
         Assert.Equal(SessionState.Connected, xr.Session.State);
-        var window = CodeWindow;
+        var window = Views.Window;
         Assert.True(window.Visible);
-        var code = ScanCode(window);
+        var code = Views.Scan(window);
         Assert.StartsWith("callaro://?r=", code);
-        var phone = Phone(code);
+        var phone = Views.Device(code, "phone", Callaro.Schema.DeviceType.iOS);
         try
         {
             Wait.For(() => PhoneText(phone, "hello") != null, "the document on the phone");
@@ -123,8 +101,8 @@ public class RhinoPluginJobTests
             StandInHost.TypeLine("ShowConnectionCode");
             Assert.Equal(Result.Success, StandInHost.RunCommand("XRStart"));
             Assert.Same(xr, XRSession.Instance);
-            Assert.NotSame(window, CodeWindow);
-            Assert.Equal(code, ScanCode(CodeWindow));
+            Assert.NotSame(window, Views.Window);
+            Assert.Equal(code, Views.Scan(Views.Window));
 
             Assert.Equal(Result.Success, StandInHost.RunCommand("XRStop"));
             Assert.Null(XRSession.Instance);
@@ -138,11 +116,11 @@ public class RhinoPluginJobTests
     public void ScriptedXRStartShowsNoWindowAndOnlyStartNewSessionReplacesTheSession()
     {
         NoSessionNewDocument();
-        var window = CodeWindow;
+        var window = Views.Window;
         Assert.Equal(Result.Success, StandInHost.RunCommand("-XRStart Online"));
         var first = XRSession.Instance;
         Assert.Equal(SessionState.Connected, first.Session.State);
-        Assert.Same(window, CodeWindow);
+        Assert.Same(window, Views.Window);
         Assert.Equal(Result.Cancel, StandInHost.RunCommand("-XRStart Esc"));
         Assert.Same(first, XRSession.Instance);
 
@@ -161,7 +139,7 @@ public class RhinoPluginJobTests
         try
         {
             Assert.Equal(Result.Failure, StandInHost.RunCommand("XRStart"));
-            Assert.False(CodeWindow.Visible);
+            Assert.False(Views.Window.Visible);
             Wait.For(() => XRSession.Instance == null, "the failed session to be disposed");
         }
         finally { PluginHost.Settings.SetString("SignalingAddress", PluginHost.SignalingUrl); }
@@ -179,7 +157,7 @@ public class RhinoPluginJobTests
         {
             StandInHost.TypeLine("Esc");
             Assert.NotEqual(Result.Success, StandInHost.RunCommand("XRStart"));
-            Assert.False(CodeWindow.Visible);
+            Assert.False(Views.Window.Visible);
             silent.Stop(); // ends the abandoned connection attempt
             Wait.For(() => XRSession.Instance == null, "the cancelled session to be disposed");
         }
@@ -308,17 +286,17 @@ public class RhinoPluginJobTests
         NoSessionNewDocument();
         Assert.Equal(Result.Success, StandInHost.RunCommand("Callaro"));
         var panel = (MainView)StandInHost.GetPanel(typeof(MainView));
-        var status = Field<Eto.Forms.Label>(panel, "connectionStatusDescription");
-        var users = Field<Eto.Forms.StackLayout>(panel, "connectedUserList");
+        var status = Views.Field<Eto.Forms.Label>(panel, "connectionStatusDescription");
+        var users = Views.Field<Eto.Forms.StackLayout>(panel, "connectedUserList");
         Assert.Equal("Not connected.", status.Text);
 
         Assert.Equal(Result.Success, StandInHost.RunCommand("XRStart"));
         Assert.Equal("Ready.", status.Text);
-        var phone = Phone(ScanCode(CodeWindow));
+        var phone = Views.Device(Views.Scan(Views.Window), "phone", Callaro.Schema.DeviceType.iOS);
         try
         {
             Wait.For(() => users.Items.Count == 1, "the phone in the user list");
-            Assert.Equal("phone", Field<Eto.Forms.Label>(users.Items[0].Control, "name").Text);
+            Assert.Equal("phone", Views.Field<Eto.Forms.Label>(users.Items[0].Control, "name").Text);
             Assert.Equal(Result.Success, StandInHost.RunCommand("XRStop"));
             Assert.Equal("Not connected.", status.Text);
             Assert.Empty(users.Items);

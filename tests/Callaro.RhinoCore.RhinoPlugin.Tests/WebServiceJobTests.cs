@@ -52,7 +52,7 @@ public class WebServiceJobTests : IDisposable
             Directory.Delete(secondData, true);
         }
         XRSession.Instance?.Dispose();
-        if (View?.Visible == true) View.Close();
+        if (Views.Window?.Visible == true) Views.Window.Close();
         StandInHost.PumpUiThread();
         typeof(RhinoApp).GetField("UiThread", All).SetValue(null, null); // PluginHost's tests run without a UI thread
         File.Delete(openerLog);
@@ -67,7 +67,6 @@ public class WebServiceJobTests : IDisposable
 
     static string Setting(string name) => (string)Peek(null, name, Core.GetType("Callaro.RhinoCore.XRSettings"));
     static string LogPath => (string)Peek(null, "PrimaryLogPath", Core.GetType("Callaro.RhinoCore.Logger"));
-    static QRCodeView View => (QRCodeView)Peek(null, "currentView", typeof(XRStartCommand));
     static string Code(QRCodeView view) => ((Label)Peek(view, "quickLinkCode")).Text;
 
     static string ReadShared(string path)
@@ -166,7 +165,7 @@ public class WebServiceJobTests : IDisposable
         AddBox();
         Assert.Equal(Result.Success, Run("XRStart"));
         var session = XRSession.Instance;
-        var view = View;
+        var view = Views.Window;
         Until(() => Code(view) != "••••", "the quick link code");
         var link = JObject.Parse(File.ReadAllText(Path.Combine(PluginHost.WebData, "links", Code(view) + ".json")));
         Assert.Equal(Peek(session, "RoomId"), (string)link["data"]);
@@ -182,7 +181,7 @@ public class WebServiceJobTests : IDisposable
     {
         PluginHost.Settings.SetString("LinkAddress", Second(-60).address + "/api/links/create");
         Run("XRStart");
-        var view = View;
+        var view = Views.Window;
         Until(() => !view.Visible, "the window to close");
         Assert.NotEqual("••••", Code(view));
     }
@@ -338,7 +337,7 @@ public class WebServiceJobTests : IDisposable
         PluginHost.Settings.SetString("LinkAddress", Second(13).address + "/api/links/create");
         var shown = Stopwatch.StartNew();
         Run("XRStart");
-        var view = View;
+        var view = Views.Window;
         Until(() => Code(view) != "••••", "the quick link code");
         Assert.True(view.Visible);
         Until(() => !view.Visible, "the window to close", 20);
