@@ -345,7 +345,7 @@ namespace Callaro.RhinoCore.GrasshopperPlugin
             }
 
             var allEvents = Enum.GetValues(typeof(UpdateEvent)).Cast<UpdateEvent>();
-            // None and Default are excluded because they would match every state through HasFlag.
+            // None would match every state through HasFlag, and Manual is no interactor event: both are excluded.
             foreach (var x in allEvents.Where(x => x != UpdateEvent.None && x != UpdateEvent.Manual))
             {
                 // One shared flag between the requested events and the interactor's transient

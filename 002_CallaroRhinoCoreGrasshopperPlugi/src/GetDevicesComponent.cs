@@ -64,7 +64,7 @@ namespace Callaro.RhinoCore.GrasshopperPlugin
                 MatchesFilter = (XRDevice item) => true;
             }
 
-            // With the Default event the output is rebuilt in every solution; otherwise only
+            // With the Manual event the output is rebuilt in every solution; otherwise only
             // events rebuild it.
             if (CurrentEventType == UpdateEvent.Manual)
             {

@@ -88,7 +88,7 @@ namespace Callaro.RhinoCore.GrasshopperPlugin
             if (args.Deleted)
                 return;
 
-            // State-changed events reach this handler too; only the OnValueUpdated flag triggers a
+            // State-changed events reach this handler too; only the Update flag triggers a
             // refresh.
             if (CurrentEventType.HasFlag(UpdateEvent.Update))
             {

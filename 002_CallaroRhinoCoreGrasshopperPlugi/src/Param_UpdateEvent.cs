@@ -29,7 +29,7 @@ public class Param_UpdateEvent
 public class UpdateEventGoo : EnumGoo<UpdateEvent>
 {
     /// <summary>
-    /// HandleTriggerRelease is the default that a newly placed floating parameter shows.
+    /// Release is the default that a newly placed floating parameter shows.
     /// </summary>
     public UpdateEventGoo() { m_value = UpdateEvent.Release; }
 

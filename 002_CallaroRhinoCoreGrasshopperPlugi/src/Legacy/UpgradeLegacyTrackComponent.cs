@@ -40,7 +40,7 @@ namespace Callaro.RhinoCore.GrasshopperPlugin.Legacy
             if (reader.TryGetInt32("update_mode", ref updateMode))
             {
                 // Any int is cast without checking. Values outside the enum hit the default branch
-                // in ConfigureUpdateEvent and leave TrackQuery.
+                // in ConfigureUpdateEvent and leave Manual.
                 UpdateMode = (UpdateModeType)updateMode;
             }
 
