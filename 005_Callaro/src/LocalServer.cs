@@ -136,7 +136,7 @@ namespace Callaro
 
             server?.Stop();
 
-            clients.Clear();
+            lock (clients) clients.Clear();
         }
 
         // Each client's socket calls in on a thread of its own: the table is used under its lock.
@@ -149,7 +149,9 @@ namespace Callaro
 
         public void OnClientDisconnected(SignalingBehaviour behaviour)
         {
-            lock (clients) clients.Remove(behaviour.ClientInfo.session_id);
+            var id = behaviour.ClientInfo.session_id;
+            // A client refused for an id already in use leaves the one registered under it.
+            lock (clients) if (clients.TryGetValue(id, out var known) && known == behaviour) clients.Remove(id);
             Log.LogDebug($"Client removed. Broadcasting client list ({clients.Count})");
             BroadcastClientList();
         }

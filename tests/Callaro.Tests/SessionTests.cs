@@ -27,7 +27,7 @@ namespace Callaro.Tests
             Phone = Join(url, "b-phone", DeviceType.iOS, FeatureFlags.UserFrames, FeatureFlags.SceneDocuments | FeatureFlags.UserFrames);
         }
 
-        static Session Join(string url, string id, DeviceType type, FeatureFlags outgoing, FeatureFlags incoming)
+        internal static Session Join(string url, string id, DeviceType type, FeatureFlags outgoing, FeatureFlags incoming)
         {
             var session = new Session(url);
             session.SetProperties(new UserProperties { OutgoingFeatures = outgoing, IncomingFeatures = incoming });
@@ -94,6 +94,45 @@ namespace Callaro.Tests
             room.Phone.SetUserState(new UserState { Timestamp = 7, Pose = pose });
             Wait.For(() => phoneSeen.UserState?.Timestamp == 7, "the user state");
             Assert.Equal(pose.Translation, phoneSeen.UserState.Pose.Translation);
+        }
+    }
+
+    public class ServerTests
+    {
+        [Fact]
+        public void AClientJoiningWithATakenIdLeavesTheFirstConnected()
+        {
+            var server = new LocalServer();
+            var port = Wait.FreePort();
+            server.Start(port);
+            var sessions = new System.Collections.Generic.List<Session>();
+            Session Join(string id)
+            {
+                sessions.Add(Room.Join($"ws://127.0.0.1:{port}/signal", id, DeviceType.iOS, FeatureFlags.UserFrames, FeatureFlags.UserFrames));
+                return sessions.Last();
+            }
+            try
+            {
+                var desktop = Join("a-desktop");
+                Join("b-phone");
+                Wait.For(() => desktop.Clients.Length == 1, "the phone");
+                var phone = desktop.Clients[0];
+
+                // The server refuses the twin, which comes back again and again (each time with new ICE credentials).
+                var twin = Join("b-phone").ConnectionManager;
+                Wait.For(() => twin.IceCredentials != null, "the twin's credentials");
+                var first = twin.IceCredentials;
+                Wait.For(() => twin.IceCredentials != first, "the refused twin to come back");
+
+                Join("c-phone");
+                Wait.For(() => desktop.Clients.Any(c => c.Id == "c-phone"), "the next phone");
+                Assert.Contains(phone, desktop.Clients);
+            }
+            finally
+            {
+                foreach (var session in sessions) session.Dispose();
+                server.Stop();
+            }
         }
     }
 }
