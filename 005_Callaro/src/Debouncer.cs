@@ -39,13 +39,13 @@ namespace Callaro
 
         /// <summary>
         /// Clearing happens after the callback, so the callback must not keep the list; the same
-        /// list instance is reused for later batches.
+        /// list instance is reused for later batches. A callback that throws still clears it.
         /// </summary>
         private void BroadcastActions(List<T> actions)
         {
             this.cts = null;
-            action?.Invoke(actions);
-            actions.Clear();
+            try { action?.Invoke(actions); }
+            finally { actions.Clear(); }
         }
 
         /// <summary>
@@ -58,8 +58,7 @@ namespace Callaro
         /// </remarks>
         public void ReleasePendingActions()
         {
-            // Cancelling only ends the current wait early; the loop then recomputes the remaining
-            // time and keeps waiting until the due time, so the batch is not sent at once.
+            // Cancelling ends the wait, so the pending batch is sent at once.
             lock (_lock)
             {
                 this.cts?.Cancel();
@@ -95,7 +94,7 @@ namespace Callaro
                     t = Task.Run(async () =>
                     {
                         // The delay is recomputed after each wake because non-throttle adds can
-                        // move the due time later.
+                        // move the due time later; a release ends the wait.
                         int remainingMs = (int)(due - DateTime.Now).TotalMilliseconds;
                         while (remainingMs > 0)
                         {
@@ -103,7 +102,7 @@ namespace Callaro
                             {
                                 await Task.Delay(remainingMs, token);
                             }
-                            catch (TaskCanceledException) { }
+                            catch (TaskCanceledException) { break; }
                             remainingMs = (int)(due - DateTime.Now).TotalMilliseconds;
                         }
                         // Completed; do not reset timer when due passes
@@ -111,8 +110,8 @@ namespace Callaro
                         {
                             // Broadcast and reset of t happen under the lock, so an action added
                             // meanwhile either joins this batch or starts a new task.
-                            BroadcastActions(actions);
-                            t = null;
+                            try { BroadcastActions(actions); }
+                            finally { t = null; }
                         }
                     });
                 }

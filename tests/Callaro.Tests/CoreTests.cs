@@ -174,5 +174,23 @@ namespace Callaro.Tests
             Assert.Equal(new[] { 1, 2, 3 }, batches[0]);
             Assert.Equal(new[] { 4 }, batches[1]);
         }
+
+        [Fact]
+        public void ReleaseSendsAtOnceAndAFailedBatchStopsNoLaterOne()
+        {
+            var batches = new List<int[]>();
+            var debouncer = new Debouncer<int>(60_000, true, list =>
+            {
+                lock (batches) batches.Add(list.ToArray());
+                if (list[0] == 1) throw new InvalidOperationException("Data channel document is not open.");
+            });
+            debouncer.AddAction(1);
+            debouncer.ReleasePendingActions();
+            Assert.True(SpinWait.SpinUntil(() => batches.Count == 1, 5000), "the released batch");
+            debouncer.AddAction(2);
+            debouncer.ReleasePendingActions();
+            Assert.True(SpinWait.SpinUntil(() => batches.Count == 2, 5000), "the batch after the failed one");
+            Assert.Equal(new[] { 2 }, batches[1]);
+        }
     }
 }
