@@ -373,20 +373,18 @@ namespace Callaro
         }
 
         /// <summary>
-        /// Unlike the other checks, the channel state is not part of the condition: the flag is
-        /// only toggled while the document channel is open, and stays as is until then.
+        /// Like the environment check: the flag drops when the document channel closes, so the
+        /// scene documents are sent again when it opens.
         /// </summary>
         private void CheckSceneRequirements()
         {
             if (this.IsSceneRequired !=
                 (session.LocalProperties.OutgoingFeatures.GetValueOrDefault().HasFlag(FeatureFlags.SceneDocuments)
-                && Properties.IncomingFeatures.GetValueOrDefault().HasFlag(FeatureFlags.SceneDocuments)))
+                && Properties.IncomingFeatures.GetValueOrDefault().HasFlag(FeatureFlags.SceneDocuments)
+                && this[ChannelLabel.document]?.State == ChannelState.Open))
             {
-                if (this[ChannelLabel.document]?.State == ChannelState.Open)
-                {
-                    this.IsSceneRequired = !this.IsSceneRequired;
-                    OnDocumentRequirementsChanged(this.IsSceneRequired, DocumentType.Scene);
-                }
+                this.IsSceneRequired = !this.IsSceneRequired;
+                OnDocumentRequirementsChanged(this.IsSceneRequired, DocumentType.Scene);
             }
         }
 
