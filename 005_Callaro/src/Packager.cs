@@ -84,11 +84,20 @@ namespace Callaro
         {
             messageQueue.Enqueue(msg);
 
+            // The worker finds the queue empty and clears the task under the same lock, so a
+            // message queued meanwhile either is taken by it or starts a new one.
+            lock (messageQueue)
             if (currentTask == null || currentTask.IsCompleted)
             {
                 currentTask = Task.Factory.StartNew(() => {
-                    while (messageQueue.TryDequeue(out object queued))
+                    while (true)
                     {
+                        object queued;
+                        lock (messageQueue)
+                        {
+                            // Mark as complete if we hit a gap.
+                            if (!messageQueue.TryDequeue(out queued)) { currentTask = null; return; }
+                        }
                         try
                         {
                             switch (queued)
@@ -114,10 +123,6 @@ namespace Callaro
                             Log.LogError($"An exception occurred while executing the {nameof(MessageReady)} event: {e}", e);
                         }
                     }
-
-                    // Mark as complete if we hit a gap.
-                    currentTask = null;
-                    return;
                 });
             }
         }
@@ -143,7 +148,7 @@ namespace Callaro
                 memStream.Position = 0;
 
                 // Allows early exit for small messages.
-                if ((totalBytes - 1) <= MAX_FRAGMENT_SIZE)
+                if (totalBytes + HEADER_SIZE <= MAX_FRAGMENT_SIZE)
                 {
                     var output = new byte[totalBytes + 1];
                     // It's a one well-formed package.
