@@ -29,10 +29,15 @@ namespace Callaro
 
         /// <summary>
         /// Lets nested objects whose type is only known at run time use the generic merge; the ref
-        /// argument is not written back through Invoke here.
+        /// argument is written back from the argument array, as Invoke leaves it there.
         /// </summary>
         static object MergeIntoAndDiffGeneric(this object source, ref object tRef, Type type)
-            => GetGenericMergeMethod(type).Invoke(null, new object[] { source, tRef });
+        {
+            var args = new object[] { source, tRef };
+            var change = GetGenericMergeMethod(type).Invoke(null, args);
+            tRef = args[1];
+            return change;
+        }
 
         /// <summary>
         /// Merges source into tRef in place and returns an object holding only the changed keyed
@@ -93,11 +98,11 @@ namespace Callaro
                             hasChanges = true;
                             continue;
                         }
-                        else if (messagePackObj != null) // Merge and diff sub-objects.
+                        else if (messagePackObj != null && !field.PropertyType.IsValueType) // Merge and diff sub-objects.
                         {
                             // Nested MessagePack objects are merged recursively, so the change
-                            // holds only the differing sub-properties.
-                            var change = MergeIntoAndDiffGeneric(objValue, ref docValue, (objValue ?? docValue).GetType());
+                            // holds only the differing sub-properties; structs are compared whole below.
+                            var change = MergeIntoAndDiffGeneric(objValue, ref docValue, field.PropertyType);
 
                             if (change != null)
                             {
