@@ -411,7 +411,7 @@ namespace Callaro.Networking
                 try
                 {
                     // Only cancellation ends this loop. An exception thrown by an OnMessage
-                    // handler also stops raising messages for good.
+                    // handler is logged, and the next message is raised.
                     while (!token.IsCancellationRequested)
                     {
                         try
@@ -434,7 +434,7 @@ namespace Callaro.Networking
                         {
                             Log.LogError($"An exception occurred while calling {this.OnMessage}");
                             Log.LogDebug(e2.ToString());
-                            break;
+                            continue;
                         }
                     }
                 }
