@@ -61,7 +61,7 @@ namespace SIPSorcery.Net
     public class RTCDataChannelInit
     {
         public bool? ordered, negotiated;
-        public ushort? id;
+        public ushort? id, maxRetransmits, maxPacketLifeTime;
     }
 
     /// <summary>The candidate pair the link runs on; filled in when the link connects.</summary>

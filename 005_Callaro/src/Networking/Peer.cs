@@ -186,6 +186,8 @@ namespace Callaro.Networking
                 {
                     ordered = init.Ordered,
                     negotiated = init.Negotiated,
+                    maxRetransmits = init.MaxRetransmits,
+                    maxPacketLifeTime = init.MaxPacketLifetime,
                     id = init.Id,
                 });
                 Log.LogDebug($"Created data channel {channel.label} with ID {channel.id}");
