@@ -186,13 +186,13 @@ namespace Callaro
             {
                 Log.LogDebug($"Discovered nearby session: {session}");
                 OnSessionFound?.Invoke(session);
-                session.Track(this);
             }
             catch (System.Exception e)
             {
                 Log.LogError("An exception occurred while running the OnSessionFound event.");
                 Log.LogDebug(e.ToString());
             }
+            session.Track(this);
         }
 
         private async void Listen(CancellationToken token)
