@@ -127,8 +127,8 @@ namespace Callaro.RhinoCore.GrasshopperPlugin
 
         private void OnSolutionStart(object sender, GH_SolutionEventArgs e)
         {
-            // Without a store nothing is checked, so there is nothing to send.
-            if (currentComponent == null) { return; }
+            // Without a store nothing is checked, and with sync turned off nothing is sent.
+            if (currentComponent == null || !ParamSyncEnabled) { return; }
             
             Synchronize(e.Document, false);
         }

@@ -265,6 +265,12 @@ namespace Callaro.RhinoCore.GrasshopperPlugin.Tests
             onPhone.SetParameter(Id(typeof(Select)), new Select { Index = 1 });
             onPhone.SetParameter(Id(typeof(Schema.Button)), new Schema.Button { Count = 1 });
             Wait.For(() => slider.Slider.Value == 7 && toggle.Value && list.FirstSelectedItem?.Name == "b" && pressed && !button.ButtonDown, "the phone's changes");
+
+            // With sync turned off in the menu the changed slider is not sent; the toggle changed once it is back on is.
+            var menu = studio.Ui(() => studio.Editor.MainMenuStrip.Items.Cast<ToolStripMenuItem>().Single(i => i.Name == "Callaro").DropDownItems.Cast<ToolStripMenuItem>().Single(i => i.Text == "Sync XR Parameters"));
+            studio.Ui(() => { menu.PerformClick(); slider.SetSliderValue(3); doc.NewSolution(false); menu.PerformClick(); toggle.Value = false; toggle.ExpireSolution(true); });
+            Wait.For(() => ((Toggle)sent[Id(typeof(Toggle))]).State == false, "the toggle sent once sync is back on");
+            Assert.Equal(7f, ((Slider)sent[Id(typeof(Slider))]).Value);
             ClickSyncBox(studio, slider);
             Wait.For(() => studio.OnPhone(doc).Document.Parameters.Count == 3, "the unchecked slider to leave the phone");
         }
