@@ -160,8 +160,9 @@ namespace Callaro.RhinoCore.GrasshopperPlugin
             AssociateWithComponent();
 
             // Queueing must happen before base.ClearData empties the data, or the items would be
-            // lost.
-            foreach (var goo in AllData) recyclables.Enqueue(goo);
+            // lost. Only items this parameter owns are queued: an input's items from an upstream
+            // parameter stay that parameter's to recycle.
+            foreach (var goo in AllData.Where(x => x.Source == this)) recyclables.Enqueue(goo);
 
             // With a document, the queue is drained only after the solution ends, which gives
             // OnVolatileDataCollected the chance to reuse the items. Without a document nothing

@@ -202,6 +202,10 @@ namespace Callaro.RhinoCore.GrasshopperPlugin.Tests
             studio.Stream(Pointing(true, false, now + 60), () => Output(2) && tapped, "the tap");
             Wait.For(() => !Output(1), "the tap to end");
             Assert.True(Output(2));
+
+            // The event components solved again without taking the node from Sync Geometry: disabling it still removes the node.
+            studio.Ui(() => { sync.Locked = true; sync.ExpireSolution(true); });
+            Wait.For(() => studio.OnPhone(doc).Document.Nodes.Count == 0, "the disabled node to leave the phone");
         }
 
         [Fact]
