@@ -301,13 +301,13 @@ namespace Callaro.RhinoCore.GrasshopperPlugin
                 {
                     // A text dot is sent as geometry at the origin, so its point is folded into
                     // the node transform as a translation applied before m_xfm.
-                    xform = Rhino.Geometry.Transform.Translation((Vector3d)textDot.Point) * xform;
+                    xform = xform * Rhino.Geometry.Transform.Translation((Vector3d)textDot.Point);
                 }
                 else if (((GH_Goo<GeometryBase>)this).m_value is TextEntity textEntity)
                 {
                     // Text entities are likewise placed by their plane: the mapping from world XY
                     // is applied first, then the node transform.
-                    xform = Rhino.Geometry.Transform.PlaneToPlane(Plane.WorldXY, textEntity.Plane) * xform;
+                    xform = xform * Rhino.Geometry.Transform.PlaneToPlane(Plane.WorldXY, textEntity.Plane);
                 }
                 Schema.INode iNode = new Schema.GeometryNode
                 {
@@ -534,7 +534,7 @@ namespace Callaro.RhinoCore.GrasshopperPlugin
                             break;
                         case Brep brep:
                             {
-                                Mesh[] array = Mesh.CreateFromBrep(brep, args.MeshingParameters ?? MeshingParameters.Default);
+                                Mesh[] array = Mesh.CreateFromBrep(brep, args.MeshingParameters ?? MeshingParameters.Default) ?? new Mesh[0];
                                 // A brep that meshes into several pieces is merged into one mesh
                                 // so a single shaded draw call covers it.
                                 if (array.Length == 1)

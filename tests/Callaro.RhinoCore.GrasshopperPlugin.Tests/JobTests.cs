@@ -209,6 +209,27 @@ namespace Callaro.RhinoCore.GrasshopperPlugin.Tests
         }
 
         [Fact]
+        public void ATextDotAndATextAreSentWhereTheTransformPutsThem()
+        {
+            var doc = studio.Show();
+            var sync = studio.Add(doc, new SyncGeometryComponent());
+            var texts = studio.Add(doc, new Param_GenericObject());
+            var scale = studio.Add(doc, new Param_Number());
+            var plane = new Rhino.Geometry.Plane(new Rhino.Geometry.Point3d(1, 0, 0), Rhino.Geometry.Vector3d.XAxis, Rhino.Geometry.Vector3d.YAxis);
+            studio.Ui(() =>
+            {
+                texts.SetPersistentData(new GH_TextDot(new Rhino.Geometry.TextDot("dot", plane.Origin)), new GH_TextEntity(Rhino.Geometry.TextEntity.Create("text", plane, null, false, 0, 0)));
+                scale.SetPersistentData(new GH_Number(2));
+                sync.Params.Input[sync.InputParamIndexGeometry].AddSource(texts);
+                sync.Params.Input[sync.InputParamIndexTransform].AddSource(scale);
+            });
+            studio.Solve(doc);
+            Wait.For(() => studio.OnPhone(doc)?.Document.Nodes.Count == 2, "the two texts on the phone");
+            // Scaled by 2 about the origin, both texts placed at 1 along X end up at 2.
+            Assert.All(studio.OnPhone(doc).Document.Nodes.Values.Cast<GeometryNode>(), n => Assert.Equal(2, n.Transform.Translation.Value.X, 3));
+        }
+
+        [Fact]
         public void ConstructPointCloudAndTheDynamicTransformParameter()
         {
             var doc = studio.Show();
