@@ -129,14 +129,14 @@ namespace Callaro.RhinoCore.GrasshopperPlugin
         protected override void OnUpdatedRequested(XRInteractor interactor)
         {
             // A ray request outputs the interactor itself; any other interactor refreshes only if
-            // its owner has a tracked matching pointer.
+            // its owner has a tracked matching pointer, which is then output.
             if (interactor.IsRay && !interactor.IsGaze)
             {
                 UpdateOutput(interactor);
             }
-            else if (interactor.Owner.Interactors.Values.Where(x => x.IsTracked && MatchesFilter(x)).FirstOrDefault() is not null)
+            else if (interactor.Owner.Interactors.Values.Where(x => x.IsTracked && MatchesFilter(x)).FirstOrDefault() is XRInteractor ray)
             {
-                UpdateOutput(interactor);
+                UpdateOutput(ray);
             }
         }
     }

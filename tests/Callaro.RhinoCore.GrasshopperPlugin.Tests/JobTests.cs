@@ -230,6 +230,20 @@ namespace Callaro.RhinoCore.GrasshopperPlugin.Tests
         }
 
         [Fact]
+        public void GetPointersAnswersThePressOfAnotherInteractorWithItsOwnersPointer()
+        {
+            var doc = studio.Show();
+            var rays = studio.Add(doc, new GetRaysComponent());
+            studio.Ui(() => ((Param_UpdateEvent)rays.Params.Input[0].Sources[0]).SetPersistentValue(UpdateEvent.Press));
+            studio.Solve(doc);
+            UserState Poking(bool pressed) => new UserState { Timestamp = System.Environment.TickCount, Pose = At(0, 1.5f, 0),
+                Interactors = new Dictionary<string, Interactor> { ["right"] = Pointer(Schema.InteractorType.HandRay, 0.2f), ["poke"] = Pointer(Schema.InteractorType.Poke, 0, pressed) } };
+            studio.Stream(Poking(false), () => XREvent.CurrentUsers().Single().Interactors.ContainsKey("poke"), "the poke");
+            studio.Stream(Poking(true), () => Out(rays).Count == 1, "the pointer on the poke's press");
+            Assert.True(((XRInteractorGoo)Out(rays).Single()).Value.IsRay);
+        }
+
+        [Fact]
         public void ConstructPointCloudAndTheDynamicTransformParameter()
         {
             var doc = studio.Show();
