@@ -52,6 +52,20 @@ namespace Callaro.RhinoCore.GrasshopperPlugin.Tests
         }
 
         [Fact]
+        public void ALegacySyncObjectWithOnlyItsOutlineUpgradesToRenderedSilhouette()
+        {
+            var saved = new GH_IO.Serialization.GH_Chunk();
+            new Legacy.LegacySyncObjectComponent().Write(saved);
+            saved.SetBoolean("Outline", true);
+            var legacy = new Legacy.LegacySyncObjectComponent();
+            legacy.Read(saved);
+            var doc = new GH_Document();
+            doc.AddObject(legacy, false);
+            var sync = legacy.Upgrade(doc).OfType<SyncGeometryComponent>().Single();
+            Assert.Equal(DisplayMode.RenderedSilhouette, ((Param_DisplayMode)sync.Params.Input[sync.InputParamIndexDisplayMode]).PersistentValue.Value);
+        }
+
+        [Fact]
         public void EventComponentsRefuseGeometryThatIsNotSynchronized()
         {
             var doc = studio.Show();

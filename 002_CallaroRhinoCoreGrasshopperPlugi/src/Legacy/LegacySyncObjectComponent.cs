@@ -71,13 +71,13 @@ namespace Callaro.RhinoCore.GrasshopperPlugin.Legacy
 
             // Copy over props
             var displayMode = DisplayMode.Rendered;
-            // Outline alone maps to Occluded, the same as occlusion alone.
+            // Outline draws the silhouette, over the occluded or the rendered mode.
             if (occlusion && outline)
                 displayMode = DisplayMode.OccludedSilhouette;
             else if (occlusion)
                 displayMode = DisplayMode.Occluded;
             else if (outline)
-                displayMode = DisplayMode.Occluded;
+                displayMode = DisplayMode.RenderedSilhouette;
 
             var interaction = InteractionType.None;
             // Grabbable implies Movable.
