@@ -185,7 +185,7 @@ public abstract class EnumGoo<TEnum> : GH_Goo<TEnum> where TEnum : struct, Enum
         => m_value.ToString();
 
     public override string TypeName
-        => m_value.ToString();
+        => typeof(TEnum).Name;
 
     public static Type EnumType => typeof(TEnum);
 
@@ -590,9 +590,7 @@ public class EnumParamAttributes<TEnum, TGoo> : GH_Attributes<EnumParamBase<TEnu
             linearGradientBrush2.Dispose();
             pen2.Dispose();
         }
-        graphics.DrawPolygon(new Pen(color, 1.0f)
-        {
-            LineJoin = LineJoin.Round
-        }, points);
+        using (var pen = new Pen(color, 1.0f) { LineJoin = LineJoin.Round })
+            graphics.DrawPolygon(pen, points);
     }
 }

@@ -215,7 +215,7 @@ namespace Callaro.RhinoCore.GrasshopperPlugin {
             var bounds = obj.Attributes.Bounds;
             // Grows the box 8 units on each side, e.g. a 100x40 box becomes 116x56.
             bounds.Inflate(_offset, _offset);
-            GraphicsPath innerPath = RoundedRect(bounds, _radius);
+            using GraphicsPath innerPath = RoundedRect(bounds, _radius);
             canvas.Graphics.FillPath(brush, innerPath);
           }
 

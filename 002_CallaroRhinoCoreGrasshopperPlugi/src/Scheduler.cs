@@ -33,21 +33,21 @@ namespace Callaro.RhinoCore.GrasshopperPlugin
                 // false expires without requesting a new solution, so no solution is triggered
                 // from here.
                 down.ExpireSolution(false);
-            }
 
-            var attributes = param.Attributes;
-            if (attributes == null) { return; }
+                var attributes = down.Attributes;
+                if (attributes == null) { continue; }
 
-            // Expire the component that owns this input.
-            if (param.Kind == GH_ParamKind.input)
-            {
-                // For an input parameter the top-level object is its owning component. A
-                // standalone parameter is its own top level and was already handled, so it returns
-                // here.
-                var leaf = attributes.GetTopLevel.DocObject;
-                if (ReferenceEquals(leaf, param)) { return; }
-                if (!(leaf is IGH_ActiveObject act)) { return; }
-                act.ExpireSolution(false);
+                // Expire the component that owns this input.
+                if (down.Kind == GH_ParamKind.input)
+                {
+                    // For an input parameter the top-level object is its owning component. A
+                    // standalone parameter is its own top level and was already handled, so it
+                    // goes on to the next recipient.
+                    var leaf = attributes.GetTopLevel.DocObject;
+                    if (ReferenceEquals(leaf, down)) { continue; }
+                    if (!(leaf is IGH_ActiveObject act)) { continue; }
+                    act.ExpireSolution(false);
+                }
             }
         }
     }

@@ -199,28 +199,28 @@ namespace Callaro.RhinoCore.GrasshopperPlugin
                         if (e.Object is Slider fSlider)
                         {
                             UpdateSlider(slider, fSlider);
-                        } else Log.LogError($"Parameter type {e.Object.GetType()} does not match component type {slider.GetType()}");
+                        } else Log.LogError($"Parameter type {e.Object?.GetType()} does not match component type {slider.GetType()}");
                         break;
 
                     case GH_ButtonObject button:
                         if (e.Object is Button fButton)
                         {
                             UpdateButton(button, fButton);
-                        } else Log.LogError($"Parameter type {e.Object.GetType()} does not match component type {button.GetType()}");
+                        } else Log.LogError($"Parameter type {e.Object?.GetType()} does not match component type {button.GetType()}");
                         break;
 
                     case GH_BooleanToggle toggle:
                         if (e.Object is Toggle fToggle)
                         {
                             UpdateToggle(toggle, fToggle);
-                        } else Log.LogError($"Parameter type {e.Object.GetType()} does not match component type {toggle.GetType()}");
+                        } else Log.LogError($"Parameter type {e.Object?.GetType()} does not match component type {toggle.GetType()}");
                         break;
 
                     case GH_ValueList valueList:
                         if (e.Object is Select fSelect)
                         {
                             UpdateValueList(valueList, fSelect);
-                        } else Log.LogError($"Parameter type {e.Object.GetType()} does not match component type {valueList.GetType()}");
+                        } else Log.LogError($"Parameter type {e.Object?.GetType()} does not match component type {valueList.GetType()}");
                         break;
 
                     default:

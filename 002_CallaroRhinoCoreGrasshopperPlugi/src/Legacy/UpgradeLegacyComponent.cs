@@ -153,9 +153,9 @@ namespace Callaro.RhinoCore.GrasshopperPlugin.Legacy
             if (doc.Owner == null && upgradedDocs.Add(doc.RuntimeID)) {
                 if (doc.FilePath != null) {
                     // The name is rewritten so a save does not overwrite the original file. For
-                    // example, "a.gh" becomes "a_callaro_upgraded.gh". Replace acts on every ".gh"
-                    // in the path.
-                    doc.FilePath = doc.FilePath.Replace(".gh", "_callaro_upgraded.gh");
+                    // example, "a.gh" becomes "a_callaro_upgraded.gh". Replace acts on the file name
+                    // only, so the folder stays the same.
+                    doc.FilePath = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(doc.FilePath), System.IO.Path.GetFileName(doc.FilePath).Replace(".gh", "_callaro_upgraded.gh"));
                 }
 
                 // Flags the document as changed so the user is asked to save the upgraded copy.
