@@ -44,9 +44,8 @@ namespace Callaro.GrasshopperUtils
 
             DocumentMapping[TopLevelDocument][key] = value;
 
-            // Notifications are looked up with the top-level document, but Subscribe keys on the
-            // document exactly as given, so a subscription made with a cluster's inner document is
-            // not notified by this method.
+            // Notifications are looked up with the top-level document, which Subscribe keys on
+            // too, so a subscription made with a cluster's inner document is notified as well.
             Tuple<GH_Document, string> eventKeyPair = new(
                 TopLevelDocument,
                 key
@@ -75,7 +74,7 @@ namespace Callaro.GrasshopperUtils
         )
         {
             Tuple<GH_Document, string> eventKeyPair = new(
-                document,
+                GetTopLevelDocument(document),
                 key
             );
 
@@ -96,7 +95,7 @@ namespace Callaro.GrasshopperUtils
         )
         {
             Tuple<GH_Document, string> eventKeyPair = new(
-                document,
+                GetTopLevelDocument(document),
                 key
             );
             return EventTriggers.TryGetValue(eventKeyPair, out HashSet<OnVariableChanged> ets) && ets.Remove(onTrigger);

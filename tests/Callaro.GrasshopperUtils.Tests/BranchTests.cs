@@ -63,6 +63,30 @@ namespace Callaro.GrasshopperUtils.Tests
             Assert.Contains("Do not connect anything to the output parameters.", gate.RuntimeMessages(GH_RuntimeMessageLevel.Warning));
         }
 
+        class Cluster : IGH_DocumentOwner
+        {
+            public GH_Document Outer;
+            public GH_Document OwnerDocument() => Outer;
+        }
+
+        [Fact]
+        public void AGetterInsideAClusterFollowsTheSetterOutsideIt()
+        {
+            var doc = new GH_Document();
+            var setter = Add(doc, new SetGlobalVariableComponent());
+            setter.Params.Input[0].NickName = "cluster";
+            var source = Input<Param_Integer>(doc, setter.Params.Input[0], 1);
+            var inner = new GH_Document { Owner = new Cluster { Outer = doc } };
+            var getter = Add(inner, new GetGlobalVariableComponent());
+            getter.Params.Output[0].NickName = "cluster";
+            getter.IsDynamicUpdate = true;
+            doc.NewSolution(false);
+            inner.NewSolution(false);
+            source.SetPersistentData(2);
+            doc.NewSolution(false);
+            WaitFor(() => Out(getter.Params.Output[0]).SequenceEqual(new object[] { 2 }));
+        }
+
         [Fact]
         public void CloudClosestPointRejectsARangeOfZero()
         {
