@@ -216,9 +216,9 @@ namespace Callaro.GrasshopperUtils
             {
                 return !AreTreesEqual(tree, lastStruct);
             }
-            // With no stored value the result counts as changed only while the last output was
-            // empty too.
-            return lastStruct.DataCount == 0;
+            // With no stored value the result counts as changed only while the last output still
+            // held data.
+            return lastStruct.DataCount != 0;
         }
 
         /// <summary>
@@ -308,7 +308,7 @@ namespace Callaro.GrasshopperUtils
 
             protected override void Render(GH_Canvas canvas, Graphics graphics, GH_CanvasChannel channel)
             {
-                if (channel == GH_CanvasChannel.Wires)
+                if (channel == GH_CanvasChannel.Objects)
                 {
                     base.RenderComponentCapsule(canvas, graphics, true, false, true, true, true, false);
                     if (m_owner.IsDynamicUpdate)

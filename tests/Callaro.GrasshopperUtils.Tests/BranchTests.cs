@@ -88,6 +88,30 @@ namespace Callaro.GrasshopperUtils.Tests
         }
 
         [Fact]
+        public void TheGetterShowsItsResetButtonOnceTheValueChanged()
+        {
+            var doc = new GH_Document();
+            var setter = Add(doc, new SetGlobalVariableComponent());
+            setter.Params.Input[0].NickName = "reset";
+            var source = Input<Param_Integer>(doc, setter.Params.Input[0], 1);
+            var getter = Add(doc, new GetGlobalVariableComponent());
+            getter.Params.Output[0].NickName = "reset";
+            getter.Attributes.Pivot = new PointF(100, 100);
+            doc.NewSolution(false);
+            var canvas = new Canvas { Document = doc };
+            // The button's right half lies on the component, whose capsule is drawn first.
+            int Red()
+            {
+                using (var bitmap = canvas.Paint())
+                    return Enumerable.Range(100, 7).Sum(x => Enumerable.Range(103, 14).Count(y => bitmap.GetPixel(x, y).R > 150 && bitmap.GetPixel(x, y).G < 60));
+            }
+            Assert.Equal(0, Red());
+            source.SetPersistentData(2);
+            doc.NewSolution(false);
+            Assert.True(Red() > 50);
+        }
+
+        [Fact]
         public void CloudClosestPointRejectsARangeOfZero()
         {
             var doc = new GH_Document();

@@ -26,6 +26,12 @@ namespace Callaro.GrasshopperUtils.Tests
         {
             public void Down(PointF p) => OnMouseDown(new MouseEventArgs(MouseButtons.Left, 1, (int)p.X, (int)p.Y, 0));
             public void Up(PointF p) => OnMouseUp(new MouseEventArgs(MouseButtons.Left, 1, (int)p.X, (int)p.Y, 0));
+            public Bitmap Paint()
+            {
+                var bitmap = new Bitmap(300, 200);
+                using (var g = Graphics.FromImage(bitmap)) OnPaint(new PaintEventArgs(g, new Rectangle(0, 0, 300, 200)));
+                return bitmap;
+            }
         }
 
         /// <summary>Catches the drop-down a component shows when it is drawn.</summary>
