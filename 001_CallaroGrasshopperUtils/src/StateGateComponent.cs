@@ -160,14 +160,14 @@ namespace Callaro.GrasshopperUtils
                     // Fix locked objects
                     foreach (IGH_ActiveObject obj in affected)
                     {
+                        // Objects already unlocked are left alone, as below, so an object upstream
+                        // of the gate (or the gate itself) does not expire the gate on every pass.
                         if (obj.Locked)
                         {
                             obj.Locked = false;
-                        }
 
-                        // Every activated object is expired, even if it was already unlocked, so
-                        // it is recomputed in the scheduled solution.
-                        obj.ExpireSolution(false);
+                            obj.ExpireSolution(false);
+                        }
                     }
 
                     // Disable other objects
@@ -794,7 +794,7 @@ namespace Callaro.GrasshopperUtils
                 {
                     // Redraw when a modifier changes so the preview pen switches colour without
                     // needing mouse movement.
-                    if (e.Control || e.Alt)
+                    if (e.Control || e.Shift)
                     {
                         sender.Invalidate();
                     }
@@ -807,7 +807,9 @@ namespace Callaro.GrasshopperUtils
             {
                 if (_drawing)
                 {
-                    if (e.Control || e.Alt)
+                    // A released modifier is no longer in the event's modifiers, so the key itself
+                    // is tested.
+                    if (e.KeyCode == Keys.ControlKey || e.KeyCode == Keys.ShiftKey)
                     {
                         sender.Invalidate();
                     }

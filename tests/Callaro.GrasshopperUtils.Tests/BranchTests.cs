@@ -112,6 +112,20 @@ namespace Callaro.GrasshopperUtils.Tests
         }
 
         [Fact]
+        public void AStateGateLinkedToAnObjectUpstreamOfItDoesNotSolveOverAndOver()
+        {
+            var doc = new GH_Document();
+            var gate = Add(doc, new StateGateComponent());
+            var states = Input<Param_String>(doc, gate.Params.Input[0], "True");
+            gate.AddLink(gate.Params.Output[0], states);
+            var solutions = 0;
+            doc.SolutionEnd += (s, e) => solutions++;
+            doc.NewSolution(false);
+            System.Threading.Thread.Sleep(500);
+            Assert.InRange(solutions, 1, 2);
+        }
+
+        [Fact]
         public void CloudClosestPointRejectsARangeOfZero()
         {
             var doc = new GH_Document();
