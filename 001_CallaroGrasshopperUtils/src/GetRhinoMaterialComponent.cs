@@ -442,6 +442,7 @@ namespace Callaro.GrasshopperUtils
                 LineJoin = System.Drawing.Drawing2D.LineJoin.Round
             };
             graphics.DrawPolygon(pen2, points);
+            pen2.Dispose();
         }
     }
 }
