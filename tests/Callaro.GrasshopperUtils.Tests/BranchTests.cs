@@ -63,6 +63,68 @@ namespace Callaro.GrasshopperUtils.Tests
             Assert.Contains("Do not connect anything to the output parameters.", gate.RuntimeMessages(GH_RuntimeMessageLevel.Warning));
         }
 
+        class Cluster : IGH_DocumentOwner
+        {
+            public GH_Document Outer;
+            public GH_Document OwnerDocument() => Outer;
+        }
+
+        [Fact]
+        public void AGetterInsideAClusterFollowsTheSetterOutsideIt()
+        {
+            var doc = new GH_Document();
+            var setter = Add(doc, new SetGlobalVariableComponent());
+            setter.Params.Input[0].NickName = "cluster";
+            var source = Input<Param_Integer>(doc, setter.Params.Input[0], 1);
+            var inner = new GH_Document { Owner = new Cluster { Outer = doc } };
+            var getter = Add(inner, new GetGlobalVariableComponent());
+            getter.Params.Output[0].NickName = "cluster";
+            getter.IsDynamicUpdate = true;
+            doc.NewSolution(false);
+            inner.NewSolution(false);
+            source.SetPersistentData(2);
+            doc.NewSolution(false);
+            WaitFor(() => Out(getter.Params.Output[0]).SequenceEqual(new object[] { 2 }));
+        }
+
+        [Fact]
+        public void TheGetterShowsItsResetButtonOnceTheValueChanged()
+        {
+            var doc = new GH_Document();
+            var setter = Add(doc, new SetGlobalVariableComponent());
+            setter.Params.Input[0].NickName = "reset";
+            var source = Input<Param_Integer>(doc, setter.Params.Input[0], 1);
+            var getter = Add(doc, new GetGlobalVariableComponent());
+            getter.Params.Output[0].NickName = "reset";
+            getter.Attributes.Pivot = new PointF(100, 100);
+            doc.NewSolution(false);
+            var canvas = new Canvas { Document = doc };
+            // The button's right half lies on the component, whose capsule is drawn first.
+            int Red()
+            {
+                using (var bitmap = canvas.Paint())
+                    return Enumerable.Range(100, 7).Sum(x => Enumerable.Range(103, 14).Count(y => bitmap.GetPixel(x, y).R > 150 && bitmap.GetPixel(x, y).G < 60));
+            }
+            Assert.Equal(0, Red());
+            source.SetPersistentData(2);
+            doc.NewSolution(false);
+            Assert.True(Red() > 50);
+        }
+
+        [Fact]
+        public void AStateGateLinkedToAnObjectUpstreamOfItDoesNotSolveOverAndOver()
+        {
+            var doc = new GH_Document();
+            var gate = Add(doc, new StateGateComponent());
+            var states = Input<Param_String>(doc, gate.Params.Input[0], "True");
+            gate.AddLink(gate.Params.Output[0], states);
+            var solutions = 0;
+            doc.SolutionEnd += (s, e) => solutions++;
+            doc.NewSolution(false);
+            System.Threading.Thread.Sleep(500);
+            Assert.InRange(solutions, 1, 2);
+        }
+
         [Fact]
         public void CloudClosestPointRejectsARangeOfZero()
         {

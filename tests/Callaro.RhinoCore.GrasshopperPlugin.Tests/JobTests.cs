@@ -202,6 +202,45 @@ namespace Callaro.RhinoCore.GrasshopperPlugin.Tests
             studio.Stream(Pointing(true, false, now + 60), () => Output(2) && tapped, "the tap");
             Wait.For(() => !Output(1), "the tap to end");
             Assert.True(Output(2));
+
+            // The event components solved again without taking the node from Sync Geometry: disabling it still removes the node.
+            studio.Ui(() => { sync.Locked = true; sync.ExpireSolution(true); });
+            Wait.For(() => studio.OnPhone(doc).Document.Nodes.Count == 0, "the disabled node to leave the phone");
+        }
+
+        [Fact]
+        public void ATextDotAndATextAreSentWhereTheTransformPutsThem()
+        {
+            var doc = studio.Show();
+            var sync = studio.Add(doc, new SyncGeometryComponent());
+            var texts = studio.Add(doc, new Param_GenericObject());
+            var scale = studio.Add(doc, new Param_Number());
+            var plane = new Rhino.Geometry.Plane(new Rhino.Geometry.Point3d(1, 0, 0), Rhino.Geometry.Vector3d.XAxis, Rhino.Geometry.Vector3d.YAxis);
+            studio.Ui(() =>
+            {
+                texts.SetPersistentData(new GH_TextDot(new Rhino.Geometry.TextDot("dot", plane.Origin)), new GH_TextEntity(Rhino.Geometry.TextEntity.Create("text", plane, null, false, 0, 0)));
+                scale.SetPersistentData(new GH_Number(2));
+                sync.Params.Input[sync.InputParamIndexGeometry].AddSource(texts);
+                sync.Params.Input[sync.InputParamIndexTransform].AddSource(scale);
+            });
+            studio.Solve(doc);
+            Wait.For(() => studio.OnPhone(doc)?.Document.Nodes.Count == 2, "the two texts on the phone");
+            // Scaled by 2 about the origin, both texts placed at 1 along X end up at 2.
+            Assert.All(studio.OnPhone(doc).Document.Nodes.Values.Cast<GeometryNode>(), n => Assert.Equal(2, n.Transform.Translation.Value.X, 3));
+        }
+
+        [Fact]
+        public void GetPointersAnswersThePressOfAnotherInteractorWithItsOwnersPointer()
+        {
+            var doc = studio.Show();
+            var rays = studio.Add(doc, new GetRaysComponent());
+            studio.Ui(() => ((Param_UpdateEvent)rays.Params.Input[0].Sources[0]).SetPersistentValue(UpdateEvent.Press));
+            studio.Solve(doc);
+            UserState Poking(bool pressed) => new UserState { Timestamp = System.Environment.TickCount, Pose = At(0, 1.5f, 0),
+                Interactors = new Dictionary<string, Interactor> { ["right"] = Pointer(Schema.InteractorType.HandRay, 0.2f), ["poke"] = Pointer(Schema.InteractorType.Poke, 0, pressed) } };
+            studio.Stream(Poking(false), () => XREvent.CurrentUsers().Single().Interactors.ContainsKey("poke"), "the poke");
+            studio.Stream(Poking(true), () => Out(rays).Count == 1, "the pointer on the poke's press");
+            Assert.True(((XRInteractorGoo)Out(rays).Single()).Value.IsRay);
         }
 
         [Fact]
@@ -265,6 +304,12 @@ namespace Callaro.RhinoCore.GrasshopperPlugin.Tests
             onPhone.SetParameter(Id(typeof(Select)), new Select { Index = 1 });
             onPhone.SetParameter(Id(typeof(Schema.Button)), new Schema.Button { Count = 1 });
             Wait.For(() => slider.Slider.Value == 7 && toggle.Value && list.FirstSelectedItem?.Name == "b" && pressed && !button.ButtonDown, "the phone's changes");
+
+            // With sync turned off in the menu the changed slider is not sent; the toggle changed once it is back on is.
+            var menu = studio.Ui(() => studio.Editor.MainMenuStrip.Items.Cast<ToolStripMenuItem>().Single(i => i.Name == "Callaro").DropDownItems.Cast<ToolStripMenuItem>().Single(i => i.Text == "Sync XR Parameters"));
+            studio.Ui(() => { menu.PerformClick(); slider.SetSliderValue(3); doc.NewSolution(false); menu.PerformClick(); toggle.Value = false; toggle.ExpireSolution(true); });
+            Wait.For(() => ((Toggle)sent[Id(typeof(Toggle))]).State == false, "the toggle sent once sync is back on");
+            Assert.Equal(7f, ((Slider)sent[Id(typeof(Slider))]).Value);
             ClickSyncBox(studio, slider);
             Wait.For(() => studio.OnPhone(doc).Document.Parameters.Count == 3, "the unchecked slider to leave the phone");
         }
