@@ -331,17 +331,19 @@ public class WebServiceJobTests : IDisposable
         Assert.Null(XRUpdateCheckCommand.CheckForUpdates(true).Result);
     }
 
-    [Fact]
-    public void TheWindowClosesTenSecondsBeforeTheLinkExpires()
+    [Theory]
+    [InlineData(13, 2, 6)]
+    [InlineData(5, 0, 4)] // under ten seconds left: closes at once
+    public void TheWindowClosesTenSecondsBeforeTheLinkExpires(double linkSeconds, double from, double to)
     {
-        PluginHost.Settings.SetString("LinkAddress", Second(13).address + "/api/links/create");
+        PluginHost.Settings.SetString("LinkAddress", Second(linkSeconds).address + "/api/links/create");
         var shown = Stopwatch.StartNew();
         Run("XRStart");
         var view = Views.Window;
         Until(() => Code(view) != "••••", "the quick link code");
-        Assert.True(view.Visible);
-        Until(() => !view.Visible, "the window to close", 20);
-        Assert.InRange(shown.Elapsed.TotalSeconds, 2, 6);
+        Assert.Equal(linkSeconds > 10, view.Visible);
+        Assert.DoesNotContain("UI thread call failed", CommandLine(() => Until(() => !view.Visible, "the window to close", 20)));
+        Assert.InRange(shown.Elapsed.TotalSeconds, from, to);
     }
 
     static string Served(string name, string text)

@@ -297,18 +297,20 @@ namespace Callaro.RhinoCore.RhinoPlugin
         }
 
         /// <summary>
-        /// Async void: a cancelled delay is handled here and the token is disposed in finally.
+        /// Async void: a cancelled delay is handled here, and in finally the close handler is
+        /// detached and the token disposed. A duration below zero closes the window at once.
         /// </summary>
         private static async void CloseWindowAfterDelay(Window window, TimeSpan duration)
         {
             var cts = new CancellationTokenSource();
 
             // Closing the window early cancels the pending delay.
-            window.Closed += (obj, arg) => { cts.Cancel(); };
+            EventHandler<EventArgs> onClosed = (obj, arg) => { cts.Cancel(); };
+            window.Closed += onClosed;
 
             try
             {
-                await Task.Delay(duration, cts.Token);
+                await Task.Delay(duration > TimeSpan.Zero ? duration : TimeSpan.Zero, cts.Token);
                 RhinoApp.InvokeOnUiThread(new Action(() =>
                 {
                     if (window.IsDisposed || !window.Visible)
@@ -325,6 +327,7 @@ namespace Callaro.RhinoCore.RhinoPlugin
             }
             finally
             {
+                window.Closed -= onClosed;
                 cts.Dispose();
             }
         }
