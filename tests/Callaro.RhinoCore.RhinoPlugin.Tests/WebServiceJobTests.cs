@@ -226,6 +226,16 @@ public class WebServiceJobTests : IDisposable
         Assert.Throws<SocketException>(() => new TcpClient("localhost", 9099));
     }
 
+    [Fact]
+    public void ASessionStartedAfterXRPublishStillSendsAnEmptyLayer()
+    {
+        AddBox();
+        RhinoDoc.ActiveDoc.Layers.Add(new Rhino.DocObjects.Layer { Name = "Empty" });
+        Assert.Equal(Result.Success, Run("XRPublish"));
+        Assert.Equal(Result.Success, Run("XRStart"));
+        Assert.Contains(XRSession.Instance.Session.GetDocuments().Single().Document.Nodes.Values, n => (n as Callaro.Schema.LayerNode)?.Name == "Empty");
+    }
+
     // 3. XRLogs
     [Fact]
     public void XRLogsOpensLatestLogAndFolderAndSubmitsTheReport()

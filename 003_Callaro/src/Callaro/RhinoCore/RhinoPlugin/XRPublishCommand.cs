@@ -102,9 +102,9 @@ namespace Callaro.RhinoCore.RhinoPlugin
 
                 try
                 {
-                    // Cleared while packaging and serving, and set again in the finally block
+                    // Set while packaging and serving, and cleared again in the finally block
                     // whatever the outcome.
-                    DocumentWatcher.IsInPublishWorkflow = false;
+                    DocumentWatcher.IsInPublishWorkflow = true;
 
                     using (var stream = new FileStream(modelPath, FileMode.Create))
                     {
@@ -205,7 +205,7 @@ namespace Callaro.RhinoCore.RhinoPlugin
                 }
                 finally
                 {
-                    DocumentWatcher.IsInPublishWorkflow = true;
+                    DocumentWatcher.IsInPublishWorkflow = false;
 
                     if (createdSession)
                     {
