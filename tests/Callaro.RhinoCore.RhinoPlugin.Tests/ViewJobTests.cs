@@ -287,4 +287,15 @@ public class ViewJobTests
         device.Dispose();
         StandInHost.RunCommand("XRStop");
     }
+
+    [Fact]
+    public void ALinearBarcodesTextIsCentredUnderItsBars()
+    {
+        PluginHost.Load();
+        var writer = new ZXing.Eto.Forms.BarcodeWriter { Format = ZXing.BarcodeFormat.EAN_13, Options = new ZXing.Common.EncodingOptions { Width = 300, Height = 100 } };
+        var bitmap = writer.Write("5901234123457");
+        var band = (int)new Eto.Drawing.Font("Arial", 10).LineHeight;
+        var inked = Enumerable.Range(0, 300).Where(x => Enumerable.Range(100 - band, band).Any(y => bitmap.GetPixel(x, y).R < 0.5f)).ToArray();
+        Assert.InRange((inked.First() + inked.Last()) / 2.0, 140, 160);
+    }
 }

@@ -125,7 +125,7 @@ namespace ZXing.Eto.Forms
                }
                graphics.FillRectangle(Background,0, height - textHeight, width, textHeight);
                var strFormat = new global::Eto.Drawing.SolidBrush(Foreground);
-               graphics.DrawText(font, strFormat, pixelsizeWidth * matrix.Width / 2, height - textHeight, content);
+               graphics.DrawText(font, strFormat, (pixelsizeWidth * matrix.Width - graphics.MeasureString(font, content).Width) / 2, height - textHeight, content);
             }
          }
          return bitmap;
