@@ -281,6 +281,20 @@ public class RhinoPluginJobTests
     }
 
     [Fact]
+    public void SavedDocumentKeepsAnObjectsOverridesAndNothingElseOfThem()
+    {
+        var doc = NoSessionNewDocument();
+        var id = doc.Objects.Add(new Point(new Point3d(1, 2, 3)), null);
+        doc.Objects.FindId(id).XRSetDisplayMode<XRObjectProperties>(DisplayMode.Wireframe, null);
+        var path = Path.GetTempFileName();
+        StandInHost.SaveDocument(path);
+        Assert.DoesNotContain("Callaro Properties", File.ReadAllText(path)); // the user data's description
+        StandInHost.OpenDocument(path);
+        Assert.Equal(DisplayMode.Wireframe, RhinoDoc.ActiveDoc.Objects.FindId(id).XRGetProperties().DisplayMode);
+        File.Delete(path);
+    }
+
+    [Fact]
     public void CallaroPanelFollowsTheSessionAndListsConnectedUsers()
     {
         NoSessionNewDocument();

@@ -71,7 +71,8 @@ namespace Callaro.RhinoCore.RhinoPlugin
 
         protected override bool Write(BinaryArchiveWriter archive)
         {
-            archive.WriteString(JsonConvert.SerializeObject(this));
+            // Only the object's own values are written, not the members UserData adds.
+            archive.WriteString(JsonConvert.SerializeObject(new { DisplayMode, Interactivity }));
             return true;
         }
     }
