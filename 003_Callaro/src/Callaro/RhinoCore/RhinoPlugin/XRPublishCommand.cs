@@ -116,6 +116,15 @@ namespace Callaro.RhinoCore.RhinoPlugin
                         {
                             RhinoApp.Wait();
                         }
+
+                        // A model that failed to package is not served.
+                        if (saveTask.IsFaulted)
+                        {
+                            Log.LogWarning(
+                                "Packaging failed. If issues persist, please contact support with the following message: \n" +
+                                saveTask.Exception?.ToString());
+                            return Result.Failure;
+                        }
                     }
 
                     var serverAddress = new Uri("http://localhost:9099");
