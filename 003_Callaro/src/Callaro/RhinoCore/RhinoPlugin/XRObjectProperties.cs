@@ -44,7 +44,8 @@ namespace Callaro.RhinoCore.RhinoPlugin
         }
 
         /// <summary>
-        /// Nothing is saved when every public property is null, i.e. the object only inherits.
+        /// Nothing is saved when every nullable public property is null, i.e. the object only
+        /// inherits. The members UserData adds, such as Description, are not counted.
         /// </summary>
         public override bool ShouldWrite
         {
@@ -52,7 +53,7 @@ namespace Callaro.RhinoCore.RhinoPlugin
             {
                 foreach (var prop in typeof(XRObjectProperties).GetProperties())
                 {
-                    if (prop.GetValue(this) != null)
+                    if (Nullable.GetUnderlyingType(prop.PropertyType) != null && prop.GetValue(this) != null)
                     {
                         return true;
                     }
