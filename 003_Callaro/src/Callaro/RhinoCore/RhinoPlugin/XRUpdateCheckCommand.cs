@@ -41,7 +41,7 @@ namespace Callaro.RhinoCore.RhinoPlugin
             Version version = null;
             Result result = Result.Nothing;
 
-            CheckForUpdates(useAlpha).ContinueWith((task) =>
+            var checking = CheckForUpdates(useAlpha).ContinueWith((task) =>
             {
                 if (task.IsFaulted)
                 {
@@ -64,8 +64,9 @@ namespace Callaro.RhinoCore.RhinoPlugin
             var stopwatch = new Stopwatch();
             stopwatch.Start();
 
-            // Waits with no timeout; the loop ends only once the continuation sets a result.
-            while (result == Result.Nothing)
+            // Waits with no timeout; the loop ends only once the continuation has run, whose
+            // completion makes its writes to version and result visible to this thread.
+            while (!checking.IsCompleted)
             {
                 RhinoApp.Wait();
                 RhinoApp.SetCommandPrompt($"Checking for updates... {stopwatch.ElapsedMilliseconds / 1000d:0.00}s");
