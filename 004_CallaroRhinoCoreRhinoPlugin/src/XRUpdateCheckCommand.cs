@@ -59,7 +59,7 @@ namespace Callaro.RhinoCore.RhinoPlugin
 
             // Returns null on a network failure or when up to date, so Success with a null version
             // means no alert.
-            CheckForUpdates(alphaVersion).ContinueWith(task =>
+            var checking = CheckForUpdates(alphaVersion).ContinueWith(task =>
             {
                 if (task.IsFaulted)
                 {
@@ -81,8 +81,8 @@ namespace Callaro.RhinoCore.RhinoPlugin
             stopwatch.Start();
 
             // Unlike XRStart this loop has no timeout or Escape handling; it ends only when the
-            // check task completes.
-            while (runningResult == Rhino.Commands.Result.Nothing)
+            // check's continuation completes, which also makes its writes visible here.
+            while (!checking.IsCompleted)
             {
                 RhinoApp.Wait();
                 RhinoApp.SetCommandPrompt($"Checking for updates... {(stopwatch.ElapsedMilliseconds / 1000.0):0.00}s");
@@ -147,6 +147,7 @@ namespace Callaro.RhinoCore.RhinoPlugin
 
         public static void AlertUserOfNewVersion(Version version)
         {
+            HasPromptedUserForUpdate = true;
             // Run on the UI thread
             Application.Instance.InvokeAsync(() =>
             {
