@@ -442,8 +442,8 @@ namespace Callaro.RhinoCore.RhinoPlugin
                         if (!response.IsSuccessStatusCode)
                         {
                             Log.LogDebug("Image upload failed: " + response.StatusCode);
-                            var responseString = response.Content.ReadAsStringAsync().Result;
-                            Log.LogDebug("Thumb upload response: " + response.StatusCode);
+                            var responseString = await response.Content.ReadAsStringAsync();
+                            Log.LogDebug("Thumb upload response: " + responseString);
                         }
                         else
                         {

@@ -467,8 +467,8 @@ namespace Callaro.RhinoCore.RhinoPlugin
                         if (response.IsSuccessStatusCode != true)
                         {
                             Log.LogDebug("Image upload failed: " + response.StatusCode);
-                            var content = response.Content.ReadAsStringAsync().Result;
-                            Log.LogDebug("Thumb upload response: " + response.StatusCode);
+                            var content = await response.Content.ReadAsStringAsync();
+                            Log.LogDebug("Thumb upload response: " + content);
                             return;
                         }
                         else
