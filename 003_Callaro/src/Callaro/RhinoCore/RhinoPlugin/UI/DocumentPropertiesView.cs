@@ -43,6 +43,13 @@ namespace Callaro.RhinoCore.RhinoPlugin.UI
 
         }
 
+        protected override void Dispose(bool disposing)
+        {
+            // The static event would otherwise keep a closed panel alive and updating its controls.
+            XRProperties.Changed -= OnPropertiesChanged;
+            base.Dispose(disposing);
+        }
+
 
         public float CurrentScale
         {

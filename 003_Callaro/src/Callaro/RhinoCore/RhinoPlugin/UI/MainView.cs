@@ -40,6 +40,14 @@ namespace Callaro.RhinoCore.RhinoPlugin.UI
       docsButton.Click += OnDocsButtonClick;
     }
 
+    protected override void Dispose(bool disposing)
+    {
+      // The static events would otherwise keep a closed panel alive and updating its controls.
+      XRSession.Created -= OnSyncCreated;
+      XRSession.Disposed -= OnSyncDisposed;
+      base.Dispose(disposing);
+    }
+
     private void OnDocsButtonClick(object sender, EventArgs e)
     {
       RhinoCore.Utils.StartProcess("https://docs.callaro.example");

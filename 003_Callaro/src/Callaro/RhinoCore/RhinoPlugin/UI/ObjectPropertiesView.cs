@@ -40,6 +40,15 @@ namespace Callaro.RhinoCore.RhinoPlugin.UI
       }
     }
 
+    protected override void Dispose(bool disposing)
+    {
+      // The static events would otherwise keep a closed panel alive and updating its controls.
+      Rhino.RhinoDoc.SelectObjects -= OnSelectionChanged;
+      Rhino.RhinoDoc.DeselectObjects -= OnSelectionChanged;
+      Rhino.RhinoDoc.DeselectAllObjects -= OnDeselectAllObjects;
+      base.Dispose(disposing);
+    }
+
     void OnDeselectAllObjects(object sender, Rhino.DocObjects.RhinoDeselectAllObjectsEventArgs e)
     {
       this.selectedObjs = null;
