@@ -102,9 +102,9 @@ namespace Callaro.RhinoCore.RhinoPlugin
 
                 try
                 {
-                    // Cleared while packaging and serving, and set again in the finally block
+                    // Set while packaging and serving, and cleared again in the finally block
                     // whatever the outcome.
-                    DocumentWatcher.IsInPublishWorkflow = false;
+                    DocumentWatcher.IsInPublishWorkflow = true;
 
                     using (var stream = new FileStream(modelPath, FileMode.Create))
                     {
@@ -115,6 +115,15 @@ namespace Callaro.RhinoCore.RhinoPlugin
                         while (!saveTask.IsCompleted)
                         {
                             RhinoApp.Wait();
+                        }
+
+                        // A model that failed to package is not served.
+                        if (saveTask.IsFaulted)
+                        {
+                            Log.LogWarning(
+                                "Packaging failed. If issues persist, please contact support with the following message: \n" +
+                                saveTask.Exception?.ToString());
+                            return Result.Failure;
                         }
                     }
 
@@ -205,7 +214,7 @@ namespace Callaro.RhinoCore.RhinoPlugin
                 }
                 finally
                 {
-                    DocumentWatcher.IsInPublishWorkflow = true;
+                    DocumentWatcher.IsInPublishWorkflow = false;
 
                     if (createdSession)
                     {
