@@ -47,7 +47,7 @@ namespace Callaro.RhinoCore
 
         /// <summary>
         /// Duplicates the GH_PointCloud.  If the GH_PointCloud stores a reference to a native Rhino PointCloud
-        /// then the reference id is copied.
+        /// then the reference id is copied, together with the points when they are loaded.
         /// </summary>
         /// <param name="other"></param>
         public GH_PointCloud(GH_PointCloud other)
@@ -55,14 +55,12 @@ namespace Callaro.RhinoCore
             // copy reference
             if (other.IsReferencedGeometry)
             {
-                // A referenced copy carries only the id and no geometry; the caller must call
-                // LoadGeometry again to get the points.
                 ReferenceID = other.ReferenceID;
-                return;
             }
 
             // Deep copy, so transforming or morphing the copy leaves the source cloud untouched.
-            Value = (PointCloud)other.Value.Duplicate();
+            // An empty or unloaded goo gives an empty copy.
+            Value = (PointCloud)other.Value?.Duplicate();
         }
         #endregion
 
@@ -169,8 +167,8 @@ namespace Callaro.RhinoCore
 
         public override object ScriptVariable()
         {
-            // This throws when Value is null, because the call is made on Value.
-            return Value.DuplicateShallow();
+            // An empty or unloaded goo gives null.
+            return Value?.DuplicateShallow();
         }
 
         public override IGH_Goo Duplicate()
@@ -196,6 +194,8 @@ namespace Callaro.RhinoCore
                 var item = Value[i];
                 item.Location = xmorph.MorphPoint(item.Location);
             }
+            // Like a transform, a morph makes the goo local data, so Write stores the points.
+            ReferenceID = Guid.Empty;
             return this;
         }
 

@@ -11,6 +11,7 @@ using Rhino.DocObjects.Custom;
 using Rhino.FileIO;
 using Rhino.Geometry;
 using Rhino.Runtime;
+using GH_IO.Serialization;
 using Xunit;
 using Schema = Callaro.Schema;
 using Transform = Rhino.Geometry.Transform;
@@ -97,6 +98,31 @@ namespace Callaro.RhinoCore.Tests
             {
                 settings.SetBool("IncludeNormals", false);
             }
+        }
+
+        class Shift : SpaceMorph { public override Point3d MorphPoint(Point3d p) => p + new Vector3d(1, 0, 0); }
+
+        [Fact]
+        public void PointCloudGooCopiesAndMorphsKeepThePoints()
+        {
+            var doc = StandInHost.NewDocument(UnitSystem.Meters);
+            var id = doc.Objects.Add(new PointCloud(new[] { new Point3d(1, 2, 3) }), null);
+            var referenced = new GH_PointCloud(id);
+            Assert.True(referenced.LoadGeometry(doc));
+
+            var copy = (GH_PointCloud)referenced.Duplicate();
+            Assert.Equal(1, copy.Value?.Count);
+            copy.Morph(new Shift());
+            var archive = new GH_Archive();
+            archive.AppendObject(copy, "cloud");
+            var read = new GH_PointCloud();
+            archive.ExtractObject(read, "cloud");
+            Assert.Equal(new Point3d(2, 2, 3), read.Value?[0].Location);
+            Assert.Equal(new Point3d(1, 2, 3), ((PointCloud)doc.Objects.FindId(id).Geometry)[0].Location);
+
+            var empty = new GH_PointCloud();
+            Assert.Null(((GH_PointCloud)empty.Duplicate()).Value);
+            Assert.Null(empty.ScriptVariable());
         }
 
         [Fact]
