@@ -25,11 +25,8 @@ namespace Callaro.RhinoCore
 
     public static BoundingBox Centerbox(Point3d ctr, double size)
     {
-      // Size is scaled into document units here, so a caller that already scaled it gets it scaled
-      // twice.
-      size *= Conversion.ScaleToRhino;
-      // The box spans twice the scaled size on each side, e.g. a center at 0 with scaled size 0.1
-      // gives -0.1 to 0.1.
+      // Size is already in document units, as the callers scale it like the axes they draw.
+      // The box spans the size on each side, e.g. a center at 0 with size 0.1 gives -0.1 to 0.1.
       return new BoundingBox
       (
         ctr.X - size, ctr.Y - size, ctr.Z - size,

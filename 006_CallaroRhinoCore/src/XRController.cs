@@ -46,14 +46,14 @@ namespace Callaro.RhinoCore
       // The snapshot is taken only when someone listens, because it is only needed as the old
       // value for the event.
       var oldController = Updated != null ? Duplicate() : null;
+      var wasTracked = IsTracked;
 
       this.IsTracked = obj != null;
 
       if (this.IsTracked)
       {
-        // Tracking start is reset only on an untracked-to-tracked change seen with a listener
-        // attached; without a listener oldController is null and the time is not updated.
-        if (oldController?.IsTracked == false)
+        // Tracking start is reset on each untracked-to-tracked change, listened to or not.
+        if (!wasTracked)
         {
           TrackingStartTime = DateTime.Now;
         }
@@ -110,8 +110,7 @@ namespace Callaro.RhinoCore
   public class XRControllerGoo : GH_GeometricGoo<XRController>, IGH_PreviewData
   {
     /// <summary>
-    /// Centerbox scales its size again, so this box's half-size is 0.1 multiplied by the scale
-    /// factor twice.
+    /// A box of half-size 0.1 metres in document units, the length of the drawn axes.
     /// </summary>
     public override BoundingBox Boundingbox => UserUtils.Centerbox(Value.Transform.ToPoint(), 0.1 * Conversion.ScaleToRhino);
 

@@ -85,12 +85,13 @@ namespace Callaro.RhinoCore
       if (IsTracked == false && pose == null) return;
 
       var oldDevice = Updated != null ? Duplicate() : null;
+      var wasTracked = IsTracked;
 
       this.IsTracked = pose != null;
 
       if (this.IsTracked)
       {
-        if (oldDevice?.IsTracked == false)
+        if (!wasTracked)
         {
           TrackingStartTime = DateTime.Now;
         }

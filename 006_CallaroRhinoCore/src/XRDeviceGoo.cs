@@ -78,14 +78,14 @@ namespace Callaro.RhinoCore
     {
       var qType = typeof(Q);
 
-      // These mesh casts read Geometry directly, so they need a device type that has a model mesh.
-      if (qType == typeof(Mesh))
+      // A device type without a model mesh has no Geometry, so its mesh casts fail.
+      if (qType == typeof(Mesh) && Value.Geometry != null)
       {
         target = (Q)(object)Value.Geometry.DuplicateShallow();
         return true;
       }
 
-      if (qType == typeof(GH_Mesh))
+      if (qType == typeof(GH_Mesh) && Value.Geometry != null)
       {
         target = (Q)(object)new GH_Mesh(Value.Geometry.DuplicateShallow() as Mesh);
         return true;

@@ -52,12 +52,13 @@ namespace Callaro.RhinoCore
       // The snapshot is only taken when someone is subscribed, so previous is null when there are
       // no listeners.
       XRHand previous = Updated != null ? Duplicate() : null;
+      var wasTracked = IsTracked;
       IsTracked = obj != null;
 
       if (IsTracked)
       {
         // Update start time.
-        if (previous?.IsTracked == false)
+        if (!wasTracked)
         {
           TrackingStartTime = DateTime.Now;
         }

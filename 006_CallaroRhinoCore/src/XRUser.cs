@@ -158,9 +158,9 @@ namespace Callaro.RhinoCore
             // changed on that thread.
             RhinoApp.InvokeOnUiThread(new Action(() =>
             {
-                // When the update has no timestamp, the local time in milliseconds is cast to int
-                // in its place.
-                UpdateTime = user.Timestamp == null ? (int)((DateTime.Now - DateTime.MinValue).TotalMilliseconds) : user.Timestamp.GetValueOrDefault();
+                // When the update has no timestamp, the local millisecond tick count, which fits
+                // an int, is used in its place.
+                UpdateTime = user.Timestamp == null ? System.Environment.TickCount : user.Timestamp.GetValueOrDefault();
 
                 // The document origin is updated before the tracked objects, so they are placed
                 // against the current origin.

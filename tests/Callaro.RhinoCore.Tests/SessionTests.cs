@@ -222,5 +222,42 @@ namespace Callaro.RhinoCore.Tests
                 XREvent.TrackableUpdated -= onTrackable;
             }
         }
+
+        [Fact]
+        public void PartsTrackedFromTheirFirstUpdateInMillimetres()
+        {
+            var user = studio.Xr.Users.Single();
+            var seen = false;
+            EventHandler<XREvent.XRUserEventArgs> onUser = (s, e) => seen |= e.NewState.Controllers.ContainsKey("right");
+            XREvent.UserUpdated += onUser;
+            studio.Doc.ModelUnitSystem = UnitSystem.Millimeters;
+            try
+            {
+                Wait.For(() => ((studio.Phone.Clients[0].Properties.IncomingFeatures ?? 0) & FeatureFlags.UserFrames) != 0, "Rhino asking for user frames");
+                var pose = new Schema.Transform { Translation = new Schema.Vector3 { X = 1, Y = 2, Z = 3 } };
+                studio.Phone.SetUserState(new UserState
+                {
+                    Pose = pose,
+                    Controllers = new Dictionary<string, Controller> { ["right"] = new Controller { Pose = pose } },
+                    Hands = new Dictionary<string, Hand> { ["right"] = new Hand { Handedness = Schema.Handedness.Right } },
+                });
+                Wait.For(() => seen, "the controller");
+
+                // tracked from their first update, before any listener was attached
+                Assert.NotEqual(default, user.Hands["right"].TrackingStartTime);
+                Assert.NotEqual(default, user.Controllers["right"].TrackingStartTime);
+                Assert.NotEqual(default, user.Device.TrackingStartTime);
+                // 0.1 m each side of the controller (at 1, 3, 2: the phone placed no model), in millimetres
+                var box = user.Controllers["right"].ToGoo().Boundingbox;
+                Assert.Equal((new Point3d(-99, -97, -98), new Point3d(101, 103, 102)), (box.Min, box.Max));
+                Mesh mesh = null;
+                Assert.False(user.Device.ToGoo().CastTo(ref mesh));     // a phone without a model mesh
+            }
+            finally
+            {
+                XREvent.UserUpdated -= onUser;
+                studio.Doc.ModelUnitSystem = UnitSystem.Meters;
+            }
+        }
     }
 }
