@@ -829,8 +829,7 @@ namespace Callaro.RhinoCore
         /// <summary>
         /// This returns the power of two nearest val, and ties go to the larger one. With max &gt;
         /// 0 the result is capped at the largest power of two not above max. For example, (600,
-        /// 1024) gives 512 and (800, 1024) gives 1024. If val is 1 or less and max is 0 or less,
-        /// the loop never ends.
+        /// 1024) gives 512 and (800, 1024) gives 1024. A val of 1 or less gives 1.
         /// </summary>
         private static int GetClosestPOT(int val, int max = -1)
         {
@@ -849,6 +848,9 @@ namespace Callaro.RhinoCore
 
                 if (nextTest == val)
                     return val;
+
+                if (test >= val)
+                    return (int)test;
 
                 if (test < val && nextTest > val)
                     return Math.Abs(test - val) < Math.Abs(nextTest - val) ? (int)test : (int)nextTest;
@@ -998,7 +1000,7 @@ namespace Callaro.RhinoCore
             PbrMetallicRoughness pbr = new PbrMetallicRoughness
             {
                 DiffuseColor = color.ToCallaro(),
-                Metallic = (byte)((int)(displayMat.Specular.R + displayMat.Specular.G + displayMat.Specular.B) / 255F),
+                Metallic = (byte)((displayMat.Specular.R + displayMat.Specular.G + displayMat.Specular.B) / 3),
                 Roughness = (byte)((1 - displayMat.Shine) * 255)
             };
 

@@ -242,10 +242,9 @@ namespace Callaro.RhinoCore
 
         public bool BakeGeometry(RhinoDoc doc, ObjectAttributes att, out Guid obj_guid)
         {
-            // If Value is null or unloaded, the result of Add is passed on but the method still
-            // reports success.
+            // If Value is null or unloaded, Add gives an empty id and the bake fails.
             obj_guid = doc.Objects.Add(Value, att);
-            return true;
+            return obj_guid != Guid.Empty;
         }
 
         #endregion

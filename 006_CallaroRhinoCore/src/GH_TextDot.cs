@@ -254,9 +254,9 @@ namespace Callaro.RhinoCore
 
         public bool BakeGeometry(RhinoDoc doc, ObjectAttributes att, out Guid obj_guid)
         {
-            // The method returns true whatever Add produces.
+            // A rejected object gives an empty id, and the bake fails.
             obj_guid = doc.Objects.Add(Value, att);
-            return true;
+            return obj_guid != Guid.Empty;
         }
 
         #endregion

@@ -47,6 +47,11 @@ namespace Callaro.RhinoCore
         static int m_userPointsSubscriptions = 0;
 
         /// <summary>
+        /// Guards the subscription counts together with the required features they set.
+        /// </summary>
+        static readonly object featuresLock = new object();
+
+        /// <summary>
         /// Raised when a user joins the session. The event will directly include information about the user.
         /// </summary>
         public static event EventHandler<XRUserEventArgs> UserAdded;
@@ -98,12 +103,14 @@ namespace Callaro.RhinoCore
         static void Increment(ref int store, XRProperties.FeatureFlags flag)
         {
             // Only the transition from zero to one subscriber adds the flag. With three
-            // subscribers the counter reads 3 and the flag is set once.
-            if (Interlocked.Increment(ref store) == 1)
+            // subscribers the counter reads 3 and the flag is set once. The count and the flags
+            // change under one lock, so concurrent subscriptions lose no flag update.
+            lock (featuresLock)
             {
-                // This reads and then writes the static flags, so it is not atomic. Only the
-                // counter update is interlocked.
-                RequiredFeatures |= flag;
+                if (Interlocked.Increment(ref store) == 1)
+                {
+                    RequiredFeatures |= flag;
+                }
             }
         }
 
@@ -114,9 +121,12 @@ namespace Callaro.RhinoCore
         {
             // Only the transition back to zero clears the flag. Unsubscribing two of three
             // handlers leaves it set.
-            if (Interlocked.Decrement(ref store) == 0)
+            lock (featuresLock)
             {
-                RequiredFeatures &= ~flag;
+                if (Interlocked.Decrement(ref store) == 0)
+                {
+                    RequiredFeatures &= ~flag;
+                }
             }
             // A remove that was never matched by an add pushes the counter negative. A later add
             // then reaches 0 instead of 1 and does not set the flag.
@@ -468,11 +478,10 @@ namespace Callaro.RhinoCore
 
         static void OnUserAdded(XRUser user)
         {
-            // Handlers are attached even when the user is already in the set. A repeated add
-            // therefore subscribes the handlers a second time, and each update is then raised
-            // twice.
-            RegisterUser(user);
+            // Handlers are attached only when the user is new to the set, so a user seen both by
+            // the join and by the replay is subscribed once.
             if (!users.Add(user)) return;
+            RegisterUser(user);
             SafeInvoke(UserAdded, new XRUserEventArgs(null, user));
         }
 

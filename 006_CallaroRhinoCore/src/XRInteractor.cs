@@ -283,7 +283,8 @@ namespace Callaro.RhinoCore
         IsHolding = IsHolding,
         TransientState = TransientState,
         TargetId = TargetId,
-        TargetOwnerId = TargetOwnerId
+        TargetOwnerId = TargetOwnerId,
+        Controller = Controller
       };
     }
 
