@@ -178,8 +178,8 @@ namespace Callaro.RhinoCore
 
         public override object ScriptVariable()
         {
-            // This throws when Value is null.
-            return Value.DuplicateShallow();
+            // An empty or unloaded goo gives null.
+            return Value?.DuplicateShallow();
         }
 
         public override IGH_Goo Duplicate()
@@ -199,6 +199,8 @@ namespace Callaro.RhinoCore
             // Only the anchor point is morphed, in place on the shared TextDot; a null Value
             // throws.
             Value.Point = xmorph.MorphPoint(Value.Point);
+            // Like a transform, a morph makes the goo local data, so Write stores the dot.
+            ReferenceID = Guid.Empty;
             return this;
         }
 

@@ -255,6 +255,8 @@ namespace Callaro.RhinoCore
                 xmorph.Morph(ref plane);
                 Value.Plane = plane;
             }
+            // Like a transform, a morph makes the goo local data, so Write stores the entity.
+            ReferenceID = Guid.Empty;
             return this;
         }
 

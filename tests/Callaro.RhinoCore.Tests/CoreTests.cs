@@ -12,6 +12,7 @@ using Rhino.FileIO;
 using Rhino.Geometry;
 using Rhino.Runtime;
 using GH_IO.Serialization;
+using Grasshopper.Kernel.Types;
 using Xunit;
 using Schema = Callaro.Schema;
 using Transform = Rhino.Geometry.Transform;
@@ -103,26 +104,30 @@ namespace Callaro.RhinoCore.Tests
         class Shift : SpaceMorph { public override Point3d MorphPoint(Point3d p) => p + new Vector3d(1, 0, 0); }
 
         [Fact]
-        public void PointCloudGooCopiesAndMorphsKeepThePoints()
+        public void ReferencedGooCopiesAndMorphsKeepTheirGeometry()
         {
             var doc = StandInHost.NewDocument(UnitSystem.Meters);
-            var id = doc.Objects.Add(new PointCloud(new[] { new Point3d(1, 2, 3) }), null);
-            var referenced = new GH_PointCloud(id);
-            Assert.True(referenced.LoadGeometry(doc));
-
-            var copy = (GH_PointCloud)referenced.Duplicate();
-            Assert.Equal(1, copy.Value?.Count);
-            copy.Morph(new Shift());
             var archive = new GH_Archive();
-            archive.AppendObject(copy, "cloud");
-            var read = new GH_PointCloud();
-            archive.ExtractObject(read, "cloud");
-            Assert.Equal(new Point3d(2, 2, 3), read.Value?[0].Location);
-            Assert.Equal(new Point3d(1, 2, 3), ((PointCloud)doc.Objects.FindId(id).Geometry)[0].Location);
+            var at = new Point3d(1, 2, 3);
+            foreach (var (goo, geometry) in new (IGH_GeometricGoo, GeometryBase)[]
+            {
+                (new GH_PointCloud(), new PointCloud(new[] { at })),
+                (new GH_TextDot(), new TextDot("dot", at)),
+                (new GH_TextEntity(), TextEntity.Create("text", new Plane(at, Vector3d.XAxis, Vector3d.YAxis), null, false, 0, 0)),
+            })
+            {
+                Assert.Null(goo.Duplicate().ScriptVariable());      // an empty goo
+                goo.ReferenceID = doc.Objects.Add(geometry, null);
+                Assert.True(goo.LoadGeometry(doc));
 
-            var empty = new GH_PointCloud();
-            Assert.Null(((GH_PointCloud)empty.Duplicate()).Value);
-            Assert.Null(empty.ScriptVariable());
+                var copy = (IGH_GeometricGoo)goo.Duplicate();
+                Assert.Equal(1, copy.Boundingbox.Min.X);
+                copy.Morph(new Shift());
+                archive.AppendObject(copy, goo.TypeName);
+                var read = (IGH_GeometricGoo)Activator.CreateInstance(goo.GetType());
+                archive.ExtractObject(read, goo.TypeName);
+                Assert.Equal((2.0, 1.0), (read.Boundingbox.Min.X, doc.Objects.FindId(goo.ReferenceID).Geometry.GetBoundingBox(true).Min.X));
+            }
         }
 
         [Fact]
