@@ -178,8 +178,8 @@ namespace Callaro.RhinoCore
 
         public override object ScriptVariable()
         {
-            // This throws when Value is null.
-            return Value.DuplicateShallow();
+            // An empty or unloaded goo gives null.
+            return Value?.DuplicateShallow();
         }
 
         public override IGH_Goo Duplicate()
@@ -199,6 +199,8 @@ namespace Callaro.RhinoCore
             // Only the anchor point is morphed, in place on the shared TextDot; a null Value
             // throws.
             Value.Point = xmorph.MorphPoint(Value.Point);
+            // Like a transform, a morph makes the goo local data, so Write stores the dot.
+            ReferenceID = Guid.Empty;
             return this;
         }
 
@@ -254,9 +256,9 @@ namespace Callaro.RhinoCore
 
         public bool BakeGeometry(RhinoDoc doc, ObjectAttributes att, out Guid obj_guid)
         {
-            // The method returns true whatever Add produces.
+            // A rejected object gives an empty id, and the bake fails.
             obj_guid = doc.Objects.Add(Value, att);
-            return true;
+            return obj_guid != Guid.Empty;
         }
 
         #endregion

@@ -11,6 +11,8 @@ using Rhino.DocObjects.Custom;
 using Rhino.FileIO;
 using Rhino.Geometry;
 using Rhino.Runtime;
+using GH_IO.Serialization;
+using Grasshopper.Kernel.Types;
 using Xunit;
 using Schema = Callaro.Schema;
 using Transform = Rhino.Geometry.Transform;
@@ -96,6 +98,35 @@ namespace Callaro.RhinoCore.Tests
             finally
             {
                 settings.SetBool("IncludeNormals", false);
+            }
+        }
+
+        class Shift : SpaceMorph { public override Point3d MorphPoint(Point3d p) => p + new Vector3d(1, 0, 0); }
+
+        [Fact]
+        public void ReferencedGooCopiesAndMorphsKeepTheirGeometry()
+        {
+            var doc = StandInHost.NewDocument(UnitSystem.Meters);
+            var archive = new GH_Archive();
+            var at = new Point3d(1, 2, 3);
+            foreach (var (goo, geometry) in new (IGH_GeometricGoo, GeometryBase)[]
+            {
+                (new GH_PointCloud(), new PointCloud(new[] { at })),
+                (new GH_TextDot(), new TextDot("dot", at)),
+                (new GH_TextEntity(), TextEntity.Create("text", new Plane(at, Vector3d.XAxis, Vector3d.YAxis), null, false, 0, 0)),
+            })
+            {
+                Assert.Null(goo.Duplicate().ScriptVariable());      // an empty goo
+                goo.ReferenceID = doc.Objects.Add(geometry, null);
+                Assert.True(goo.LoadGeometry(doc));
+
+                var copy = (IGH_GeometricGoo)goo.Duplicate();
+                Assert.Equal(1, copy.Boundingbox.Min.X);
+                copy.Morph(new Shift());
+                archive.AppendObject(copy, goo.TypeName);
+                var read = (IGH_GeometricGoo)Activator.CreateInstance(goo.GetType());
+                archive.ExtractObject(read, goo.TypeName);
+                Assert.Equal((2.0, 1.0), (read.Boundingbox.Min.X, doc.Objects.FindId(goo.ReferenceID).Geometry.GetBoundingBox(true).Min.X));
             }
         }
 
