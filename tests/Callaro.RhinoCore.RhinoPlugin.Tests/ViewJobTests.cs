@@ -229,11 +229,19 @@ public class ViewJobTests
     [Fact]
     public void ConnectionWindowShowsTheCodeTheQuickLinkTheThumbnailAndTheStats()
     {
-        Views.Connected(new LineCurve(new Point3d(0, 0, 0), new Point3d(1, 0, 0)), new LineCurve(new Point3d(0, 1, 0), new Point3d(1, 1, 0)));
+        // Started on a UI thread, as the start runs it: the link's answer waits for it, so it finds the window shown.
+        SynchronizationContext.SetSynchronizationContext(null);
+        StandInHost.Start();
+        Label code;
+        try
+        {
+            Views.Connected(new LineCurve(new Point3d(0, 0, 0), new Point3d(1, 0, 0)), new LineCurve(new Point3d(0, 1, 0), new Point3d(1, 1, 0)));
+            code = Views.Field<Label>(Views.Window, "quickLinkCode");
+            Views.WaitFor(() => { StandInHost.PumpUiThread(); return code.Text != "••••"; }, "the quick-link code");
+        }
+        finally { typeof(Rhino.RhinoApp).GetField("UiThread", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null); }
         var window = Views.Window;
         var room = new ConnectionData().FromUri(Views.Scan(window)).PrimaryValue;
-        var code = Views.Field<Label>(window, "quickLinkCode");
-        Views.WaitFor(() => code.Text != "••••", "the quick-link code");
         var link = JObject.Parse(new WebClient().DownloadString(PluginHost.WebBase + "/api/links/" + code.Text));
         Assert.Equal(room, (string)link["data"]);
 
